@@ -1,0 +1,8 @@
+namespace BelraRex.Core.App;
+
+/// <summary>
+/// Outcome of compiling a game, shown beside the user's own verdict.
+/// </summary>
+public enum CompatStatus { Compiled, Partly, NotSupported, Failed, NotCompiled }
+
+public enum CompatChoice { Gone, Better, NoHelp, Worse, NoStart, NotCompiled, NoStutterBefore }

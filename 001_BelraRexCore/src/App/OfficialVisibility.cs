@@ -1,0 +1,7 @@
+using System.Security.Cryptography;
+namespace BelraRex.Core.App;
+
+/// <summary>
+/// Stored as one byte.
+/// </summary>
+public enum OfficialVisibility : byte { Prio, Patreon, Everyone }

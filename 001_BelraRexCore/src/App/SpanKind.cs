@@ -1,0 +1,6 @@
+namespace BelraRex.Core.App;
+
+/// <summary>
+/// Kinds of inline text span in rendered markdown.
+/// </summary>
+public enum SpanKind { Plain, Bold, Code, Link }

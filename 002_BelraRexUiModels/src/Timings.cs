@@ -1,0 +1,1 @@
+namespace BelraRex.Ui.Models;

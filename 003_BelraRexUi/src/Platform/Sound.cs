@@ -1,0 +1,17 @@
+using System.Runtime.InteropServices;
+
+namespace BelraRex.Ui.Platform;
+
+static class Sound
+{
+    // Windows constant for the Asterisk system sound.
+    private const uint MB_ICONASTERISK = 0x40;
+
+    [DllImport("user32.dll")]
+    private static extern bool MessageBeep(uint type);
+
+    /// <summary>
+    /// Plays the user's Asterisk sound. The result is ignored.
+    /// </summary>
+    public static void Information() => MessageBeep(MB_ICONASTERISK);
+}
