@@ -9,4 +9,3 @@ public enum InstallKind { NotInstalled, Velopack, AppImage, Flatpak, Package }
 
 public enum StartStep { Apply, Installed, Failed, Older }
 
-public enum KeyringState { Found, Missing, Unavailable }

@@ -32,24 +32,6 @@ public sealed record CryShader(int Kind, (uint Type, uint Reg, uint Space, uint 
     }
 }
 
-/// <summary>
-/// How a container shader relates to the approved list.
-/// </summary>
-public enum CryTwinState
-{
-    /// <summary>A shader hash is on the approved list.</summary>
-    Approved,
-    /// <summary>Kind-A eligible: the pipeline under it already OBSERVED the current layout.</summary>
-    Verified,
-    /// <summary>No pipeline under any known hash of this shader saw the current layout. NEVER remapped.</summary>
-    Drift,
-    /// <summary>Has bindings, no approved twin, and no layout overlap with the drift anchor either:
-    /// a mod-target shader this community never graded.</summary>
-    Unapproved,
-    /// <summary>Same bindings, opposite stage: the inverted permissive match. Flagged, never remapped.</summary>
-    Sibling
-}
-
 /// <summary>A container shader's twin on the community's approved list.</summary>
 public sealed record CryTwin(ulong Id, CryTwinState State, ulong[] Twins, int Pipelines, string Why,
     bool ByFit = false);
