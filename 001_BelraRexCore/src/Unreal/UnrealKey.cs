@@ -3,7 +3,7 @@ using CUE4Parse.UE4.Objects.Core.Misc;
 
 namespace BelraRex.Core.Unreal;
 
-public sealed record UnrealKey(FAesKey Aes, FGuid? Guid)
+public sealed record UnrealKey(FAesKey Aes, FGuid? Guid = null)
 {
     /// <summary>
     /// Identifier is four 8-digit uppercase hex groups then a colon; upper-casing the key turns its
