@@ -1,0 +1,19 @@
+using BelraRex.Core.App;
+
+namespace BelraRex.Tests.Server;
+
+public sealed class AccountTests
+{
+    [Fact]
+    public async Task SignInIsRefusedByTheStandIn()
+    {
+        using var home = new TempHome();
+        using var api = new StandIn(home);
+        var account = new Account();
+
+        Assert.False(await account.SignInAsync());
+        Assert.Equal(Account.Unavailable, account.Problem);
+        Assert.False(account.SignedIn);
+        Assert.Null(account.AccessToken);
+    }
+}
