@@ -1,3 +1,5 @@
+using BelraRex.Core.Warming;
+
 namespace BelraRex.Core;
 
 public enum Store { Steam, Epic, Xbox, Other, EA, Manual }
@@ -11,26 +13,37 @@ public enum AutoShaderCompilation { Off, Low, Medium, High }
 
 /// <summary>
 /// Steps of a before-and-after comparison, in order, ending at Done.
+/// ClearBeforeDone and ClearAfterDone: the cache was cleared for that half and the game can be launched.
 /// </summary>
-public enum BeforeAfterStage { BeforeArmed, BeforePlaying, Compiling, AfterReady, AfterArmed, AfterPlaying, Done }
+public enum BeforeAfterStage { ClearBeforeDone, BeforeArmed, BeforePlaying, Compiling, AfterReady, ClearAfterDone, AfterArmed, AfterPlaying, Done }
 
 public enum DriverUpdateMode { Ask, WhenIdle, Off }
 
 public enum DxApi { D3D11, D3D12, Vulkan }
 
-public enum GameStatus { Unsupported, NeedsRecording, Ready, Warmed, Stale }
+public enum GameStatus { Unsupported, NeedsRecording, Ready, Warmed, Stale, Uninstalled }
 
 // PCI vendor ids.
 public enum GpuVendor { Unknown = 0, Nvidia = 0x10DE, Amd = 0x1002, Intel = 0x8086, Qualcomm = 0x5143 }
 
-public enum HitchCause { Shader, Other, Loading, Quitting, LoadingShaders }
+/// <summary>
+/// Compiling is the other name of Shader.
+/// </summary>
+public enum HitchCause { Shader, Other, Loading, Quitting, LoadingShaders, Toolkit, LoadingRenderPass, Decompressing, Compiling = Shader }
 
 public enum NewShadersMode { Off, Notify, CompileAndNotify, CompileSilently }
 
 /// <summary>
 /// Paused, Done, Failed and Stopped sit among working stages, so order does not mean progress.
 /// </summary>
-public enum QueueStage { Waiting, Indexing, Planning, Materializing, Warming, Merging, Paused, Done, Failed, Stopped, Saving, Finishing }
+public enum QueueStage
+{
+	Waiting, Indexing, Planning, Materializing, Warming, Merging, Paused, Done, Failed, Stopped, Saving, Finishing,
+	/// <summary>Folding the driver cache into the library.</summary>
+	Folding,
+	// The same stages under the names the window uses.
+	Pending = Waiting, Reading = Indexing, Preparing = Materializing, Handing = Merging, Finished = Done,
+}
 
 public enum Readiness { Ready, NeedsRecording, Unsupported }
 
@@ -44,9 +57,9 @@ public enum Stage { Vertex = 1, Pixel = 2, Domain = 3, Hull = 4, Geometry = 5, C
 
 public enum StutterSeverity { Moderate, Severe }
 
-public enum TraversalMode { Off, Recommended, All }
+public enum TraversalMode { Off, Recommended, All, Global = All }
 
-public enum WarmOutcome { Completed, Stopped, Failed }
+public enum WarmOutcome { Completed, Stopped, Failed, Finished = Completed }
 
 public enum WarmPriority { BelowNormal, Idle }
 

@@ -1,6 +1,5 @@
 using System.Text;
 using System.Threading.Channels;
-using BelraRex.Core.D3DSCache;
 using System.Text.RegularExpressions;
 
 namespace BelraRex.Core.App;
@@ -109,7 +108,7 @@ public sealed class AppLog : IProgress<string>
     /// so the account pass only catches names that stand apart. Either regex may be null, which
     /// leaves that pass out.
     /// </summary>
-    internal static string Mask(string line, Regex? profile, Regex? user) => (profile?.Replace(line, "~") ?? line) is var p && user?.Replace(p, "<user>") is { } u ? u : p;
+    internal static string Mask(string line, Regex? profile, Regex? user = null) => (profile?.Replace(line, "~") ?? line) is var p && user?.Replace(p, "<user>") is { } u ? u : p;
 
     /// <summary>
     /// Writes beyond 10,000 queued lines are dropped rather than blocking the caller. There is a

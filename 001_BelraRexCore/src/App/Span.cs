@@ -20,7 +20,11 @@ public enum SpanKind
     /// <summary>
     /// Inline code, set in a monospace face.
     /// </summary>
-    Code
+    Code,
+    /// <summary>
+    /// The other name of Bold.
+    /// </summary>
+    Strong = Bold
 }
 
 /// <summary>
