@@ -34,6 +34,26 @@ public static class Earc
 
     public const int MaxEntry = 64 << 20;               // one entry, stored or decompressed
 
+    /// <summary>The archive's version with its protected bit cleared (0x30014 is 3.20), or null when the file
+    /// can't be read or isn't an archive.</summary>
+    public static uint? VersionOf(string path)
+    {
+        try
+        {
+            using var h = File.OpenHandle(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            var head = new byte[8];
+
+            if (RandomAccess.Read(h, head, 0) != head.Length || U32(head, 0) != Magic)
+                return null;
+
+            return U32(head, 4) & ~ProtectedBit;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+    }
+
     /// <summary>The entries whose uri ends in <paramref name="suffix"/>. Protected archives have their records
     /// unmasked first; plain archives are parsed as is.</summary>
     public static List<Entry>? Entries(SafeFileHandle h, string suffix)
