@@ -7,4 +7,7 @@ public sealed record CacheFolderRow(string Label, string Path, string Size, stri
     /// Lets bindings show the note only when there is one.
     /// </summary>
     public bool HasNote => Note is not null;
+
+    /// <summary>The name the cache page binds for <see cref="Label"/>.</summary>
+    public string Title => Label;
 }

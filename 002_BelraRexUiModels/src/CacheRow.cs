@@ -21,6 +21,11 @@ public sealed record CacheItemRow(
     /// Only null counts as no note, so an empty string still reports HasNote as true.
     /// </summary>
     public bool HasNote => Note is not null;
+    // The names the cache page binds.
+    public string? Detail => Note;
+    public bool HasDetail => HasNote;
+    public bool HasKnownLocation => HasFolder;
+    public bool CanDelete => Enabled;
 }
 
 public sealed record CacheGroupRow(
@@ -34,4 +39,8 @@ public sealed record CacheGroupRow(
     bool Enabled)
 {
     public bool HasNote => Note is not null;
+    // The names the cache page binds.
+    public bool IsOpen => Expanded;
+    public bool CanDelete => Enabled;
+    public string Detail => Caption;
 }

@@ -161,6 +161,22 @@ public sealed class CacheVm : Bindable
         => i.GameIds.Select(id => Host.Core.Games.FirstOrDefault(g => g.Game.Id == id)).FirstOrDefault(g => g is not null)
                     is { } gs ? Host.Icons.Get(gs.Game.ExePath) : null;
 
+    // The names the cache page binds, for the members above.
+    public string Subtitle => Total;
+    public string Tooltip => UpperNote;
+    public bool CanClear => CanClearEverything;
+    public bool HasStatus => HasResult;
+    public string? StatusText => Result;
+    public InfoBarSeverity StatusSeverity => ResultSeverity;
+    // The page's warning bar: the cache warning.
+    public bool IsBusy => HasWarning;
+    public string? BusyText => Warning;
+    public string FoundText => OldDriverText;
+    public bool CanFreeOldDriver => CanDelete;
+    public string DriverDetail => CacheFolderNote;
+    public bool NoKnownLocation => NoFolders;
+    public IReadOnlyList<CacheFolderRow> Locations => Folders;
+
     /// <summary>An icon has been read since the rows were computed: recompute them.</summary>
     public void IconsChanged() => Changed();
 

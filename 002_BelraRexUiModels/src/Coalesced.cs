@@ -1,5 +1,5 @@
 using System.Threading;
-using static BelraRex.Ui.Host;
+using static BelraRex.Ui.Models.Host;
 
 namespace BelraRex.Ui.Models;
 

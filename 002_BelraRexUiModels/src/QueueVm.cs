@@ -1,10 +1,11 @@
 using System.Collections.ObjectModel;
 using BelraRex.Core;
 using BelraRex.Core.Vendors;
-using static BelraRex.Core.App;
 using static BelraRex.Ui.Models.Host;
 
 namespace BelraRex.Ui.Models;
+
+using App = BelraRex.Core.App;
 
 public sealed record QueueRow(string Id, int Number, string Name, string Exe, string Note, string Time, string Cache, QueueStage Stage, bool First = false, bool Last = false) {
     /// <summary>

@@ -12,6 +12,8 @@ static class Accent {
 
     /// <summary>Use the Windows accent in place of the theme's, and follow it when colors change at runtime.</summary>
     public static void Follow(Application app) {
+        // Off Windows the theme's own accent stays.
+        if (!OperatingSystem.IsWindows()) return;
         // Applied once now, since ColorValuesChanged only fires on later changes.
         Apply(app);
         app.PlatformSettings?.ColorValuesChanged += (_, _) => Apply(app);

@@ -1,6 +1,6 @@
-using Core = BelraRex.Core.App;
-
 namespace BelraRex.Ui.Platform;
+
+using Core = BelraRex.Core.App;
 
 /// <summary>The Windows shell has no system keyring.</summary>
 static class Keyring {

@@ -13,8 +13,10 @@ namespace BelraRex.Ui.Platform;
 static class NativeClipboard {
     const uint CfDib = 8, CfUnicodeText = 13, GmemMoveable = 2;
 
-    /// <summary>True once every format is set; throws when the clipboard stays busy.</summary>
+    /// <summary>True once every format is set; throws when the clipboard stays busy. False off
+    /// Windows, where Avalonia's clipboard is used.</summary>
     public static bool TrySet(TopLevel owner, Bitmap? image, string? text) {
+        if (!OperatingSystem.IsWindows()) return false;
         // Formats are encoded before the clipboard opens, so it stays open for as short a time as
         // possible.
         var formats = new List<(uint, byte[])>();

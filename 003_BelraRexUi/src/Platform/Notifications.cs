@@ -3,9 +3,10 @@ using Microsoft.Win32;
 using Microsoft.Windows.AppNotifications;
 using Microsoft.Windows.AppNotifications.Builder;
 using BelraRex.Ui.Models;
-using Core = BelraRex.Core.App;
 
 namespace BelraRex.Ui.Platform;
+
+using Core = BelraRex.Core.App;
 
 /// <summary>Windows toasts through the Windows App SDK.</summary>
 static class Notifications {
@@ -23,7 +24,8 @@ static class Notifications {
     /// <summary>Becomes the notification identity for this process, so a second folder's toasts are its own
     /// rather than SCS Killer's. Set before anything shows one.</summary>
     public static void UseIdentity(InstanceIdentity identity) {
-        if (identity.Aumid is not { } id) return;
+        // Off Windows there is no AUMID to take.
+        if (identity.Aumid is not { } id || !OperatingSystem.IsWindows()) return;
         Marshal.ThrowExceptionForHR(SetCurrentProcessExplicitAppUserModelID(id));
         (testAumid, testFolder) = (id, identity.Folder);
     }

@@ -17,7 +17,14 @@ static class Session {
     /// <summary>
     /// Posted to the UI thread so setting and clearing always happen on the same thread.
     /// </summary>
-    static void Keep(bool on) => Avalonia.Threading.Dispatcher.UIThread.Post(() => SetThreadExecutionState(on ? EsContinuous | EsSystemRequired : EsContinuous));
+    static void Keep(bool on)
+    {
+        // Off Windows, systemd-inhibit holds the machine awake, as for a compile from the command line.
+        if (!OperatingSystem.IsWindows()) { inhibit?.Dispose(); inhibit = on ? KeepAwake.Start() : null; return; }
+        Avalonia.Threading.Dispatcher.UIThread.Post(() => SetThreadExecutionState(on ? EsContinuous | EsSystemRequired : EsContinuous));
+    }
+
+    static KeepAwake? inhibit;
 
     [DllImport("kernel32.dll")]
     static extern uint SetThreadExecutionState(uint flags);

@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -29,6 +32,7 @@ static class SingleInstance
     // Yields whether a running instance answered so the caller can hand over and leave.
     public static bool RedirectedToRunning(InstanceIdentity identity, bool toastStart)
     {
+        if (!OperatingSystem.IsWindows()) return RedirectedOverSocket(identity);
         // The WinRT calls below need the C#/WinRT COM wrappers set up first.
         ComWrappersSupport.InitializeComWrappers();
         var found = AppInstance.FindOrRegisterForKey(identity.Key);
@@ -81,9 +85,60 @@ static class SingleInstance
         return true;
     }
 
+    // Off Windows: the folder's mutex tells who runs; a second process sends its arguments over
+    // the folder's socket and leaves, the first hears them as a launch.
+    private static bool RedirectedOverSocket(InstanceIdentity identity)
+    {
+        var socket = Path.Combine(Environment.GetEnvironmentVariable("XDG_RUNTIME_DIR") is { Length: > 0 } run ? run : Path.GetTempPath(),
+            "BelraRex." + identity.Folder + ".sock");
+        var mutex = new Mutex(true, "Local\\BelraRex.Folder." + identity.Folder, out var own);
+        if (own)
+        {
+            folder = mutex;
+            File.Delete(socket);
+            var listener = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+            listener.Bind(new UnixDomainSocketEndPoint(socket));
+            listener.Listen();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    using var client = listener.Accept();
+                    using var reader = new StreamReader(new NetworkStream(client));
+                    var r = new Redirect(null, reader.ReadToEnd());
+                    // Queued or delivered under the same lock as Listen, as on Windows.
+                    Action<Redirect>? h;
+                    lock (early)
+                    {
+                        h = handle;
+                        if (h == null) early.Add(r);
+                    }
+                    h?.Invoke(r);
+                }
+            }) { IsBackground = true, Name = "SingleInstance" }.Start();
+            return false;
+        }
+        mutex.Dispose();
+        var line = string.Join(" ", Environment.GetCommandLineArgs().Skip(1));
+        // The running instance may still be opening its socket: up to ten tries, 200 ms apart.
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                using var sender = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+                sender.Connect(new UnixDomainSocketEndPoint(socket));
+                sender.Send(System.Text.Encoding.UTF8.GetBytes(line));
+                return true;
+            }
+            catch (SocketException) when (attempt < 10) { Thread.Sleep(200); }
+            catch (SocketException) { return true; }
+        }
+    }
+
     // The notification that launched this process, if any.
     public static IDictionary<string, string>? LaunchToast()
     {
+        if (!OperatingSystem.IsWindows()) return null;
         var a = AppInstance.GetCurrent().GetActivatedEventArgs();
         return a != null && a.Kind == ExtendedActivationKind.AppNotification
             ? ((AppNotificationActivatedEventArgs)a.Data).Arguments : null;
@@ -108,6 +163,7 @@ static class SingleInstance
 
     public static void ToFront(Window window)
     {
+        if (!OperatingSystem.IsWindows()) { window.Activate(); return; }
         var handle = window.TryGetPlatformHandle()?.Handle;
         // Nothing happens while the window has no native handle.
         if (handle is { } hwnd) SetForegroundWindow(hwnd);

@@ -13,5 +13,9 @@ static class Sound
     /// <summary>
     /// Plays the user's Asterisk sound. The result is ignored.
     /// </summary>
-    public static void Information() => MessageBeep(MB_ICONASTERISK);
+    public static void Information()
+    {
+        // Off Windows there is no system sound to play.
+        if (OperatingSystem.IsWindows()) MessageBeep(MB_ICONASTERISK);
+    }
 }
