@@ -1,5 +1,3 @@
-using BelraRex.Core.Diagnostics;
-
 namespace BelraRex.Core.Vendors;
 
 /// <summary>The Intel driver's <c>ShaderCache</c> folder, whose files are named by the 64-hex key of the cache they
