@@ -1,4 +1,5 @@
 using BelraRex.Core.Carved;
+using BelraRex.Core.Planning;
 using static BelraRex.Tests.Carved.Built;
 
 namespace BelraRex.Tests.Carved;
@@ -84,5 +85,12 @@ public class DxbcTests
         Assert.Equal([9, 9 + a.Length + 3], found.Select(f => f.Offset));
         Assert.Equal(a, found[0].Container);
         Assert.Equal(b, found[1].Container);
+    }
+
+    [Fact]
+    public void Amd_intrinsics_are_told_by_their_register_space()
+    {
+        Assert.True(Middleware.UsesAmdIntrinsics(Container(("PSV0", Psv(5, 0, 0, (7, Middleware.AmdIntrinsicsSpace, 0, 0))), ("DXIL", Dxil(5)))));
+        Assert.False(Middleware.UsesAmdIntrinsics(Vs()));
     }
 }
