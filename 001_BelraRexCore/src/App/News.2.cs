@@ -96,6 +96,22 @@ public sealed partial class News
     public IReadOnlyList<NewsItem> For(NewsTarget t, DateOnly today) => Items.Where(i => Shown(i, t, today)).OrderByDescending(i => Day(i.Date)).ThenBy(i => i.Id, StringComparer.Ordinal)
         .ToList();
 
+    /// <summary>
+    /// Whether an item is for this machine today: dated today or before and not yet expired, for
+    /// this build's news channel, one of its entitlements, its GPU vendor, its system and its
+    /// version range, and about a game it has when it names one. An absent field leaves its rule
+    /// out.
+    /// </summary>
+    private static bool Shown(NewsItem i, NewsTarget t, DateOnly today) =>
+        Day(i.Date) <= today && !(Day(i.Expires) < today)
+        && (i.Channels is null || i.Channels.Intersect(Channels(t.Version.Channel)).Any())
+        && (i.Ent is null || i.Ent.Intersect(t.Ent).Any())
+        && (i.Gpu is null || i.Gpu.Contains(t.Gpu.ToString(), StringComparer.OrdinalIgnoreCase))
+        && (i.Os is null || i.Os.Any(OperatingSystem.IsOSPlatform))
+        && (i.MinVersion is null || AppVersion.Parse(i.MinVersion) <= t.Version)
+        && (i.MaxVersion is null || AppVersion.Parse(i.MaxVersion) >= t.Version)
+        && (i.Game is null || t.HasGame(i.Game));
+
     /// <summary>Last good news from disk, through <paramref name="trust"/>.</summary>
     public static News Cached(string file, ContentTrust trust, IReadOnlyCollection<string> channels) => trust.Cached<News>(Name, TryParse, file, channels);
 

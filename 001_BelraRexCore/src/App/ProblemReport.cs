@@ -5,8 +5,6 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using BelraRex.Core.Engine;
-using BelraRex.Core.Route;
 
 namespace BelraRex.Core.App;
 
