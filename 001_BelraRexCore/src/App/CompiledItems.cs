@@ -261,7 +261,7 @@ public static class CompiledItems {
           // The copy needs the file's size plus a margin of the larger of 1 GiB and a tenth of the
           // file, so a 20 GiB database asks for 22 GiB free and a 4 GiB one for 5 GiB.
           long n = new FileInfo(db).Length, n2 = n + Math.Max(1L << 30, n / 10);
-          if ((freeBytes ?? D3DSCache.FreeBytes)(db) is { } free and < n2) {
+          if ((freeBytes ?? D3DSCache.FreeBytes)(db) is { } free && free < n2) {
             log?.Report(FormattableString.Invariant($"{Path.GetFileName(db)}: no room to leave out what was compiled, {n2 >> 20:N0} MB needed and {free >> 20:N0} MB free: every pipeline is replayed"));
             return null;
           }
