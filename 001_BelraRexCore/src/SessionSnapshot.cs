@@ -26,7 +26,8 @@ public sealed record SessionSnapshot(
     bool Pinned = false,
     string? Tag = null,
     bool D3D11 = false,
-    bool? FrameGen = false)
+    bool? FrameGen = false,
+    bool FullScreen = false)
 {
     /// <summary>
     /// Current format number of this record. V holds the number each snapshot was written with, so

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using BelraRex.Core.Planning;
-using BelraRex.Core.Policy;
 
 namespace BelraRex.Core.App;
 

@@ -4,7 +4,6 @@ using System.IO;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using BelraRex.Core.Game;
 
 namespace BelraRex.Core.App;
 

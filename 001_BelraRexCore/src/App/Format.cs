@@ -35,6 +35,41 @@ public static class Format
     public static string OnDisk(long bytes, long? inUse) =>
         inUse is { } used && used != bytes ? $"{Bytes(bytes)} on disk · {Bytes(used)} in use" : Bytes(bytes);
 
+    /// <summary>Whether a queue line is the one running: it left the waiting line and has not ended. Paused still runs.</summary>
+    public static bool Running(QueueItem q) =>
+        q.Stage is not (QueueStage.Waiting or QueueStage.Done or QueueStage.Failed or QueueStage.Stopped);
+
+    /// <summary>
+    /// The cache page's total: the driver's cache against its limit, then the other caches that
+    /// count (AMD's DXC cache, Windows' D3D shader cache) and how much of it the groups below sort.
+    /// </summary>
+    public static string CacheSplit(CacheUsage usage, CacheLimit? limit, long? dxc, long windowsCache, long groupsBytes)
+    {
+        List<string> parts = [limit?.Bytes is { } cap
+            ? $"{Bytes(usage.BytesOnDisk)} of {Bytes(cap)} in the driver's shader cache"
+            : $"{Bytes(usage.BytesOnDisk)} in the driver's shader cache"];
+        if (dxc is > 0) parts.Add($"{Bytes(dxc)} in the DXC cache");
+        if (windowsCache > 0) parts.Add($"{Bytes(windowsCache)} in Windows' shader cache");
+        if (groupsBytes > 0) parts.Add($"{Bytes(groupsBytes)} sorted below");
+        return string.Join(" · ", parts);
+    }
+
+    /// <summary>What the total's first figure is.</summary>
+    public static string CacheUpperNote(CacheUsage usage) =>
+        $"The files of the driver's shader cache take {Bytes(usage.BytesOnDisk)} on disk.";
+
+    /// <summary>
+    /// A warning when what is measured (the fullest game's cache when <paramref name="fullest"/>,
+    /// else the whole cache) has reached nine tenths of the driver's limit; null otherwise.
+    /// </summary>
+    public static string? CacheWarning(GpuVendor vendor, CacheLimit? limit, long measured, bool fullest)
+    {
+        if (limit?.Bytes is not { } cap || measured < cap / 10 * 9) return null;
+        var driver = vendor switch { GpuVendor.Nvidia => "NVIDIA's", GpuVendor.Amd => "AMD's", GpuVendor.Intel => "Intel's", _ => "the" } + " driver";
+        return (fullest ? $"The fullest game's cache is {Bytes(measured)}" : $"The cache holds {Bytes(measured)}")
+            + $", near the {Bytes(cap)} limit: {driver} drops the least recently used shaders beyond it, and those games stutter again.";
+    }
+
     /// <summary>A reason as a sentence: capital first letter and a closing full stop.</summary>
     public static string Sentence(string s)
     {

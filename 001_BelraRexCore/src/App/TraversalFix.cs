@@ -1,4 +1,3 @@
-using BelraRex.Core.Dx12;
 using BelraRex.Core.Vulkan;
 
 namespace BelraRex.Core.App;

@@ -153,7 +153,7 @@ public sealed class BlackSpaceReader : IEngineReader
     public ShaderIndex Index(Game game, EngineInfo engine, IProgress<string> log, CancellationToken ct) =>
         Index(game, engine, log, null, ct);
 
-    public ShaderIndex Index(Game game, EngineInfo engine, IProgress<string> log, IProgress<(int Done, int Of)> progress, CancellationToken ct)
+    public ShaderIndex Index(Game game, EngineInfo engine, IProgress<string> log, IProgress<(int, int)> progress, CancellationToken ct)
     {
         var sw = Stopwatch.StartNew();
         string root = Root(game) ?? throw new InvalidDataException("not a BlackSpace install: scan the game again");

@@ -1,6 +1,6 @@
 using System.Collections;
 using BelraRex.Core.Planning;
-using BelraRex.Core.Planning.PsoDb;
+using static BelraRex.Core.Planning.PsoDb;
 
 namespace BelraRex.Core.CryEngine;
 

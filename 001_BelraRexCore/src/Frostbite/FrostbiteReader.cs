@@ -123,7 +123,7 @@ public sealed class FrostbiteReader : IEngineReader
     private static ShaderIndex Empty => new("da39a3ee5e6b4b0d3255bfef95601890afd80709", ["D3D12"], new Dictionary<string, ShaderInfo>(), []);
 
     public ShaderIndex Index(Game game, EngineInfo engine, IProgress<string>? log,
-        IProgress<(int Done, int Out)>? progress, CancellationToken ct)
+        IProgress<(int, int)>? progress, CancellationToken ct)
     {
         if (CarvedReader.RecordedOnly(engine)) return Empty;
         try { return Read(game, log, progress, ct); }

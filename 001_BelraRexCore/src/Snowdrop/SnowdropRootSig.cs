@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using BelraRex.Core.Planning;
-using BelraRex.Core.Planning.RootSig;
+using static BelraRex.Core.Planning.RootSig;
 
 namespace BelraRex.Core.Snowdrop;
 

@@ -1,0 +1,16 @@
+using System.Text.Json;
+
+namespace BelraRex.Core.App;
+
+/// <summary>The community pool's files kept in the data folder: small JSON files, each read whole.</summary>
+public static class Community
+{
+    /// <summary>Null when the file is missing or unreadable.</summary>
+    public static T? Read<T>(string path) where T : class
+    {
+        try { return File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllBytes(path), AppStore.Json) : null; }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { return null; }
+    }
+
+    public static void Write<T>(string path, T value) => AppStore.WriteAtomic(path, JsonSerializer.SerializeToUtf8Bytes(value, AppStore.Json));
+}
