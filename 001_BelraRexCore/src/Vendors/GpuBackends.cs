@@ -13,7 +13,7 @@ public static class GpuBackends
     public static VendorCaps AmdCaps { get; } = new("amd-1", true, false, ownsIndex: true, false,
         RtCacheGranularity.WholeObject, stateSharingMeasurable: false, null, "content", null, null, null);
     public static VendorCaps NvidiaCaps { get; } = new("nvidia-1", true, false, ownsIndex: true, false,
-        RtCacheGranularity.WholeObject, stateSharingMeasurable: true, null, Vulkan.VulkanPlan.AppNameKey, null, null, null);
+        RtCacheGranularity.WholeObject, stateSharingMeasurable: true, null, "app-name", null, null, null);
     public static VendorCaps IntelCaps { get; } = new("intel-1", true, false, ownsIndex: true, false,
         RtCacheGranularity.WholeObject, stateSharingMeasurable: false, null, "content", null, null, null);
 
