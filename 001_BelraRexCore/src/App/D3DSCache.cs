@@ -41,6 +41,10 @@ public static class D3DSCache
     private static readonly ConcurrentDictionary<string, byte> Unreadable = new(StringComparer.OrdinalIgnoreCase);
 
     internal const string Sqlite = "winsqlite3.dll";
+
+    /// <summary>Off Windows, winsqlite3 is the system's own SQLite.</summary>
+    static D3DSCache() => NativeLibrary.SetDllImportResolver(typeof(D3DSCache).Assembly, (name, asm, path) =>
+        name == Sqlite && !OperatingSystem.IsWindows() && NativeLibrary.TryLoad("libsqlite3.so.0", out var h) ? h : 0);
     private const int SampleKeys = 8;
     private const string SchemaSql = "select group_concat(name || ':' || sql, '|') from (select name, sql from {0}.sqlite_master order by name)";
     private const string CompilerSql = "select group_concat(abi || ':' || version || ':' || family, '|') from (select * from {0}.compiler_id order by id)";

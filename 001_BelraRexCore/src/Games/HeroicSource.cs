@@ -4,7 +4,7 @@ using System.Text.Json;
 
 /// <summary>Epic, GOG, Amazon and sideloads whose launcher is Heroic. Discovered from its own
 /// installed lists rather than the store's.</summary>
-public sealed class HeroicSource(Runner runner, string? root = null, Func<string, bool>? leftOut = null,
+public sealed class HeroicSource(HeroicSource.Runner runner, string? root = null, Func<string, bool>? leftOut = null,
     IReadOnlyList<string>? folders = null) : IGameSource, ILeavesOut
 {
     // Heroic's Flatpak application ID.

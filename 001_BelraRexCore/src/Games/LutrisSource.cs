@@ -7,7 +7,7 @@ namespace BelraRex.Core.Games;
 public sealed class LutrisSource : IGameSource, ILeavesOut
 {
     public Store Store => Store.Other;
-    public System.Func<string, bool>? LeftOut { get; set; }
+    public System.Func<string, bool> LeftOut { get; set; } = _ => false;
     public System.IProgress<string>? Log { get; set; }
     // tests only; null is every user
     private IReadOnlyList<(string Data, string Config, string? Cache)>? _folders;
