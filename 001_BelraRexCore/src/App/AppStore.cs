@@ -98,6 +98,13 @@ public sealed class AppStore(string dir)
         return Path.Combine(Dir, "games", string.Concat(gameId.Select(c => bad.Contains(c) ? '_' : c)));
     }
 
+    private string NewsSeenFile => Path.Combine(Dir, "news-seen.json");
+
+    /// <summary>The news and what's-new already seen; empty when nothing was saved.</summary>
+    public NewsSeen LoadNewsSeen() => Load<NewsSeen>(NewsSeenFile) ?? new NewsSeen();
+
+    public void SaveNewsSeen(NewsSeen seen) => WriteAtomic(NewsSeenFile, JsonSerializer.SerializeToUtf8Bytes(seen, Json));
+
     /// <summary>Null when the file is missing or unreadable.</summary>
     private static T? Load<T>(string path) where T : class
     {

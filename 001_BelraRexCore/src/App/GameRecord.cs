@@ -1,10 +1,6 @@
-using BelraRex.Core.D3DSCache;
-using BelraRex.Core.Recorder;
-using BelraRex.Core.Serialization;
 using System.Text.Json.Nodes;
 using System.IO.Compression;
-using BelraRex.Core.Vendors.NvAftermath;
-using BelraRex.Core.Warm;
+using static BelraRex.Core.Vendors.NvAftermath;
 
 namespace BelraRex.Core.App;
 
