@@ -27,9 +27,12 @@ public sealed class DecimaReader : IEngineReader
   private readonly DecimaKeys keys;
   private readonly ConcurrentDictionary<string, IReadOnlyDictionary<string, Loc>> located = new();
 
+  /// <param name="dataDir">The data folder, where Death Stranding's salts are kept per game.</param>
+  public DecimaReader(string dataDir) => keys = new DecimaKeys(dataDir);
+
   public static int ProgramGapOf(string fork) => fork == DeathStranding ? DeathStrandingProgramGap : ProgramGap;
 
-  internal int Window { get; init; }
+  internal int Window { get; init; } = 16 << 20;
 
   // The real data folder and its archives, by what's in them.
   public static (string Fork, List<FileInfo> Bins, int Stray)? Layout(string installDir)

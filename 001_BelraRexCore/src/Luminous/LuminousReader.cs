@@ -40,8 +40,7 @@ public sealed class LuminousReader : IEngineReader
             : !File.Exists(GameFiles.Find(game.InstallDir, Exe)) ? "a Luminous game BelraRex doesn't read" : null;
         // The version packs major and minor into 16 bits each, so 0x30014 formats as "EARC 3.20":
         // 0x30014 >> 16 = 3 and 0x14 = 20.
-        return new EngineInfo(Family, $"EARC {a >> 16}.{a & 0xFFFFu}", null, "D3D11", Scannable: false, issue,
-            SavesOnlyOnQuit: false);
+        return new EngineInfo(Family, $"EARC {a >> 16}.{a & 0xFFFFu}", null, "D3D11", Encrypted: false, issue);
     }
 
     //! BelraRex[engines]: "Reads every archive's shader entries and every binary's carved containers, parses each distinct one once, and remembers where each was found for `ReadShaders`."

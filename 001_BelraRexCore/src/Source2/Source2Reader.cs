@@ -283,6 +283,8 @@ public sealed class Source2Reader : IEngineReader
         {
             uint id = DictionaryId(frame);
             if (byId.TryGetValue(id, out var d)) return d;
+            // A frame made without a dictionary decodes with none.
+            if (id == 0) return byId[id] = new Decompressor();
             // The DLL is read only on the first lookup of an id not yet cached, and is kept for
             // later ids.
             dll ??= File.ReadAllBytes(GameFiles.Find(binDir, Dll));

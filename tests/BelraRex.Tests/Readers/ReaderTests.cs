@@ -1,0 +1,76 @@
+using System.Security.Cryptography;
+using BelraRex.Core;
+using BelraRex.Core.ForzaTech;
+using BelraRex.Core.Luminous;
+using BelraRex.Core.Source2;
+using BelraRex.Core.StarEngine;
+using BelraRex.Core.Swarm;
+using static BelraRex.Tests.Readers.Installs;
+
+namespace BelraRex.Tests.Readers;
+
+public class ReaderTests
+{
+    private static string Sha1(byte[] b) => Convert.ToHexStringLower(SHA1.HashData(b));
+
+    /// <summary>The program's readers detect the made-up install as the engine, index its shaders and read them back.</summary>
+    private static void Reads(Func<string, Game> install, string family, params byte[][] shaders)
+    {
+        using var home = new TempHome();
+        var game = install(Path.Combine(home.Root, "game"));
+        var readers = new EngineReaders(home.Data);
+
+        var found = readers.Detect(game);
+        Assert.NotNull(found);
+        Assert.Equal(family, found.Engine.Family);
+        Assert.Null(found.Engine.Unsupported);
+        Assert.False(readers.Stale(game, found));
+
+        var index = readers.Index(game, found.Engine, null!, null!, CancellationToken.None);
+        var wanted = shaders.Select(Sha1).ToHashSet();
+        Assert.Equal(wanted, index.Shaders.Keys.ToHashSet());
+
+        var got = new Dictionary<string, byte[]>();
+        readers.ReadShaders(game, found.Engine, wanted, (sha1, bytes) => got[sha1] = bytes, CancellationToken.None);
+        foreach (var s in shaders) Assert.Equal(s, got[Sha1(s)]);
+    }
+
+    [Fact]
+    public void Source2_reads_the_vcs_entries_of_its_vpk() => Reads(Source2, Source2Reader.Family, Vs11, Ps11);
+
+    [Fact]
+    public void Luminous_reads_the_sb_entries_of_its_archives() => Reads(Luminous, LuminousReader.Family, Vs11, Ps11);
+
+    [Fact]
+    public void ForzaTech_reads_the_shaders_of_its_media_zips() => Reads(ForzaTech, ForzaTechReader.Family, Vs12, Ps12);
+
+    [Fact]
+    public void Swarm_reads_the_sdc_caches_of_its_pak() => Reads(Swarm, SwarmReader.Family, Vs12, Ps12);
+
+    [Fact]
+    public void StarEngine_is_detected_and_has_no_shaders_to_read()
+    {
+        using var home = new TempHome();
+        var game = StarEngine(Path.Combine(home.Root, "game"));
+        var readers = new EngineReaders(home.Data);
+        var found = readers.Detect(game);
+        Assert.Equal(StarEngineReader.Family, found?.Engine.Family);
+        Assert.Empty(readers.Index(game, found!.Engine, null!, null!, CancellationToken.None).Shaders);
+    }
+
+    [Fact]
+    public void Each_reader_claims_only_its_own_engines_install()
+    {
+        using var home = new TempHome();
+        var installs = new (Func<string, Game> Make, IEngineReader Reader)[]
+        {
+            (Source2, new Source2Reader()), (Luminous, new LuminousReader()), (ForzaTech, new ForzaTechReader()),
+            (Swarm, new SwarmReader()), (StarEngine, new StarEngineReader()),
+        };
+        var games = installs.Select((x, i) => x.Make(Path.Combine(home.Root, "game" + i))).ToList();
+        for (int r = 0; r < installs.Length; r++)
+            for (int g = 0; g < games.Count; g++)
+                Assert.Equal(r == g, installs[r].Reader.Detect(games[g]) != null);
+        Assert.Null(new EngineReaders(home.Data).Detect(Game(home.Home, "game.exe")));
+    }
+}
