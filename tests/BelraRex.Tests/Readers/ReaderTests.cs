@@ -39,6 +39,28 @@ public class ReaderTests
     public void Source2_reads_the_vcs_entries_of_its_vpk() => Reads(Source2, Source2Reader.Family, Vs11, Ps11);
 
     [Fact]
+    public void Source2_takes_its_api_from_steams_launch_options_then_boot_vcfg_and_either_change_detects_again()
+    {
+        using var home = new TempHome();
+        var dir = Path.Combine(home.Root, "game");
+        var game = Source2(dir) with { Id = "steam:730" };
+        var readers = new EngineReaders(home.Data);
+        var found = readers.Detect(game)!;
+        Assert.Equal("D3D11", found.Engine.GraphicsApi);
+
+        File(dir, "game/csgo/cfg/boot.vcfg", "\"DefaultRenderSystemOption\" \"-vulkan\""u8.ToArray());
+        Assert.True(readers.Stale(game, found));
+        found = readers.Detect(game)!;
+        Assert.Equal("Vulkan (boot.vcfg)", found.Engine.GraphicsApi);
+
+        home.Write(".local/share/Steam/config/loginusers.vdf", "\"users\" { \"76561197960265851\" { \"MostRecent\" \"1\" } }");
+        home.Write(".local/share/Steam/userdata/123/config/localconfig.vdf",
+            "\"UserLocalConfigStore\" { \"Software\" { \"Valve\" { \"Steam\" { \"apps\" { \"730\" { \"LaunchOptions\" \"-dx11 -novid\" } } } } } }");
+        Assert.True(readers.Stale(game, found));
+        Assert.Equal("D3D11 (launch option)", readers.Detect(game)!.Engine.GraphicsApi);
+    }
+
+    [Fact]
     public void Luminous_reads_the_sb_entries_of_its_archives() => Reads(Luminous, LuminousReader.Family, Vs11, Ps11);
 
     [Fact]
