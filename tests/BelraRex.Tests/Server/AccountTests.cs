@@ -16,4 +16,15 @@ public sealed class AccountTests
         Assert.False(account.SignedIn);
         Assert.Null(account.AccessToken);
     }
+
+    [Fact]
+    public async Task TheAlphaGateStaysShutWhenSignInIsRefused()
+    {
+        using var home = new TempHome();
+        using var api = new StandIn(home);
+
+        Assert.Equal(Account.Unavailable, await AlphaGate.OpenAsync(new Account(), home.Data, true));
+        Assert.False(File.Exists(Path.Combine(home.Data, AlphaGate.FileName)));
+        Assert.False(AlphaGate.Passed(home.Data));
+    }
 }
