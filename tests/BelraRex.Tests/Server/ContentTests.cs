@@ -46,6 +46,24 @@ public sealed class ContentTests
         Assert.Null(await WelcomeContent.FetchAsync());
     }
 
+    [Fact]
+    public void WhatsNewShowsThisVersionsSectionOnce()
+    {
+        using var home = new TempHome();
+        var store = new AppStore(home.Data);
+        var version = AppVersion.Parse("1.0.0");
+
+        var section = WhatsNew.AtStart(store, false, version);
+
+        Assert.Equal("Added", section.Lines[0].Text);
+        // A bullet's continuation joins it, and only its first sentence is shown; the other
+        // system's bullet is left out.
+        Assert.Contains(section.Lines, l => l.Text == "Compiles a game's shaders into the GPU driver's cache before it is played, so it doesn't stutter while they compile.");
+        Assert.Contains(section.Lines, l => l.Text == "Finds the games on this PC and reads their engines' shader archives.");
+        Assert.Single(section.Lines, l => l.Text.StartsWith("On "));
+        Assert.Null(WhatsNew.AtStart(store, false, version));
+    }
+
     private static int FreePort()
     {
         var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
