@@ -107,7 +107,12 @@ public sealed class ApiServer : IDisposable
     {
         var buffer = new byte[MaxPost + 1];
         var read = request.InputStream.ReadAtLeast(buffer, buffer.Length, false);
-        if (read > MaxPost) return (413, "");
+        if (read > MaxPost)
+        {
+            // Read to its end, so the sender gets the answer rather than a reset connection.
+            request.InputStream.CopyTo(Stream.Null);
+            return (413, "");
+        }
         var body = Encoding.UTF8.GetString(buffer, 0, read);
         switch (path)
         {
