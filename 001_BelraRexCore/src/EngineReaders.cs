@@ -1,4 +1,6 @@
+using BelraRex.Core.Decima;
 using BelraRex.Core.ForzaTech;
+using BelraRex.Core.Frostbite;
 using BelraRex.Core.Luminous;
 using BelraRex.Core.Source2;
 using BelraRex.Core.StarEngine;
@@ -21,6 +23,8 @@ public sealed class EngineReaders
 
     public EngineReaders(string dataDir) => readers =
     [
+        (DecimaReader.Family, new DecimaReader(dataDir)),
+        (FrostbiteReader.Family, new FrostbiteReader(dataDir)),
         (LuminousReader.Family, new LuminousReader()),
         (ForzaTechReader.Family, new ForzaTechReader()),
         (Source2Reader.Family, new Source2Reader()),

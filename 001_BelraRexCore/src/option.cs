@@ -29,5 +29,6 @@ public sealed record EngineInfo(
     bool KeyMissing = false,
     bool KeyOptional = false,
     string? FeatureLevel = null,
-    bool VulkanOnly = false
+    bool VulkanOnly = false,
+    string? Id = null
 );

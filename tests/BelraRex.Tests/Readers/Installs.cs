@@ -162,4 +162,34 @@ internal static class Installs
         File(dir, "LIVE/Bin64/StarCitizen.exe", [0x4D, 0x5A]);
         return Game(dir, "LIVE/Bin64/StarCitizen.exe");
     }
+
+    /// <summary>Frostbite: Data\layout.toc and a cas archive of two stored (codec 0) blocks, one shader each.</summary>
+    public static Game Frostbite(string dir)
+    {
+        File(dir, "Data/layout.toc", [0]);
+        File(dir, "Data/Win32/cas_01.cas", [.. CasBlock(Vs12), .. CasBlock(Ps12)]);
+        return Game(dir, "bf2042.exe");
+    }
+
+    /// <summary>A stored block: big-endian raw size, codec 0, the 0x7 marker and the stored size, then the bytes.</summary>
+    public static byte[] CasBlock(byte[] raw)
+    {
+        var h = new byte[8];
+        BinaryPrimitives.WriteUInt32BigEndian(h, (uint)raw.Length);
+        h[5] = (byte)(0x70 | raw.Length >> 16);
+        BinaryPrimitives.WriteUInt16BigEndian(h.AsSpan(6), (ushort)raw.Length);
+        return [.. h, .. raw];
+    }
+
+    /// <summary>Horizon Zero Dawn: Packed_DX12 with a plain archive of one chunk, the shaders Oodle-packed in it.</summary>
+    public static Game HorizonZeroDawn(string dir)
+    {
+        byte[] packed = [.. Vs12, .. Ps12];
+        var b = new byte[40 + 32 + packed.Length];
+        Words(0x20304050, 0, (uint)b.Length, 0, (uint)packed.Length, 0, 0, 0, 1, (uint)packed.Length).CopyTo(b, 0);
+        Words(0, 0, (uint)packed.Length, 0, 72, 0, (uint)packed.Length, 0).CopyTo(b, 40);
+        packed.CopyTo(b, 72);
+        File(dir, "Packed_DX12/initial.bin", b);
+        return Game(dir, "HorizonZeroDawn.exe");
+    }
 }

@@ -1,6 +1,8 @@
 using System.Security.Cryptography;
 using BelraRex.Core;
+using BelraRex.Core.Decima;
 using BelraRex.Core.ForzaTech;
+using BelraRex.Core.Frostbite;
 using BelraRex.Core.Luminous;
 using BelraRex.Core.Source2;
 using BelraRex.Core.StarEngine;
@@ -70,6 +72,22 @@ public class ReaderTests
     public void Swarm_reads_the_sdc_caches_of_its_pak() => Reads(Swarm, SwarmReader.Family, Vs12, Ps12);
 
     [Fact]
+    public void Frostbite_reads_the_blocks_of_its_cas_archives() => Reads(Frostbite, FrostbiteReader.Family, Vs12, Ps12);
+
+    [Fact]
+    public void Decima_is_detected_but_without_oodle_its_archives_dont_index()
+    {
+        using var home = new TempHome();
+        var game = HorizonZeroDawn(Path.Combine(home.Root, "game"));
+        var readers = new EngineReaders(home.Data);
+        var found = readers.Detect(game);
+        Assert.Equal((DecimaReader.Family, DecimaReader.HorizonZeroDawn), (found?.Engine.Family, found?.Engine.Fork));
+        Assert.Null(found!.Engine.Unsupported);
+        var e = Assert.Throws<InvalidDataException>(() => readers.Index(game, found.Engine, null!, null!, CancellationToken.None));
+        Assert.Equal("the Oodle codec can't be loaded", e.Message);
+    }
+
+    [Fact]
     public void StarEngine_is_detected_and_has_no_shaders_to_read()
     {
         using var home = new TempHome();
@@ -86,6 +104,7 @@ public class ReaderTests
         using var home = new TempHome();
         var installs = new (Func<string, Game> Make, IEngineReader Reader)[]
         {
+            (Frostbite, new FrostbiteReader(home.Data)), (HorizonZeroDawn, new DecimaReader(home.Data)),
             (Source2, new Source2Reader()), (Luminous, new LuminousReader()), (ForzaTech, new ForzaTechReader()),
             (Swarm, new SwarmReader()), (StarEngine, new StarEngineReader()),
         };
