@@ -23,7 +23,7 @@ internal sealed class FakeDesign(FakeBelraRex fake) : IDesignData
     public string FoldLine(string gameId) => fake.FoldLine(gameId);
 
     /// <inheritdoc />
-    public string? FoldingLine => fake.Folding is null ? null : fake.AfterUpdateLine;
+    public string? FoldingLine => fake.Folding is null ? null : fake.FoldLine(fake.Folding);
 
     /// <inheritdoc />
     public IReadOnlyList<string> FoldingGames =>

@@ -52,10 +52,10 @@ internal static class Program
                 return 1;
             }
             // Matches exactly two arguments, and runs before the sign-in and instance checks.
-            if (args is ["--offline-cleanup", var token]) return BelraRex.RunOfflineCleanup(new(AppStore.DefaultDir), token, null, Environment.ProcessPath);
+            if (args is ["--offline-cleanup", var token]) return Core.App.BelraRex.RunOfflineCleanup(new(AppStore.DefaultDir), token, null, Environment.ProcessPath);
             if (SignInStart.Quits(args, AlphaGate.Needed(AppVersion.Current), () => AlphaGate.Passed(AppStore.DefaultDir))) return 0;
-            if (InstanceIdentity.RefusesStart(design: true, AppStore.Moved, Installed, args)) return 0; // nothing on screen yet
-            Identity = InstanceIdentity.For(design: true, AppStore.Moved, AppStore.DefaultDir);
+            if (InstanceIdentity.RefusesStart(release: Release, AppStore.Moved, Installed, args)) return 0; // nothing on screen yet
+            Identity = InstanceIdentity.For(release: Release, AppStore.Moved, AppStore.DefaultDir);
         }
 
         try

@@ -1,11 +1,124 @@
 namespace BelraRex.Core.App;
 
-/// <summary>The core of the app, behind <see cref="IBelraRex"/>.</summary>
-public sealed partial class BelraRex
+/// <summary>
+/// The app's core over its data folder: driver → scan → cache → queue → warmer, as
+/// <see cref="IBelraRex"/> sets out. Both frontends create it on <see cref="AppStore.DefaultDir"/>.
+/// </summary>
+public sealed partial class BelraRex : IBelraRex
 {
+    public BelraRex(AppStore store)
+    {
+        Store = store;
+    }
+
+    /// <summary>The data folder this core keeps its settings, games and logs in.</summary>
+    public AppStore Store { get; }
+
+    /// <summary>Where the core reports what it does, for the support log.</summary>
+    public IProgress<string>? Log { get; set; }
+
+    // ── construction, settings, scan and the game list (step 14) ──
+
+    public IGpuVendorBackend Vendor => throw new NotImplementedException("step 14");
+    public Settings Settings { get => throw new NotImplementedException("step 14"); set => throw new NotImplementedException("step 14"); }
+    public Task<IReadOnlyList<GameState>> ScanAsync(CancellationToken ct, bool userRequested = false) => throw new NotImplementedException("step 14");
+    public Task<IReadOnlyList<GameState>> RescanAsync(CancellationToken ct, bool userRequested = false) => throw new NotImplementedException("step 14");
+    public IReadOnlyList<GameState> Games => throw new NotImplementedException("step 14");
+#pragma warning disable CS0067
+    public event Action<GameState>? GameChanged;
+    public event Action<QueueItem>? QueueChanged;
+#pragma warning restore CS0067
+    public void RefreshGame(string gameId) => throw new NotImplementedException("step 14");
+    public void RefreshCacheSizes() => throw new NotImplementedException("step 14");
+    public void HideGame(string gameId) => throw new NotImplementedException("step 14");
+    public void ShowGame(string gameId) => throw new NotImplementedException("step 14");
+    public IReadOnlyList<Game> HiddenGames => throw new NotImplementedException("step 14");
+    public ManualAdd PreviewManualGame(string exePath) => throw new NotImplementedException("step 14");
+    public string ManualFolderProblem(string exePath, string installDir) => throw new NotImplementedException("step 14");
+    public ManualAdd AddManualGame(string exePath, string installDir = null) => throw new NotImplementedException("step 14");
+    public void RemoveManualGame(string gameId) => throw new NotImplementedException("step 14");
+    public void RenameManualGame(string gameId, string name) => throw new NotImplementedException("step 14");
+    public void SetGameExe(string gameId, string exe) => throw new NotImplementedException("step 14");
+    public void SetCarefulCompile(string gameId, bool on) => throw new NotImplementedException("step 14");
+    public void SetNewShadersMode(string gameId, NewShadersMode? value) => throw new NotImplementedException("step 14");
+    public void SetApiOverride(string gameId, DxApi? value) => throw new NotImplementedException("step 14");
+    public void SetGameMaximum(string gameId, bool on) => throw new NotImplementedException("step 14");
+    public void SetGameRayTracing(string gameId, bool? on) => throw new NotImplementedException("step 14");
+    public void SetGameTraversal(string gameId, bool? on) => throw new NotImplementedException("step 14");
+    public void SetGameCacheCap(string gameId, int? gb) => throw new NotImplementedException("step 14");
+    public void SetGameLeftOutOfAddAll(string gameId, bool on) => throw new NotImplementedException("step 14");
+    public void SetGameUseShared(string gameId, bool? on) => throw new NotImplementedException("step 14");
+    public bool AwaitsWelcome => throw new NotImplementedException("step 14");
+
     /// <summary>Whether a game's compile ended with part of its plan left.</summary>
     public static bool IsPartlyCompiled(GameState s) => throw new NotImplementedException("step 14");
 
     /// <summary>The 0-100 a game shows while it compiles; null when it shows none.</summary>
     public static int? ShownPercent(GameState s) => throw new NotImplementedException("step 14");
+
+    // ── queue, compile and stale results (step 15) ──
+
+    public IReadOnlyList<QueueItem> Queue => throw new NotImplementedException("step 15");
+    public bool QueueRunning => throw new NotImplementedException("step 15");
+    public bool Compiling => throw new NotImplementedException("step 15");
+    public void Enqueue(string gameId) => throw new NotImplementedException("step 15");
+    public void StartQueue() => throw new NotImplementedException("step 15");
+    public void Compile(string gameId) => throw new NotImplementedException("step 15");
+    public void CompileMax(string gameId) => throw new NotImplementedException("step 15");
+    public void CompileRtOnly(string gameId) => throw new NotImplementedException("step 15");
+    public void MoveInQueue(string gameId, int index) => throw new NotImplementedException("step 15");
+    public void EnqueueWhenIdle(string gameId) => throw new NotImplementedException("step 15");
+    public void EnqueueRightAway(string gameId) => throw new NotImplementedException("step 15");
+    public void CheckPlansNow() => throw new NotImplementedException("step 15");
+    public void Remove(string gameId) => throw new NotImplementedException("step 15");
+    public void PauseQueue() => throw new NotImplementedException("step 15");
+    public void ResumeQueue() => throw new NotImplementedException("step 15");
+    public void StopQueue() => throw new NotImplementedException("step 15");
+    public IReadOnlyList<GameState> StaleGames() => throw new NotImplementedException("step 15");
+    public IReadOnlyList<GameState> DriverStaleGames() => throw new NotImplementedException("step 15");
+    public void DismissStale() => throw new NotImplementedException("step 15");
+    public bool ShouldNotifyStale() => throw new NotImplementedException("step 15");
+    public void ApplyDriverUpdateMode() => throw new NotImplementedException("step 15");
+    public static string CompiledNotice(string game) => throw new NotImplementedException("step 15");
+    public static string StartedNotice(string game) => throw new NotImplementedException("step 15");
+
+    // ── caches, recorders, offline sessions and keys (step 16) ──
+
+    public CacheInventory CacheInventory() => throw new NotImplementedException("step 16");
+    public CacheDeleteResult DeleteCaches(IReadOnlyList<CacheItem> items) => throw new NotImplementedException("step 16");
+    public long OldDriverBytes() => throw new NotImplementedException("step 16");
+    public static string EverythingWarning(CacheInventory inventory, bool includeOthers) => throw new NotImplementedException("step 16");
+    public IReadOnlyList<CachePart> GameCaches(string gameId, bool gamePrecache = false) => throw new NotImplementedException("step 16");
+    public bool ClearGameCache(string gameId, bool gamePrecache = false) => throw new NotImplementedException("step 16");
+    public bool ClearRecording(string gameId) => throw new NotImplementedException("step 16");
+    public void InstallRecorder(string gameId) => throw new NotImplementedException("step 16");
+    public void UninstallRecorder(string gameId) => throw new NotImplementedException("step 16");
+    public void SetRecorderOverride(string gameId, RecorderOverride value) => throw new NotImplementedException("step 16");
+    public void SetRecordAlongsideMod(string gameId, bool on) => throw new NotImplementedException("step 16");
+    public void ReconcileRecorders(string gameId = null) => throw new NotImplementedException("step 16");
+    public void SetOfflineRecording(string gameId, bool on) => throw new NotImplementedException("step 16");
+    public Task StartOfflineSession(string gameId, bool confirmed) => throw new NotImplementedException("step 16");
+    public Task<AntiCheatCheck> CheckAntiCheatAsync(string gameId) => throw new NotImplementedException("step 16");
+    public Task StartRiskSession(string gameId, bool confirmed, AntiCheat shown) => throw new NotImplementedException("step 16");
+    public void SetAlwaysRecord(string gameId, bool on, bool confirmed, AntiCheat shown) => throw new NotImplementedException("step 16");
+    public (bool, IReadOnlyList<string>) SetEncryptionKey(string gameId, string key) => throw new NotImplementedException("step 16");
+    public bool HasEncryptionKey(string gameId) => throw new NotImplementedException("step 16");
+    public void RemoveEncryptionKey(string gameId) => throw new NotImplementedException("step 16");
+    public bool GameRunning() => throw new NotImplementedException("step 16");
+    public static int RunOfflineCleanup(AppStore store, string token, IProgress<string>? log, string? exePath) => throw new NotImplementedException("step 16");
+
+    // ── before/after, reports and server content (step 17) ──
+
+    public string BeforeAfterBlocked(string gameId) => throw new NotImplementedException("step 17");
+    public void StartBeforeAfter(string gameId, int minutes, bool overlay = true, bool max = false) => throw new NotImplementedException("step 17");
+    public void BeforeAfterRecorderReady(string gameId) => throw new NotImplementedException("step 17");
+    public void ContinueBeforeAfter(string gameId) => throw new NotImplementedException("step 17");
+    public void RecordAfterAgain(string gameId) => throw new NotImplementedException("step 17");
+    public void EndBeforeAfter(string gameId, bool compile) => throw new NotImplementedException("step 17");
+    public BeforeAfterResult BeforeAfterReport(string gameId) => throw new NotImplementedException("step 17");
+    public CompatSent ReportSent(string gameId) => throw new NotImplementedException("step 17");
+    public Task<string> SendReportAsync(string gameId, CompatChoice choice, bool frameGen, bool upscaler, bool mods, CancellationToken ct = default) => throw new NotImplementedException("step 17");
+    public string ProblemReport(string gameId, string store, IReadOnlyList<(string Line, string Title)> page, bool withLog) => throw new NotImplementedException("step 17");
+    public Task<(string Sent, string Receipt)> SendProblemAsync(string gameId, string message, string report, CancellationToken ct = default) => throw new NotImplementedException("step 17");
+    public IReadOnlyList<SentProblem> ProblemsSent() => throw new NotImplementedException("step 17");
 }

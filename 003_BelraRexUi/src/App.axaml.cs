@@ -1,0 +1,221 @@
+using System.Runtime.InteropServices;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Avalonia.Platform;
+using Avalonia.Threading;
+using BelraRex.App.Design;
+using BelraRex.Core.App;
+using BelraRex.Ui.Controls;
+using BelraRex.Ui.Models;
+using BelraRex.Ui.Platform;
+
+namespace BelraRex.Ui;
+
+/// <summary>
+/// The Avalonia application: the theme, the services the pages read through <see cref="Host"/>,
+/// the gate, the main window, the tray and the ways out.
+/// </summary>
+public sealed partial class App : Application
+{
+    /// <summary>True once the main window is open; a failure after that is no failed start.</summary>
+    public static bool Started { get; private set; }
+
+    /// <summary>The main window.</summary>
+    public static MainWindow Main { get; private set; }
+
+    /// <summary>The account the gate and the Settings page sign in with.</summary>
+    public static Account Account { get; private set; }
+
+    /// <summary>Set when the start failed: the app then only shows that.</summary>
+    public static StartFailure? Failed { get; set; }
+
+    /// <summary>Shows a passing hint as a notification, where the platform has them.</summary>
+    public static Action<string, string>? Hint { get; set; }
+
+    /// <summary>The embedded CLI's exit code, or null when the arguments aren't the CLI's.</summary>
+    public static int? RunCli(string[] args) => null;
+
+    /// <summary>The app's own asset of this name.</summary>
+    public static Uri Asset(string name) => new("avares://BelraRex/Assets/" + name);
+
+    /// <summary>
+    /// Selawik is the app's text font; Inter, which Avalonia serves, stands in for it here.
+    /// </summary>
+    public static AppBuilder WithSelawik(AppBuilder builder) => builder.WithInterFont()
+        .With(new FontManagerOptions { DefaultFamilyName = "avares://Avalonia.Fonts.Inter/Assets#Inter" });
+
+    private static AppLog? log;
+    private static IClassicDesktopStyleApplicationLifetime? desktop;
+    private static readonly QuitFlow quitting = new();
+    private TrayIcon? tray;
+
+    public override void Initialize() => AvaloniaXamlLoader.Load(this);
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime d)
+        {
+            desktop = d;
+            if (Failed is { } failure) d.MainWindow = new StartFailedWindow(failure);
+            else Start(d.Args ?? []);
+        }
+        base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>Sets every <see cref="Host"/> service before any page is built, then opens the window.</summary>
+    internal void Start(string[] args)
+    {
+        Host.Ui = new UiThread();
+        Host.Icons = new Icons();
+        if (Program.IsDesignRun(args))
+        {
+            // A design run: the design core, no data folder, no account, no identity.
+            var fake = new FakeBelraRex();
+            Host.Core = fake;
+            Host.Design = new FakeDesign(fake);
+            Host.Account = Account = new Account();
+            OpenMain(false);
+            return;
+        }
+
+        var dir = AppStore.DefaultDir;
+        Host.Store = new AppStore(dir);
+        Host.Log = log = new AppLog(dir);
+        log.Start(string.Join(" ", args));
+        Host.Account = Account = new Account();
+        Host.Core = new global::BelraRex.Core.App.BelraRex(Host.Store);
+        TextScale.Follow();
+        Accent.Follow(this);
+        Session.Watch(Host.Core, () => { }, () => { }, line => log.Report(line));
+        Hint = (title, text) => log.Report($"hint: {title}: {text}");
+        foreach (var signal in new[] { PosixSignal.SIGTERM, PosixSignal.SIGINT })
+            SignalHandlers.All.Add(PosixSignalRegistration.Create(signal, OnSignal));
+        // A later start hands its arguments here: the window comes to the front.
+        SingleInstance.Listen(_ => Dispatcher.UIThread.Post(ShowMain), _ => Dispatcher.UIThread.Post(ShowMain));
+
+        var hidden = args.Contains("--tray");
+        if (AlphaGate.Needed(AppVersion.Current))
+        {
+            // A pre-release opens only through the gate: signed in with standing, or not at all.
+            var gate = new GateWindow(Account, dir, () => OpenMain(hidden));
+            desktop!.MainWindow = gate;
+            gate.Opened += async (_, _) => await gate.StartAsync();
+            return;
+        }
+        OpenMain(hidden);
+    }
+
+    private void OpenMain(bool hidden)
+    {
+        Main = new MainWindow();
+        Main.Closing += OnClosing;
+        if (desktop is not null) desktop.MainWindow = Main;
+        if (Host.Platform.Tray) AddTray();
+        if (Host.Store is not null) StartDialogs.WhenShown(Main);
+        // A sign-in start waits in the tray; any other start shows the window.
+        if (!hidden || tray is null) Main.Show();
+        Started = true;
+    }
+
+    private static void ShowMain()
+    {
+        Main.Show();
+        if (Main.WindowState == WindowState.Minimized) Main.WindowState = WindowState.Normal;
+        SingleInstance.ToFront(Main);
+    }
+
+    private void AddTray()
+    {
+        var open = new NativeMenuItem("Open BelraRex");
+        open.Click += (_, _) => ShowMain();
+        var quit = new NativeMenuItem("Quit");
+        quit.Click += (_, _) => Quit();
+        tray = new TrayIcon
+        {
+            Icon = new WindowIcon(AssetLoader.Open(Asset("app.ico"))),
+            ToolTipText = "BelraRex",
+            Menu = new NativeMenu { Items = { open, quit } },
+        };
+        tray.Clicked += (_, _) => ShowMain();
+        TrayIcon.SetIcons(this, [tray]);
+    }
+
+    // The close button: quit, hide to the tray, or close, as the settings and the tray allow.
+    private void OnClosing(object? sender, WindowClosingEventArgs e)
+    {
+        switch (WindowClose.Of(Host.Core.Settings, quitting.Quitting, tray is not null))
+        {
+            case CloseAction.Hide:
+                e.Cancel = true;
+                Main.Hide();
+                break;
+            case CloseAction.Quit:
+                e.Cancel = true;
+                Quit();
+                break;
+            default:
+                Main.SaveBounds();
+                break;
+        }
+    }
+
+    /// <summary>
+    /// Quits: a compile under way is stopped first, so the driver can save its cache; a second
+    /// quit while that stop is awaited leaves at once.
+    /// </summary>
+    public static async void Quit()
+    {
+        if (!quitting.Begin()) return;
+        Main?.SaveBounds();
+        Main?.Hide();
+        Session.Quitting();
+        await quitting.StopAsync(Host.Core, () => Host.Log?.Report("quit: stopping the compile"));
+        Session.Dispose();
+        if (log is not null) await log.FlushAsync(TimeSpan.FromSeconds(2));
+        desktop?.Shutdown();
+    }
+
+    // SIGTERM or SIGINT: the same orderly way out, with a forced exit if the window is stuck.
+    private static void OnSignal(PosixSignalContext context)
+    {
+        context.Cancel = true;
+        if (log is not null) log.ExitReason = context.Signal.ToString();
+        _ = new SignalQuit
+        {
+            Hide = () => Main?.Hide(),
+            Flush = () => log?.FlushAsync(TimeSpan.FromSeconds(2)) ?? Task.CompletedTask,
+            End = () => desktop?.Shutdown(),
+        }.RunAsync(Host.Core, Host.Ui);
+    }
+
+    /// <summary>A yes-or-no dialog: the action on the primary button, Cancel beside it.</summary>
+    public static ContentDialog Confirm(string title, Control body, string action, ContentDialogButton defaultButton) => new()
+    {
+        Title = title,
+        Content = body,
+        PrimaryButtonText = action,
+        CloseButtonText = "Cancel",
+        DefaultButton = defaultButton,
+    };
+
+    /// <summary>Asks in a <see cref="Confirm"/> dialog; true for the action.</summary>
+    public static async Task<bool> ConfirmAsync(string title, string text, string action, ContentDialogButton defaultButton)
+        => await ShowAsync(Confirm(title, new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap }, action, defaultButton))
+            == ContentDialogResult.Primary;
+
+    /// <summary>Shows a dialog on the given layer, the main window's when none is given.</summary>
+    public static Task<ContentDialogResult> ShowAsync(ContentDialog dialog, DialogLayer? on = null) => dialog.ShowAsync(on);
+
+    /// <summary>Starts the sign-in with Patreon in the browser.</summary>
+    public static async void SignInWithPatreon()
+    {
+        try
+        {
+            if (!await Account.SignInAsync()) Host.Log?.Report($"sign-in: {Account.Problem}");
+        }
+        catch (Exception e) { Host.Log?.Report($"sign-in failed: {e.Message}"); }
+    }
+}
