@@ -49,7 +49,7 @@ public sealed partial class App : Application
 
     private static AppLog? log;
     private static IClassicDesktopStyleApplicationLifetime? desktop;
-    private static readonly QuitFlow quitting = new();
+    private static bool quitting;
     private TrayIcon? tray;
 
     public override void Initialize() => AvaloniaXamlLoader.Load(this);
@@ -114,7 +114,6 @@ public sealed partial class App : Application
         Main.Closing += OnClosing;
         if (desktop is not null) desktop.MainWindow = Main;
         if (Host.Platform.Tray) AddTray();
-        if (Host.Store is not null) StartDialogs.WhenShown(Main);
         // A sign-in start waits in the tray; any other start shows the window.
         if (!hidden || tray is null) Main.Show();
         Started = true;
@@ -146,7 +145,7 @@ public sealed partial class App : Application
     // The close button: quit, hide to the tray, or close, as the settings and the tray allow.
     private void OnClosing(object? sender, WindowClosingEventArgs e)
     {
-        switch (WindowClose.Of(Host.Core.Settings, quitting.Quitting, tray is not null))
+        switch (WindowClose.Of(Host.Core.Settings, quitting, tray is not null))
         {
             case CloseAction.Hide:
                 e.Cancel = true;
@@ -162,33 +161,25 @@ public sealed partial class App : Application
         }
     }
 
-    /// <summary>
-    /// Quits: a compile under way is stopped first, so the driver can save its cache; a second
-    /// quit while that stop is awaited leaves at once.
-    /// </summary>
+    /// <summary>Quits: keeps the window's place, flushes the log and ends the app.</summary>
     public static async void Quit()
     {
-        if (!quitting.Begin()) return;
+        if (quitting) return;
+        quitting = true;
         Main?.SaveBounds();
         Main?.Hide();
         Session.Quitting();
-        await quitting.StopAsync(Host.Core, () => Host.Log?.Report("quit: stopping the compile"));
         Session.Dispose();
         if (log is not null) await log.FlushAsync(TimeSpan.FromSeconds(2));
         desktop?.Shutdown();
     }
 
-    // SIGTERM or SIGINT: the same orderly way out, with a forced exit if the window is stuck.
+    // SIGTERM or SIGINT: the same orderly way out as the tray's Quit.
     private static void OnSignal(PosixSignalContext context)
     {
         context.Cancel = true;
         if (log is not null) log.ExitReason = context.Signal.ToString();
-        _ = new SignalQuit
-        {
-            Hide = () => Main?.Hide(),
-            Flush = () => log?.FlushAsync(TimeSpan.FromSeconds(2)) ?? Task.CompletedTask,
-            End = () => desktop?.Shutdown(),
-        }.RunAsync(Host.Core, Host.Ui);
+        Dispatcher.UIThread.Post(Quit);
     }
 
     /// <summary>A yes-or-no dialog: the action on the primary button, Cancel beside it.</summary>

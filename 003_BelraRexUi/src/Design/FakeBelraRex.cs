@@ -49,7 +49,7 @@ public sealed class FakeBelraRex : IBelraRex
                 new CacheItem("Web browser", CacheGroupKind.Others, [new CacheFile(Path.Combine(DriverDir, "browser.bin"), 12_000_000, written)], [], []),
             ]),
         ];
-        Manual = new ManualSource();
+        Manual = new ManualSource(Path.Combine(Path.GetTempPath(), "belrarex-design", ManualSource.FileName));
         Folding = games[1].Game.Id;
     }
 
@@ -212,7 +212,7 @@ public sealed class FakeBelraRex : IBelraRex
     public bool ClearRecording(string gameId) => false;
 
     public CacheInventory CacheInventory() => new(
-        [new CacheFolder("NVIDIA shader cache", DriverDir, true, null, false, groups.Sum(g => g.Bytes), 10_000_000_000)],
+        [new CacheFolder("NVIDIA shader cache", DriverDir, true, null, false, groups.Sum(g => g.Bytes), 20_000_000_000)],
         groups.Where(g => g.Items.Count > 0).ToList(), DateTime.UtcNow.AddDays(-20));
 
     public CacheDeleteResult DeleteCaches(IReadOnlyList<CacheItem> items)

@@ -87,7 +87,7 @@ namespace BelraRex.Ui.Pages
                     new System.Diagnostics.ProcessStartInfo(dir) { UseShellExecute = true })?.Dispose();
         }
 
-        private void OnDeleteItem(object sender, RoutedEventArgs _)
+        private void OnDeleteItem(object sender, RoutedEventArgs e)
         {
             if ((sender as Control)?.DataContext is not CacheItemRow row) return;
             // The button is labelled Delete and the body comes from Consequence for this one
@@ -95,7 +95,7 @@ namespace BelraRex.Ui.Pages
             _ = Confirm($"Delete {row.Name} ({row.Size})?", row.Kind, [row.Item], "Delete");
         }
 
-        private void OnDeleteGroup(object sender, RoutedEventArgs _)
+        private void OnDeleteGroup(object sender, RoutedEventArgs e)
         {
             if ((sender as Control)?.DataContext is not CacheGroupRow row) return;
             _ = Confirm($"Delete {row.Title} ({row.Size})?", row.Group.Kind, row.Group.Items);
@@ -137,7 +137,7 @@ namespace BelraRex.Ui.Pages
         {
             var warning = new TextBlock
             {
-                Text = BelraRex.EverythingWarning(inv, includeOthers: false),
+                Text = Core.App.BelraRex.EverythingWarning(inv, includeOthers: false),
                 TextWrapping = Avalonia.Media.TextWrapping.Wrap,
             };
             var others = new CheckBox
@@ -148,7 +148,7 @@ namespace BelraRex.Ui.Pages
             // Keeps the warning in step with the checkbox so the user confirms exactly what will
             // be deleted.
             others.IsCheckedChanged += (_, _) =>
-                warning.Text = BelraRex.EverythingWarning(inv, others.IsChecked ?? false);
+                warning.Text = Core.App.BelraRex.EverythingWarning(inv, others.IsChecked ?? false);
 
             var body = new StackPanel { Spacing = 12 };
             body.Children.Add(warning);

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using BelraRex.App.Design;
@@ -48,7 +49,7 @@ public sealed class AppTests
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
         Headless.Until(() => page.Vm.HasStatus && page.Vm.Groups[0].Items.All(i => i.Name != "Cyberpunk 2077"));
-        Assert.Equal("Deleted 5.4 GB in 1 file.", page.Vm.StatusText);
+        Assert.Equal($"Deleted {Format.Bytes(5_400_000_000)} in 1 file.", page.Vm.StatusText);
         Assert.Equal(InfoBarSeverity.Success, page.Vm.StatusSeverity);
         Assert.False(UiApp.Main.Dialogs.IsVisible);
     }
