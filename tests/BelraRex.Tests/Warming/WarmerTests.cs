@@ -1,0 +1,130 @@
+using BelraRex.Core;
+using BelraRex.Core.App;
+using BelraRex.Core.Planning;
+using BelraRex.Core.Vulkan;
+using BelraRex.Core.Warming;
+
+namespace BelraRex.Tests.Warming;
+
+/// <summary>Warm runs through the stand-in child the warmer finds beside the program.</summary>
+public sealed class WarmerTests
+{
+    private sealed class Seen : IProgress<WarmProgress>
+    {
+        private readonly List<WarmProgress> all = [];
+        public void Report(WarmProgress value) { lock (all) all.Add(value); }
+        public List<WarmProgress> All { get { lock (all) return [.. all]; } }
+        public long Done => All.LastOrDefault()?.Done ?? 0;
+    }
+
+    private static Game GameIn(string dir) => new("steam:570", "Game", Store.Steam, dir, Path.Combine(dir, "game.exe"));
+
+    /// <summary>A work folder whose belrarex.foz holds <paramref name="pipelines"/> graphics pipelines.</summary>
+    private static string Work(TempHome home, int pipelines)
+    {
+        var dir = Path.Combine(home.Root, "work");
+        Directory.CreateDirectory(dir);
+        using var f = File.Create(Path.Combine(dir, VulkanPlan.WorkFile));
+        Foz.WriteMagic(f);
+        for (var i = 1; i <= pipelines; i++) Foz.AppendName(f, Foz.Graphics, (ulong)i);
+        return dir;
+    }
+
+    private static async Task Until(Func<bool> what)
+    {
+        for (var i = 0; i < 500 && !what(); i++) await Task.Delay(10);
+        Assert.True(what());
+    }
+
+    [Fact]
+    public async Task A_plan_is_warmed_with_progress_and_a_finished_result_the_program_reads_back()
+    {
+        using var home = new TempHome();
+        var work = Work(home, 20);
+        File.WriteAllText(Path.Combine(work, "skipped.txt"), "2 0");
+        var seen = new Seen();
+
+        var result = await new Warmer().Start(GameIn(work), work, new WarmOptions(Vulkan: true), seen).Completion;
+
+        Assert.Equal((WarmOutcome.Finished, 20L, 20L, 0L, 2L, (long?)20), (result.Outcome, result.Done, result.Total, result.Failed, result.Skipped, result.Full));
+        Assert.Null(result.Error);
+        Assert.Equal(Enumerable.Range(1, 20).Select(i => (long)i), seen.All.Select(p => p.Done));
+        Assert.Equal(20, VulkanPlan.Created(Path.Combine(work, VulkanPlan.WorkFile), [Path.Combine(work, "belrarex_failed.keys")]).Count);
+    }
+
+    [Fact]
+    public async Task Pause_holds_the_child_and_resume_goes_on()
+    {
+        using var home = new TempHome();
+        var work = Work(home, 300);
+        var seen = new Seen();
+        var run = new Warmer().Start(GameIn(work), work, new WarmOptions(Vulkan: true), seen);
+        await Until(() => seen.Done > 0);
+
+        run.Pause();
+        await Task.Delay(300);
+        var held = seen.Done;
+        await Task.Delay(400);
+        Assert.Equal(held, seen.Done);
+        Assert.True(held < 300);
+        run.Resume();
+
+        var result = await run.Completion;
+        Assert.Equal((WarmOutcome.Finished, 300L), (result.Outcome, result.Done));
+    }
+
+    [Fact]
+    public async Task Stop_ends_the_child_and_a_later_run_carries_on_from_where_it_stopped()
+    {
+        using var home = new TempHome();
+        var work = Work(home, 300);
+        var seen = new Seen();
+        var run = new Warmer().Start(GameIn(work), work, new WarmOptions(Vulkan: true), seen);
+        await Until(() => seen.Done > 0);
+
+        run.Stop();
+        var stopped = await run.Completion;
+        Assert.Equal(WarmOutcome.Stopped, stopped.Outcome);
+        Assert.True(stopped.Resumable);
+        Assert.InRange(stopped.Done, 1, 299);
+
+        var rest = new Seen();
+        var result = await new Warmer().Start(GameIn(work), work, new WarmOptions(stopped.Done, true), rest).Completion;
+        Assert.Equal((WarmOutcome.Finished, 300L), (result.Outcome, result.Done));
+        Assert.Equal(stopped.Done + 1, rest.All[0].Done);
+    }
+
+    [Theory]
+    [InlineData(0, "no_done_event")]
+    [InlineData(3, "exit_code")]
+    public async Task A_child_that_ends_without_a_done_event_fails_with_the_text_diagnostics_reads(int code, string reason)
+    {
+        using var home = new TempHome();
+        var work = Work(home, 5);
+        var child = Path.Combine(home.Root, "belrarex_warm");
+        File.WriteAllText(child, $"#!/bin/sh\necho '{{\"event\":\"progress\",\"done\":1,\"total\":5}}'\nexit {code}\n");
+        File.SetUnixFileMode(child, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        var result = await new Warmer { Exe = child }.Start(GameIn(work), work, new WarmOptions(Vulkan: true), new Seen()).Completion;
+
+        Assert.Equal((WarmOutcome.Failed, 1L), (result.Outcome, result.Done));
+        Assert.Equal(code == 0 ? "belrarex_warm exited without a done event" : "belrarex_warm exited with code 3", result.Error);
+        Assert.Equal(reason, DiagnosticFailure.FromWarm(result.Error!).Reason);
+    }
+
+    [Fact]
+    public async Task Steams_pipelines_of_a_d3d12_game_are_warmed_first_then_its_items_as_one_run()
+    {
+        using var home = new TempHome();
+        var work = Work(home, 3);
+        using (var db = File.Create(Path.Combine(work, "belrarex_gen.db")))
+            for (byte i = 1; i <= 4; i++) PsoDb.Write(db, 'C', [i, .. new byte[47]]);
+        var seen = new Seen();
+
+        var result = await new Warmer().Start(GameIn(work), work, new WarmOptions(), seen).Completion;
+
+        Assert.Equal((WarmOutcome.Finished, 7L, 7L), (result.Outcome, result.Done, result.Total));
+        Assert.Equal(3, seen.All.Count(p => p.Note == SteamFirstRun.Note));
+        Assert.Equal((7L, 7L), (seen.All[^1].Done, seen.All[^1].Total));
+    }
+}
