@@ -192,4 +192,12 @@ internal static class Installs
         File(dir, "Packed_DX12/initial.bin", b);
         return Game(dir, "HorizonZeroDawn.exe");
     }
+
+    /// <summary>Death Stranding: data with an encrypted archive (only its magic and seed are needed) and the exe.</summary>
+    public static Game DeathStranding(string dir)
+    {
+        File(dir, "data/7017f9bb9d52fc1c4433599203cc51b1.bin", Words(0x21304050, 1, 0, 0, 0, 0, 0, 0, 0, 0));
+        File(dir, "ds.exe", [0x4D, 0x5A]);
+        return Game(dir, "ds.exe");
+    }
 }

@@ -88,6 +88,19 @@ public class ReaderTests
     }
 
     [Fact]
+    public void Death_strandings_encrypted_archives_are_unsupported_while_their_salts_cant_be_checked()
+    {
+        using var home = new TempHome();
+        var game = DeathStranding(Path.Combine(home.Root, "game"));
+        var readers = new EngineReaders(home.Data);
+        var found = readers.Detect(game);
+        Assert.Equal((DecimaReader.Family, DecimaReader.DeathStranding), (found?.Engine.Family, found?.Engine.Fork));
+        Assert.True(found!.Engine.Encrypted);
+        Assert.NotNull(found.Engine.Unsupported);
+        Assert.Equal("", found.Stamp);
+    }
+
+    [Fact]
     public void StarEngine_is_detected_and_has_no_shaders_to_read()
     {
         using var home = new TempHome();
