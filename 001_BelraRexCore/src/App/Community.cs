@@ -1,4 +1,5 @@
 using System.Text.Json;
+using BelraRex.Core.Planning;
 
 namespace BelraRex.Core.App;
 
@@ -13,4 +14,10 @@ public static class Community
     }
 
     public static void Write<T>(string path, T value) => AppStore.WriteAtomic(path, JsonSerializer.SerializeToUtf8Bytes(value, AppStore.Json));
+
+    /// <summary>The records a recording set NV extension states for: its own, which pooled states don't override.</summary>
+    public static HashSet<string> OwnNv(IEnumerable<PsoDb.Rec> records) => [.. records.Select(NvTarget).OfType<string>()];
+
+    /// <summary>The record an 'N' state is set for; null for any other record.</summary>
+    public static string? NvTarget(PsoDb.Rec r) => r.Tag == 'N' && r.Payload.Length >= 20 ? PsoDb.Hex(r.Payload.AsSpan(0, 20)) : null;
 }
