@@ -27,7 +27,7 @@ public static partial class VulkanPlan {
   /// </summary>
   const ulong LibraryBit = 1UL << 11, DescriptorHeapBit = 1UL << 36;
   const long Flags2SType = 1000470005;
-  const uint RayQueryKhr = 4472, RayQueryProvisional = 6016;
+  const uint RayQueryKhr = 4472, RayQueryProvisional = 4471;
 
   /// <summary>
   /// Expects exactly three comma-separated parts (extensions, features, limits); anything else
