@@ -6,6 +6,9 @@ using BelraRex.Core.Vendors;
 
 namespace BelraRex.Ui.Models;
 
+// The core class, over the root namespace of the same name.
+using BelraRex = global::BelraRex.Core.App.BelraRex;
+
 /// <summary>A console-style label/value row.</summary>
 public sealed record DetailRow(string Label, string Value, string? Note = null)
 {

@@ -90,7 +90,9 @@ public sealed partial class App : Application
         TextScale.Follow();
         Accent.Follow(this);
         Session.Watch(Host.Core, () => { }, () => { }, line => log.Report(line));
-        Hint = (title, text) => log.Report($"hint: {title}: {text}");
+        // Toasts where the platform has them; a click, or a later start's toast, brings the window.
+        if (Notifications.Register(_ => Dispatcher.UIThread.Post(ShowMain))) Hint = Notifications.Hint;
+        else log.Report($"notifications: {Notifications.Error}");
         foreach (var signal in new[] { PosixSignal.SIGTERM, PosixSignal.SIGINT })
             SignalHandlers.All.Add(PosixSignalRegistration.Create(signal, OnSignal));
         // A later start hands its arguments here: the window comes to the front.

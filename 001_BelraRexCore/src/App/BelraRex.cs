@@ -49,6 +49,19 @@ public sealed partial class BelraRex : IBelraRex
     public void SetGameLeftOutOfAddAll(string gameId, bool on) => throw new NotImplementedException("step 14");
     public void SetGameUseShared(string gameId, bool? on) => throw new NotImplementedException("step 14");
     public bool AwaitsWelcome => throw new NotImplementedException("step 14");
+    public string? DriverId => throw new NotImplementedException("step 14");
+    public Games.ManualSource Manual => throw new NotImplementedException("step 14");
+    public string? ScanProgress => throw new NotImplementedException("step 14");
+    public string? AfterUpdateLine => throw new NotImplementedException("step 14");
+    public string FoldLine(string gameId) => throw new NotImplementedException("step 14");
+    public string? FoldingLine => throw new NotImplementedException("step 14");
+    public IReadOnlyList<string> FoldingGames => throw new NotImplementedException("step 14");
+    public static bool IsUnchecked(GameState s) => throw new NotImplementedException("step 14");
+    public static long? PlanPipelines(GameState s) => throw new NotImplementedException("step 14");
+    public static string? LaunchLine(GameState s) => throw new NotImplementedException("step 14");
+    public static bool NotReached(string? reason) => throw new NotImplementedException("step 14");
+    public static bool AntiCheatOpen(GameState s) => throw new NotImplementedException("step 14");
+    public static string AntiCheatName(GameState s) => throw new NotImplementedException("step 14");
 
     /// <summary>Whether a game's compile ended with part of its plan left.</summary>
     public static bool IsPartlyCompiled(GameState s) => throw new NotImplementedException("step 14");
@@ -80,6 +93,13 @@ public sealed partial class BelraRex : IBelraRex
     public bool ShouldNotifyStale() => throw new NotImplementedException("step 15");
     public void ApplyDriverUpdateMode() => throw new NotImplementedException("step 15");
     public static string CompiledNotice(string game) => throw new NotImplementedException("step 15");
+    public static bool Stalled(QueueItem q) => throw new NotImplementedException("step 15");
+    public static string? MemoryLimitNote(WarmProgress w) => throw new NotImplementedException("step 15");
+    public static bool WaitsOnItsOwn(QueueItem q) => throw new NotImplementedException("step 15");
+    public static int UsedThreads(int threads) => throw new NotImplementedException("step 15");
+    public static bool CanRaiseCacheLimit(VendorCaps caps, CacheLimit? limit) => throw new NotImplementedException("step 15");
+    public static bool Records9(EngineInfo? engine) => throw new NotImplementedException("step 15");
+    public static string RecorderFile(GameState s, string dll) => throw new NotImplementedException("step 15");
     public static string StartedNotice(string game) => throw new NotImplementedException("step 15");
 
     // ── caches, recorders, offline sessions and keys (step 16) ──
@@ -105,6 +125,12 @@ public sealed partial class BelraRex : IBelraRex
     public bool HasEncryptionKey(string gameId) => throw new NotImplementedException("step 16");
     public void RemoveEncryptionKey(string gameId) => throw new NotImplementedException("step 16");
     public bool GameRunning() => throw new NotImplementedException("step 16");
+    public static bool RecorderTicked => throw new NotImplementedException("step 16");
+    public static void RemoveTraces(string? exePath, Action<string> log) => throw new NotImplementedException("step 16");
+    public RecorderRemovals RemoveRecorders() => throw new NotImplementedException("step 16");
+    public (string Path, string Text, bool Compile)? OldPlansNotice(string gameId) => throw new NotImplementedException("step 16");
+    public void OldPlansAnswered(string gameId, bool keep) => throw new NotImplementedException("step 16");
+    public int DeleteOrphanedD3DSCache(string gameId) => throw new NotImplementedException("step 16");
     public static int RunOfflineCleanup(AppStore store, string token, IProgress<string>? log, string? exePath) => throw new NotImplementedException("step 16");
 
     // ── before/after, reports and server content (step 17) ──

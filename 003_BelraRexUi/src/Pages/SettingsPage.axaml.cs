@@ -77,7 +77,7 @@ public sealed partial class SettingsPage : UserControl
     private async void RemoveRecorders(object? sender, RoutedEventArgs e)
     {
         // Removal needs the concrete core; with any other host the click does nothing.
-        var real = BelraRex.Ui.Models.Host.Core as BelraRex;
+        var real = BelraRex.Ui.Models.Host.Core as Core.App.BelraRex;
         if (real is null)
             return;
 
@@ -104,7 +104,7 @@ public sealed partial class SettingsPage : UserControl
         {
             // Traces are cleared only when every recorder is gone, so a retry after closing games
             // still finds what it needs. The process path is passed only for production builds.
-            BelraRex.RemoveTraces(Program.Identity.Production ? Environment.ProcessPath : null, m => real.Log?.Report(m));
+            Core.App.BelraRex.RemoveTraces(Program.Identity.Production ? Environment.ProcessPath : null, m => real.Log?.Report(m));
             App.Quit();
             return;
         }
