@@ -59,7 +59,7 @@ public enum StutterSeverity { Moderate, Severe }
 
 public enum TraversalMode { Off, Recommended, All, Global = All }
 
-public enum WarmOutcome { Completed, Stopped, Failed, Finished = Completed }
+public enum WarmOutcome { Completed, Stopped, Failed, Culprit, Finished = Completed }
 
 public enum WarmPriority { BelowNormal, Idle }
 

@@ -112,6 +112,38 @@ public sealed class WarmerTests
         Assert.Equal(reason, DiagnosticFailure.FromWarm(result.Error!).Reason);
     }
 
+    /// <summary>A child stuck in the driver: it prints nothing more and outlives being killed.</summary>
+    private sealed class StuckChild : TextReader, IWarmProcess
+    {
+        public TextReader Output => this;
+        public Task<int?> Exited { get; } = new TaskCompletionSource<int?>().Task;
+        public bool HasExited => false;
+        public void Suspend(bool suspend) { }
+        public void Kill() { }
+        public override Task<string?> ReadLineAsync() => new TaskCompletionSource<string?>().Task;
+    }
+
+    [Fact]
+    public async Task A_stopped_child_that_does_not_end_is_left_as_stuck()
+    {
+        using var home = new TempHome();
+        var wait = WarmRun.StopWait;
+        WarmRun.StopWait = TimeSpan.FromMilliseconds(50);
+        try
+        {
+            var run = new WarmRun(new StuckChild(), home.Root, new WarmOptions(), null);
+            run.Stop();
+            var result = await run.Completion;
+
+            Assert.Equal(WarmOutcome.Failed, result.Outcome);
+            Assert.Equal("stuck", DiagnosticFailure.FromWarm(result.Error!).Reason);
+        }
+        finally
+        {
+            WarmRun.StopWait = wait;
+        }
+    }
+
     [Fact]
     public async Task Steams_pipelines_of_a_d3d12_game_are_warmed_first_then_its_items_as_one_run()
     {
