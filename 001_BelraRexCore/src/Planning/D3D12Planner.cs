@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using BelraRex.Core.Vulkan;
 
 namespace BelraRex.Core.Planning;
 
@@ -7,7 +8,8 @@ namespace BelraRex.Core.Planning;
 /// warmer. A plan keeps each recorded item whose shaders and root signature can be had, once; with
 /// maximum it adds the pipelines the index knows and nobody recorded: compute pipelines, pipelines of
 /// the states the index carries, and otherwise items planned from a recorded pipeline of the same
-/// stages. Root signatures only the index holds ride in the plan as blobs.
+/// stages. Root signatures only the index holds ride in the plan as blobs. Vulkan games are
+/// planned by <see cref="VulkanPlan"/>.
 /// </summary>
 public sealed class D3D12Planner : IPlanner
 {
@@ -20,6 +22,7 @@ public sealed class D3D12Planner : IPlanner
     public PlanCheck Check(Game game, EngineInfo engine, Recording recording, VendorCaps caps)
     {
         if (engine.Unsupported is { } why) return new(Readiness.Unsupported, why);
+        if (VulkanPlan.IsVulkan(engine)) return VulkanPlan.Check(recording);
         return File.Exists(recording.DbPath) && recording.Lazy().Any(r => Planner.IsItem(r.Tag))
             ? new(Readiness.Ready, "planned from a recording")
             : new(Readiness.NeedsRecording, "turn on recording and play for about 5 minutes");
@@ -28,6 +31,7 @@ public sealed class D3D12Planner : IPlanner
     public Plan Build(Game game, EngineInfo engine, ShaderIndex index, Recording recording, VendorCaps caps, string outDir,
         IProgress<string> log, CancellationToken ct, bool maximum = false, bool rayTracing = true)
     {
+        if (VulkanPlan.IsVulkan(engine)) return VulkanPlan.Build(game, recording, caps, outDir, rayTracing, index.ContentHash);
         var recorded = File.Exists(recording.DbPath) ? recording.Lazy().ToList() : [];
         var blobs = new HashSet<string>(index.Shaders.Keys);
         blobs.UnionWith(index.RootSignatures?.Keys ?? []);
@@ -125,6 +129,7 @@ public sealed class D3D12Planner : IPlanner
     public void Materialize(Plan plan, Game game, EngineInfo engine, IEngineReader reader, Recording recording, string workDir,
         CancellationToken ct)
     {
+        if (plan.Platform == VulkanPlan.Platform) { VulkanPlan.Materialize(plan, recording, workDir); return; }
         Directory.CreateDirectory(workDir);
         var body = Planner.PlanBody(plan.FilePath);
         var items = body.Where(r => r.Tag != 'B').ToList();

@@ -1,13 +1,14 @@
 namespace BelraRex.Core.Planning;
 
 /// <summary>
-/// What plans are made of and how their stages fit together: the rules the D3D12 planner
-/// (<see cref="D3D12"/>) and the readers share.
+/// What plans are made of and how their stages fit together: the rules the planner
+/// (<see cref="Default"/>) and the readers share.
 /// </summary>
 public static class Planner
 {
-    /// <summary>The planner the program plans D3D12 and D3D11 games with.</summary>
-    public static IPlanner D3D12 { get; } = new D3D12Planner();
+    /// <summary>The planner the program plans its games with: D3D12 and D3D11 ones by
+    /// <see cref="D3D12Planner"/>, Vulkan ones through <see cref="Vulkan.VulkanPlan"/>.</summary>
+    public static IPlanner Default { get; } = new D3D12Planner();
 
     /// <summary>
     /// Whether <paramref name="to"/> can follow <paramref name="from"/>: every plain element it reads
