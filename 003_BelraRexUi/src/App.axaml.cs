@@ -86,7 +86,9 @@ public sealed partial class App : Application
         Host.Log = log = new AppLog(dir);
         log.Start(string.Join(" ", args));
         Host.Account = Account = new Account();
-        Host.Core = new global::BelraRex.Core.App.BelraRex(Host.Store);
+        var core = new global::BelraRex.Core.App.BelraRex(Host.Store) { Log = log };
+        Host.Core = core;
+        if (core.Settings.ScanAtStart) _ = core.ScanAsync(CancellationToken.None);
         TextScale.Follow();
         Accent.Follow(this);
         Session.Watch(Host.Core, () => { }, () => { }, line => log.Report(line));

@@ -111,6 +111,20 @@ public sealed class AppStore(string dir)
         try { return File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllBytes(path), Json) : null; }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { return null; }
     }
+
+    private string SettingsFile => Path.Combine(Dir, "settings.json");
+
+    /// <summary>The settings saved last; null before the first save.</summary>
+    public Settings? LoadSettings() => Load<Settings>(SettingsFile);
+
+    public void SaveSettings(Settings settings) => WriteAtomic(SettingsFile, JsonSerializer.SerializeToUtf8Bytes(settings, Json));
+
+    private string RecordFile(string gameId) => Path.Combine(GameDir(gameId), "record.json");
+
+    /// <summary>What is kept about a game between runs; null for a game with nothing kept.</summary>
+    public GameRecord? LoadGame(string gameId) => Load<GameRecord>(RecordFile(gameId));
+
+    public void SaveGame(string gameId, GameRecord record) => WriteAtomic(RecordFile(gameId), JsonSerializer.SerializeToUtf8Bytes(record, Json));
 }
 
 /// <summary>The data folder's plain-text logs.</summary>

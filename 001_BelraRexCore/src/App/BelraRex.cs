@@ -1,3 +1,6 @@
+using BelraRex.Core.Games;
+using BelraRex.Core.Vendors;
+
 namespace BelraRex.Core.App;
 
 /// <summary>
@@ -9,6 +12,23 @@ public sealed partial class BelraRex : IBelraRex
     public BelraRex(AppStore store)
     {
         Store = store;
+        settings = store.LoadSettings() ?? DefaultSettings();
+        Vendor = GpuBackends.Pick(Path.Combine(store.Dir, "games"), settings.Gpu);
+        readers = new EngineReaders(store.Dir);
+        Manual = new ManualSource(Path.Combine(store.Dir, ManualSource.FileName));
+        var said = new Said(this);
+        sources =
+        [
+            new SteamSource { Log = said },
+            new SteamShortcutSource { Log = said },
+            .. HeroicSource.Runners.Select(r => new HeroicSource(r)),
+            new LutrisSource { Log = said },
+            new FaugusSource { Log = said },
+            new RiotSource(),
+            new GryphlineSource(),
+            Manual,
+        ];
+        foreach (var s in sources.OfType<ILeavesOut>()) s.LeftOut = LeftOut;
     }
 
     /// <summary>The data folder this core keeps its settings, games and logs in.</summary>
@@ -17,63 +37,14 @@ public sealed partial class BelraRex : IBelraRex
     /// <summary>Where the core reports what it does, for the support log.</summary>
     public IProgress<string>? Log { get; set; }
 
-    // ── construction, settings, scan and the game list (step 14) ──
-
-    public IGpuVendorBackend Vendor => throw new NotImplementedException("step 14");
-    public Settings Settings { get => throw new NotImplementedException("step 14"); set => throw new NotImplementedException("step 14"); }
-    public Task<IReadOnlyList<GameState>> ScanAsync(CancellationToken ct, bool userRequested = false) => throw new NotImplementedException("step 14");
-    public Task<IReadOnlyList<GameState>> RescanAsync(CancellationToken ct, bool userRequested = false) => throw new NotImplementedException("step 14");
-    public IReadOnlyList<GameState> Games => throw new NotImplementedException("step 14");
-#pragma warning disable CS0067
-    public event Action<GameState>? GameChanged;
-    public event Action<QueueItem>? QueueChanged;
-#pragma warning restore CS0067
-    public void RefreshGame(string gameId) => throw new NotImplementedException("step 14");
-    public void RefreshCacheSizes() => throw new NotImplementedException("step 14");
-    public void HideGame(string gameId) => throw new NotImplementedException("step 14");
-    public void ShowGame(string gameId) => throw new NotImplementedException("step 14");
-    public IReadOnlyList<Game> HiddenGames => throw new NotImplementedException("step 14");
-    public ManualAdd PreviewManualGame(string exePath) => throw new NotImplementedException("step 14");
-    public string ManualFolderProblem(string exePath, string installDir) => throw new NotImplementedException("step 14");
-    public ManualAdd AddManualGame(string exePath, string installDir = null) => throw new NotImplementedException("step 14");
-    public void RemoveManualGame(string gameId) => throw new NotImplementedException("step 14");
-    public void RenameManualGame(string gameId, string name) => throw new NotImplementedException("step 14");
-    public void SetGameExe(string gameId, string exe) => throw new NotImplementedException("step 14");
-    public void SetCarefulCompile(string gameId, bool on) => throw new NotImplementedException("step 14");
-    public void SetNewShadersMode(string gameId, NewShadersMode? value) => throw new NotImplementedException("step 14");
-    public void SetApiOverride(string gameId, DxApi? value) => throw new NotImplementedException("step 14");
-    public void SetGameMaximum(string gameId, bool on) => throw new NotImplementedException("step 14");
-    public void SetGameRayTracing(string gameId, bool? on) => throw new NotImplementedException("step 14");
-    public void SetGameTraversal(string gameId, bool? on) => throw new NotImplementedException("step 14");
-    public void SetGameCacheCap(string gameId, int? gb) => throw new NotImplementedException("step 14");
-    public void SetGameLeftOutOfAddAll(string gameId, bool on) => throw new NotImplementedException("step 14");
-    public void SetGameUseShared(string gameId, bool? on) => throw new NotImplementedException("step 14");
-    public bool AwaitsWelcome => throw new NotImplementedException("step 14");
-    public string? DriverId => throw new NotImplementedException("step 14");
-    public Games.ManualSource Manual => throw new NotImplementedException("step 14");
-    public string? ScanProgress => throw new NotImplementedException("step 14");
-    public string? AfterUpdateLine => throw new NotImplementedException("step 14");
-    public string FoldLine(string gameId) => throw new NotImplementedException("step 14");
-    public string? FoldingLine => throw new NotImplementedException("step 14");
-    public IReadOnlyList<string> FoldingGames => throw new NotImplementedException("step 14");
-    public static bool IsUnchecked(GameState s) => throw new NotImplementedException("step 14");
-    public static long? PlanPipelines(GameState s) => throw new NotImplementedException("step 14");
-    public static string? LaunchLine(GameState s) => throw new NotImplementedException("step 14");
-    public static bool NotReached(string? reason) => throw new NotImplementedException("step 14");
-    public static bool AntiCheatOpen(GameState s) => throw new NotImplementedException("step 14");
-    public static string AntiCheatName(GameState s) => throw new NotImplementedException("step 14");
-
-    /// <summary>Whether a game's compile ended with part of its plan left.</summary>
-    public static bool IsPartlyCompiled(GameState s) => throw new NotImplementedException("step 14");
-
-    /// <summary>The 0-100 a game shows while it compiles; null when it shows none.</summary>
-    public static int? ShownPercent(GameState s) => throw new NotImplementedException("step 14");
-
     // ── queue, compile and stale results (step 15) ──
 
-    public IReadOnlyList<QueueItem> Queue => throw new NotImplementedException("step 15");
-    public bool QueueRunning => throw new NotImplementedException("step 15");
-    public bool Compiling => throw new NotImplementedException("step 15");
+    public IReadOnlyList<QueueItem> Queue { get; private set; } = [];
+#pragma warning disable CS0067
+    public event Action<QueueItem>? QueueChanged;
+#pragma warning restore CS0067
+    public bool QueueRunning { get; private set; }
+    public bool Compiling { get; private set; }
     public void Enqueue(string gameId) => throw new NotImplementedException("step 15");
     public void StartQueue() => throw new NotImplementedException("step 15");
     public void Compile(string gameId) => throw new NotImplementedException("step 15");
