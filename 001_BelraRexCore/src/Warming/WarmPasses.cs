@@ -4,13 +4,13 @@ namespace BelraRex.Core.Warming;
 
 /// <summary>
 /// The items of a D3D12 work folder's record databases, by the pass of the warm that compiles
-/// them: the pipelines and state objects recorded, then the planned items; then the D3D11
+/// them: the items recorded (<see cref="Planner.IsItem"/>), then the planned ones; then the D3D11
 /// pipelines. This is the order the warming child counts its items in.
 /// </summary>
 public static class WarmPasses
 {
     /// <summary>The record databases of a work folder: what was recorded, then what was generated.</summary>
-    public static readonly string[] Databases = ["belrarex.db", "belrarex_gen.db"];
+    public static readonly string[] Databases = [D3D12Planner.WorkFile, D3D12Planner.GeneratedFile];
 
     /// <summary>
     /// Each set's item keys; a recorded item once, where it first turns up. A database that isn't
@@ -28,7 +28,7 @@ public static class WarmPasses
             {
                 if (r.Tag is '1' or '2' or '3') d3d11.Add(r.Key);
                 else if (r.Tag == 'P') planned.Add(r.Key);
-                else if ((r.Tag is 'C' or 'G' or 'S' || PsoDb.IsStateObject(r.Tag)) && seen.Add(r.Key)) recorded.Add(r.Key);
+                else if (Planner.IsItem(r.Tag) && r.Tag != 'D' && seen.Add(r.Key)) recorded.Add(r.Key);
             }
         return ([.. recorded, .. planned], d3d11);
     }

@@ -37,16 +37,22 @@ public sealed class WarmerTests
     }
 
     [Fact]
-    public async Task A_plan_is_warmed_with_progress_and_a_finished_result_the_program_reads_back()
+    public async Task A_vulkan_plan_is_warmed_with_progress_and_a_finished_result_the_program_reads_back()
     {
         using var home = new TempHome();
-        var work = Work(home, 20);
-        File.WriteAllText(Path.Combine(work, "skipped.txt"), "2 0");
+        var recorded = Work(home, 20);
+        var recording = new Recording(Path.Combine(recorded, VulkanPlan.WorkFile))
+            { VulkanSources = null!, CommunityStateObjects = new HashSet<string>(), Lazy = () => [] };
+        var caps = new VendorCaps("mesa-1", true, false, false, false, RtCacheGranularity.WholeObject, false, null, "content", null, null, null);
+        var game = GameIn(home.Home);
+        var plan = VulkanPlan.Build(game, recording, caps, Path.Combine(home.Data, "plans"), rayTracing: true);
+        var work = Path.Combine(home.Data, "work");
+        VulkanPlan.Materialize(plan, recording, work);
         var seen = new Seen();
 
-        var result = await new Warmer().Start(GameIn(work), work, new WarmOptions(Vulkan: true), seen).Completion;
+        var result = await new Warmer().Start(game, work, new WarmOptions(Vulkan: true), seen).Completion;
 
-        Assert.Equal((WarmOutcome.Finished, 20L, 20L, 0L, 2L, (long?)20), (result.Outcome, result.Done, result.Total, result.Failed, result.Skipped, result.Full));
+        Assert.Equal((WarmOutcome.Finished, 20L, 20L, 0L, 0L, (long?)20), (result.Outcome, result.Done, result.Total, result.Failed, result.Skipped, result.Full));
         Assert.Null(result.Error);
         Assert.Equal(Enumerable.Range(1, 20).Select(i => (long)i), seen.All.Select(p => p.Done));
         Assert.Equal(20, VulkanPlan.Created(Path.Combine(work, VulkanPlan.WorkFile), [Path.Combine(work, "belrarex_failed.keys")]).Count);
