@@ -40,7 +40,7 @@ public static partial class RootSig
     /// pipeline has (compute: one set visible to all), a table of <paramref name="maxSrvs"/> SRVs, one
     /// of the CBVs the stage binds, one of the rule's samplers and, for its UAV stages, one of the
     /// UAVs the stage binds; with TablesWhenUsed only the tables the stage binds from. The vendor
-    /// extension slots ride along as UAV tables.
+    /// extension slots ride along as UAV tables. Stages the pipeline lacks are denied root access.
     /// </summary>
     static Desc Stock(StockRule s, Dictionary<Stage, ShaderInfo> shaders, uint maxSrvs, bool nvExtension, bool nvidia)
     {
@@ -78,7 +78,9 @@ public static partial class RootSig
         }
         if (s.Ags && !nvidia) rows.Add([0, 0, 1, 1, AgsSlot, AgsSpace, 0, 0]);
         if (nvExtension || s.NvExtension && nvidia) rows.Add([0, 0, 1, 1, NvSlot, 0, 0, 0]);
-        uint flags = compute ? 0 : 0x1u | Deny(Stage.Vertex) | Deny(Stage.Hull) | Deny(Stage.Domain) | Deny(Stage.Geometry) | Deny(Stage.Pixel);
+        // The input assembler is allowed, or with LayoutNeedsVertexInput only when the vertex stage reads vertex input.
+        bool ia = !s.LayoutNeedsVertexInput || shaders.GetValueOrDefault(Stage.Vertex)?.Inputs.Any(i => i.SysValue == 0) == true;
+        uint flags = compute ? 0 : (ia ? 0x1u : 0) | Deny(Stage.Vertex) | Deny(Stage.Hull) | Deny(Stage.Domain) | Deny(Stage.Geometry) | Deny(Stage.Pixel);
         if (s.DenyMesh) flags |= 0x300;
         if (s.HeapFlags) flags |= 0xC00;
         return new(flags, rows, false, false, true);
