@@ -2,6 +2,8 @@ using BelraRex.Core.Decima;
 using BelraRex.Core.ForzaTech;
 using BelraRex.Core.Frostbite;
 using BelraRex.Core.Luminous;
+using BelraRex.Core.Nixxes;
+using BelraRex.Core.SantaMonica;
 using BelraRex.Core.Source2;
 using BelraRex.Core.StarEngine;
 using BelraRex.Core.Swarm;
@@ -30,6 +32,8 @@ public sealed class EngineReaders
         (Source2Reader.Family, new Source2Reader()),
         (SwarmReader.Family, new SwarmReader()),
         (StarEngineReader.Family, new StarEngineReader()),
+        (SantaMonicaReader.Family, new SantaMonicaReader()),
+        (NixxesReader.Family, new NixxesReader()),
     ];
 
     /// <summary>The engine of the first reader that claims the game; null when none does.</summary>
