@@ -12,7 +12,9 @@ public sealed partial class BelraRex : IBelraRex
     public BelraRex(AppStore store)
     {
         Store = store;
-        settings = store.LoadSettings() ?? DefaultSettings();
+        // A first start saves its settings at once, so the first use stays the day it was.
+        if (store.LoadSettings() is { } saved) settings = saved;
+        else Settings = DefaultSettings();
         Vendor = GpuBackends.Pick(Path.Combine(store.Dir, "games"), settings.Gpu);
         readers = new EngineReaders(store.Dir);
         Manual = new ManualSource(Path.Combine(store.Dir, ManualSource.FileName));

@@ -50,6 +50,24 @@ public sealed class LibraryTests
     }
 
     [Fact]
+    public async Task CacheSizesAreCountedAgainOnRequest()
+    {
+        using var home = new TempHome();
+        Steam(home, "100");
+        var k = Open(home);
+        await k.ScanAsync(CancellationToken.None);
+        Assert.Null(k.Games[0].CacheOnDisk);
+        GameState? told = null;
+        k.GameChanged += s => told = s;
+
+        home.Write(".local/share/Steam/steamapps/shadercache/100/mesa_shader_cache_sf/index", "123");
+        k.RefreshCacheSizes();
+
+        Assert.Equal(3, k.Games[0].CacheOnDisk);
+        Assert.Equal(k.Games[0], told);
+    }
+
+    [Fact]
     public async Task AScanAfterAScanKeepsItsListUntilARescan()
     {
         using var home = new TempHome();
