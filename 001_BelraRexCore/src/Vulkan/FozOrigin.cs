@@ -6,4 +6,4 @@ namespace BelraRex.Core.Vulkan;
 /// <summary>
 /// Where a Vulkan pipeline cache file came from.
 /// </summary>
-public enum FozOrigin { Ours, SteamLocal, SteamDownload, Community, Physical }
+public enum FozOrigin { Ours, SteamLocal, SteamDownload, Community, Physical = Ours }
