@@ -75,37 +75,6 @@ public sealed partial class BelraRex : IBelraRex
     public static string RecorderFile(GameState s, string dll) => throw new NotImplementedException("step 15");
     public static string StartedNotice(string game) => throw new NotImplementedException("step 15");
 
-    // ── caches, recorders, offline sessions and keys (step 16) ──
-
-    public CacheInventory CacheInventory() => throw new NotImplementedException("step 16");
-    public CacheDeleteResult DeleteCaches(IReadOnlyList<CacheItem> items) => throw new NotImplementedException("step 16");
-    public long OldDriverBytes() => throw new NotImplementedException("step 16");
-    public static string EverythingWarning(CacheInventory inventory, bool includeOthers) => throw new NotImplementedException("step 16");
-    public IReadOnlyList<CachePart> GameCaches(string gameId, bool gamePrecache = false) => throw new NotImplementedException("step 16");
-    public bool ClearGameCache(string gameId, bool gamePrecache = false) => throw new NotImplementedException("step 16");
-    public bool ClearRecording(string gameId) => throw new NotImplementedException("step 16");
-    public void InstallRecorder(string gameId) => throw new NotImplementedException("step 16");
-    public void UninstallRecorder(string gameId) => throw new NotImplementedException("step 16");
-    public void SetRecorderOverride(string gameId, RecorderOverride value) => throw new NotImplementedException("step 16");
-    public void SetRecordAlongsideMod(string gameId, bool on) => throw new NotImplementedException("step 16");
-    public void ReconcileRecorders(string gameId = null) => throw new NotImplementedException("step 16");
-    public void SetOfflineRecording(string gameId, bool on) => throw new NotImplementedException("step 16");
-    public Task StartOfflineSession(string gameId, bool confirmed) => throw new NotImplementedException("step 16");
-    public Task<AntiCheatCheck> CheckAntiCheatAsync(string gameId) => throw new NotImplementedException("step 16");
-    public Task StartRiskSession(string gameId, bool confirmed, AntiCheat shown) => throw new NotImplementedException("step 16");
-    public void SetAlwaysRecord(string gameId, bool on, bool confirmed, AntiCheat shown) => throw new NotImplementedException("step 16");
-    public (bool, IReadOnlyList<string>) SetEncryptionKey(string gameId, string key) => throw new NotImplementedException("step 16");
-    public bool HasEncryptionKey(string gameId) => throw new NotImplementedException("step 16");
-    public void RemoveEncryptionKey(string gameId) => throw new NotImplementedException("step 16");
-    public bool GameRunning() => throw new NotImplementedException("step 16");
-    public static bool RecorderTicked => throw new NotImplementedException("step 16");
-    public static void RemoveTraces(string? exePath, Action<string> log) => throw new NotImplementedException("step 16");
-    public RecorderRemovals RemoveRecorders() => throw new NotImplementedException("step 16");
-    public (string Path, string Text, bool Compile)? OldPlansNotice(string gameId) => throw new NotImplementedException("step 16");
-    public void OldPlansAnswered(string gameId, bool keep) => throw new NotImplementedException("step 16");
-    public int DeleteOrphanedD3DSCache(string gameId) => throw new NotImplementedException("step 16");
-    public static int RunOfflineCleanup(AppStore store, string token, IProgress<string>? log, string? exePath) => throw new NotImplementedException("step 16");
-
     // ── before/after, reports and server content (step 17) ──
 
     public string BeforeAfterBlocked(string gameId) => throw new NotImplementedException("step 17");
