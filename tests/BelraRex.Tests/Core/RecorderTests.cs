@@ -47,7 +47,8 @@ public sealed class RecorderTests
         Assert.True(VulkanLayer.Registered(new FileInfo(link).LinkTarget!));
 
         var removed = k.RemoveRecorders();
-        Assert.Equal((["steam:100"], null), (removed.VulkanLayers, removed.VulkanLeft));
+        Assert.Equal(["steam:100"], removed.VulkanLayers);
+        Assert.Null(removed.VulkanLeft);
         Assert.False(File.Exists(link));
         Assert.False(k.Games.Single().RecorderInstalled);
         VulkanLayer.ImplicitDir = implicitDir;
