@@ -6,6 +6,6 @@ namespace BelraRex.Core;
 /// </summary>
 public sealed record AutoShaderState(AutoShaderCompilation Level, bool TaskReady, bool TaskEnabled)
 {
-    /// <summary>Путь компиляции совпадает с указанным: для None задача выключена, иначе задача готова.</summary>
-    public bool Is(AutoShaderCompilation level) => Level == level && (level == AutoShaderCompilation.None ? !TaskEnabled : TaskReady);
+    /// <summary>Путь компиляции совпадает с указанным: для Off задача выключена, иначе задача готова.</summary>
+    public bool Is(AutoShaderCompilation level) => Level == level && (level == AutoShaderCompilation.Off ? !TaskEnabled : TaskReady);
 }

@@ -82,7 +82,7 @@ public sealed class QueueVm : Bindable {
     /// Negative values are ignored, so an empty selection cannot write a priority.
     /// </summary>
     public int Priority { get => (int)S.Priority; set { if (value >= 0 && value != (int)S.Priority) { S = S with { Priority = (WarmPriority)value }; Changed(); } } }
-    public string CpuSummary => $"CPU use: {Used} of {Environment.ProcessorCount} threads, {(S.Priority == WarmPriority.Low ? "below-normal" : "idle")} priority";
+    public string CpuSummary => $"CPU use: {Used} of {Environment.ProcessorCount} threads, {(S.Priority == WarmPriority.BelowNormal ? "below-normal" : "idle")} priority";
 
     QueueItem? cur;
     long planned;
