@@ -1,3 +1,4 @@
+using BelraRex.Core.BlackSpace;
 using BelraRex.Core.Decima;
 using BelraRex.Core.ForzaTech;
 using BelraRex.Core.Frostbite;
@@ -27,6 +28,7 @@ public sealed class EngineReaders
     [
         (DecimaReader.Family, new DecimaReader(dataDir)),
         (FrostbiteReader.Family, new FrostbiteReader(dataDir)),
+        (BlackSpaceReader.Family, new BlackSpaceReader(dataDir)),
         (LuminousReader.Family, new LuminousReader()),
         (ForzaTechReader.Family, new ForzaTechReader()),
         (Source2Reader.Family, new Source2Reader()),

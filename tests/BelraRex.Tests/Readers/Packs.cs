@@ -185,3 +185,68 @@ internal static class Packs
         return Game(dir, "GhostOfTsushima.exe");
     }
 }
+
+/// <summary>A BlackSpace install made up after the layout Pamt reads: one .pamt and one .paz.</summary>
+internal static class BlackSpacePacks
+{
+    public const byte KeyByte = 0x5A;
+    public static readonly byte[] Key = [.. Enumerable.Range(1, 32).Select(i => (byte)(i * 7))];
+
+    /// <summary>The pass prefix of a shader file name: the pass name's hash as eight hex digits.</summary>
+    public static string Pass(string name) => BelraRex.Core.BlackSpace.PazCrypto.Hash(name, 810718).ToString("x8");
+
+    /// <summary>A PASC wrapper: the tag, a 36-byte header whose u32 at 16 gives where the DXBC starts.</summary>
+    public static byte[] Pasc(byte[] dxbc)
+    {
+        var h = new byte[36];
+        "PASC"u8.CopyTo(h);
+        BinaryPrimitives.WriteUInt32LittleEndian(h.AsSpan(16), 36);
+        return [.. h, .. dxbc];
+    }
+
+    /// <summary>Crimson Desert: meta\0.papgt, the exe naming the "gbuffer" pass, and 0000\0.pamt + 0.paz
+    /// holding the pass's vertex shader (LZ4), pixel shader (stored) and its keyed root signature.</summary>
+    public static Game CrimsonDesert(string dir)
+    {
+        var pass = Pass("gbuffer");
+        var vs = Pasc(Vs12);
+        var packedVs = new byte[LZ4Codec.MaximumOutputSize(vs.Length)];
+        packedVs = packedVs[..LZ4Codec.Encode(vs, packedVs)];
+        var rs = Packs.Root.ToArray();
+        BelraRex.Core.BlackSpace.PazCrypto.Apply(rs, "gbuffer.pars", Key, KeyByte);
+        (string Name, byte[] Stored, int Orig, uint Flags)[] files =
+        [
+            (pass + "_0_vs.padxil", packedVs, vs.Length, 2 << 16),
+            (pass + "_1_ps.padxil", Pasc(Ps12), Pasc(Ps12).Length, 0),
+            ("gbuffer.pars", rs, rs.Length, 3 << 20),
+        ];
+        var paz = files.SelectMany(f => f.Stored).ToArray();
+
+        var b = new MemoryStream();
+        void U(uint v) => b.Write(Words(v));
+        void Section(params (uint Parent, string Name)[] names)
+        {
+            U((uint)names.Sum(n => 5 + n.Name.Length));
+            foreach (var (parent, name) in names) { U(parent); b.WriteByte((byte)name.Length); b.Write(Encoding.ASCII.GetBytes(name)); }
+        }
+        U(0x544D4150); U(1); U(0); b.Write([KeyByte, 0, 0, 0]); U(0); U((uint)paz.Length);
+        Section((0xFFFFFFFF, "shadercache__/d3d12/"), (0, "windows"));
+        var nodes = new List<(uint, string)>();
+        var nodeAt = new List<uint>();
+        uint at = 0;
+        foreach (var f in files) { nodeAt.Add(at); nodes.Add((0xFFFFFFFF, f.Name)); at += 5 + (uint)f.Name.Length; }
+        Section([.. nodes]);
+        U(1); U(0); U(0); U(25); U(0); U((uint)files.Length);
+        uint offset = 0;
+        foreach (var (i, f) in files.Index())
+        {
+            U(nodeAt[i]); U(offset); U((uint)f.Stored.Length); U((uint)f.Orig); U(f.Flags);
+            offset += (uint)f.Stored.Length;
+        }
+        File(dir, "meta/0.papgt", [0]);
+        File(dir, "0000/0.pamt", b.ToArray());
+        File(dir, "0000/0.paz", paz);
+        File(dir, "bin64/CrimsonDesert.exe", "MZ\0pass gbuffer\0"u8.ToArray());
+        return Game(dir, "bin64/CrimsonDesert.exe");
+    }
+}
