@@ -35,9 +35,6 @@ public sealed partial class App : Application
     /// <summary>Shows a passing hint as a notification, where the platform has them.</summary>
     public static Action<string, string>? Hint { get; set; }
 
-    /// <summary>The embedded CLI's exit code, or null when the arguments aren't the CLI's.</summary>
-    public static int? RunCli(string[] args) => null;
-
     /// <summary>The app's own asset of this name.</summary>
     public static Uri Asset(string name) => new("avares://BelraRex/Assets/" + name);
 
