@@ -9,13 +9,18 @@ namespace BelraRex.Core.App;
 /// </summary>
 public sealed partial class BelraRex : IBelraRex
 {
-    public BelraRex(AppStore store)
+    public BelraRex(AppStore store) : this(store, null)
+    {
+    }
+
+    /// <param name="vendor">The GPU's backend; null picks this machine's. Tests give a made-up one.</param>
+    internal BelraRex(AppStore store, IGpuVendorBackend? vendor)
     {
         Store = store;
         // A first start saves its settings at once, so the first use stays the day it was.
         if (store.LoadSettings() is { } saved) settings = saved;
         else Settings = DefaultSettings();
-        Vendor = GpuBackends.Pick(Path.Combine(store.Dir, "games"), settings.Gpu);
+        Vendor = vendor ?? GpuBackends.Pick(Path.Combine(store.Dir, "games"), settings.Gpu);
         readers = new EngineReaders(store.Dir);
         Manual = new ManualSource(Path.Combine(store.Dir, ManualSource.FileName));
         var said = new Said(this);
@@ -74,19 +79,4 @@ public sealed partial class BelraRex : IBelraRex
     public static bool Records9(EngineInfo? engine) => throw new NotImplementedException("step 15");
     public static string RecorderFile(GameState s, string dll) => throw new NotImplementedException("step 15");
     public static string StartedNotice(string game) => throw new NotImplementedException("step 15");
-
-    // ── before/after, reports and server content (step 17) ──
-
-    public string BeforeAfterBlocked(string gameId) => throw new NotImplementedException("step 17");
-    public void StartBeforeAfter(string gameId, int minutes, bool overlay = true, bool max = false) => throw new NotImplementedException("step 17");
-    public void BeforeAfterRecorderReady(string gameId) => throw new NotImplementedException("step 17");
-    public void ContinueBeforeAfter(string gameId) => throw new NotImplementedException("step 17");
-    public void RecordAfterAgain(string gameId) => throw new NotImplementedException("step 17");
-    public void EndBeforeAfter(string gameId, bool compile) => throw new NotImplementedException("step 17");
-    public BeforeAfterResult BeforeAfterReport(string gameId) => throw new NotImplementedException("step 17");
-    public CompatSent ReportSent(string gameId) => throw new NotImplementedException("step 17");
-    public Task<string> SendReportAsync(string gameId, CompatChoice choice, bool frameGen, bool upscaler, bool mods, CancellationToken ct = default) => throw new NotImplementedException("step 17");
-    public string ProblemReport(string gameId, string store, IReadOnlyList<(string Line, string Title)> page, bool withLog) => throw new NotImplementedException("step 17");
-    public Task<(string Sent, string Receipt)> SendProblemAsync(string gameId, string message, string report, CancellationToken ct = default) => throw new NotImplementedException("step 17");
-    public IReadOnlyList<SentProblem> ProblemsSent() => throw new NotImplementedException("step 17");
 }

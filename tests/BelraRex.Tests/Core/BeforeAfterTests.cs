@@ -1,0 +1,63 @@
+using BelraRex.Core;
+using BelraRex.Core.App;
+using static BelraRex.Tests.Core.ReportsTests;
+using Kernel = BelraRex.Core.App.BelraRex;
+
+namespace BelraRex.Tests.Core;
+
+/// <summary>The core's Before/After over sessions the recorder would leave: the run's stages, its
+/// report's numbers and the sessions' history.</summary>
+public sealed class BeforeAfterTests
+{
+    private static readonly DateTimeOffset Armed = DateTimeOffset.Now.AddHours(-3);
+
+    /// <summary>A run whose before session is pinned and compiled since, its after recording armed.</summary>
+    private static void AfterArmed(TempHome home, SessionSnapshot before, string driverId)
+    {
+        var store = new AppStore(home.Data);
+        Snapshots.Write(store, Id, before);
+        Snapshots.Pin(store, Id, before.LaunchUnixMs, "before");
+        store.SaveGame(Id, new GameRecord
+        {
+            WarmedAt = Armed.AddMinutes(30), WarmedDriverVersion = "565.90",
+            BeforeAfter = new BeforeAfterRecord { Stage = BeforeAfterStage.AfterArmed, ArmedAt = Armed.AddHours(1), DriverId = driverId, Build = "42" },
+        });
+    }
+
+    [Fact]
+    public async Task AnAfterRunPlayedLongEnoughGivesTheReportsNumbers()
+    {
+        using var home = new TempHome();
+        AfterArmed(home, Session(Armed.AddMinutes(5), play: 400, shaderStutters: 12, hits: 60, compiles: 40),
+            "Nvidia|NVIDIA GeForce RTX 4070|565.90");
+        var k = await Open(home);
+        Assert.Null(k.BeforeAfterReport(Id));
+
+        Snapshots.Write(k.Store, Id, Session(Armed.AddHours(2), play: 320, shaderStutters: 1, hits: 99, compiles: 1));
+        k.RefreshGame(Id);
+        Assert.Equal(new BeforeAfterInfo(BeforeAfterStage.AfterPlaying, 5, null, 320), k.Games.Single().BeforeAfter);
+        k.ContinueBeforeAfter(Id);
+
+        Assert.Equal(BeforeAfterStage.Done, k.Games.Single().BeforeAfter?.Stage);
+        var r = k.BeforeAfterReport(Id);
+        Assert.Equal((12, 1), (r.Compare.Before.ShaderStutters, r.Compare.After.ShaderStutters));
+        var report = BeforeAfter.Report("Made Up", r, k.Vendor.Vendor);
+        Assert.Equal(("SHADER COMPILATION STUTTERS", "12  →  1"), report.Tiles[0]);
+        Assert.Equal(("READY FROM THE CACHE", "60%  →  99%"), report.Tiles[1]);
+        Assert.Contains(new ReportRow("Play time", "6:40", "5:20"), report.Rows);
+        Assert.Equal(["steam:100"], k.Games.Select(g => g.Game.Id));
+        // Both sessions are in the history, newest first, with their shader stutters.
+        Assert.Equal([1, 12], k.FrameHistory(Id).Select(s => s.Stutters));
+    }
+
+    [Fact]
+    public async Task ARunIsVoidedWhenTheDriverChangedSinceTheBeforeRecording()
+    {
+        using var home = new TempHome();
+        AfterArmed(home, Session(Armed.AddMinutes(5)), "Nvidia|NVIDIA GeForce RTX 4070|560.00");
+        var k = await Open(home);
+
+        Assert.Equal(Kernel.DriverChanged, k.Games.Single().BeforeAfter?.Problem);
+        Assert.Equal(Kernel.DriverChanged, Assert.Throws<InvalidOperationException>(() => k.RecordAfterAgain(Id)).Message);
+    }
+}
