@@ -86,6 +86,9 @@ public sealed partial class App : Application
         var core = new global::BelraRex.Core.App.BelraRex(Host.Store) { Log = log };
         Host.Core = core;
         if (core.Settings.ScanAtStart) _ = core.ScanAsync(CancellationToken.None);
+        // A start after a driver update does what the settings choose for the games compiled for the old one.
+        if (args.Contains("--driver-updated"))
+            _ = core.ScanAsync(CancellationToken.None).ContinueWith(_ => core.ApplyDriverUpdateMode(), TaskScheduler.Default);
         TextScale.Follow();
         Accent.Follow(this);
         Session.Watch(Host.Core, () => { }, () => { }, line => log.Report(line));

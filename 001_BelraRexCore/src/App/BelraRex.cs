@@ -43,40 +43,4 @@ public sealed partial class BelraRex : IBelraRex
 
     /// <summary>Where the core reports what it does, for the support log.</summary>
     public IProgress<string>? Log { get; set; }
-
-    // ── queue, compile and stale results (step 15) ──
-
-    public IReadOnlyList<QueueItem> Queue { get; private set; } = [];
-#pragma warning disable CS0067
-    public event Action<QueueItem>? QueueChanged;
-#pragma warning restore CS0067
-    public bool QueueRunning { get; private set; }
-    public bool Compiling { get; private set; }
-    public void Enqueue(string gameId) => throw new NotImplementedException("step 15");
-    public void StartQueue() => throw new NotImplementedException("step 15");
-    public void Compile(string gameId) => throw new NotImplementedException("step 15");
-    public void CompileMax(string gameId) => throw new NotImplementedException("step 15");
-    public void CompileRtOnly(string gameId) => throw new NotImplementedException("step 15");
-    public void MoveInQueue(string gameId, int index) => throw new NotImplementedException("step 15");
-    public void EnqueueWhenIdle(string gameId) => throw new NotImplementedException("step 15");
-    public void EnqueueRightAway(string gameId) => throw new NotImplementedException("step 15");
-    public void CheckPlansNow() => throw new NotImplementedException("step 15");
-    public void Remove(string gameId) => throw new NotImplementedException("step 15");
-    public void PauseQueue() => throw new NotImplementedException("step 15");
-    public void ResumeQueue() => throw new NotImplementedException("step 15");
-    public void StopQueue() => throw new NotImplementedException("step 15");
-    public IReadOnlyList<GameState> StaleGames() => throw new NotImplementedException("step 15");
-    public IReadOnlyList<GameState> DriverStaleGames() => throw new NotImplementedException("step 15");
-    public void DismissStale() => throw new NotImplementedException("step 15");
-    public bool ShouldNotifyStale() => throw new NotImplementedException("step 15");
-    public void ApplyDriverUpdateMode() => throw new NotImplementedException("step 15");
-    public static string CompiledNotice(string game) => throw new NotImplementedException("step 15");
-    public static bool Stalled(QueueItem q) => throw new NotImplementedException("step 15");
-    public static string? MemoryLimitNote(WarmProgress w) => throw new NotImplementedException("step 15");
-    public static bool WaitsOnItsOwn(QueueItem q) => throw new NotImplementedException("step 15");
-    public static int UsedThreads(int threads) => throw new NotImplementedException("step 15");
-    public static bool CanRaiseCacheLimit(VendorCaps caps, CacheLimit? limit) => throw new NotImplementedException("step 15");
-    public static bool Records9(EngineInfo? engine) => throw new NotImplementedException("step 15");
-    public static string RecorderFile(GameState s, string dll) => throw new NotImplementedException("step 15");
-    public static string StartedNotice(string game) => throw new NotImplementedException("step 15");
 }

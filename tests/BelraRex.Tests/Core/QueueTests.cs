@@ -1,0 +1,196 @@
+using System.Security.Cryptography;
+using BelraRex.Core;
+using BelraRex.Core.App;
+using BelraRex.Core.Planning;
+using BelraRex.Tests.Readers;
+using Kernel = BelraRex.Core.App.BelraRex;
+
+namespace BelraRex.Tests.Core;
+
+/// <summary>The core's queue over a made-up install and recording, warmed by the stand-in child.</summary>
+public sealed class QueueTests
+{
+    private static readonly byte[] RsDoc = RootSig.Serialize(new RootSig.Desc(0x1, [[0, 0, 0, 8, 0, 0, 0, 0]], RangeOffsets: true), []);
+
+    private static string Sha(byte[] b) => PsoDb.Hex(SHA1.HashData(b));
+
+    /// <summary>
+    /// A ForzaTech game added by hand, and its recording in the data folder: the root signature and
+    /// <paramref name="pipelines"/> graphics pipelines of the game's two shaders.
+    /// </summary>
+    private static async Task<(Kernel K, string Id)> Game(TempHome home, int pipelines)
+    {
+        var dir = Path.Combine(home.Home, "Games", "Forza");
+        Installs.ForzaTech(dir);
+        var exe = Installs.File(dir, "ForzaHorizon5.exe", "MZ"u8.ToArray());
+        var k = new Kernel(new AppStore(home.Data));
+        await k.ScanAsync(CancellationToken.None);
+        var id = k.AddManualGame(exe).Game.Id;
+        var stages = new Dictionary<int, string> { [1] = Sha(Installs.Vs12), [2] = Sha(Installs.Ps12) };
+        Directory.CreateDirectory(k.Store.GameDir(id));
+        using (var f = File.Create(Path.Combine(k.Store.GameDir(id), Kernel.RecordingDb)))
+        {
+            PsoDb.WriteBlob(f, Sha(RsDoc), RsDoc);
+            for (uint i = 1; i <= pipelines; i++)
+                PsoDb.Write(f, 'S', PsoDb.Stream(Sha(RsDoc), stages, [new("POSITION", 0, 6, uint.MaxValue, 0, 0, 0)], 3, [i], 0, null, -1, null, null, null));
+        }
+        return (k, id);
+    }
+
+    private static async Task Until(Func<bool> what)
+    {
+        for (var i = 0; i < 1000 && !what(); i++) await Task.Delay(10);
+        Assert.True(what());
+    }
+
+    private static QueueItem Line(Kernel k, string id) => k.Queue.Single(q => q.GameId == id);
+
+    [Fact]
+    public async Task A_queued_game_goes_through_every_stage_to_warmed()
+    {
+        using var home = new TempHome();
+        var (k, id) = await Game(home, 3);
+        Assert.Equal(GameStatus.Ready, k.Games.Single(s => s.Game.Id == id).Status);
+        var seen = new List<QueueStage>();
+        k.QueueChanged += q => { lock (seen) if (seen.Count == 0 || seen[^1] != q.Stage) seen.Add(q.Stage); };
+
+        k.Enqueue(id);
+        Assert.Equal(QueueStage.Waiting, Line(k, id).Stage);
+        k.StartQueue();
+        await Until(() => Line(k, id).Stage == QueueStage.Done);
+
+        Assert.Equal([QueueStage.Waiting, QueueStage.Indexing, QueueStage.Planning, QueueStage.Materializing, QueueStage.Warming, QueueStage.Done], seen);
+        Assert.Equal((3L, 3L), (Line(k, id).Progress!.Done, Line(k, id).Progress!.Total));
+        await Until(() => !k.QueueRunning && !k.Compiling);
+        var s = k.Games.Single(g => g.Game.Id == id);
+        Assert.Equal(GameStatus.Warmed, s.Status);
+        Assert.Equal(3, s.Plan!.Recorded);
+        Assert.Equal(3, s.LastWarmTried);
+        var again = Assert.Single(await new Kernel(new AppStore(home.Data)).ScanAsync(CancellationToken.None));
+        Assert.Equal(GameStatus.Warmed, again.Status);
+    }
+
+    [Fact]
+    public async Task A_queue_run_queues_its_games_starts_the_queue_and_is_done_when_they_are()
+    {
+        using var home = new TempHome();
+        var (k, id) = await Game(home, 2);
+        var run = new QueueRun(k);
+
+        Assert.True(run.Start([id], whenIdle: false));
+        Assert.True(k.QueueRunning);
+        await Until(() => run.Done);
+        Assert.Equal(GameStatus.Warmed, k.Games.Single(s => s.Game.Id == id).Status);
+    }
+
+    [Fact]
+    public async Task A_game_without_a_recording_fails_with_what_to_do()
+    {
+        using var home = new TempHome();
+        var (k, id) = await Game(home, 0);
+
+        k.Compile(id);
+        await Until(() => Line(k, id).Stage == QueueStage.Failed);
+
+        Assert.Equal("turn on recording and play for about 5 minutes", Line(k, id).Error);
+        Assert.Equal(GameStatus.Ready, k.Games.Single(s => s.Game.Id == id).Status);
+    }
+
+    [Fact]
+    public async Task Pause_holds_the_compile_and_resume_carries_it_to_the_end()
+    {
+        using var home = new TempHome();
+        var (k, id) = await Game(home, 300);
+        k.Compile(id);
+        await Until(() => Line(k, id) is { Stage: QueueStage.Warming, Progress.Done: > 0 });
+
+        k.PauseQueue();
+        Assert.Equal((QueueStage.Paused, Kernel.PausedNote), (Line(k, id).Stage, Line(k, id).Note));
+        await Task.Delay(300);
+        var held = Line(k, id).Progress!.Done;
+        await Task.Delay(300);
+        Assert.Equal(held, Line(k, id).Progress!.Done);
+        Assert.True(k.QueueRunning && k.Compiling);
+
+        k.ResumeQueue();
+        Assert.Equal(QueueStage.Warming, Line(k, id).Stage);
+        await Until(() => Line(k, id).Stage == QueueStage.Done);
+        Assert.Equal(300L, Line(k, id).Progress!.Done);
+    }
+
+    [Fact]
+    public async Task Stop_ends_the_compile_and_queued_again_it_carries_on_where_it_stopped()
+    {
+        using var home = new TempHome();
+        var (k, id) = await Game(home, 300);
+        k.Compile(id);
+        await Until(() => Line(k, id) is { Stage: QueueStage.Warming, Progress.Done: > 0 });
+
+        k.StopQueue();
+        await Until(() => Line(k, id).Stage == QueueStage.Stopped);
+        await Until(() => !k.Compiling);
+        Assert.False(k.QueueRunning);
+        var stoppedAt = k.Store.LoadGame(id)!.ResumeAt;
+        Assert.InRange(stoppedAt, 1, 299);
+        Assert.Equal(GameStatus.Ready, k.Games.Single(s => s.Game.Id == id).Status);
+
+        var first = -1L;
+        k.QueueChanged += q => { if (q.Stage == QueueStage.Warming && q.Progress is { Done: > 0 } p && first < 0) first = p.Done; };
+        k.Compile(id);
+        await Until(() => Line(k, id).Stage == QueueStage.Done);
+        Assert.Equal(stoppedAt + 1, first);
+        Assert.Equal(GameStatus.Warmed, k.Games.Single(s => s.Game.Id == id).Status);
+    }
+
+    [Fact]
+    public async Task Remove_takes_a_waiting_game_out_and_stops_a_running_one()
+    {
+        using var home = new TempHome();
+        var (k, id) = await Game(home, 300);
+
+        k.Enqueue(id);
+        k.Remove(id);
+        Assert.Empty(k.Queue);
+
+        k.Compile(id);
+        await Until(() => Line(k, id) is { Stage: QueueStage.Warming, Progress.Done: > 0 });
+        k.Remove(id);
+        Assert.Empty(k.Queue);
+        await Until(() => !k.Compiling && !k.QueueRunning);
+        Assert.Empty(k.Queue);
+        Assert.Equal(GameStatus.Ready, k.Games.Single(s => s.Game.Id == id).Status);
+    }
+
+    [Fact]
+    public async Task A_changed_driver_makes_the_warmed_game_stale_until_dismissed_and_the_update_mode_compiles_it_again()
+    {
+        using var home = new TempHome();
+        var (k, id) = await Game(home, 2);
+        k.Compile(id);
+        await Until(() => Line(k, id).Stage == QueueStage.Done);
+        Assert.Empty(k.StaleGames());
+        Assert.False(k.ShouldNotifyStale());
+
+        // The game was warmed for another driver than the one there now.
+        var r = k.Store.LoadGame(id)!;
+        r.WarmedDriverVersion = "0.0-old";
+        k.Store.SaveGame(id, r);
+        var after = new Kernel(new AppStore(home.Data));
+        await after.ScanAsync(CancellationToken.None);
+        Assert.Equal(GameStatus.Stale, Assert.Single(after.DriverStaleGames()).Status);
+        Assert.Equal([id], after.StaleGames().Select(s => s.Game.Id));
+        Assert.True(after.ShouldNotifyStale());
+
+        after.DismissStale();
+        Assert.False(after.ShouldNotifyStale());
+        var later = new Kernel(new AppStore(home.Data));
+        await later.ScanAsync(CancellationToken.None);
+        Assert.False(later.ShouldNotifyStale());
+
+        later.Settings = DriverUpdateChoice.With(later.Settings, 2);
+        later.ApplyDriverUpdateMode();
+        await Until(() => later.Queue.Any(q => q.Stage == QueueStage.Done));
+        Assert.Empty(later.DriverStaleGames());
+        Assert.Equal(GameStatus.Warmed, later.Games.Single(s => s.Game.Id == id).Status);
+    }
+}
