@@ -162,8 +162,8 @@ public sealed partial class BelraRex
     {
         var r = Store.LoadGame(gameId);
         var any = false;
-        var file = Path.Combine(Store.GameDir(gameId), VulkanPlan.RecordingFile);
-        if (File.Exists(file)) { File.Delete(file); any = true; }
+        foreach (var file in new[] { VulkanPlan.RecordingFile, RecordingDb }.Select(f => Path.Combine(Store.GameDir(gameId), f)))
+            if (File.Exists(file)) { File.Delete(file); any = true; }
         foreach (var inbox in (r?.VulkanInboxes ?? []).Append(r?.RecordingInbox).OfType<string>())
             if (Directory.Exists(inbox) && !(r?.RecorderOrphans.Contains(inbox) ?? false)) { Directory.Delete(inbox, true); any = true; }
         if (r is not null)
