@@ -575,12 +575,12 @@ public sealed partial class BelraRex
     private string DismissedFile => Path.Combine(Store.Dir, "stale-dismissed.txt");
 
     /// <summary>Whether a warmed game's driver changed since it was compiled.</summary>
-    private bool DriverChanged(GameState s) => s.WarmedAt is not null && s.WarmedDriverVersion != Vendor.Gpu.DriverVersion;
+    private bool DriverStale(GameState s) => s.WarmedAt is not null && s.WarmedDriverVersion != Vendor.Gpu.DriverVersion;
 
-    public IReadOnlyList<GameState> StaleGames() => [.. Games.Where(s => DriverChanged(s)
+    public IReadOnlyList<GameState> StaleGames() => [.. Games.Where(s => DriverStale(s)
         || s.WarmedAt is not null && Store.LoadGame(s.Game.Id)?.WarmedGameVersion != s.Game.Version)];
 
-    public IReadOnlyList<GameState> DriverStaleGames() => [.. Games.Where(DriverChanged)];
+    public IReadOnlyList<GameState> DriverStaleGames() => [.. Games.Where(DriverStale)];
 
     /// <summary>The driver and the stale games as one line, so a dismissal holds until either changes.</summary>
     private string StaleKey(IEnumerable<GameState> stale) => $"{DriverId}|{string.Join('|', stale.Select(s => s.Game.Id).Order(StringComparer.Ordinal))}";
