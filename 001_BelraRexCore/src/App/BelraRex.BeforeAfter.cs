@@ -40,7 +40,12 @@ public sealed partial class BelraRex
         // A clear that couldn't be done before goes first: the run must start without that cache.
         if (b.ClearPending && !ClearForRun(gameId, info.Stage == ClearBeforeDone))
             throw new IOException($"{s.Game.Name}'s shader cache is in use; close the game and try again");
-        if (!s.RecorderInstalled) InstallRecorder(gameId);
+        if (!s.RecorderInstalled)
+        {
+            InstallRecorder(gameId);
+            if (Find(gameId) is { RecorderInstalled: false } left)
+                throw new InvalidOperationException($"The recorder couldn't be put in {s.Game.Name}: {left.RecorderFailure}");
+        }
         Change(gameId, r =>
         {
             r.BeforeAfter!.Stage = info.Stage == ClearBeforeDone ? BeforeArmed : AfterArmed;
@@ -186,21 +191,13 @@ public sealed partial class BelraRex
     /// <summary>
     /// Clears what a run must start without: before the first run the driver's cache of the game
     /// and the game's own, before the second only the game's own, so the compile stays. False when a
-    /// file was held, so the clear must be done again before the run.
+    /// file was held and stayed, so the clear must be done again before the run.
     /// </summary>
     private bool ClearForRun(string gameId, bool before)
     {
-        try
-        {
-            if (before) ClearGameCache(gameId);
-            ClearGameCache(gameId, gamePrecache: true);
-            return true;
-        }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
-        {
-            Say($"before/after: {gameId}: the cache couldn't be cleared: {e.Message}");
-            return false;
-        }
+        if (before) ClearGameCache(gameId);
+        ClearGameCache(gameId, gamePrecache: true);
+        return (!before || GameCaches(gameId).Count == 0) && GameCaches(gameId, gamePrecache: true).Count == 0;
     }
 
     /// <summary>The compile between the two runs, at the biggest size when the run asked for it.</summary>

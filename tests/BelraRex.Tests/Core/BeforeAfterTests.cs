@@ -1,5 +1,6 @@
 using BelraRex.Core;
 using BelraRex.Core.App;
+using BelraRex.Core.Vendors;
 using static BelraRex.Tests.Core.ReportsTests;
 using Kernel = BelraRex.Core.App.BelraRex;
 
@@ -48,6 +49,40 @@ public sealed class BeforeAfterTests
         Assert.Equal(["steam:100"], k.Games.Select(g => g.Game.Id));
         // Both sessions are in the history, newest first, with their shader stutters.
         Assert.Equal([1, 12], k.FrameHistory(Id).Select(s => s.Stutters));
+    }
+
+    [Fact]
+    public async Task ARunStartsFromAColdCacheAndATooShortBeforeRunIsPlayedAgain()
+    {
+        using var home = new TempHome();
+        new AppStore(home.Data).SaveGame(Id, new GameRecord());
+        var k = await Open(home);
+        var driver = Path.Combine(NvidiaLinuxAppCache.CacheDir(k.Store.GameDir(Id)), new string('a', 32), new string('b', 16), "0.bin");
+        var own = Path.Combine(k.Store.GameDir(Id), "proton-cache", "vkd3d", "vkd3d-proton.cache");
+        foreach (var f in new[] { driver, own })
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(f)!);
+            File.WriteAllBytes(f, new byte[64]);
+        }
+        Assert.Null(k.BeforeAfterBlocked(Id));
+
+        k.StartBeforeAfter(Id, 5);
+        Assert.False(File.Exists(driver) || File.Exists(own));
+        Assert.Equal(new BeforeAfterInfo(BeforeAfterStage.ClearBeforeDone, 5, null, 0), k.Games.Single().BeforeAfter);
+        k.BeforeAfterRecorderReady(Id);
+        Assert.Equal(BeforeAfterStage.BeforeArmed, k.Games.Single().BeforeAfter?.Stage);
+        Assert.True(k.Games.Single().RecorderInstalled);
+
+        Snapshots.Write(k.Store, Id, Session(DateTimeOffset.Now.AddSeconds(1), play: 150));
+        k.RefreshGame(Id);
+        Assert.Equal((BeforeAfterStage.BeforePlaying, 150d), (k.Games.Single().BeforeAfter?.Stage, k.Games.Single().BeforeAfter?.PlayedSeconds));
+        k.ContinueBeforeAfter(Id);
+        Assert.Equal(new BeforeAfterInfo(BeforeAfterStage.ClearBeforeDone, 5, "The before run had 2 min of play, play at least 3 min.", 0),
+            k.Games.Single().BeforeAfter);
+
+        k.EndBeforeAfter(Id, compile: false);
+        Assert.Null(k.Games.Single().BeforeAfter);
+        Assert.Throws<InvalidOperationException>(() => k.ContinueBeforeAfter(Id));
     }
 
     [Fact]

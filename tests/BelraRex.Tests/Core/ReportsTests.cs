@@ -16,7 +16,7 @@ public sealed class ReportsTests
     /// <summary>A made-up NVIDIA card, so the core rates and compares as on such a PC.</summary>
     internal static IGpuVendorBackend Nvidia { get; } = new VendorBackend(
         new DxgiAdapter(new GpuInfo(GpuVendor.Nvidia, "NVIDIA GeForce RTX 4070", "565.90"), 0x2786, 0),
-        GpuBackends.NvidiaCaps, () => 0, null);
+        NvidiaLinux.Caps, () => 0, null);
 
     /// <summary>One Steam game of build 42 whose engine BelraRex reads, and the core over the made-up home.</summary>
     internal static async Task<Kernel> Open(TempHome home, ContentTrust? trust = null)
