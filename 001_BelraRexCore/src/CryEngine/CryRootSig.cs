@@ -22,27 +22,38 @@ public static class CryRootSig
     /// rebuilt.  Any layout the model cannot faithfully serialize reads as absent, with a
     /// reason.
     /// </summary>
-    public static (byte[]? Bytes, string? Reason) For(ulong id,
+    public static Built For(ulong id,
         IReadOnlyDictionary<ulong, CryLayout> shipped,
         IReadOnlyDictionary<ulong, CryLayout>? rebuilt = null,
-        bool samplersAfterSet = false)
+        bool samplersAfterSet = false, bool banner = false)
     {
         // A shipped layout with a given id wins over a rebuilt one with the same id.
         if (!shipped.TryGetValue(id, out var l)
             && (rebuilt is null || !rebuilt.TryGetValue(id, out l)))
-            return (null, $"layout {id:x16} is neither shipped nor rebuilt");
+            return new(null, $"layout {id:x16} is neither shipped nor rebuilt");
         try
         {
             // Build throws InvalidDataException when it refuses a layout, and Serialize throws
             // SerializeException; the catch turns both into a reason. Any other exception still
             // propagates.
-            return (Serialize(Build(l, samplersAfterSet), []), null);
+            return new(Serialize(Build(l, samplersAfterSet), []), null);
         }
         catch (Exception e) when (e is SerializeException or InvalidDataException)
         {
             // An unaccounted field is LOUD by contract: the refusal carries the reason.
-            return (null, $"layout {id:x16}: {e.Message}");
+            return new(null, $"layout {id:x16}: {e.Message}");
         }
+    }
+
+    /// <summary>
+    /// A resolved root signature: its serialized bytes, or null with the reason. Callers of other
+    /// versions read the bytes as <see cref="Sig"/>, <see cref="Rs"/> or <see cref="box"/>.
+    /// </summary>
+    public sealed record Built(byte[]? Bytes, string? Reason)
+    {
+        public byte[]? Sig => Bytes;
+        public byte[]? Rs => Bytes;
+        public byte[]? box => Bytes;
     }
 
     /// <summary>
