@@ -84,6 +84,58 @@ public sealed class QueueTests
     }
 
     [Fact]
+    public async Task A_game_queued_for_idle_waits_through_a_start_and_compiles_once_the_pc_is_idle()
+    {
+        using var home = new TempHome();
+        var (k, id) = await Game(home, 2);
+        var idle = false;
+        k.Idle = () => idle;
+        Kernel.IdleEvery = TimeSpan.FromMilliseconds(50);
+        try
+        {
+            k.EnqueueWhenIdle(id);
+            k.StartQueue();
+            await Task.Delay(300);
+            Assert.Equal((QueueStage.Waiting, Kernel.IdleNote), (Line(k, id).Stage, Line(k, id).Note));
+            Assert.True(Kernel.WaitsOnItsOwn(Line(k, id)));
+
+            idle = true;
+            await Until(() => Line(k, id).Stage == QueueStage.Done);
+            Assert.Equal(GameStatus.Warmed, k.Games.Single(s => s.Game.Id == id).Status);
+        }
+        finally { Kernel.IdleEvery = TimeSpan.FromSeconds(30); }
+    }
+
+    [Fact]
+    public async Task Right_away_goes_before_the_waiting_games_and_a_move_puts_a_game_where_asked()
+    {
+        using var home = new TempHome();
+        var (k, _) = await Game(home, 0);
+
+        foreach (var id in new[] { "a", "b", "c" }) k.Enqueue(id);
+        k.EnqueueRightAway("c");
+        Assert.Equal(["c", "a", "b"], k.Queue.Select(q => q.GameId));
+        k.MoveInQueue("c", 2);
+        Assert.Equal(["a", "b", "c"], k.Queue.Select(q => q.GameId));
+        k.Enqueue("a");
+        Assert.Equal(["a", "b", "c"], k.Queue.Select(q => q.GameId));
+    }
+
+    [Fact]
+    public async Task A_plan_check_adds_a_line_per_game_that_ends_with_what_the_planner_says()
+    {
+        using var home = new TempHome();
+        var (k, id) = await Game(home, 1);
+
+        k.CheckPlansNow();
+        await Until(() => k.Queue.Any(q => q is { PlanCheck: true, Stage: QueueStage.Done }));
+
+        var check = Assert.Single(k.Queue);
+        Assert.Equal((id, "planned from a recording"), (check.GameId, check.Note));
+        Assert.False(k.Compiling);
+    }
+
+    [Fact]
     public async Task A_game_without_a_recording_fails_with_what_to_do()
     {
         using var home = new TempHome();
