@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using BelraRex.Core;
 using BelraRex.Core.App;
 using BelraRex.Core.Planning;
+using BelraRex.Core.Vulkan;
 using BelraRex.Tests.Readers;
 using Kernel = BelraRex.Core.App.BelraRex;
 
@@ -68,6 +69,36 @@ public sealed class QueueTests
         Assert.Equal(3, s.LastWarmTried);
         var again = Assert.Single(await new Kernel(new AppStore(home.Data)).ScanAsync(CancellationToken.None));
         Assert.Equal(GameStatus.Warmed, again.Status);
+    }
+
+    [Fact]
+    public async Task A_vulkan_game_compiles_from_the_pipelines_its_recorder_left_in_its_inbox()
+    {
+        using var home = new TempHome();
+        var dir = Path.Combine(home.Home, "Games", "CS");
+        Installs.Source2(dir);
+        Installs.File(dir, "game/csgo/cfg/boot.vcfg", "\"DefaultRenderSystemOption\" \"-vulkan\""u8.ToArray());
+        var exe = Installs.File(dir, "game/bin/win64/cs2.exe", "MZ"u8.ToArray());
+        var k = new Kernel(new AppStore(home.Data));
+        await k.ScanAsync(CancellationToken.None);
+        var id = k.AddManualGame(exe, dir).Game.Id;
+        var inbox = Path.Combine(home.Root, "inbox");
+        Directory.CreateDirectory(inbox);
+        using (var f = File.Create(Path.Combine(inbox, "belrarex.1.foz")))
+        {
+            Foz.WriteMagic(f);
+            for (var i = 1; i <= 5; i++) Foz.AppendName(f, Foz.Graphics, (ulong)i);
+        }
+        var r = k.Store.LoadGame(id) ?? new GameRecord();
+        r.VulkanInboxes = [inbox];
+        k.Store.SaveGame(id, r);
+
+        k.Compile(id);
+        await Until(() => Line(k, id).Stage is QueueStage.Done or QueueStage.Failed);
+
+        Assert.Equal((QueueStage.Done, 5L), (Line(k, id).Stage, Line(k, id).Progress!.Done));
+        Assert.True(File.Exists(Path.Combine(k.Store.GameDir(id), VulkanPlan.RecordingFile)));
+        Assert.Equal(GameStatus.Warmed, k.Games.Single(s => s.Game.Id == id).Status);
     }
 
     [Fact]
