@@ -102,7 +102,6 @@ public sealed class SantaMonicaReader : IEngineReader
             // Only packs that were actually read feed the stamp, so the index hash changes when
             // any of them changes.
             stamps.AppendData(Encoding.UTF8.GetBytes(ContentStamps.Of(rel, file.FullName)));
-            programs.AddRange(read.Programs.Select(p => (rel, p)));
 
             // This pack's own containers first, and its references only once the pack is fully
             // read: a pack that fails partway leaves nothing behind.
@@ -142,6 +141,7 @@ public sealed class SantaMonicaReader : IEngineReader
                 }
             }
             catch (InvalidDataException) { packsUnreadable++; continue; }
+            programs.AddRange(read.Programs.Select(p => (rel, p)));
             decompressed += read2;
             badProgram += badShard;
             badRoot += badRoot2;

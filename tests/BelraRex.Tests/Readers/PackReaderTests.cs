@@ -44,6 +44,15 @@ public class PackReaderTests
     public void Nixxes_indexes_insomniacs_dsar_archive() => Reads(Insomniac, NixxesReader.Family, Vs12, Ps12);
 
     [Fact]
+    public void Nixxes_leaves_out_the_dxbc_twin_right_before_a_dxil_shader_of_its_stage() => Reads(dir =>
+    {
+        File(dir, "toc", [0]);
+        File(dir, "d/materialgraph", [0]);
+        File(dir, "d/material", Dsar(([.. Vs11, .. Vs12, .. Ps12], false)));
+        return Game(dir, "Spider-Man.exe");
+    }, NixxesReader.Family, Vs12, Ps12);
+
+    [Fact]
     public void Nixxes_indexes_the_xpps_entries_of_sucker_punchs_psarc() => Reads(SuckerPunch, NixxesReader.Family, Vs12, Ps12);
 
     [Theory]
