@@ -308,6 +308,7 @@ public sealed partial class BelraRex
                 Ended(id, QueueStage.Stopped, new WarmProgress(result.Done, result.Total, result.Failed, result.Skipped));
                 return;
             }
+            WarmEnded(id, result);
             if (result.Outcome == WarmOutcome.Failed)
             {
                 Change(id, x =>

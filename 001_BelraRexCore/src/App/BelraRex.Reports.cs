@@ -132,6 +132,26 @@ public sealed partial class BelraRex
         return report is null ? Task.FromResult(false) : new Diagnostics(() => Settings.ShareDiagnostics).SendAsync(report, ct);
     }
 
+    /// <summary>
+    /// What a compile's warm leaves for the reports: a failed one's log, kept as the game's
+    /// warm-failed.log for its problem report, and the diagnostics, sent when the user agreed.
+    /// </summary>
+    private void WarmEnded(string gameId, WarmResult w)
+    {
+        string[] log = [];
+        try
+        {
+            if (w.Log is { } path && File.Exists(path))
+            {
+                log = File.ReadAllLines(path);
+                if (w.Outcome == WarmOutcome.Failed) File.Copy(path, Path.Combine(Store.GameDir(gameId), "warm-failed.log"), true);
+            }
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Say($"compile of {gameId}: its log couldn't be read: {e.Message}"); }
+        if (Find(gameId) is { } s)
+            _ = SendDiagnosticsAsync(s, log, w.Error is { } error ? DiagnosticFailure.FromWarm(error) : null, w.Crashed ?? []);
+    }
+
     // ── content from the maker's server ──
 
     /// <summary>How similar PCs fared with the game, by the compat feed; null when it says nothing.</summary>

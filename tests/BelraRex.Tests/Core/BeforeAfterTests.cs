@@ -1,6 +1,9 @@
+using System.Security.Cryptography;
 using BelraRex.Core;
 using BelraRex.Core.App;
+using BelraRex.Core.Planning;
 using BelraRex.Core.Vendors;
+using BelraRex.Tests.Readers;
 using static BelraRex.Tests.Core.ReportsTests;
 using Kernel = BelraRex.Core.App.BelraRex;
 
@@ -25,30 +28,66 @@ public sealed class BeforeAfterTests
         });
     }
 
+    private static readonly byte[] RsDoc = RootSig.Serialize(new RootSig.Desc(0x1, [[0, 0, 0, 8, 0, 0, 0, 0]], RangeOffsets: true), []);
+
+    private static string Sha(byte[] b) => PsoDb.Hex(SHA1.HashData(b));
+
+    /// <summary>A ForzaTech game added by hand with a recording of three pipelines, so the stand-in child compiles it.</summary>
+    private static async Task<(Kernel K, string Id)> Compilable(TempHome home)
+    {
+        var dir = Path.Combine(home.Home, "Games", "Forza");
+        Installs.ForzaTech(dir);
+        var k = new Kernel(new AppStore(home.Data), Nvidia);
+        await k.ScanAsync(CancellationToken.None);
+        var id = k.AddManualGame(Installs.File(dir, "ForzaHorizon5.exe", "MZ"u8.ToArray())).Game.Id;
+        var stages = new Dictionary<int, string> { [1] = Sha(Installs.Vs12), [2] = Sha(Installs.Ps12) };
+        Directory.CreateDirectory(k.Store.GameDir(id));
+        using var f = File.Create(Path.Combine(k.Store.GameDir(id), Kernel.RecordingDb));
+        PsoDb.WriteBlob(f, Sha(RsDoc), RsDoc);
+        for (uint i = 1; i <= 3; i++)
+            PsoDb.Write(f, 'S', PsoDb.Stream(Sha(RsDoc), stages, [new("POSITION", 0, 6, uint.MaxValue, 0, 0, 0)], 3, [i], 0, null, -1, null, null, null));
+        return (k, id);
+    }
+
+    private static async Task Until(Func<bool> what)
+    {
+        for (var i = 0; i < 1000 && !what(); i++) await Task.Delay(10);
+        Assert.True(what());
+    }
+
     [Fact]
-    public async Task AnAfterRunPlayedLongEnoughGivesTheReportsNumbers()
+    public async Task ABeforeAndAnAfterRunAroundTheCompileGiveTheReportsNumbers()
     {
         using var home = new TempHome();
-        AfterArmed(home, Session(Armed.AddMinutes(5), play: 400, shaderStutters: 12, hits: 60, compiles: 40),
-            "Nvidia|NVIDIA GeForce RTX 4070|565.90");
-        var k = await Open(home);
-        Assert.Null(k.BeforeAfterReport(Id));
+        var (k, id) = await Compilable(home);
+        BeforeAfterStage? Stage() => k.Games.Single(g => g.Game.Id == id).BeforeAfter?.Stage;
 
-        Snapshots.Write(k.Store, Id, Session(Armed.AddHours(2), play: 320, shaderStutters: 1, hits: 99, compiles: 1));
-        k.RefreshGame(Id);
-        Assert.Equal(new BeforeAfterInfo(BeforeAfterStage.AfterPlaying, 5, null, 320), k.Games.Single().BeforeAfter);
-        k.ContinueBeforeAfter(Id);
+        k.StartBeforeAfter(id, 5);
+        k.BeforeAfterRecorderReady(id);
+        Snapshots.Write(k.Store, id, Session(DateTimeOffset.Now.AddSeconds(1), play: 400, shaderStutters: 12, hits: 60, compiles: 40));
+        k.RefreshGame(id);
+        Assert.Null(k.BeforeAfterReport(id));
+        k.ContinueBeforeAfter(id);
+        Assert.Equal(BeforeAfterStage.Compiling, Stage());
+        await Until(() => Stage() == BeforeAfterStage.AfterReady);
 
-        Assert.Equal(BeforeAfterStage.Done, k.Games.Single().BeforeAfter?.Stage);
-        var r = k.BeforeAfterReport(Id);
+        k.ContinueBeforeAfter(id);
+        Assert.Equal(BeforeAfterStage.ClearAfterDone, Stage());
+        k.BeforeAfterRecorderReady(id);
+        Snapshots.Write(k.Store, id, Session(DateTimeOffset.Now.AddSeconds(1), play: 320, shaderStutters: 1, hits: 99, compiles: 1));
+        k.RefreshGame(id);
+        Assert.Equal(new BeforeAfterInfo(BeforeAfterStage.AfterPlaying, 5, null, 320), k.Games.Single(g => g.Game.Id == id).BeforeAfter);
+        k.ContinueBeforeAfter(id);
+
+        Assert.Equal(BeforeAfterStage.Done, Stage());
+        var r = k.BeforeAfterReport(id);
         Assert.Equal((12, 1), (r.Compare.Before.ShaderStutters, r.Compare.After.ShaderStutters));
-        var report = BeforeAfter.Report("Made Up", r, k.Vendor.Vendor);
+        var report = BeforeAfter.Report("Forza", r, k.Vendor.Vendor);
         Assert.Equal(("SHADER COMPILATION STUTTERS", "12  →  1"), report.Tiles[0]);
         Assert.Equal(("READY FROM THE CACHE", "60%  →  99%"), report.Tiles[1]);
         Assert.Contains(new ReportRow("Play time", "6:40", "5:20"), report.Rows);
-        Assert.Equal(["steam:100"], k.Games.Select(g => g.Game.Id));
         // Both sessions are in the history, newest first, with their shader stutters.
-        Assert.Equal([1, 12], k.FrameHistory(Id).Select(s => s.Stutters));
+        Assert.Equal([1, 12], k.FrameHistory(id).Select(s => s.Stutters));
     }
 
     [Fact]
