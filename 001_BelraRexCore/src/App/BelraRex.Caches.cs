@@ -81,9 +81,11 @@ public sealed partial class BelraRex
         var shown = folders.Select(f =>
         {
             var exists = Directory.Exists(f.Path);
-            var final = exists ? GameFiles.FinalPath(f.Path) ?? f.Path : f.Path;
+            // Final only when a link leads elsewhere; a link whose target is gone doesn't exist as a folder.
+            var final = exists ? GameFiles.FinalPath(f.Path) : null;
             var bytes = items.SelectMany(i => i.Files).Where(x => GameFiles.Inside(f.Path, x.Path)).Sum(x => x.Length);
-            return new CacheFolder(f.Label, f.Path, exists, final, exists && !Directory.Exists(final), bytes, Vendor.GetCacheLimit().Bytes);
+            return new CacheFolder(f.Label, f.Path, exists, final != Path.GetFullPath(f.Path) ? final : null,
+                !exists && new DirectoryInfo(f.Path).LinkTarget is not null, bytes, Vendor.GetCacheLimit().Bytes);
         }).ToList();
         return new CacheInventory(shown, groups);
     }

@@ -10,7 +10,7 @@ public sealed record CacheFolder(
     string Label,
     string Path,
     bool Exists,
-    string Final,
+    string? Final,
     bool TargetMissing,
     long Bytes,
     long? Cap = null);
