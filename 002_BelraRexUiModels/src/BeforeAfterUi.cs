@@ -94,7 +94,7 @@ public static class BeforeAfterUi
     /// <summary>
     /// Falls back to the type name so an empty message still shows something.
     /// </summary>
-    public static string Describe(Exception e) =>
+    public static string Describe(this Exception e) =>
         string.IsNullOrWhiteSpace(e.Message) ? e.GetType().Name : e.Message;
 
     /// <summary>

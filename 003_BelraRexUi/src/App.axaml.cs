@@ -26,8 +26,8 @@ public sealed partial class App : Application
     /// <summary>The main window.</summary>
     public static MainWindow Main { get; private set; }
 
-    /// <summary>The account the gate and the Settings page sign in with.</summary>
-    public static Account Account { get; private set; }
+    /// <summary>The account the gate and the Settings page sign in with; signing out puts a fresh one in its place.</summary>
+    public static Account Account => Host.Account;
 
     /// <summary>Set when the start failed: the app then only shows that.</summary>
     public static StartFailure? Failed { get; set; }
@@ -46,7 +46,9 @@ public sealed partial class App : Application
 
     private static AppLog? log;
     private static IClassicDesktopStyleApplicationLifetime? desktop;
-    private static bool quitting;
+    private static readonly QuitFlow Flow = new();
+    private static ShutdownGuard? guard;
+    private static NativeMenuItem? quitItem;
     private TrayIcon? tray;
 
     public override void Initialize() => AvaloniaXamlLoader.Load(this);
@@ -73,7 +75,7 @@ public sealed partial class App : Application
             var fake = new FakeBelraRex();
             Host.Core = fake;
             Host.Design = new FakeDesign(fake);
-            Host.Account = Account = new Account();
+            Host.Account = new Account();
             OpenMain(false);
             return;
         }
@@ -82,7 +84,7 @@ public sealed partial class App : Application
         Host.Store = new AppStore(dir);
         Host.Log = log = new AppLog(dir);
         log.Start(string.Join(" ", args));
-        Host.Account = Account = new Account();
+        Host.Account = new Account();
         var core = new global::BelraRex.Core.App.BelraRex(Host.Store) { Log = log };
         Host.Core = core;
         if (core.Settings.ScanAtStart) _ = core.ScanAsync(CancellationToken.None);
@@ -92,6 +94,8 @@ public sealed partial class App : Application
         TextScale.Follow();
         Accent.Follow(this);
         Session.Watch(Host.Core, () => { }, () => { }, line => log.Report(line));
+        // Shutdown and sleep wait for a compile to stop, where logind is there to ask.
+        _ = GuardAsync(core);
         // Toasts where the platform has them; a click, or a later start's toast, brings the window.
         if (Notifications.Register(_ => Dispatcher.UIThread.Post(ShowMain))) Hint = Notifications.Hint;
         else log.Report($"notifications: {Notifications.Error}");
@@ -112,10 +116,17 @@ public sealed partial class App : Application
         OpenMain(hidden);
     }
 
+    private static async Task GuardAsync(BelraRex.Core.IBelraRex core)
+    {
+        if (await LogindLock.ConnectAsync() is { } logind) guard = new ShutdownGuard(core, logind, line => log?.Report(line));
+    }
+
     private void OpenMain(bool hidden)
     {
         Main = new MainWindow();
         Main.Closing += OnClosing;
+        // The first open asks what is still to ask: the welcome, the questions, what's new.
+        if (Host.Store is not null) StartDialogs.WhenShown(Main);
         if (desktop is not null) desktop.MainWindow = Main;
         if (Host.Platform.Tray) AddTray();
         // A sign-in start waits in the tray; any other start shows the window.
@@ -134,7 +145,7 @@ public sealed partial class App : Application
     {
         var open = new NativeMenuItem("Open BelraRex");
         open.Click += (_, _) => ShowMain();
-        var quit = new NativeMenuItem("Quit");
+        var quit = quitItem = new NativeMenuItem(Flow.Label);
         quit.Click += (_, _) => Quit();
         tray = new TrayIcon
         {
@@ -149,7 +160,7 @@ public sealed partial class App : Application
     // The close button: quit, hide to the tray, or close, as the settings and the tray allow.
     private void OnClosing(object? sender, WindowClosingEventArgs e)
     {
-        switch (WindowClose.Of(Host.Core.Settings, quitting, tray is not null))
+        switch (WindowClose.Of(Host.Core.Settings, Flow.Quitting, tray is not null))
         {
             case CloseAction.Hide:
                 e.Cancel = true;
@@ -165,13 +176,19 @@ public sealed partial class App : Application
         }
     }
 
-    /// <summary>Quits: keeps the window's place, flushes the log and ends the app.</summary>
+    /// <summary>
+    /// Quits: keeps the window's place, stops a compile and waits for it (a second Quit cuts the wait
+    /// short), flushes the log and ends the app.
+    /// </summary>
     public static async void Quit()
     {
-        if (quitting) return;
-        quitting = true;
+        if (!Flow.Begin()) return;
         Main?.SaveBounds();
         Main?.Hide();
+        ReportWindow.CloseAll();
+        guard?.Quit();
+        await Flow.StopAsync(Host.Core, () => { if (quitItem is not null) quitItem.Header = Flow.Label; });
+        guard?.Dispose();
         Session.Quitting();
         Session.Dispose();
         if (log is not null) await log.FlushAsync(TimeSpan.FromSeconds(2));
@@ -183,7 +200,14 @@ public sealed partial class App : Application
     {
         context.Cancel = true;
         if (log is not null) log.ExitReason = context.Signal.ToString();
-        Dispatcher.UIThread.Post(Quit);
+        if (!Flow.Begin()) return;
+        _ = new SignalQuit
+        {
+            Hide = () => { Main?.SaveBounds(); Main?.Hide(); ReportWindow.CloseAll(); },
+            CallOff = () => guard?.Quit(),
+            Flush = () => log?.FlushAsync(TimeSpan.FromSeconds(2)) ?? Task.CompletedTask,
+            End = () => { guard?.Dispose(); Session.Quitting(); Session.Dispose(); desktop?.Shutdown(); },
+        }.RunAsync(Host.Core, Host.Ui);
     }
 
     /// <summary>A yes-or-no dialog: the action on the primary button, Cancel beside it.</summary>

@@ -18,6 +18,7 @@ public sealed partial class MainWindow : Window
     private static readonly (string Key, string Glyph, string Label, Func<Control> Make)[] Pages =
     [
         ("Cache", Glyphs.Drive, "Cache", () => new CachePage()),
+        ("Settings", Glyphs.Settings, "Settings", () => new SettingsPage()),
     ];
 
     /// <summary>The keys of the pages, in order.</summary>

@@ -6,10 +6,12 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using BelraRex.Ui.Controls;
 using BelraRex.Ui.Models;
-using Core = BelraRex.Core.App;
 using Span = BelraRex.Core.App.Span;
 
 namespace BelraRex.Ui;
+
+// After the namespace line, so the alias wins over the namespace BelraRex.Core.
+using Core = BelraRex.Core.App;
 
 /// <summary>The "What's new" dialog: one release's notes.</summary>
 public static class WhatsNewDialog {

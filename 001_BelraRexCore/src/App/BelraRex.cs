@@ -43,4 +43,6 @@ public sealed partial class BelraRex : IBelraRex
 
     /// <summary>Where the core reports what it does, for the support log.</summary>
     public IProgress<string>? Log { get; set; }
+
+    public static string RiskDll(EngineInfo? engine, VendorCaps caps) => throw new NotImplementedException("step 14");
 }

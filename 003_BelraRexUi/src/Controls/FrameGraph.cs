@@ -44,13 +44,13 @@ public sealed class FrameGraph : UserControl
 
     public FrameGraph()
     {
-        Res(loadingBand, Shape.FillProperty, nameof(Theme.ControlStrongFillColorDisabledBrush));
-        Res(compilingBand, Shape.FillProperty, nameof(Theme.WarnBrush));
-        Res(line50, Shape.StrokeProperty, nameof(Theme.TextFillColorTertiaryBrush));
-        Res(label50, TextBlock.ForegroundProperty, nameof(Theme.TextFillColorTertiaryBrush));
-        Res(times, Shape.StrokeProperty, nameof(Theme.AccentFillColorDefaultBrush));
-        Res(otherDots, Shape.FillProperty, nameof(Theme.TextFillColorSecondaryBrush));
-        Res(shaderDots, Shape.FillProperty, nameof(Theme.WarnBrush));
+        Res(loadingBand, Shape.FillProperty, nameof(global::BelraRex.Ui.Theme.ControlStrongFillColorDisabledBrush));
+        Res(compilingBand, Shape.FillProperty, nameof(global::BelraRex.Ui.Theme.WarnBrush));
+        Res(line50, Shape.StrokeProperty, nameof(global::BelraRex.Ui.Theme.TextFillColorTertiaryBrush));
+        Res(label50, TextBlock.ForegroundProperty, nameof(global::BelraRex.Ui.Theme.TextFillColorTertiaryBrush));
+        Res(times, Shape.StrokeProperty, nameof(global::BelraRex.Ui.Theme.AccentFillColorDefaultBrush));
+        Res(otherDots, Shape.FillProperty, nameof(global::BelraRex.Ui.Theme.TextFillColorSecondaryBrush));
+        Res(shaderDots, Shape.FillProperty, nameof(global::BelraRex.Ui.Theme.WarnBrush));
         area = new Panel { Background = Brushes.Transparent, Children = { loadingBand, compilingBand, line50, label50, times, otherDots, shaderDots, tips } };
         area.SizeChanged += (_, _) => Draw();
         // The 50 ms label's offset depends on font size, so a theme font change must bypass the

@@ -12,6 +12,7 @@ using Avalonia.Media;
 using BelraRex.Core;
 using BelraRex.Core.App;
 using BelraRex.Ui.Controls;
+using Binding = Avalonia.Data.Binding;
 
 namespace BelraRex.Ui.Pages;
 
@@ -23,7 +24,7 @@ public sealed partial class SettingsPage : UserControl
     private static readonly FuncDataTemplate<object> OptionTemplate = new((_, _) => new CheckBox
     {
         [!CheckBox.ContentProperty] = new Binding("Label"),
-        [!ToggleButton.IsCheckedProperty] = new Binding("IsOn", BindingMode.TwoWay),
+        [!ToggleButton.IsCheckedProperty] = new Binding("IsOn") { Mode = BindingMode.TwoWay },
         [!AutomationProperties.NameProperty] = new Binding("Label")
     });
 
