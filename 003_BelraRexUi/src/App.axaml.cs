@@ -76,7 +76,7 @@ public sealed partial class App : Application
             Host.Core = fake;
             Host.Design = new FakeDesign(fake);
             Host.Account = new Account();
-            OpenMain(false);
+            OpenMain(false, design: true);
             return;
         }
 
@@ -121,12 +121,12 @@ public sealed partial class App : Application
         if (await LogindLock.ConnectAsync() is { } logind) guard = new ShutdownGuard(core, logind, line => log?.Report(line));
     }
 
-    private void OpenMain(bool hidden)
+    private void OpenMain(bool hidden, bool design = false)
     {
         Main = new MainWindow();
         Main.Closing += OnClosing;
         // The first open asks what is still to ask: the welcome, the questions, what's new.
-        if (Host.Store is not null) StartDialogs.WhenShown(Main);
+        if (!design) StartDialogs.WhenShown(Main);
         if (desktop is not null) desktop.MainWindow = Main;
         if (Host.Platform.Tray) AddTray();
         // A sign-in start waits in the tray; any other start shows the window.
