@@ -8,7 +8,7 @@ namespace BelraRex.Core.BlackSpace;
 /// once it opens one of the game's root signatures.
 public sealed class BlackSpaceKeys(string dataDir)
 {
-    private const string FileName = "blackspace-key.txt";
+    internal const string FileName = "blackspace-key.txt";
 
     private readonly AppStore store = new(dataDir);
 
