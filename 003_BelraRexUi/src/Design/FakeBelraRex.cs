@@ -237,7 +237,27 @@ public sealed class FakeBelraRex : IBelraRex
     public void ContinueBeforeAfter(string gameId) { }
     public void RecordAfterAgain(string gameId) { }
     public void EndBeforeAfter(string gameId, bool compile) { }
-    public BeforeAfterResult BeforeAfterReport(string gameId) => null;
+    public BeforeAfterResult BeforeAfterReport(string gameId)
+    {
+        // Ten minutes before the compile with 40 shader stutters, ten after with 3; the same other hitches both times.
+        var before = Session(DateTimeOffset.UtcNow.AddDays(-1).ToUnixTimeMilliseconds(), 40, 1);
+        var after = Session(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), 3, 2);
+        return new(before, after, BeforeAfter.Compare(before, after));
+    }
+
+    private static SessionSnapshot Session(long launch, int shaders, int seed)
+    {
+        const double startup = 30_000, duration = 630_000;
+        var random = new Random(seed);
+        var hitches = Enumerable.Range(0, shaders).Select(_ => new Hitch(TimeSpan.FromMilliseconds(startup + random.NextDouble() * 590_000), 40 + random.NextDouble() * 160, HitchCause.Shader))
+            .Concat(Enumerable.Range(0, 6).Select(i => new Hitch(TimeSpan.FromMilliseconds(startup + 90_000 * i + 20_000), 35, HitchCause.Other)))
+            .Append(new Hitch(TimeSpan.FromMilliseconds(300_000), 2_500, HitchCause.Loading)).OrderBy(h => h.At).ToList();
+        // One peak a second: the frame time about 8 ms, and the hitch of that second where there is one.
+        var peaks = Enumerable.Range(0, (int)(duration / 1000)).Select(s => (float)(hitches.Where(h => (int)(h.At.TotalMilliseconds / 1000) == s && h.Cause != HitchCause.Loading)
+            .Select(h => h.Ms).DefaultIfEmpty(7 + random.NextDouble() * 3).Max())).ToList();
+        return new(SessionSnapshot.Version, launch, duration, startup, 70_000, 52, 600, 117, hitches, peaks,
+            new(9_000 - shaders * 100, shaders * 12L, 400, 20_000, 0, 0), "nvidia-566.36", "566.36", "1.0", null, "dxgi", CleanExit: true);
+    }
     public CompatSent ReportSent(string gameId) => null;
     public Task<string> SendReportAsync(string gameId, CompatChoice choice, bool frameGen, bool upscaler, bool mods, CancellationToken ct = default) => Task.FromResult("sent");
     public string ProblemReport(string gameId, string store, IReadOnlyList<(string Line, string Title)> page, bool withLog) =>
