@@ -1,9 +1,15 @@
 using System.Security.Cryptography;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
 using BelraRex.Core;
 using BelraRex.Core.App;
 using BelraRex.Core.Planning;
 using BelraRex.Core.Vendors;
 using BelraRex.Tests.Readers;
+using BelraRex.Tests.Ui;
+using BelraRex.Ui;
+using BelraRex.Ui.Models;
 using static BelraRex.Tests.Core.ReportsTests;
 using Kernel = BelraRex.Core.App.BelraRex;
 
@@ -133,5 +139,32 @@ public sealed class BeforeAfterTests
 
         Assert.Equal(Kernel.DriverChanged, k.Games.Single().BeforeAfter?.Problem);
         Assert.Equal(Kernel.DriverChanged, Assert.Throws<InvalidOperationException>(() => k.RecordAfterAgain(Id)).Message);
+    }
+
+    [AvaloniaFact]
+    public void TheReportWindowShowsTheReportsNumbers()
+    {
+        using var home = new TempHome();
+        var store = new AppStore(home.Data);
+        foreach (var (run, tag) in new[] { (Session(Armed, play: 400, shaderStutters: 12, hits: 60, compiles: 40), "before"),
+                     (Session(Armed.AddHours(2), play: 320, shaderStutters: 1, hits: 99, compiles: 1), "after") })
+        {
+            Snapshots.Write(store, Id, run);
+            Snapshots.Pin(store, Id, run.LaunchUnixMs, tag);
+        }
+        store.SaveGame(Id, new GameRecord { BeforeAfter = new BeforeAfterRecord { Stage = BeforeAfterStage.Done, ArmedAt = Armed.AddHours(2),
+            DriverId = "Nvidia|NVIDIA GeForce RTX 4070|565.90", Build = "42" } });
+        ((BelraRex.Ui.App)Application.Current!).Start(["--fake"]);
+        Host.Core = Task.Run(() => Open(home)).Result;
+
+        var opening = ReportWindow.OpenAsync(Id);
+        Headless.Until(() => opening.IsCompleted);
+        var window = opening.Result!;
+
+        Assert.Equal("Before and after · Made Up", window.Title);
+        Assert.Equal("12  →  1", window.FindControl<TextBlock>("TileStutters")!.Text);
+        Assert.Equal("60%  →  99%", window.FindControl<TextBlock>("TileReady")!.Text);
+        Assert.Contains(window.FindControl<Grid>("Details")!.Children.OfType<TextBlock>(), t => t.Text == "6:40");
+        window.Close();
     }
 }
