@@ -127,7 +127,8 @@ public sealed partial class App : Application
         Main.Closing += OnClosing;
         // The first open asks what is still to ask: the welcome, the questions, what's new.
         if (!design) StartDialogs.WhenShown(Main);
-        if (desktop is not null) desktop.MainWindow = Main;
+        // The lifetime shows its main window as it starts, so a start that waits in the tray doesn't hand it over.
+        if (desktop is not null && (!hidden || !Host.Platform.Tray)) desktop.MainWindow = Main;
         if (Host.Platform.Tray) AddTray();
         // A sign-in start waits in the tray; any other start shows the window.
         if (!hidden || tray is null) Main.Show();
