@@ -44,5 +44,10 @@ public sealed partial class BelraRex : IBelraRex
     /// <summary>Where the core reports what it does, for the support log.</summary>
     public IProgress<string>? Log { get; set; }
 
-    public static string RiskDll(EngineInfo? engine, VendorCaps caps) => throw new NotImplementedException("step 14");
+    /// <summary>
+    /// The library the recorder goes in as for an offline or risk session, by the game's API:
+    /// d3d11.dll for DirectX 11, d3d9.dll for DirectX 9, else d3d12.dll.
+    /// </summary>
+    public static string RiskDll(EngineInfo? engine, VendorCaps caps) =>
+        engine?.GraphicsApi == "D3D11" ? "d3d11.dll" : Records9(engine) ? "d3d9.dll" : "d3d12.dll";
 }
