@@ -53,7 +53,7 @@ public sealed class SettingsVm : Bindable
     public bool HasKept => KeptGames.Any();
 
     public string KeptLine => HasKept
-        ? $"{KeptGames.Count()} games kept aside, {Format.Bytes(KeptGames.Sum(g => g.Kept!.Bytes))}."
+        ? $"{KeptGames.Count()} {(KeptGames.Count() == 1 ? "game" : "games")} kept aside, {Format.Bytes(KeptGames.Sum(g => g.Kept!.Bytes))}."
         : "No game is kept aside.";
 
     /// <summary>What the last action did, or why it didn't.</summary>

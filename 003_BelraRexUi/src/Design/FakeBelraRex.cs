@@ -32,6 +32,8 @@ public sealed class FakeBelraRex : IBelraRex
             Sample("2050650", "Resident Evil 4", "RE Engine", 1_200_000_000, GameStatus.Warmed),
             Sample("1817070", "Marvel's Spider-Man Remastered", "Nixxes", null, GameStatus.NeedsRecording),
         ];
+        // Resident Evil 4's cache from before its last update, kept aside.
+        games[2] = games[2] with { Kept = new KeptCache(1_100_000_000, 1_100_000_000) };
         var written = DateTime.UtcNow.AddDays(-3);
         var old = DateTime.UtcNow.AddDays(-60);
         groups =
