@@ -91,10 +91,10 @@ public sealed partial class BelraRex
     private void InstallLayer(GameState s)
     {
         string? failure = null;
-        string? manifest = null;
+        string? manifest = null, key = null;
         try
         {
-            var key = VulkanLayer.Key(s.Game) ?? throw new IOException("the game isn't started by Steam or a launcher the layer knows");
+            key = VulkanLayer.Key(s.Game) ?? throw new IOException("the game isn't started by Steam or a launcher the layer knows");
             (string, string)? enable = VulkanLayer.Launched(s.Game)
                 ? VulkanLayer.Launcher(s.Game, out var why) ?? throw new IOException(why)
                 : null;
@@ -112,6 +112,8 @@ public sealed partial class BelraRex
             r.RecorderFailure = failure;
             if (failure is not null) return;
             (r.VulkanLayer, r.VulkanLayerSha) = (manifest, Sha(manifest!));
+            // Where the layer writes the game's records, for the queue to read them from.
+            if (VulkanLayer.Inbox(RecorderDir, key!) is var inbox && !r.VulkanInboxes.Contains(inbox)) r.VulkanInboxes.Add(inbox);
             (r.RecorderExe, r.RecorderInstallDir) = (s.Game.ExePath, s.Game.InstallDir);
         });
     }
