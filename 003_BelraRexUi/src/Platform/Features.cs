@@ -9,6 +9,5 @@ static class Features {
     /// The platform this build runs on; Linux offers Steam's note when Steam is installed.
     /// </summary>
     public static AppPlatform Current => OperatingSystem.IsWindows() ? AppPlatform.Windows
-        : OperatingSystem.IsMacOS() ? AppPlatform.MacOS
         : AppPlatform.Linux(() => Directory.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".steam")));
 }
