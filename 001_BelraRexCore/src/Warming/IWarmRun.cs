@@ -7,6 +7,15 @@ using BelraRex.Core.Vulkan;
 
 namespace BelraRex.Core.Warming;
 
+// One in-flight cache warming that the caller can pause, resume or stop.
+public interface IWarmRun
+{
+    Task<WarmResult> Completion { get; }
+    void Pause();
+    void Resume();
+    void Stop();
+}
+
 // Compiles Steam's pipelines of the game in a first pass, then runs the rest
 // as a second pass, and reports both as one run.
 internal sealed class SteamFirstRun : IWarmRun
