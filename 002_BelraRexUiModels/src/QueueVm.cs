@@ -136,46 +136,6 @@ public sealed class QueueVm : Bindable {
             : "plan is built first"),
     };
 
-    Coalesced? rebuild;
-
-    /// <summary>Follows the core's queue while shown: a burst of changes rebuilds once.</summary>
-    public void Watch(bool on) {
-        rebuild ??= new(Host.Ui, Rebuild);
-        if (on) { Host.Core.QueueChanged += OnQueue; Rebuild(); }
-        else Host.Core.QueueChanged -= OnQueue;
-    }
-
-    void OnQueue(QueueItem _) => rebuild!.Request();
-
-    /// <summary>The running card, the lists and the warnings, rebuilt from <c>Host.Core.Queue</c>.</summary>
-    public void Rebuild() {
-        var queue = Host.Core.Queue;
-        var games = Host.Core.Games.ToDictionary(g => g.Game.Id);
-        QueueRow Row(QueueItem q, int number, bool first = false, bool last = false) {
-            var g = games.GetValueOrDefault(q.GameId);
-            var left = Fmt.Left(q, g);
-            return new(q.GameId, number, g?.Game.Name ?? q.GameId, g?.Game.ExePath ?? "", NoteOf(q, g),
-                left is { } l ? $"{(int)l.TotalMinutes}:{l.Seconds:00}" : "", g is null ? "" : Fmt.Cache(g), q.Stage, first, last);
-        }
-        var (running, waiting) = Fmt.RunOrder(queue);
-        cur = running;
-        if (cur != null) Current = Row(cur, 1);
-        Sync(Waiting, waiting.Select((q, i) => Row(q, i + 1, i == 0, i == waiting.Count - 1)));
-        Sync(Finished, queue.Where(q => q.Stage is QueueStage.Finished or QueueStage.Failed).Select(q => Row(q, 0)));
-        Sync(Folds, queue.Where(q => q.Stage == QueueStage.Folding).Select(q => Row(q, 0)));
-        // What the running and waiting games would still add to the driver's cache, against what it holds of them.
-        var ahead = waiting.Prepend(cur).OfType<QueueItem>().Select(q => games.GetValueOrDefault(q.GameId)).OfType<GameState>().ToList();
-        sizes = ahead.Select(g => (g.EstimatedCacheBytes ?? 0, g.CacheOnDisk ?? 0)).ToList();
-        growth = ahead.Select(g => (g.Game.Name, Math.Max(0, (g.EstimatedCacheBytes ?? 0) - (g.CacheOnDisk ?? 0)))).ToList();
-        planned = sizes.Sum(s => s.Left);
-        Summary = waiting.Count == 0 ? "" : waiting.Count == 1 ? "1 game waiting" : $"{waiting.Count} games waiting";
-        PlanChecks = queue.Count(q => q.PlanCheck) is var checks and > 0 ? (checks == 1 ? "Checking 1 plan" : $"Checking {checks} plans") : null;
-        RuntimeWarnText = cur != null && games.GetValueOrDefault(cur.GameId)?.RuntimeWarning is { } warning ? warning : "";
-        cache.Request();
-        ShowCache();
-        Changed();
-    }
-
     public void PauseOrResume() => Fmt.PauseOrResume(cur);
 
     // dropping the moved games back where the others left them: the target's offset is the number of rows still standing
