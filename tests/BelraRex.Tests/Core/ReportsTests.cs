@@ -18,8 +18,9 @@ public sealed class ReportsTests
         new DxgiAdapter(new GpuInfo(GpuVendor.Nvidia, "NVIDIA GeForce RTX 4070", "565.90"), 0x2786, 0),
         NvidiaLinux.Caps, () => 0, null);
 
-    /// <summary>One Steam game of build 42 whose engine BelraRex reads, and the core over the made-up home.</summary>
-    internal static async Task<Kernel> Open(TempHome home, ContentTrust? trust = null)
+    /// <summary>One Steam game of build 42 whose engine BelraRex reads, and the core over the made-up home;
+    /// <paramref name="watch"/> sees the core before its scan.</summary>
+    internal static async Task<Kernel> Open(TempHome home, ContentTrust? trust = null, Action<Kernel>? watch = null)
     {
         var root = Path.Combine(home.Home, ".local", "share", "Steam");
         home.Write(".local/share/Steam/steamapps/libraryfolders.vdf",
@@ -29,6 +30,7 @@ public sealed class ReportsTests
         home.Write(".local/share/Steam/steamapps/common/G100/G100.exe", "MZ");
         Installs.Source2(Path.Combine(root, "steamapps/common/G100"));
         var k = new Kernel(new AppStore(home.Data), Nvidia) { Trust = trust ?? new ContentTrust() };
+        watch?.Invoke(k);
         await k.ScanAsync(CancellationToken.None);
         return k;
     }
@@ -139,14 +141,12 @@ public sealed class ReportsTests
         using var key = new Signed();
         using var api = new StandIn(home);
         api.Serve(CompatFeed.FileName, key.Envelope(CompatFeed.Name, Compat));
-        var k = await Open(home, new ContentTrust(key.Keys));
-        GameState? told = null;
-        k.GameChanged += s => told = s;
+        // The scan fetches the feed in the background: the game is told as soon as it answers.
+        var told = new TaskCompletionSource<GameState>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var k = await Open(home, new ContentTrust(key.Keys), k => k.GameChanged += s => { if (s.Similar is not null) told.TrySetResult(s); });
 
-        await k.FetchCompatFeedAsync();
-
+        Assert.Equal(SimilarSystems.Warning, (await told.Task.WaitAsync(TimeSpan.FromSeconds(10))).Similar);
         Assert.Equal(SimilarSystems.Warning, k.Games.Single().Similar);
-        Assert.Equal(SimilarSystems.Warning, told?.Similar);
         // The feed is kept: the next start has the word before any fetch, and from no other key.
         api.Dispose();
         Assert.Equal(SimilarSystems.Warning, (await Open(home, new ContentTrust(key.Keys))).Games.Single().Similar);
