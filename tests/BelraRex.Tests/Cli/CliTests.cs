@@ -1,39 +1,21 @@
 using System.Security.Cryptography;
 using BelraRex.Core.Planning;
+using BelraRex.Tests.Core;
 using BelraRex.Tests.Readers;
-using BelraRex.Ui;
+using BelraRex.Tests.Ui;
 
 namespace BelraRex.Tests.Cli;
 
 /// <summary>The CLI as the program runs it (<c>--cli &lt;command&gt;</c>) over a made-up home with a Steam library.</summary>
 public sealed class CliTests
 {
-    private static (int Code, string Out, string Err) Run(params string[] args)
-    {
-        var (stdout, stderr) = (Console.Out, Console.Error);
-        using var o = new StringWriter();
-        using var e = new StringWriter();
-        Console.SetOut(o);
-        Console.SetError(e);
-        try { return (Program.Main(["--cli", .. args]), o.ToString(), e.ToString()); }
-        finally { Console.SetOut(stdout); Console.SetError(stderr); }
-    }
+    private static (int Code, string Out, string Err) Run(params string[] args) => ProgramRun.Main(["--cli", .. args]);
 
-    /// <summary>A Steam library with game 100 (no engine BelraRex reads) and game 200 (Source 2); gives game 200's folder.</summary>
-    private static string Steam(TempHome home)
+    /// <summary>A Steam library with game 100 (no engine BelraRex reads) and game 200 (Source 2).</summary>
+    private static void Steam(TempHome home)
     {
-        var root = Path.Combine(home.Home, ".local", "share", "Steam");
-        home.Write(".local/share/Steam/steamapps/libraryfolders.vdf",
-            $"\"libraryfolders\"\n{{\n\t\"0\"\n\t{{\n\t\t\"path\"\t\t\"{root}\"\n\t}}\n}}\n");
-        foreach (var id in new[] { "100", "200" })
-        {
-            home.Write($".local/share/Steam/steamapps/appmanifest_{id}.acf",
-                $"\"AppState\"\n{{\n\t\"appid\"\t\t\"{id}\"\n\t\"name\"\t\t\"Game {id}\"\n\t\"StateFlags\"\t\t\"4\"\n\t\"installdir\"\t\t\"G{id}\"\n}}\n");
-            home.Write($".local/share/Steam/steamapps/common/G{id}/G{id}.exe", "MZ");
-        }
-        var dir = Path.Combine(root, "steamapps", "common", "G200");
-        Installs.Source2(dir);
-        return dir;
+        MadeUpSteam.Games(home, "100", "200");
+        Installs.Source2(MadeUpSteam.Folder(home, "200"));
     }
 
     private static string Sha1(byte[] b) => PsoDb.Hex(SHA1.HashData(b));

@@ -1,38 +1,33 @@
 using BelraRex.Core.App;
-using BelraRex.Ui;
+using static BelraRex.Tests.Ui.ProgramRun;
 
 namespace BelraRex.Tests.Ui;
 
 public sealed class ProgramTests
 {
-    private static (int Code, string Out, string Err) Run(params string[] args)
-    {
-        var (stdout, stderr) = (Console.Out, Console.Error);
-        using var o = new StringWriter();
-        using var e = new StringWriter();
-        Console.SetOut(o);
-        Console.SetError(e);
-        try { return (Program.Main(args), o.ToString(), e.ToString()); }
-        finally { Console.SetOut(stdout); Console.SetError(stderr); }
-    }
-
     [Fact]
-    public void Version_and_help_answer_from_the_program()
+    public void VersionAndHelpPrintAndExitZeroAndACliWordOrAnUnknownFlagExitsTwoWithTheUsage()
     {
-        var version = Run("--version");
-        Assert.Equal(0, version.Code);
+        var version = Main("--version");
+        Assert.Equal((0, "1.0.0"), (version.Code, version.Out.Trim()));
         Assert.Contains(AppVersion.Current.ToString(), version.Out);
+        Assert.Equal("stable", AppVersion.Current.Channel);
+        Assert.Equal(0, Main("-v").Code);
 
-        var help = Run("--help");
+        var help = Main("--help");
         Assert.Equal(0, help.Code);
-        Assert.Contains("usage: BelraRex", help.Out);
-    }
+        Assert.StartsWith("usage: BelraRex", help.Out);
+        Assert.Equal(0, Main("-h").Code);
 
-    [Fact]
-    public void An_unknown_flag_exits_2_with_the_usage()
-    {
-        var run = Run("--no-such-flag");
-        Assert.Equal(2, run.Code);
-        Assert.Contains("usage: BelraRex", run.Err);
+        var word = Main("status", "some game");
+        Assert.Equal(2, word.Code);
+        Assert.Contains("status is a command of BelraRex's CLI", word.Err);
+        Assert.Contains("usage: BelraRex", word.Err);
+        Assert.Equal(2, Main("rehydrate").Code);
+
+        var unknown = Main("--bogus");
+        Assert.Equal(2, unknown.Code);
+        Assert.StartsWith("unknown argument: --bogus", unknown.Err);
+        Assert.Contains("usage: BelraRex", unknown.Err);
     }
 }
