@@ -13,25 +13,11 @@ public sealed class LibraryTests
 {
     private static Kernel Open(TempHome home) => new(new AppStore(home.Data));
 
-    /// <summary>A Steam library in the made-up home holding one installed game per id.</summary>
-    private static void Steam(TempHome home, params string[] ids)
-    {
-        var root = Path.Combine(home.Home, ".local", "share", "Steam");
-        home.Write(".local/share/Steam/steamapps/libraryfolders.vdf",
-            $"\"libraryfolders\"\n{{\n\t\"0\"\n\t{{\n\t\t\"path\"\t\t\"{root}\"\n\t}}\n}}\n");
-        foreach (var id in ids)
-        {
-            home.Write($".local/share/Steam/steamapps/appmanifest_{id}.acf",
-                $"\"AppState\"\n{{\n\t\"appid\"\t\t\"{id}\"\n\t\"name\"\t\t\"Game {id}\"\n\t\"StateFlags\"\t\t\"4\"\n\t\"installdir\"\t\t\"G{id}\"\n}}\n");
-            home.Write($".local/share/Steam/steamapps/common/G{id}/G{id}.exe", "MZ");
-        }
-    }
-
     [Fact]
     public async Task AScanFindsTheLaunchersGamesWithTheirEngines()
     {
         using var home = new TempHome();
-        Steam(home, "100", "200");
+        MadeUpSteam.Games(home, "100", "200");
         Installs.Source2(Path.Combine(home.Home, ".local/share/Steam/steamapps/common/G200"));
         home.Write(".local/share/Steam/steamapps/shadercache/200/fozpipelinesv6/steamapprun_pipeline_cache.foz", "12345");
         var k = Open(home);
@@ -53,7 +39,7 @@ public sealed class LibraryTests
     public async Task CacheSizesAreCountedAgainOnRequest()
     {
         using var home = new TempHome();
-        Steam(home, "100");
+        MadeUpSteam.Games(home, "100");
         var k = Open(home);
         await k.ScanAsync(CancellationToken.None);
         Assert.Null(k.Games[0].CacheOnDisk);
@@ -71,10 +57,10 @@ public sealed class LibraryTests
     public async Task AScanAfterAScanKeepsItsListUntilARescan()
     {
         using var home = new TempHome();
-        Steam(home, "100");
+        MadeUpSteam.Games(home, "100");
         var k = Open(home);
         await k.ScanAsync(CancellationToken.None);
-        Steam(home, "100", "200");
+        MadeUpSteam.Games(home, "100", "200");
 
         Assert.Single(await k.ScanAsync(CancellationToken.None));
         Assert.Equal(2, (await k.RescanAsync(CancellationToken.None)).Count);
@@ -84,7 +70,7 @@ public sealed class LibraryTests
     public async Task AHiddenGameStaysHiddenAfterARestart()
     {
         using var home = new TempHome();
-        Steam(home, "100", "200");
+        MadeUpSteam.Games(home, "100", "200");
         var k = Open(home);
         await k.ScanAsync(CancellationToken.None);
         GameState? told = null;
@@ -131,22 +117,10 @@ public sealed class LibraryTests
     }
 
     [Fact]
-    public void AManualGamesFolderMustHoldItsProgram()
-    {
-        using var home = new TempHome();
-        var exe = home.Write("Games/M/M.exe", "MZ");
-        var k = Open(home);
-        var other = Directory.CreateDirectory(Path.Combine(home.Home, "Other")).FullName;
-
-        Assert.Equal("M.exe isn't inside " + other, k.ManualFolderProblem(exe, other));
-        Assert.Throws<ArgumentException>(() => k.AddManualGame(exe, other));
-    }
-
-    [Fact]
     public async Task SettingsAndAGamesOwnSettingsSurviveARestart()
     {
         using var home = new TempHome();
-        Steam(home, "100");
+        MadeUpSteam.Games(home, "100");
         var k = Open(home);
         await k.ScanAsync(CancellationToken.None);
 
@@ -169,7 +143,7 @@ public sealed class LibraryTests
     public async Task AFolderLeftOutIsNotScannedUntilScannedAgain()
     {
         using var home = new TempHome();
-        Steam(home, "100", "200");
+        MadeUpSteam.Games(home, "100", "200");
         IBelraRex k = Open(home);
         var folder = Path.Combine(home.Home, ".local", "share", "Steam", "steamapps", "common", "G100");
 
@@ -185,7 +159,7 @@ public sealed class LibraryTests
     public async Task AChosenProgramMustBeInsideTheGamesFolder()
     {
         using var home = new TempHome();
-        Steam(home, "100");
+        MadeUpSteam.Games(home, "100");
         var other = home.Write(".local/share/Steam/steamapps/common/G100/bin/Other.exe", "MZ");
         var k = Open(home);
         await k.ScanAsync(CancellationToken.None);

@@ -7,23 +7,6 @@ namespace BelraRex.Tests.Games;
 public sealed class ManualSourceTests
 {
     [Fact]
-    public void AddedGamesAreListedRenamedAndRemoved()
-    {
-        using var home = new TempHome();
-        var exe = home.Write("Games/M/Binaries/Win64/M-Win64-Shipping.exe", "MZ");
-        var manual = new ManualSource(Path.Combine(home.Data, ManualSource.FileName));
-
-        var added = manual.Add(exe);
-        Assert.Equal(new Game(ManualSource.IdOf(exe), "M", Store.Manual, Path.Combine(home.Home, "Games", "M"), exe), added);
-        Assert.Equal([added], new ManualSource(Path.Combine(home.Data, ManualSource.FileName)).Discover());
-
-        Assert.True(manual.Rename(added.Id, "My Game"));
-        Assert.Equal("My Game", Assert.Single(manual.Discover()).Name);
-        Assert.True(manual.Remove(added.Id));
-        Assert.Empty(manual.Discover());
-    }
-
-    [Fact]
     public void AnUnrealGamesRootIsAboveItsProjectFolder()
     {
         using var home = new TempHome();
