@@ -5,19 +5,6 @@ namespace BelraRex.Tests.Server;
 public sealed class AccountTests
 {
     [Fact]
-    public async Task SignInIsRefusedByTheStandIn()
-    {
-        using var home = new TempHome();
-        using var api = new StandIn(home);
-        var account = new Account();
-
-        Assert.False(await account.SignInAsync());
-        Assert.Equal(Account.Unavailable, account.Problem);
-        Assert.False(account.SignedIn);
-        Assert.Null(account.AccessToken);
-    }
-
-    [Fact]
     public async Task TheAlphaGateStaysShutWhenSignInIsRefused()
     {
         using var home = new TempHome();

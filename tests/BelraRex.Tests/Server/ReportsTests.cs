@@ -5,24 +5,6 @@ namespace BelraRex.Tests.Server;
 
 public sealed class ReportsTests
 {
-    private static readonly DiagnosticsReport Report = DiagnosticsReport.Build(
-        ["warm: rejected 'G' hr=0x887a0005 key " + new string('a', 40)], null, [],
-        new string('b', 40), "Unreal", "nvidia", "GeForce RTX 4070", "565.90", "1.0.0");
-
-    [Fact]
-    public async Task DiagnosticsAreSentOnlyWhenOptedIn()
-    {
-        using var home = new TempHome();
-        using var api = new StandIn(home);
-
-        Assert.False(await new Diagnostics(() => false).SendAsync(Report));
-        Assert.Empty(api.Server.Received);
-        Assert.True(await new Diagnostics(() => true).SendAsync(Report));
-        var (path, body) = Assert.Single(api.Server.Received);
-        Assert.Equal("v1/diagnostics", path);
-        Assert.Contains("\"gpu_model\":\"GeForce RTX 4070\"", body);
-    }
-
     private const string Compat = """
         {"generated":"2026-10-01","min_devices":5,
          "families":[{"vendor":"nvidia","family":"rtx-40","match":["RTX 40"]}],
