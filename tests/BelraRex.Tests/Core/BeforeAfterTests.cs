@@ -34,38 +34,11 @@ public sealed class BeforeAfterTests
         });
     }
 
-    private static readonly byte[] RsDoc = RootSig.Serialize(new RootSig.Desc(0x1, [[0, 0, 0, 8, 0, 0, 0, 0]], RangeOffsets: true), []);
-
-    private static string Sha(byte[] b) => PsoDb.Hex(SHA1.HashData(b));
-
-    /// <summary>A ForzaTech game added by hand with a recording of three pipelines, so the stand-in child compiles it.</summary>
-    private static async Task<(Kernel K, string Id)> Compilable(TempHome home)
-    {
-        var dir = Path.Combine(home.Home, "Games", "Forza");
-        Installs.ForzaTech(dir);
-        var k = new Kernel(new AppStore(home.Data), Nvidia);
-        await k.ScanAsync(CancellationToken.None);
-        var id = k.AddManualGame(Installs.File(dir, "ForzaHorizon5.exe", "MZ"u8.ToArray())).Game.Id;
-        var stages = new Dictionary<int, string> { [1] = Sha(Installs.Vs12), [2] = Sha(Installs.Ps12) };
-        Directory.CreateDirectory(k.Store.GameDir(id));
-        using var f = File.Create(Path.Combine(k.Store.GameDir(id), Kernel.RecordingDb));
-        PsoDb.WriteBlob(f, Sha(RsDoc), RsDoc);
-        for (uint i = 1; i <= 3; i++)
-            PsoDb.Write(f, 'S', PsoDb.Stream(Sha(RsDoc), stages, [new("POSITION", 0, 6, uint.MaxValue, 0, 0, 0)], 3, [i], 0, null, -1, null, null, null));
-        return (k, id);
-    }
-
-    private static async Task Until(Func<bool> what)
-    {
-        for (var i = 0; i < 1000 && !what(); i++) await Task.Delay(10);
-        Assert.True(what());
-    }
-
     [Fact]
     public async Task ABeforeAndAnAfterRunAroundTheCompileGiveTheReportsNumbers()
     {
         using var home = new TempHome();
-        var (k, id) = await Compilable(home);
+        var (k, id) = await QueueTests.Game(home, 3, Nvidia);
         BeforeAfterStage? Stage() => k.Games.Single(g => g.Game.Id == id).BeforeAfter?.Stage;
 
         k.StartBeforeAfter(id, 5);
@@ -75,7 +48,7 @@ public sealed class BeforeAfterTests
         Assert.Null(k.BeforeAfterReport(id));
         k.ContinueBeforeAfter(id);
         Assert.Equal(BeforeAfterStage.Compiling, Stage());
-        await Until(() => Stage() == BeforeAfterStage.AfterReady);
+        await QueueTests.Until(() => Stage() == BeforeAfterStage.AfterReady);
 
         k.ContinueBeforeAfter(id);
         Assert.Equal(BeforeAfterStage.ClearAfterDone, Stage());

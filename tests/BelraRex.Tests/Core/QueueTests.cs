@@ -17,14 +17,15 @@ public sealed class QueueTests
 
     /// <summary>
     /// A ForzaTech game added by hand, and its recording in the data folder: the root signature and
-    /// <paramref name="pipelines"/> graphics pipelines of the game's two shaders.
+    /// <paramref name="pipelines"/> graphics pipelines of the game's two shaders; the core runs on
+    /// <paramref name="vendor"/>, or this machine's GPU when null.
     /// </summary>
-    private static async Task<(Kernel K, string Id)> Game(TempHome home, int pipelines)
+    internal static async Task<(Kernel K, string Id)> Game(TempHome home, int pipelines, IGpuVendorBackend? vendor = null)
     {
         var dir = Path.Combine(home.Home, "Games", "Forza");
         Installs.ForzaTech(dir);
         var exe = Installs.File(dir, "ForzaHorizon5.exe", "MZ"u8.ToArray());
-        var k = new Kernel(new AppStore(home.Data));
+        var k = new Kernel(new AppStore(home.Data), vendor);
         await k.ScanAsync(CancellationToken.None);
         var id = k.AddManualGame(exe).Game.Id;
         var stages = new Dictionary<int, string> { [1] = Sha(Installs.Vs12), [2] = Sha(Installs.Ps12) };
@@ -38,7 +39,7 @@ public sealed class QueueTests
         return (k, id);
     }
 
-    private static async Task Until(Func<bool> what)
+    internal static async Task Until(Func<bool> what)
     {
         for (var i = 0; i < 1000 && !what(); i++) await Task.Delay(10);
         Assert.True(what());

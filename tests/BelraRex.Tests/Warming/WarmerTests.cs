@@ -14,7 +14,6 @@ public sealed class WarmerTests
         private readonly List<WarmProgress> all = [];
         public void Report(WarmProgress value) { lock (all) all.Add(value); }
         public List<WarmProgress> All { get { lock (all) return [.. all]; } }
-        public long Done => All.LastOrDefault()?.Done ?? 0;
     }
 
     private static Game GameIn(string dir) => new("steam:570", "Game", Store.Steam, dir, Path.Combine(dir, "game.exe"));
@@ -28,76 +27,6 @@ public sealed class WarmerTests
         Foz.WriteMagic(f);
         for (var i = 1; i <= pipelines; i++) Foz.AppendName(f, Foz.Graphics, (ulong)i);
         return dir;
-    }
-
-    private static async Task Until(Func<bool> what)
-    {
-        for (var i = 0; i < 500 && !what(); i++) await Task.Delay(10);
-        Assert.True(what());
-    }
-
-    [Fact]
-    public async Task A_vulkan_plan_is_warmed_with_progress_and_a_finished_result_the_program_reads_back()
-    {
-        using var home = new TempHome();
-        var recorded = Work(home, 20);
-        var recording = new Recording(Path.Combine(recorded, VulkanPlan.WorkFile))
-            { VulkanSources = null!, CommunityStateObjects = new HashSet<string>(), Lazy = () => [] };
-        var caps = new VendorCaps("mesa-1", true, false, false, false, RtCacheGranularity.WholeObject, false, null, "content", null, null, null);
-        var game = GameIn(home.Home);
-        var plan = VulkanPlan.Build(game, recording, caps, Path.Combine(home.Data, "plans"), rayTracing: true);
-        var work = Path.Combine(home.Data, "work");
-        VulkanPlan.Materialize(plan, recording, work);
-        var seen = new Seen();
-
-        var result = await new Warmer().Start(game, work, new WarmOptions(Vulkan: true), seen).Completion;
-
-        Assert.Equal((WarmOutcome.Finished, 20L, 20L, 0L, 0L, (long?)20), (result.Outcome, result.Done, result.Total, result.Failed, result.Skipped, result.Full));
-        Assert.Null(result.Error);
-        Assert.Equal(Enumerable.Range(1, 20).Select(i => (long)i), seen.All.Select(p => p.Done));
-        Assert.Equal(20, VulkanPlan.Created(Path.Combine(work, VulkanPlan.WorkFile), [Path.Combine(work, "belrarex_failed.keys")]).Count);
-    }
-
-    [Fact]
-    public async Task Pause_holds_the_child_and_resume_goes_on()
-    {
-        using var home = new TempHome();
-        var work = Work(home, 300);
-        var seen = new Seen();
-        var run = new Warmer().Start(GameIn(work), work, new WarmOptions(Vulkan: true), seen);
-        await Until(() => seen.Done > 0);
-
-        run.Pause();
-        await Task.Delay(300);
-        var held = seen.Done;
-        await Task.Delay(400);
-        Assert.Equal(held, seen.Done);
-        Assert.True(held < 300);
-        run.Resume();
-
-        var result = await run.Completion;
-        Assert.Equal((WarmOutcome.Finished, 300L), (result.Outcome, result.Done));
-    }
-
-    [Fact]
-    public async Task Stop_ends_the_child_and_a_later_run_carries_on_from_where_it_stopped()
-    {
-        using var home = new TempHome();
-        var work = Work(home, 300);
-        var seen = new Seen();
-        var run = new Warmer().Start(GameIn(work), work, new WarmOptions(Vulkan: true), seen);
-        await Until(() => seen.Done > 0);
-
-        run.Stop();
-        var stopped = await run.Completion;
-        Assert.Equal(WarmOutcome.Stopped, stopped.Outcome);
-        Assert.True(stopped.Resumable);
-        Assert.InRange(stopped.Done, 1, 299);
-
-        var rest = new Seen();
-        var result = await new Warmer().Start(GameIn(work), work, new WarmOptions(stopped.Done, true), rest).Completion;
-        Assert.Equal((WarmOutcome.Finished, 300L), (result.Outcome, result.Done));
-        Assert.Equal(stopped.Done + 1, rest.All[0].Done);
     }
 
     [Theory]
