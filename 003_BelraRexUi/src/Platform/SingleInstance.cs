@@ -45,16 +45,7 @@ static class SingleInstance
                 var r = a.Kind == ExtendedActivationKind.AppNotification
                     ? new Redirect(new Dictionary<string, string>(((AppNotificationActivatedEventArgs)a.Data).Arguments), "")
                     : new Redirect(null, (a.Data as Windows.ApplicationModel.Activation.ILaunchActivatedEventArgs)?.Arguments ?? "");
-                // The handler is read under the same lock that Listen uses to swap it in and drain
-                // the queue. Each activation is therefore either queued or delivered, never lost
-                // or sent twice. The handler is invoked outside the lock.
-                Action<Redirect>? h;
-                lock (early)
-                {
-                    h = handle;
-                    if (h == null) early.Add(r);
-                }
-                h?.Invoke(r);
+                Deliver(r);
             };
 
             // The mutex is taken as owned. If another process already owns this folder's mutex, it
@@ -105,15 +96,7 @@ static class SingleInstance
                 {
                     using var client = listener.Accept();
                     using var reader = new StreamReader(new NetworkStream(client));
-                    var r = new Redirect(null, reader.ReadToEnd());
-                    // Queued or delivered under the same lock as Listen, as on Windows.
-                    Action<Redirect>? h;
-                    lock (early)
-                    {
-                        h = handle;
-                        if (h == null) early.Add(r);
-                    }
-                    h?.Invoke(r);
+                    Deliver(new Redirect(null, reader.ReadToEnd()));
                 }
             }) { IsBackground = true, Name = "SingleInstance" }.Start();
             return false;
@@ -133,6 +116,20 @@ static class SingleInstance
             catch (SocketException) when (attempt < 10) { Thread.Sleep(200); }
             catch (SocketException) { return true; }
         }
+    }
+
+    // The handler is read under the same lock that Listen uses to swap it in and drain the queue.
+    // Each activation is therefore either queued or delivered, never lost or sent twice. The
+    // handler is invoked outside the lock.
+    private static void Deliver(Redirect r)
+    {
+        Action<Redirect>? h;
+        lock (early)
+        {
+            h = handle;
+            if (h == null) early.Add(r);
+        }
+        h?.Invoke(r);
     }
 
     // The notification that launched this process, if any.
