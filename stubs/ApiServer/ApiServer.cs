@@ -51,9 +51,7 @@ public sealed class ApiServer : IDisposable
     public static int Main(string[] args)
     {
         var port = args.SkipWhile(a => a != "--port").Skip(1).Select(int.Parse).FirstOrDefault();
-        var dir = args.SkipWhile(a => a != "--content").Skip(1).FirstOrDefault()
-                  ?? Path.Combine(AppContext.BaseDirectory, "content");
-        using var server = new ApiServer(dir, port) { Log = Console.Out };
+        using var server = new ApiServer(Path.Combine(AppContext.BaseDirectory, "content"), port) { Log = Console.Out };
         Console.WriteLine($"BELRAREX_API={server.Base}");
         using var stop = new ManualResetEventSlim();
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Set(); };
