@@ -1,35 +1,15 @@
-using System.Security.Cryptography;
 using BelraRex.Core;
 using BelraRex.Core.NaughtyDog;
 using BelraRex.Core.Nixxes;
 using BelraRex.Core.SantaMonica;
 using static BelraRex.Tests.Readers.Installs;
 using static BelraRex.Tests.Readers.Packs;
+using static BelraRex.Tests.Readers.ReaderTests;
 
 namespace BelraRex.Tests.Readers;
 
 public class PackReaderTests
 {
-    private static string Sha1(byte[] b) => Convert.ToHexStringLower(SHA1.HashData(b));
-
-    /// <summary>The registry detects the made-up install as the engine, indexes its shaders and reads them back.</summary>
-    private static ShaderIndex Reads(Func<string, Game> install, string family, params byte[][] shaders)
-    {
-        using var home = new TempHome();
-        var game = install(Path.Combine(home.Root, "game"));
-        var readers = new EngineReaders(home.Data);
-        var found = readers.Detect(game);
-        Assert.Equal(family, found?.Engine.Family);
-
-        var index = readers.Index(game, found!.Engine, null!, null!, CancellationToken.None);
-        var wanted = shaders.Select(Sha1).ToHashSet();
-        Assert.Equal(wanted, index.Shaders.Keys.ToHashSet());
-        var got = new Dictionary<string, byte[]>();
-        readers.ReadShaders(game, found.Engine, wanted, (sha1, bytes) => got[sha1] = bytes, CancellationToken.None);
-        foreach (var s in shaders) Assert.Equal(s, got[Sha1(s)]);
-        return index;
-    }
-
     [Fact]
     public void Santa_monicas_shaderpack_gives_its_program_as_a_pipeline_under_its_root_signature()
     {

@@ -13,10 +13,11 @@ namespace BelraRex.Tests.Readers;
 
 public class ReaderTests
 {
-    private static string Sha1(byte[] b) => Convert.ToHexStringLower(SHA1.HashData(b));
+    internal static string Sha1(byte[] b) => Convert.ToHexStringLower(SHA1.HashData(b));
 
-    /// <summary>The program's readers detect the made-up install as the engine, index its shaders and read them back.</summary>
-    private static void Reads(Func<string, Game> install, string family, params byte[][] shaders)
+    /// <summary>The program's readers detect the made-up install as the engine, index its shaders and read them back;
+    /// gives the index.</summary>
+    internal static ShaderIndex Reads(Func<string, Game> install, string family, params byte[][] shaders)
     {
         using var home = new TempHome();
         var game = install(Path.Combine(home.Root, "game"));
@@ -35,6 +36,7 @@ public class ReaderTests
         var got = new Dictionary<string, byte[]>();
         readers.ReadShaders(game, found.Engine, wanted, (sha1, bytes) => got[sha1] = bytes, CancellationToken.None);
         foreach (var s in shaders) Assert.Equal(s, got[Sha1(s)]);
+        return index;
     }
 
     [Fact]
