@@ -15,7 +15,7 @@ public class DxbcTests
         ("DXIL", Dxil(1)));
 
     [Fact]
-    public void A_dxil_shader_reads_as_its_kind_parts_lanes_bindings_and_features()
+    public void ADxilShaderReadsAsItsKindPartsLanesBindingsAndFeatures()
     {
         var c = Vs();
         Assert.True(Dxbc.Valid(c));
@@ -30,7 +30,7 @@ public class DxbcTests
     }
 
     [Fact]
-    public void Without_a_lane_window_or_psv0_there_are_no_lanes_or_bindings()
+    public void WithoutALaneWindowOrPsv0ThereAreNoLanesOrBindings()
     {
         Assert.Null(Dxbc.WaveLanes(Container(("PSV0", Psv(5, 0, uint.MaxValue)), ("DXIL", Dxil(5)))));
         var sm5 = Container(("SHEX", Words(5 << 16 | 0x50, 2)));
@@ -41,7 +41,7 @@ public class DxbcTests
     }
 
     [Fact]
-    public void A_root_signature_alone_is_no_shader_and_checks_whole()
+    public void ARootSignatureAloneIsNoShaderAndChecksWhole()
     {
         var rs = Container(("RTS0", Rts0()));
         Assert.True(Dxbc.IsRootSignatureOnly(rs));
@@ -57,7 +57,7 @@ public class DxbcTests
     }
 
     [Fact]
-    public void A_damaged_container_is_not_valid_and_yields_nothing()
+    public void ADamagedContainerIsNotValidAndYieldsNothing()
     {
         var c = Vs();
         var cut = c[..^4];
@@ -76,7 +76,7 @@ public class DxbcTests
     }
 
     [Fact]
-    public void Containers_are_carved_from_a_buffer_by_offset()
+    public void ContainersAreCarvedFromABufferByOffset()
     {
         var a = Vs();
         var b = Container(("RTS0", Rts0()));
@@ -88,7 +88,7 @@ public class DxbcTests
     }
 
     [Fact]
-    public void Amd_intrinsics_are_told_by_their_register_space()
+    public void AmdIntrinsicsAreToldByTheirRegisterSpace()
     {
         Assert.True(Middleware.UsesAmdIntrinsics(Container(("PSV0", Psv(5, 0, 0, (7, Middleware.AmdIntrinsicsSpace, 0, 0))), ("DXIL", Dxil(5)))));
         Assert.False(Middleware.UsesAmdIntrinsics(Vs()));

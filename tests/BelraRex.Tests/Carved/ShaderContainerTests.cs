@@ -22,7 +22,7 @@ public class ShaderContainerTests
         ("DXIL", Dxil(0)));
 
     [Fact]
-    public void A_vertex_shader_reflects_its_stage_signatures_bindings_and_root_signature()
+    public void AVertexShaderReflectsItsStageSignaturesBindingsAndRootSignature()
     {
         var vs = ShaderContainer.Parse(Vs(), "vs")!;
         Assert.Equal(Stage.Vertex, vs.Stage);
@@ -40,7 +40,7 @@ public class ShaderContainerTests
     }
 
     [Fact]
-    public void A_root_signature_alone_is_no_shader_and_a_damaged_container_throws()
+    public void ARootSignatureAloneIsNoShaderAndADamagedContainerThrows()
     {
         Assert.Null(ShaderContainer.Parse(Container(("RTS0", Rts0())), "rs"));
         Assert.ThrowsAny<ArgumentException>(() => ShaderContainer.Parse(Vs()[..^1], "cut"));
@@ -50,7 +50,7 @@ public class ShaderContainerTests
     }
 
     [Fact]
-    public void A_vertex_shader_feeds_a_pixel_shader_only_through_matching_registers()
+    public void AVertexShaderFeedsAPixelShaderOnlyThroughMatchingRegisters()
     {
         var ps = ShaderContainer.Parse(Ps(), "ps")!;
         Assert.True(NorthlightReader.Feeds([ShaderContainer.Parse(Vs(), "vs")!, ps]));
@@ -59,7 +59,7 @@ public class ShaderContainerTests
     }
 
     [Fact]
-    public void Lane_windows_name_the_platform_they_need()
+    public void LaneWindowsNameThePlatformTheyNeed()
     {
         Assert.Null(CarvedReader.LanePlatform(null));
         Assert.Null(CarvedReader.LanePlatform((16, 64)));
@@ -68,7 +68,7 @@ public class ShaderContainerTests
     }
 
     [Fact]
-    public void The_api_is_the_one_the_exe_names()
+    public void TheApiIsTheOneTheExeNames()
     {
         using var home = new TempHome();
         Game Exe(string name, byte[] bytes)
@@ -83,7 +83,7 @@ public class ShaderContainerTests
     }
 
     [Fact]
-    public void A_shader_carrying_a_root_signature_links_to_the_standalone_one_first()
+    public void AShaderCarryingARootSignatureLinksToTheStandaloneOneFirst()
     {
         var carriers = new RootSigCarriers();
         var shaders = new Dictionary<string, ShaderInfo> { ["vs"] = ShaderContainer.Parse(Vs(), "vs")! };

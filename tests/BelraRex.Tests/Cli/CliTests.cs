@@ -21,7 +21,7 @@ public sealed class CliTests
     private static string Sha1(byte[] b) => PsoDb.Hex(SHA1.HashData(b));
 
     [Fact]
-    public void Status_prints_a_scanned_games_state_found_by_id_or_name()
+    public void StatusPrintsAScannedGamesStateFoundByIdOrName()
     {
         using var home = new TempHome();
         Steam(home);
@@ -39,7 +39,7 @@ public sealed class CliTests
     }
 
     [Fact]
-    public void An_unknown_game_a_missing_argument_or_command_fail_with_a_message()
+    public void AnUnknownGameAMissingArgumentOrCommandFailWithAMessage()
     {
         using var home = new TempHome();
         Steam(home);
@@ -63,7 +63,7 @@ public sealed class CliTests
     }
 
     [Fact]
-    public void Rehydrate_writes_the_database_with_the_blobs_read_from_the_game()
+    public void RehydrateWritesTheDatabaseWithTheBlobsReadFromTheGame()
     {
         using var home = new TempHome();
         Steam(home);
@@ -90,7 +90,7 @@ public sealed class CliTests
     }
 
     [Fact]
-    public void Rehydrate_fails_when_a_referenced_blob_is_not_in_the_game()
+    public void RehydrateFailsWhenAReferencedBlobIsNotInTheGame()
     {
         using var home = new TempHome();
         Steam(home);

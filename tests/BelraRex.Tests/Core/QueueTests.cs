@@ -48,7 +48,7 @@ public sealed class QueueTests
     private static QueueItem Line(Kernel k, string id) => k.Queue.Single(q => q.GameId == id);
 
     [Fact]
-    public async Task A_queued_game_goes_through_every_stage_to_warmed()
+    public async Task AQueuedGameGoesThroughEveryStageToWarmed()
     {
         using var home = new TempHome();
         var (k, id) = await Game(home, 3);
@@ -73,7 +73,7 @@ public sealed class QueueTests
     }
 
     [Fact]
-    public async Task A_vulkan_game_compiles_from_the_pipelines_its_recorder_left_in_its_inbox()
+    public async Task AVulkanGameCompilesFromThePipelinesItsRecorderLeftInItsInbox()
     {
         using var home = new TempHome();
         var dir = Path.Combine(home.Home, "Games", "CS");
@@ -103,7 +103,7 @@ public sealed class QueueTests
     }
 
     [Fact]
-    public async Task A_queue_run_queues_its_games_starts_the_queue_and_is_done_when_they_are()
+    public async Task AQueueRunQueuesItsGamesStartsTheQueueAndIsDoneWhenTheyAre()
     {
         using var home = new TempHome();
         var (k, id) = await Game(home, 2);
@@ -116,7 +116,7 @@ public sealed class QueueTests
     }
 
     [Fact]
-    public async Task A_game_queued_for_idle_waits_through_a_start_and_compiles_once_the_pc_is_idle()
+    public async Task AGameQueuedForIdleWaitsThroughAStartAndCompilesOnceThePcIsIdle()
     {
         using var home = new TempHome();
         var (k, id) = await Game(home, 2);
@@ -139,7 +139,7 @@ public sealed class QueueTests
     }
 
     [Fact]
-    public async Task Right_away_goes_before_the_waiting_games_and_a_move_puts_a_game_where_asked()
+    public async Task RightAwayGoesBeforeTheWaitingGamesAndAMovePutsAGameWhereAsked()
     {
         using var home = new TempHome();
         var (k, _) = await Game(home, 0);
@@ -154,7 +154,7 @@ public sealed class QueueTests
     }
 
     [Fact]
-    public async Task A_plan_check_adds_a_line_per_game_that_ends_with_what_the_planner_says()
+    public async Task APlanCheckAddsALinePerGameThatEndsWithWhatThePlannerSays()
     {
         using var home = new TempHome();
         var (k, id) = await Game(home, 1);
@@ -168,7 +168,7 @@ public sealed class QueueTests
     }
 
     [Fact]
-    public async Task A_game_without_a_recording_fails_with_what_to_do()
+    public async Task AGameWithoutARecordingFailsWithWhatToDo()
     {
         using var home = new TempHome();
         var (k, id) = await Game(home, 0);
@@ -181,7 +181,7 @@ public sealed class QueueTests
     }
 
     [Fact]
-    public async Task Pause_holds_the_compile_and_resume_carries_it_to_the_end()
+    public async Task PauseHoldsTheCompileAndResumeCarriesItToTheEnd()
     {
         using var home = new TempHome();
         var (k, id) = await Game(home, 300);
@@ -203,7 +203,7 @@ public sealed class QueueTests
     }
 
     [Fact]
-    public async Task Stop_ends_the_compile_and_queued_again_it_carries_on_where_it_stopped()
+    public async Task StopEndsTheCompileAndQueuedAgainItCarriesOnWhereItStopped()
     {
         using var home = new TempHome();
         var (k, id) = await Game(home, 300);
@@ -227,7 +227,7 @@ public sealed class QueueTests
     }
 
     [Fact]
-    public async Task Remove_takes_a_waiting_game_out_and_stops_a_running_one()
+    public async Task RemoveTakesAWaitingGameOutAndStopsARunningOne()
     {
         using var home = new TempHome();
         var (k, id) = await Game(home, 300);
@@ -246,7 +246,7 @@ public sealed class QueueTests
     }
 
     [Fact]
-    public async Task A_changed_driver_makes_the_warmed_game_stale_until_dismissed_and_the_update_mode_compiles_it_again()
+    public async Task AChangedDriverMakesTheWarmedGameStaleUntilDismissedAndTheUpdateModeCompilesItAgain()
     {
         using var home = new TempHome();
         var (k, id) = await Game(home, 2);

@@ -14,7 +14,7 @@ public class Draws11Tests
     private static SigElement In(string semantic, uint compType = 3, uint sysValue = 0) => new(semantic, 0, 0, sysValue, compType, 0xF, 0x3);
 
     [Fact]
-    public void Recorded_draws_are_read_against_their_shader_and_undrawn_shaders_get_guesses()
+    public void RecordedDrawsAreReadAgainstTheirShaderAndUndrawnShadersGetGuesses()
     {
         var drawn = Vs(new string('1', 40), In("POSITION"), In("TEXCOORD"), In("SV_VertexID", 1, 6));
         var undrawn = Vs(new string('2', 40), In("position"), In("TEXCOORD"));

@@ -29,7 +29,7 @@ public class RootSigTests
         => new("sha", stage, [], [], bindings, new ResourceCounts(0, 0, 0, 0, 0));
 
     [Fact]
-    public void A_serialized_root_signature_is_a_checksummed_container_that_parses_back()
+    public void ASerializedRootSignatureIsAChecksummedContainerThatParsesBack()
     {
         var c = RootSig.Serialize(Desc, Sampler(3, 5));
         Assert.True(Dxbc.IsRootSignatureOnly(c));
@@ -50,7 +50,7 @@ public class RootSigTests
     }
 
     [Fact]
-    public void Version_1_0_leaves_out_flags_and_appends_ranges()
+    public void Version1_0LeavesOutFlagsAndAppendsRanges()
     {
         var c = RootSig.Serialize(new RootSig.Desc(0, [[0, 0, 0, 1, 0, 0], [2, 0, 0, 0, 7]], Version10: true), []);
         var rts0 = Dxbc.Part(c, "RTS0"u8).ToArray();
@@ -64,7 +64,7 @@ public class RootSigTests
     }
 
     [Fact]
-    public void Rows_the_serialized_form_cannot_carry_are_refused()
+    public void RowsTheSerializedFormCannotCarryAreRefused()
     {
         Assert.Throws<RootSig.SerializeException>(() => RootSig.Serialize(new RootSig.Desc(0, [[0, 0, 0, 1, 0, 0, 0, 3, 1, 0, 0, 0]]), []));
         Assert.Throws<RootSig.SerializeException>(() => RootSig.Serialize(new RootSig.Desc(0, [[5, 0, 0, 0, 0]]), []));
@@ -72,7 +72,7 @@ public class RootSigTests
     }
 
     [Fact]
-    public void Uncovered_names_the_first_binding_no_visible_range_covers()
+    public void UncoveredNamesTheFirstBindingNoVisibleRangeCovers()
     {
         var ranges = RootSig.Parse(RootSig.Serialize(Desc, Sampler(3, 5)));
         Assert.Null(RootSig.Uncovered(ranges, Stage.Pixel, Shader(Stage.Pixel, new Binding(0, 0, 0, 8), new Binding(2, 0, 5, 1), new Binding(3, 0, 3, 1))));
@@ -86,7 +86,7 @@ public class RootSigTests
     }
 
     [Fact]
-    public void A_stock_rule_builds_a_signature_covering_its_stages_and_refuses_what_it_cannot()
+    public void AStockRuleBuildsASignatureCoveringItsStagesAndRefusesWhatItCannot()
     {
         var rule = new PlanRule("stock", [], new RuleMatch("Unreal"),
             new RootSigRule(new StockRule(["vs", "ps"], 16, 4, ["ps"], TablesWhenUsed: true)));

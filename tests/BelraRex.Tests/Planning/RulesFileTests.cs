@@ -6,14 +6,14 @@ namespace BelraRex.Tests.Planning;
 public class RulesFileTests
 {
     [Fact]
-    public void The_embedded_rules_file_reads()
+    public void TheEmbeddedRulesFileReads()
     {
         Assert.NotNull(RulesFile.Current.Rules);
         Assert.NotNull(RulesFile.Current.Identities);
     }
 
     [Fact]
-    public void Pass_names_come_from_the_first_rule_whose_match_holds_for_the_engine()
+    public void PassNamesComeFromTheFirstRuleWhoseMatchHoldsForTheEngine()
     {
         PlanRule Rule(string id, RuleMatch m) => new(id, [], m, PassNames: new() { ["1"] = id });
         var rules = new RulesFile([

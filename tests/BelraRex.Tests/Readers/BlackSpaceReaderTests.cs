@@ -12,7 +12,7 @@ public class BlackSpaceReaderTests
     private static string Sha1(byte[] b) => Convert.ToHexStringLower(SHA1.HashData(b));
 
     [Fact]
-    public void Crimson_deserts_shaders_index_and_with_its_key_its_pass_takes_its_root_signature()
+    public void CrimsonDesertsShadersIndexAndWithItsKeyItsPassTakesItsRootSignature()
     {
         using var home = new TempHome();
         var game = CrimsonDesert(Path.Combine(home.Root, "game"));
@@ -39,7 +39,7 @@ public class BlackSpaceReaderTests
     }
 
     [Fact]
-    public void Without_a_key_the_shaders_index_but_no_root_signature_opens()
+    public void WithoutAKeyTheShadersIndexButNoRootSignatureOpens()
     {
         using var home = new TempHome();
         var game = CrimsonDesert(Path.Combine(home.Root, "game"));
@@ -51,7 +51,7 @@ public class BlackSpaceReaderTests
     }
 
     [Fact]
-    public void A_keyed_entry_doesnt_open_without_the_key()
+    public void AKeyedEntryDoesntOpenWithoutTheKey()
     {
         using var home = new TempHome();
         CrimsonDesert(Path.Combine(home.Root, "game"));
@@ -65,7 +65,7 @@ public class BlackSpaceReaderTests
     }
 
     [Fact]
-    public void Names_hash_as_lookup3s_hashlittle()
+    public void NamesHashAsLookup3sHashlittle()
     {
         Assert.Equal(0x17770551u, PazCrypto.Hash("Four score and seven years ago", 0));
         Assert.Equal(0xCD628161u, PazCrypto.Hash("Four score and seven years ago", 1));

@@ -5,7 +5,7 @@ namespace BelraRex.Tests.Readers;
 public class CryHitsTests
 {
     [Fact]
-    public async Task Batches_that_hit_or_dont_complete_are_split_down_to_the_items_that_hit()
+    public async Task BatchesThatHitOrDontCompleteAreSplitDownToTheItemsThatHit()
     {
         // Item x compiled with candidate c makes key 10x + c (the control, c = -1, makes 10x + 9).
         // The game holds items 3 and 5 under candidate 1, item 5 under 2 and item 6's control key.

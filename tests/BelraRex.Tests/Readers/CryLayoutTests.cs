@@ -26,7 +26,7 @@ public class CryLayoutTests
         [.. Encoding.ASCII.GetBytes($"0000 {key:x16} 0000 {body.Length:x4}|"), .. body, (byte)'\n'];
 
     [Fact]
-    public void Layouts_read_from_the_shader_cache_pak_build_their_root_signatures()
+    public void LayoutsReadFromTheShaderCachePakBuildTheirRootSignatures()
     {
         using var home = new TempHome();
         var dir = Path.Combine(home.Root, "game");
@@ -54,7 +54,7 @@ public class CryLayoutTests
     }
 
     [Fact]
-    public void A_second_record_of_one_key_keeps_the_first_and_is_reported()
+    public void ASecondRecordOfOneKeyKeepsTheFirstAndIsReported()
     {
         var rejected = new List<string>();
         var body = F(15407, List(Slot(0, 3, Binding(0, 2, 1))));

@@ -11,7 +11,7 @@ namespace BelraRex.Tests.Readers;
 public class PackReaderTests
 {
     [Fact]
-    public void Santa_monicas_shaderpack_gives_its_program_as_a_pipeline_under_its_root_signature()
+    public void SantaMonicasShaderpackGivesItsProgramAsAPipelineUnderItsRootSignature()
     {
         var index = Reads(GodOfWar, SantaMonicaReader.Family, Vs12, Ps12);
         var map = Assert.Single(index.Maps);
@@ -21,10 +21,10 @@ public class PackReaderTests
     }
 
     [Fact]
-    public void Nixxes_indexes_insomniacs_dsar_archive() => Reads(Insomniac, NixxesReader.Family, Vs12, Ps12);
+    public void NixxesIndexesInsomniacsDsarArchive() => Reads(Insomniac, NixxesReader.Family, Vs12, Ps12);
 
     [Fact]
-    public void Nixxes_leaves_out_the_dxbc_twin_right_before_a_dxil_shader_of_its_stage() => Reads(dir =>
+    public void NixxesLeavesOutTheDxbcTwinRightBeforeADxilShaderOfItsStage() => Reads(dir =>
     {
         File(dir, "toc", [0]);
         File(dir, "d/materialgraph", [0]);
@@ -33,12 +33,12 @@ public class PackReaderTests
     }, NixxesReader.Family, Vs12, Ps12);
 
     [Fact]
-    public void Nixxes_indexes_the_xpps_entries_of_sucker_punchs_psarc() => Reads(SuckerPunch, NixxesReader.Family, Vs12, Ps12);
+    public void NixxesIndexesTheXppsEntriesOfSuckerPunchsPsarc() => Reads(SuckerPunch, NixxesReader.Family, Vs12, Ps12);
 
     [Theory]
     [InlineData(false, false)]
     [InlineData(true, true)]
-    public void An_lz4_frame_reads_back_across_its_blocks(bool contentSize, bool checksums)
+    public void AnLz4FrameReadsBackAcrossItsBlocks(bool contentSize, bool checksums)
     {
         using var home = new TempHome();
         // Compressible text then random bytes, so the frame holds both LZ4 and stored blocks.
@@ -56,7 +56,7 @@ public class PackReaderTests
     }
 
     [Fact]
-    public void An_lz4_frame_cut_short_or_of_another_kind_doesnt_open()
+    public void AnLz4FrameCutShortOrOfAnotherKindDoesntOpen()
     {
         using var home = new TempHome();
         var frame = Lz4FrameOf(new byte[100_000], contentSize: true, checksums: false);
@@ -65,7 +65,7 @@ public class PackReaderTests
     }
 
     [Fact]
-    public void A_psarc_reads_its_names_and_entries_back_across_zlib_and_stored_blocks()
+    public void APsarcReadsItsNamesAndEntriesBackAcrossZlibAndStoredBlocks()
     {
         using var home = new TempHome();
         var big = new byte[3 * 4096 + 100];

@@ -22,7 +22,7 @@ public class PsoDiskCacheTests
     }
 
     [Fact]
-    public void An_unreal_compute_cache_becomes_a_recording_of_the_indexed_shaders()
+    public void AnUnrealComputeCacheBecomesARecordingOfTheIndexedShaders()
     {
         using var home = new TempHome();
         var sha = Convert.ToHexStringLower(SHA1.HashData(Cs));

@@ -40,10 +40,10 @@ public class ReaderTests
     }
 
     [Fact]
-    public void Source2_reads_the_vcs_entries_of_its_vpk() => Reads(Source2, Source2Reader.Family, Vs11, Ps11);
+    public void Source2ReadsTheVcsEntriesOfItsVpk() => Reads(Source2, Source2Reader.Family, Vs11, Ps11);
 
     [Fact]
-    public void Source2_takes_its_api_from_steams_launch_options_then_boot_vcfg_and_either_change_detects_again()
+    public void Source2TakesItsApiFromSteamsLaunchOptionsThenBootVcfgAndEitherChangeDetectsAgain()
     {
         using var home = new TempHome();
         var dir = Path.Combine(home.Root, "game");
@@ -65,19 +65,19 @@ public class ReaderTests
     }
 
     [Fact]
-    public void Luminous_reads_the_sb_entries_of_its_archives() => Reads(Luminous, LuminousReader.Family, Vs11, Ps11);
+    public void LuminousReadsTheSbEntriesOfItsArchives() => Reads(Luminous, LuminousReader.Family, Vs11, Ps11);
 
     [Fact]
-    public void ForzaTech_reads_the_shaders_of_its_media_zips() => Reads(ForzaTech, ForzaTechReader.Family, Vs12, Ps12);
+    public void ForzaTechReadsTheShadersOfItsMediaZips() => Reads(ForzaTech, ForzaTechReader.Family, Vs12, Ps12);
 
     [Fact]
-    public void Swarm_reads_the_sdc_caches_of_its_pak() => Reads(Swarm, SwarmReader.Family, Vs12, Ps12);
+    public void SwarmReadsTheSdcCachesOfItsPak() => Reads(Swarm, SwarmReader.Family, Vs12, Ps12);
 
     [Fact]
-    public void Frostbite_reads_the_blocks_of_its_cas_archives() => Reads(Frostbite, FrostbiteReader.Family, Vs12, Ps12);
+    public void FrostbiteReadsTheBlocksOfItsCasArchives() => Reads(Frostbite, FrostbiteReader.Family, Vs12, Ps12);
 
     [Fact]
-    public void Decima_is_detected_but_without_oodle_its_archives_dont_index()
+    public void DecimaIsDetectedButWithoutOodleItsArchivesDontIndex()
     {
         using var home = new TempHome();
         var game = HorizonZeroDawn(Path.Combine(home.Root, "game"));
@@ -90,7 +90,7 @@ public class ReaderTests
     }
 
     [Fact]
-    public void Death_strandings_encrypted_archives_are_unsupported_while_their_salts_cant_be_checked()
+    public void DeathStrandingsEncryptedArchivesAreUnsupportedWhileTheirSaltsCantBeChecked()
     {
         using var home = new TempHome();
         var game = DeathStranding(Path.Combine(home.Root, "game"));
@@ -103,7 +103,7 @@ public class ReaderTests
     }
 
     [Fact]
-    public void StarEngine_is_detected_and_has_no_shaders_to_read()
+    public void StarEngineIsDetectedAndHasNoShadersToRead()
     {
         using var home = new TempHome();
         var game = StarEngine(Path.Combine(home.Root, "game"));
@@ -114,7 +114,7 @@ public class ReaderTests
     }
 
     [Fact]
-    public void Each_reader_claims_only_its_own_engines_install()
+    public void EachReaderClaimsOnlyItsOwnEnginesInstall()
     {
         using var home = new TempHome();
         var installs = new (Func<string, Game> Make, IEngineReader Reader)[]

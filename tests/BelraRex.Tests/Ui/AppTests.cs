@@ -22,7 +22,7 @@ public sealed class AppTests
     }
 
     [AvaloniaFact]
-    public void A_fake_start_shows_the_main_window_over_the_design_core()
+    public void AFakeStartShowsTheMainWindowOverTheDesignCore()
     {
         StartFake();
 
@@ -32,7 +32,7 @@ public sealed class AppTests
     }
 
     [AvaloniaFact]
-    public void The_cache_page_lists_the_design_cores_inventory_and_deletes_an_item()
+    public void TheCachePageListsTheDesignCoresInventoryAndDeletesAnItem()
     {
         var page = StartFake();
         Assert.Equal(["Installed games", "Old driver", "Other apps and games"], page.Vm.Groups.Select(g => g.Title));

@@ -7,7 +7,7 @@ namespace BelraRex.Tests.Ui;
 public sealed class FlowsTests
 {
     [Fact]
-    public async Task The_start_questions_record_the_daily_check_before_asking_diagnostics()
+    public async Task TheStartQuestionsRecordTheDailyCheckBeforeAskingDiagnostics()
     {
         var core = new FakeBelraRex();
         var asked = new List<string>();
@@ -22,7 +22,7 @@ public sealed class FlowsTests
     }
 
     [Fact]
-    public void A_game_reads_as_its_launchers_store_and_one_only_its_launcher_starts_is_refused()
+    public void AGameReadsAsItsLaunchersStoreAndOneOnlyItsLauncherStartsIsRefused()
     {
         static GameState Of(string id, Store store) => new(new Game(id, "Sample", store, "/games/sample", "/games/sample/sample.exe"),
             null, AntiCheat.None, GameStatus.Ready, null, null, null, null, null, null, null, null, false, null);

@@ -26,7 +26,7 @@ public sealed class ScreensTests
         .First(b => b.Content as string == label).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     [AvaloniaFact]
-    public void The_settings_page_writes_a_ticked_setting_and_runs_a_confirmed_action()
+    public void TheSettingsPageWritesATickedSettingAndRunsAConfirmedAction()
     {
         var page = OpenSettings();
         page.FindControl<CheckBox>("CompactUiBox")!.IsChecked = true;
@@ -41,7 +41,7 @@ public sealed class ScreensTests
     }
 
     [AvaloniaFact]
-    public void The_report_window_shows_the_design_cores_before_and_after_and_its_card_saves_as_png()
+    public void TheReportWindowShowsTheDesignCoresBeforeAndAfterAndItsCardSavesAsPng()
     {
         using var home = new TempHome();
         ((UiApp)Application.Current!).Start(["--fake"]);
@@ -59,7 +59,7 @@ public sealed class ScreensTests
     }
 
     [Fact]
-    public void Screenshots_writes_every_window_page_and_dialog_and_exits_0()
+    public void ScreenshotsWritesEveryWindowPageAndDialogAndExits0()
     {
         using var home = new TempHome();
         var dir = Path.Combine(home.Root, "shots");

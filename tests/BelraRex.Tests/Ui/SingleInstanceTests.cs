@@ -6,7 +6,7 @@ namespace BelraRex.Tests.Ui;
 public sealed class SingleInstanceTests
 {
     [Fact]
-    public async Task A_second_start_hands_its_arguments_to_the_first()
+    public async Task ASecondStartHandsItsArgumentsToTheFirst()
     {
         using var home = new TempHome();
         var identity = InstanceIdentity.For(false, home.Data, home.Data);

@@ -10,7 +10,7 @@ namespace BelraRex.Tests.Ui;
 public sealed class StartFailedTests
 {
     [AvaloniaFact]
-    public void A_failed_start_leaves_crash_log_and_a_window_pointing_at_it_or_saying_why_without_one()
+    public void AFailedStartLeavesCrashLogAndAWindowPointingAtItOrSayingWhyWithoutOne()
     {
         using var home = new TempHome();
         var e = new IOException("the disk went away");

@@ -21,7 +21,7 @@ public class GpuBackendsTests
     }
 
     [Fact]
-    public void An_nvidia_machine_gets_the_nvidia_linux_backend_when_chosen_over_its_first_card()
+    public void AnNvidiaMachineGetsTheNvidiaLinuxBackendWhenChosenOverItsFirstCard()
     {
         using var home = new TempHome();
         Card(home.Root, 0, "0000:00:02.0", "0x8086", "0xa780", "i915");
@@ -51,7 +51,7 @@ public class GpuBackendsTests
     }
 
     [Fact]
-    public void A_mesa_machine_gets_the_mesa_backend_with_no_limit()
+    public void AMesaMachineGetsTheMesaBackendWithNoLimit()
     {
         using var home = new TempHome();
         Card(home.Root, 0, "0000:03:00.0", "0x1002", "0x744c", "amdgpu");
@@ -69,7 +69,7 @@ public class GpuBackendsTests
     }
 
     [Fact]
-    public void A_machine_without_a_gpu_gets_mesas_software_renderer_which_is_refused()
+    public void AMachineWithoutAGpuGetsMesasSoftwareRendererWhichIsRefused()
     {
         using var home = new TempHome();
 

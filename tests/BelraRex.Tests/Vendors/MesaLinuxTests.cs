@@ -8,7 +8,7 @@ public class MesaLinuxTests
     private static DxgiAdapter On(GpuVendor vendor, uint driver) => new(new GpuInfo(vendor, "gpu", ""), 0, 0, driver);
 
     [Fact]
-    public void Refusal_turns_away_a_software_driver_whatever_the_vendor_and_an_unknown_driver_but_on_nvidia()
+    public void RefusalTurnsAwayASoftwareDriverWhateverTheVendorAndAnUnknownDriverButOnNvidia()
     {
         Assert.Equal("BelraRex doesn't compile on a software renderer.", MesaLinux.Refusal(On(GpuVendor.Nvidia, MesaLinux.Llvmpipe)));
         Assert.Null(MesaLinux.Refusal(On(GpuVendor.Amd, MesaLinux.Radv)));
@@ -18,7 +18,7 @@ public class MesaLinuxTests
     }
 
     [Fact]
-    public void The_steam_games_mesa_caches_are_listed_sized_and_deleted()
+    public void TheSteamGamesMesaCachesAreListedSizedAndDeleted()
     {
         using var home = new TempHome();
         var apps = Path.Combine(home.Root, "lib", "steamapps");

@@ -18,7 +18,7 @@ public class NvidiaLinuxAppCacheTests
     }
 
     [Fact]
-    public void The_games_caches_are_listed_sized_and_deleted()
+    public void TheGamesCachesAreListedSizedAndDeleted()
     {
         using var home = new TempHome();
         var games = Path.Combine(home.Data, "games");
@@ -42,7 +42,7 @@ public class NvidiaLinuxAppCacheTests
     }
 
     [Fact]
-    public void The_sets_a_running_process_holds_open_are_its_keys()
+    public void TheSetsARunningProcessHoldsOpenAreItsKeys()
     {
         using var home = new TempHome();
         var games = Path.Combine(home.Data, "games");

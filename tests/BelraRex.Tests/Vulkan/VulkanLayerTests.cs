@@ -6,7 +6,7 @@ namespace BelraRex.Tests.Vulkan;
 public sealed class VulkanLayerTests
 {
     [Fact]
-    public void Off_windows_a_manifest_registers_through_the_implicit_layer_folder_and_unregisters_with_its_folder()
+    public void OffWindowsAManifestRegistersThroughTheImplicitLayerFolderAndUnregistersWithItsFolder()
     {
         using var home = new TempHome();
         var implicitDir = VulkanLayer.ImplicitDir;
@@ -45,7 +45,7 @@ public sealed class VulkanLayerTests
     }
 
     [Fact]
-    public void The_device_and_cache_variables_come_from_the_last_session_of_a_csv_the_layer_still_writes()
+    public void TheDeviceAndCacheVariablesComeFromTheLastSessionOfACsvTheLayerStillWrites()
     {
         using var home = new TempHome();
         var csv = Path.Combine(home.Root, "belrarex.csv");

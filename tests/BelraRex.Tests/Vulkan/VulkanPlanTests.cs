@@ -14,7 +14,7 @@ public sealed class VulkanPlanTests
     }
 
     [Fact]
-    public void Ray_query_is_told_by_its_spirv_capabilities_and_not_by_integer_dot_products()
+    public void RayQueryIsToldByItsSpirvCapabilitiesAndNotByIntegerDotProducts()
     {
         Assert.True(VulkanPlan.UsesRayQuery(ModuleWith(4472)));
         Assert.True(VulkanPlan.UsesRayQuery(ModuleWith(4471)));

@@ -32,7 +32,7 @@ public sealed class WarmerTests
     [Theory]
     [InlineData(0, "no_done_event")]
     [InlineData(3, "exit_code")]
-    public async Task A_child_that_ends_without_a_done_event_fails_with_the_text_diagnostics_reads(int code, string reason)
+    public async Task AChildThatEndsWithoutADoneEventFailsWithTheTextDiagnosticsReads(int code, string reason)
     {
         using var home = new TempHome();
         var work = Work(home, 5);
@@ -59,7 +59,7 @@ public sealed class WarmerTests
     }
 
     [Fact]
-    public async Task A_stopped_child_that_does_not_end_is_left_as_stuck()
+    public async Task AStoppedChildThatDoesNotEndIsLeftAsStuck()
     {
         using var home = new TempHome();
         var wait = WarmRun.StopWait;
@@ -80,7 +80,7 @@ public sealed class WarmerTests
     }
 
     [Fact]
-    public async Task Steams_pipelines_of_a_d3d12_game_are_warmed_first_then_its_items_as_one_run()
+    public async Task SteamsPipelinesOfAD3D12GameAreWarmedFirstThenItsItemsAsOneRun()
     {
         using var home = new TempHome();
         var work = Work(home, 3);
