@@ -83,6 +83,8 @@ public sealed partial class App : Application
         var dir = AppStore.DefaultDir;
         Host.Store = new AppStore(dir);
         Host.Log = log = new AppLog(dir);
+        // The launchers' entries passed over are said in the support log too.
+        global::BelraRex.Core.Games.GameFiles.Log = log.Report;
         log.Start(string.Join(" ", args));
         Host.Account = new Account();
         var core = new global::BelraRex.Core.App.BelraRex(Host.Store) { Log = log };
