@@ -95,13 +95,7 @@ public sealed class ManualSource : IGameSource, ILeavesOut
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { return []; }
     }
 
-    private void Save(List<ManualEntry> all)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file))!);
-        var tmp = file + ".tmp";
-        File.WriteAllText(tmp, JsonSerializer.Serialize(all));
-        File.Move(tmp, file, overwrite: true);
-    }
+    private void Save(List<ManualEntry> all) => App.AppStore.WriteAtomic(file, JsonSerializer.SerializeToUtf8Bytes(all), false);
 
     /// <summary>
     /// A game's real program (links resolved) and its install root: the program's folder, or with
