@@ -40,7 +40,7 @@ public sealed partial class BelraRex
     private static string? ProtonOf(Game g)
     {
         if (SteamSource.AppId(g.Id) is not { } app
-            || Path.GetDirectoryName(Path.GetDirectoryName(GameFiles.DirKey(g.InstallDir))) is not { } apps)
+            || Vendors.MesaLinux.SteamApps(g.InstallDir) is not { } apps)
             return null;
         var file = Path.Combine(apps, "compatdata", app.ToString(System.Globalization.CultureInfo.InvariantCulture), "version");
         try { return File.Exists(file) ? File.ReadAllText(file).Trim() is { Length: > 0 } v ? v : null : null; }
