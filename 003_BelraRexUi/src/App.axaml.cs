@@ -89,7 +89,11 @@ public sealed partial class App : Application
         Host.Account = new Account();
         var core = new global::BelraRex.Core.App.BelraRex(Host.Store) { Log = log };
         Host.Core = core;
-        if (core.Settings.ScanAtStart) _ = core.ScanAsync(CancellationToken.None);
+        // A sign-in start runs its pass: the scan, and off Windows the driver check after it.
+        var pass = SignInStart.For(args, OperatingSystem.IsWindows());
+        if (core.Settings.ScanAtStart || pass != SignInStart.Pass.None) _ = core.ScanAsync(CancellationToken.None);
+        if (pass == SignInStart.Pass.ScanThenDriverCheck)
+            _ = core.ScanAsync(CancellationToken.None).ContinueWith(_ => { core.ApplyDriverUpdateMode(); new DriverNotice(Notifications.Driver).Show(core); }, TaskScheduler.Default);
         // A start after a driver update does what the settings choose for the games compiled for the old one.
         if (args.Contains("--driver-updated"))
             _ = core.ScanAsync(CancellationToken.None).ContinueWith(_ => core.ApplyDriverUpdateMode(), TaskScheduler.Default);
