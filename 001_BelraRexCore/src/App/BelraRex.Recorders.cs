@@ -20,7 +20,7 @@ public sealed partial class BelraRex
 
     /// <summary>The library name the game loads the recorder as, the way the game page names it.</summary>
     private static string RecorderName(GameState s) =>
-        !s.AgsHost ? s.Records11 ? "d3d11.dll" : "d3d12.dll" : "amd_ags_x64.dll";
+        !s.AgsHost ? s.Records11 ? "d3d11.dll" : Records9(s.Engine) ? "d3d9.dll" : "d3d12.dll" : "amd_ags_x64.dll";
 
     /// <summary>A file's SHA-256 as lowercase hex; null when it can't be read.</summary>
     private static string? Sha(string path)
