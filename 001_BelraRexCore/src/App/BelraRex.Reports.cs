@@ -175,6 +175,14 @@ public sealed partial class BelraRex
                 Put(s with { Similar = similar });
     }
 
+    /// <summary>Fetches the list of games that build their shaders at the main menu, kept in the data folder;
+    /// when the server can't be reached, the one kept from the last fetch, else the build's.</summary>
+    private async Task FetchBootPrecompilesAsync()
+    {
+        var file = Path.Combine(Store.Dir, "precompiles-at-boot.json");
+        BootPrecompiles.Current = await BootPrecompiles.FetchAsync(file, RouteFailover.Default) ?? BootPrecompiles.Cached(file);
+    }
+
     /// <summary>
     /// The news for this PC, newest first, less what was dismissed, and which of it is unread: from
     /// the maker's server, else the copy kept from the last fetch. <paramref name="ent"/> are the
