@@ -18,7 +18,7 @@ public sealed class AppStore(string dir)
     public string Dir { get; } = dir;
 
     /// <summary>The data folder: <see cref="DataDirVariable"/> when set, else BelraRex in the user's local app data.</summary>
-    public static string DefaultDir => Moved ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BelraRex");
+    public static string DefaultDir => Moved ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "BelraRex");
 
     /// <summary>The folder <see cref="DataDirVariable"/> moved the data to; null when the data is in its usual place.</summary>
     public static string? Moved => Environment.GetEnvironmentVariable(DataDirVariable) is { Length: > 0 } d ? Path.GetFullPath(d) : null;
