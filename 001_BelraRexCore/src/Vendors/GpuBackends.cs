@@ -34,8 +34,7 @@ public static class GpuBackends
     /// <summary>
     /// The backend of the GPU <paramref name="choice"/> names where it is there, else of the first one
     /// listed. <paramref name="gamesDir"/> holds the games' own folders (NVIDIA's Linux caches sit in
-    /// them). A Linux machine without a GPU gets Mesa's software renderer, which
-    /// <see cref="MesaLinux.Refusal"/> turns away.
+    /// them). A Linux machine without a GPU gets Mesa's software renderer.
     /// </summary>
     public static IGpuVendorBackend Pick(string gamesDir, GpuChoice? choice = null,
         string drm = "/sys/class/drm", string nvidia = "/proc/driver/nvidia")
