@@ -15,9 +15,17 @@ public sealed partial class App
         + "A game is named by its id (steam:730) or its name.";
 
     /// <summary>The embedded CLI's exit code, or null when the arguments aren't the CLI's.</summary>
-    public static int? RunCli(string[] args)
+    public static int? RunCli(string[] args) => RunCli(args, AlphaGate.Needed(AppVersion.Current));
+
+    /// <param name="preRelease">A pre-release build: the CLI runs only once the app's gate gave its pass.</param>
+    internal static int? RunCli(string[] args, bool preRelease)
     {
         if (args is not ["--cli", .. var rest]) return null;
+        if (preRelease && !AlphaGate.Passed(AppStore.DefaultDir))
+        {
+            Console.Error.WriteLine(AlphaGate.Cli);
+            return 1;
+        }
         // A console closed under a long run doesn't end it.
         Console.SetOut(new NoThrowWriter(Console.Out));
         Console.SetError(new NoThrowWriter(Console.Error));

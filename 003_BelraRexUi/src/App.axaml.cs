@@ -26,6 +26,9 @@ public sealed partial class App : Application
     /// <summary>The main window.</summary>
     public static MainWindow Main { get; private set; }
 
+    /// <summary>The gate window of a pre-release, while it is up.</summary>
+    internal static GateWindow? Gate { get; private set; }
+
     /// <summary>The account the gate and the Settings page sign in with; signing out puts a fresh one in its place.</summary>
     public static Account Account => Host.Account;
 
@@ -59,13 +62,14 @@ public sealed partial class App : Application
         {
             desktop = d;
             if (Failed is { } failure) d.MainWindow = new StartFailedWindow(failure);
-            else Start(d.Args ?? []);
+            else Start(d.Args ?? [], AlphaGate.Needed(AppVersion.Current));
         }
         base.OnFrameworkInitializationCompleted();
     }
 
     /// <summary>Sets every <see cref="Host"/> service before any page is built, then opens the window.</summary>
-    internal void Start(string[] args)
+    /// <param name="preRelease">A pre-release build: the gate comes first, and the scan waits for it to open.</param>
+    internal void Start(string[] args, bool preRelease = false)
     {
         Host.Ui = new UiThread();
         Host.Icons = new Icons();
@@ -89,14 +93,18 @@ public sealed partial class App : Application
         Host.Account = new Account();
         var core = new global::BelraRex.Core.App.BelraRex(Host.Store) { Log = log };
         Host.Core = core;
-        // A sign-in start runs its pass: the scan, and off Windows the driver check after it.
-        var pass = SignInStart.For(args, OperatingSystem.IsWindows());
-        if (core.Settings.ScanAtStart || pass != SignInStart.Pass.None) _ = core.ScanAsync(CancellationToken.None);
-        if (pass == SignInStart.Pass.ScanThenDriverCheck)
-            _ = core.ScanAsync(CancellationToken.None).ContinueWith(_ => { core.ApplyDriverUpdateMode(); new DriverNotice(Notifications.Driver).Show(core); }, TaskScheduler.Default);
-        // A start after a driver update does what the settings choose for the games compiled for the old one.
-        if (args.Contains("--driver-updated"))
-            _ = core.ScanAsync(CancellationToken.None).ContinueWith(_ => core.ApplyDriverUpdateMode(), TaskScheduler.Default);
+        // The scan with its fetches, and what follows it; a pre-release runs them once its gate opens.
+        void Scan()
+        {
+            // A sign-in start runs its pass: the scan, and off Windows the driver check after it.
+            var pass = SignInStart.For(args, OperatingSystem.IsWindows());
+            if (core.Settings.ScanAtStart || pass != SignInStart.Pass.None) _ = core.ScanAsync(CancellationToken.None);
+            if (pass == SignInStart.Pass.ScanThenDriverCheck)
+                _ = core.ScanAsync(CancellationToken.None).ContinueWith(_ => { core.ApplyDriverUpdateMode(); new DriverNotice(Notifications.Driver).Show(core); }, TaskScheduler.Default);
+            // A start after a driver update does what the settings choose for the games compiled for the old one.
+            if (args.Contains("--driver-updated"))
+                _ = core.ScanAsync(CancellationToken.None).ContinueWith(_ => core.ApplyDriverUpdateMode(), TaskScheduler.Default);
+        }
         TextScale.Follow();
         Accent.Follow(this);
         Session.Watch(Host.Core, () => { }, () => { }, line => log.Report(line));
@@ -111,14 +119,15 @@ public sealed partial class App : Application
         SingleInstance.Listen(_ => Dispatcher.UIThread.Post(ShowMain), _ => Dispatcher.UIThread.Post(ShowMain));
 
         var hidden = args.Contains("--tray");
-        if (AlphaGate.Needed(AppVersion.Current))
+        if (preRelease)
         {
             // A pre-release opens only through the gate: signed in with standing, or not at all.
-            var gate = new GateWindow(Account, dir, () => OpenMain(hidden));
-            desktop!.MainWindow = gate;
+            var gate = Gate = new GateWindow(Account, dir, () => { Gate = null; Scan(); OpenMain(hidden); });
+            if (desktop is not null) desktop.MainWindow = gate;
             gate.Opened += async (_, _) => await gate.StartAsync();
             return;
         }
+        Scan();
         OpenMain(hidden);
     }
 
@@ -143,6 +152,12 @@ public sealed partial class App : Application
 
     private static void ShowMain()
     {
+        // While the gate is up, it is what comes to the front.
+        if (Gate is { } gate)
+        {
+            SingleInstance.ToFront(gate);
+            return;
+        }
         Main.Show();
         if (Main.WindowState == WindowState.Minimized) Main.WindowState = WindowState.Normal;
         SingleInstance.ToFront(Main);

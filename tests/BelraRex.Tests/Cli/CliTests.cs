@@ -63,6 +63,19 @@ public sealed class CliTests
     }
 
     [Fact]
+    public void APreReleaseWithoutItsPassRefusesBeforeAnyScan()
+    {
+        using var home = new TempHome();
+        Steam(home);
+
+        var run = ProgramRun.Of(() => BelraRex.Ui.App.RunCli(["--cli", "status", "steam:200"], preRelease: true)!.Value);
+
+        Assert.Equal((1, ""), (run.Code, run.Out));
+        Assert.Equal(BelraRex.Core.App.AlphaGate.Cli, run.Err.Trim());
+        Assert.Empty(Directory.EnumerateFileSystemEntries(home.Data));
+    }
+
+    [Fact]
     public void RehydrateWritesTheDatabaseWithTheBlobsReadFromTheGame()
     {
         using var home = new TempHome();

@@ -1,7 +1,9 @@
 using Avalonia;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using BelraRex.Core.App;
 using BelraRex.Tests.Ui;
+using BelraRex.Ui;
 using BelraRex.Ui.Models;
 using BelraRex.Ui.Pages;
 using Kernel = BelraRex.Core.App.BelraRex;
@@ -32,5 +34,23 @@ public sealed class StartTests
         Headless.Until(() => page.Vm.Inventory is { Groups.Count: 1 });
         var item = page.Vm.Inventory!.Groups.Single().Items.Single();
         Assert.Equal((CacheGroupKind.Installed, "Game 100", 5L), (item.Kind, item.Name, item.Bytes));
+    }
+
+    [AvaloniaFact]
+    public void APreReleaseStartWithoutItsPassShowsOnlyTheGateAndScansNothing()
+    {
+        using var home = new TempHome();
+        MadeUpSteam.Games(home, "100");
+
+        ((UiApp)Application.Current!).Start([], preRelease: true);
+
+        var gate = Assert.IsType<GateWindow>(UiApp.Gate);
+        gate.Show();
+        // The silent first attempt finds no pass and no account: the gate stays, and nothing is scanned.
+        for (var until = DateTime.UtcNow.AddSeconds(1); DateTime.UtcNow < until; Thread.Sleep(10)) Dispatcher.UIThread.RunJobs();
+        Assert.Same(gate, UiApp.Gate);
+        Assert.Empty(Assert.IsType<Kernel>(Host.Core).Games);
+        Assert.DoesNotContain("scan", File.ReadAllText(Path.Combine(home.Data, AppLog.FileName)), StringComparison.OrdinalIgnoreCase);
+        gate.Close();
     }
 }
