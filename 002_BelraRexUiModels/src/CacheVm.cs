@@ -118,8 +118,8 @@ public sealed class CacheVm : Bindable
     /// </summary>
     private long OldDriver => read?.Bytes(CacheGroupKind.OldDriver) ?? 0;
     public bool HasOldDriver => OldDriver > 0;
-    public string OldDriverText => $"{Format.Bytes(OldDriver)} of cache files are from before the current driver was installed on "
-        + $"{read?.DriverInstalled?.ToLocalTime():d}. It hasn't used them since.";
+    public string OldDriverText => $"{Format.Bytes(OldDriver)} of cache files are from before the current driver was installed"
+        + $"{(read?.DriverInstalled is { } on ? $" on {on.ToLocalTime():d}" : "")}. It hasn't used them since.";
     public string FreeText => $"Free {Format.Bytes(OldDriver)}";
 
     /// <summary>The old driver's cache files: every item of the old-driver groups.</summary>

@@ -10,27 +10,28 @@ namespace BelraRex.Core.App;
 // their deletion.
 public sealed partial class BelraRex
 {
-    /// <summary>The driver's shader cache for this machine's GPU and the folders it lives in; null cache where the GPU has none the app reads.</summary>
-    private (IAppCache? Cache, IReadOnlyList<(string Label, string Path)> Folders) DriverCache()
+    /// <summary>The driver's shader caches for this machine's GPU (its own first, then NVIDIA's old driver's) and the folders they live in; none where the GPU has none the app reads.</summary>
+    private (IReadOnlyList<IAppCache> Caches, IReadOnlyList<(string Label, string Path)> Folders) DriverCache()
     {
         var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         var gamesDir = Path.Combine(Store.Dir, "games");
         if (MesaLinux.Is(Vendor.Caps))
         {
             var root = SteamSource.Root();
-            return (new MesaLinuxAppCache(strict => MesaLinux.SteamGames(root, strict)),
+            return ([new MesaLinuxAppCache(strict => MesaLinux.SteamGames(root, strict))],
                 [.. SteamSource.Libraries(root).Select(l => ("Steam shader caches", Path.Combine(l, "steamapps", "shadercache")))]);
         }
         if (Vendor.Caps.Profile == NvidiaLinux.Profile)
-            return (new NvidiaLinuxAppCache(gamesDir), [("NVIDIA shader caches", gamesDir)]);
+            return ([new NvidiaLinuxAppCache(gamesDir)], [("NVIDIA shader caches", gamesDir)]);
         return Vendor switch
         {
-            AmdBackend a => (a.AppCache, [("AMD DXC cache", a.AppCache.Dir)]),
-            { Vendor: GpuVendor.Nvidia } => (new NvidiaAppCache(Path.Combine(local, "NVIDIA", "DXCache"), Path.Combine(local, "NVIDIA", "GLCache")),
+            AmdBackend a => ([a.AppCache], [("AMD DXC cache", a.AppCache.Dir)]),
+            { Vendor: GpuVendor.Nvidia } => ([new NvidiaAppCache(Path.Combine(local, "NVIDIA", "DXCache"), Path.Combine(local, "NVIDIA", "GLCache")),
+                    new NvidiaAppCache(Path.Combine([local, .. NvidiaAppCache.LegacyTail]))],
                 [("NVIDIA DXCache", Path.Combine(local, "NVIDIA", "DXCache")), ("NVIDIA GLCache", Path.Combine(local, "NVIDIA", "GLCache"))]),
-            { Vendor: GpuVendor.Intel } => (new IntelAppCache(Path.Combine(Path.GetDirectoryName(local)!, "LocalLow", "Intel", "ShaderCache")),
+            { Vendor: GpuVendor.Intel } => ([new IntelAppCache(Path.Combine(Path.GetDirectoryName(local)!, "LocalLow", "Intel", "ShaderCache"))],
                 [("Intel shader cache", Path.Combine(Path.GetDirectoryName(local)!, "LocalLow", "Intel", "ShaderCache"))]),
-            _ => (null, []),
+            _ => ([], []),
         };
     }
 
@@ -48,11 +49,11 @@ public sealed partial class BelraRex
 
     public CacheInventory CacheInventory()
     {
-        var (cache, folders) = DriverCache();
+        var (caches, folders) = DriverCache();
         var records = Records().ToList();
         var listedNow = games.Select(s => s.Game).Concat(hidden).ToDictionary(g => g.Id);
         var items = new List<CacheItem>();
-        if (cache is not null)
+        foreach (var cache in caches)
         {
             foreach (var byGame in cache.AllKeys().GroupBy(k => GameOfKey(k, records)))
             {
@@ -66,7 +67,7 @@ public sealed partial class BelraRex
                         : id is not null && listedNow.TryGetValue(id, out var g) ? (CacheGroupKind.Installed, g.Name)
                         : id is not null && records.FirstOrDefault(r => r.Id == id).Record is { } r ? (CacheGroupKind.Uninstalled, r.WarmedExeName ?? (r.RecorderExe is { } e ? Path.GetFileName(e) : id))
                         : (CacheGroupKind.Unattributed, key);
-                    items.Add(new CacheItem(name, kind, files, id is null ? [] : [id], [], key));
+                    items.Add(new CacheItem(name, kind, files, id is null ? [] : [id], []));
                 }
             }
         }
@@ -142,8 +143,8 @@ public sealed partial class BelraRex
             var files = Directory.Exists(dir) ? new DirectoryInfo(dir).EnumerateFiles("*", SearchOption.AllDirectories).ToList() : [];
             return files.Count == 0 ? [] : [new CachePart("vkd3d", [.. files.Select(f => f.FullName)], files.Sum(f => f.Length))];
         }
-        var (cache, _) = DriverCache();
-        if (cache is null) return [];
+        // The driver's own cache: what NVIDIA's old driver left is no game's now.
+        if (DriverCache().Caches is not [var cache, ..]) return [];
         var records = Records().ToList();
         return [.. cache.AllKeys().Where(k => GameOfKey(k, records) == gameId)
             .Select(k => (Key: k, Files: cache.FilesOf([k]).Where(f => f.Exists).ToList()))

@@ -28,11 +28,11 @@ public static class CacheNames {
         return "Unknown app " + i.Name;
     }
 
-    // A group's title and the line explaining it. The old-driver group names the day the current driver was installed.
+    // A group's title and the line explaining it. The old-driver group names the day the current driver was installed, where it is known.
     public static (string, string) Texts(CacheGroupKind kind, DateTime? installed) => kind switch {
         CacheGroupKind.Installed => ("Installed games", "Games in your library, by the cache keys BelraRex learned for them."),
         CacheGroupKind.Uninstalled => ("Uninstalled games", "Games BelraRex compiled or saw running that aren't in your library now. Named by their exe."),
-        CacheGroupKind.OldDriver => ("Old driver", $"Written before the current driver was installed on {installed?.ToLocalTime():d}. It hasn't used them since."),
+        CacheGroupKind.OldDriver => ("Old driver", $"Written before the current driver was installed{(installed is { } on ? $" on {on.ToLocalTime():d}" : "")}. It hasn't used them since."),
         CacheGroupKind.OldBuild => ("Earlier BelraRex compiles", "Left by earlier compiles. The games don't read them."),
         CacheGroupKind.OtherVendor => ("Other GPU vendor", "Caches for another brand of GPU than the one BelraRex compiles for."),
         _ => ("Other apps and games", "Desktop apps, and games BelraRex hasn't compiled or seen running. A game moves to its group once BelraRex sees it running."),

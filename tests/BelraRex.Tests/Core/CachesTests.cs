@@ -1,8 +1,13 @@
+using BelraRex.Core;
 using BelraRex.Core.App;
+using BelraRex.Core.Vendors;
+using BelraRex.Ui.Models;
+using Kernel = BelraRex.Core.App.BelraRex;
 
 namespace BelraRex.Tests.Core;
 
-/// <summary>The Cache page's inventory over made-up Mesa caches of Steam games, and its deletes.</summary>
+/// <summary>The Cache page's inventory over made-up driver caches (Mesa's of Steam games, NVIDIA's on Windows),
+/// and its deletes.</summary>
 public sealed class CachesTests
 {
     /// <summary>Mesa's single-file cache of a Steam game, as Steam's shadercache folder holds it.</summary>
@@ -26,6 +31,7 @@ public sealed class CachesTests
         Assert.Equal(CacheGroupKind.Installed, group.Kind);
         Assert.Equal(["Game 200", "Game 100"], group.Items.Select(i => i.Name));
         Assert.Equal(["steam:100"], group.Items[1].GameIds);
+        Assert.EndsWith(": Game 200, Game 100. Files in use are skipped.", CacheVm.Consequence(group.Kind, group.Items));
         Assert.Equal(10, k.GameCaches("steam:100").Single().Bytes);
 
         var one = k.DeleteCaches([group.Items[1]]);
@@ -51,6 +57,23 @@ public sealed class CachesTests
         Assert.True(k.ClearGameCache("steam:100"));
         Assert.False(k.ClearGameCache("steam:100"));
         Assert.True(File.Exists(b));
+    }
+
+    [Fact]
+    public void NvidiasOldDriverCacheIsTheOldDriverGroupUndatedWhereTheDriverGivesNoDate()
+    {
+        using var home = new TempHome();
+        home.Write(".local/share/NVIDIA/PerDriverVersion/DXCache/1a2b3c4d.bin", new string('x', 40));
+        home.Write(".local/share/NVIDIA/DXCache/0011223344556677.nvph", new string('x', 10));
+        var k = new Kernel(new AppStore(home.Data), new VendorBackend(
+            new DxgiAdapter(new GpuInfo(GpuVendor.Nvidia, "NVIDIA GeForce RTX 4070", "566.36"), 0x2786, 0), GpuBackends.NvidiaCaps, () => 0, null));
+
+        var inv = k.CacheInventory();
+        Assert.Equal(40, k.OldDriverBytes());
+        Assert.Equal(10, inv.Bytes(CacheGroupKind.Unattributed));
+        var old = inv.Groups.Single(g => g.Kind == CacheGroupKind.OldDriver);
+        Assert.Equal("1a2b3c4d", Assert.Single(old.Items).Name);
+        Assert.Equal("Written before the current driver was installed. It hasn't used them since.", CacheNames.Texts(old.Kind, inv.DriverInstalled).Item2);
     }
 
     [Fact]
