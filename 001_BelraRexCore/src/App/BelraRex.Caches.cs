@@ -175,23 +175,41 @@ public sealed partial class BelraRex
         return any;
     }
 
-    /// <summary>What AMD's Windows driver cache kept aside for a game (for a Before/After); null where nothing can be kept.</summary>
+    /// <summary>What AMD's Windows driver cache kept aside for a game; null where nothing can be kept.</summary>
     private AmdKept? Kept(string gameId) => OperatingSystem.IsWindows() && Vendor is AmdBackend a
         ? new AmdKept(a.AppCache.Dir, Path.Combine(Store.GameDir(gameId), "kept"))
         : null;
+
+    /// <summary>What is kept aside for the game, as its state shows it; null where nothing is.</summary>
+    private KeptCache? KeptOf(string gameId) => Kept(gameId) is { Any: true } kept && kept.Read() is var s && kept.Size() is var (bytes, frees)
+        ? new KeptCache(bytes, frees, s.PutBackAt, s.Unkept, s.HeldBy, s.Late)
+        : null;
+
+    /// <summary>After a compile, keeps the game's entries of AMD's cache aside, when the settings ask it.</summary>
+    private void KeepAside(string gameId)
+    {
+        if (!Settings.KeepCachesAside || Vendor is not AmdBackend a || Kept(gameId) is not { } kept) return;
+        var records = Records().ToList();
+        var keys = a.AppCache.AllKeys().Where(k => GameOfKey(k, records) == gameId).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        try
+        {
+            if (AmdKept.Usable(a.AppCache.Dir, kept.Dir)) kept.Keep(a.AppCache.FilesOf(keys).Select(f => f.Name), keys, Vendor.Gpu.DriverVersion);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Say($"{gameId}: its cache wasn't kept aside: {e.Message}"); }
+    }
 
     /// <summary>Deletes what was kept aside for the game.</summary>
     public void DropKeptCache(string gameId)
     {
         if (Kept(gameId) is { Any: true } kept) kept.Drop();
-        if (Find(gameId) is { } s) Put(s with { Kept = null });
+        if (Find(gameId) is { } s) Put(s with { Kept = KeptOf(gameId) });
     }
 
     /// <summary>Puts what was kept aside for the game back where the driver reads it.</summary>
     public void PutBackKept(string gameId)
     {
         if (Kept(gameId) is { Any: true } kept) kept.PutBack(_ => true, late: false, DateTimeOffset.Now);
-        if (Find(gameId) is { } s) Put(s with { Kept = null });
+        if (Find(gameId) is { } s) Put(s with { Kept = KeptOf(gameId) });
     }
 
     // ── earlier versions' D3D12 caches ──

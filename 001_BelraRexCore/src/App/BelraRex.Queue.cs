@@ -322,6 +322,7 @@ public sealed partial class BelraRex
 
             // Handing: on Windows the compiled D3D12 cache goes into the game's own.
             if (OperatingSystem.IsWindows() && !vulkan) Merge(id, g, work, r);
+            KeepAside(id);
 
             var outcome = result;
             Change(id, x =>

@@ -6,8 +6,8 @@ using Kernel = BelraRex.Core.App.BelraRex;
 
 namespace BelraRex.Tests.Core;
 
-/// <summary>The Cache page's inventory over made-up driver caches (Mesa's of Steam games, NVIDIA's on Windows),
-/// and its deletes.</summary>
+/// <summary>The Cache page's inventory over made-up driver caches (Mesa's of Steam games, NVIDIA's and AMD's on
+/// Windows), its deletes and AMD's kept-aside caches.</summary>
 public sealed class CachesTests
 {
     /// <summary>Mesa's single-file cache of a Steam game, as Steam's shadercache folder holds it.</summary>
@@ -74,6 +74,34 @@ public sealed class CachesTests
         var old = inv.Groups.Single(g => g.Kind == CacheGroupKind.OldDriver);
         Assert.Equal("1a2b3c4d", Assert.Single(old.Items).Name);
         Assert.Equal("Written before the current driver was installed. It hasn't used them since.", CacheNames.Texts(old.Kind, inv.DriverInstalled).Item2);
+    }
+
+    [Fact]
+    public async Task OnWindowsWithAnAmdGpuACompiledGamesCacheIsKeptAsidePutBackAndDropped()
+    {
+        Assert.SkipUnless(OperatingSystem.IsWindows(), "AMD's cache is kept aside through Windows' hard links");
+        using var home = new TempHome();
+        var entry = home.Write("DxcCache/game.parc", new string('x', 100));
+        home.Write("DxcCache/other.parc", "y");
+        var (k, id) = await QueueTests.Game(home, 1, new AmdBackend(new DxgiAdapter(new GpuInfo(GpuVendor.Amd, "AMD Radeon RX 7900 XTX",
+            "32.0.12033.1030"), 0x744c, 0), GpuBackends.AmdCaps, new AmdAppCache(Path.GetDirectoryName(entry)!)));
+        var r = k.Store.LoadGame(id)!;
+        r.CacheKeys = ["game"];
+        k.Store.SaveGame(id, r);
+        Host.Core = k;
+
+        k.Compile(id);
+        await QueueTests.Until(() => k.Queue.Single(q => q.GameId == id).Stage is QueueStage.Done or QueueStage.Failed);
+        Assert.Equal(new KeptCache(100, 0), Assert.Single(SettingsVm.KeptGames).Kept);
+
+        File.Delete(entry);
+        k.PutBackKept(id);
+        Assert.True(File.Exists(entry));
+        Assert.NotNull(Assert.Single(SettingsVm.KeptGames).Kept!.PutBackAt);
+
+        k.DropKeptCache(id);
+        Assert.Empty(SettingsVm.KeptGames);
+        Assert.False(Directory.Exists(Path.Combine(k.Store.GameDir(id), "kept")));
     }
 
     [Fact]
