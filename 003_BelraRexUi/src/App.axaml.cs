@@ -93,6 +93,9 @@ public sealed partial class App : Application
         Host.Account = new Account();
         var core = new global::BelraRex.Core.App.BelraRex(Host.Store) { Log = log };
         Host.Core = core;
+        // A before/after that moves into Done opens its report card.
+        var watch = new BeforeAfterWatch(core.Games);
+        core.GameChanged += g => Dispatcher.UIThread.Post(() => { if (watch.Changed(g).ResultReady) _ = ReportWindow.OpenAsync(g.Game.Id); });
         // The scan with its fetches, and what follows it; a pre-release runs them once its gate opens.
         void Scan()
         {

@@ -115,29 +115,39 @@ public sealed class BeforeAfterTests
     }
 
     [AvaloniaFact]
-    public void TheReportWindowShowsTheReportsNumbers()
+    public void ABeforeAfterMovingIntoDoneOpensItsReportCardOnceAndOneSeenDoneAtStartNone()
     {
         using var home = new TempHome();
+        Task.Run(() => Open(home)).Wait();
+        MadeUpSteam.Games(home, "200");
         var store = new AppStore(home.Data);
-        foreach (var (run, tag) in new[] { (Session(Armed, play: 400, shaderStutters: 12, hits: 60, compiles: 40), "before"),
-                     (Session(Armed.AddHours(2), play: 320, shaderStutters: 1, hits: 99, compiles: 1), "after") })
+        var driver = new Kernel(store).DriverId;
+        // Game 100's after run was played and waits to be taken; game 200's Before/After was done before this start.
+        foreach (var (id, stage) in new[] { (Id, BeforeAfterStage.AfterArmed), ("steam:200", BeforeAfterStage.Done) })
         {
-            Snapshots.Write(store, Id, run);
-            Snapshots.Pin(store, Id, run.LaunchUnixMs, tag);
+            var (before, after) = (Session(Armed, play: 400, shaderStutters: 12, hits: 60, compiles: 40),
+                Session(Armed.AddHours(2), play: 320, shaderStutters: 1, hits: 99, compiles: 1));
+            Snapshots.Write(store, id, before);
+            Snapshots.Write(store, id, after);
+            Snapshots.Pin(store, id, before.LaunchUnixMs, "before");
+            if (stage == BeforeAfterStage.Done) Snapshots.Pin(store, id, after.LaunchUnixMs, "after");
+            store.SaveGame(id, new GameRecord { BeforeAfter = new BeforeAfterRecord { Stage = stage, ArmedAt = Armed.AddHours(1),
+                Minutes = 5, DriverId = driver, Build = id == Id ? "42" : null } });
         }
-        store.SaveGame(Id, new GameRecord { BeforeAfter = new BeforeAfterRecord { Stage = BeforeAfterStage.Done, ArmedAt = Armed.AddHours(2),
-            DriverId = "Nvidia|NVIDIA GeForce RTX 4070|565.90", Build = "42" } });
-        ((BelraRex.Ui.App)Application.Current!).Start(["--fake"]);
-        Host.Core = Task.Run(() => Open(home)).Result;
+        var opened = new List<Window>();
+        using var watch = Window.WindowOpenedEvent.AddClassHandler<ReportWindow>((w, _) => opened.Add(w));
+        ((BelraRex.Ui.App)Application.Current!).Start([]);
+        var k = Assert.IsType<Kernel>(Host.Core);
+        Headless.Until(() => k.Games.Count == 2);
 
-        var opening = ReportWindow.OpenAsync(Id);
-        Headless.Until(() => opening.IsCompleted);
-        var window = opening.Result!;
+        k.ContinueBeforeAfter(Id);
+        Headless.Until(() => opened.Count > 0);
 
+        var window = (ReportWindow)Assert.Single(opened);
         Assert.Equal("Before and after · Made Up", window.Title);
         Assert.Equal("12  →  1", window.FindControl<TextBlock>("TileStutters")!.Text);
         Assert.Equal("60%  →  99%", window.FindControl<TextBlock>("TileReady")!.Text);
         Assert.Contains(window.FindControl<Grid>("Details")!.Children.OfType<TextBlock>(), t => t.Text == "6:40");
-        window.Close();
+        ReportWindow.CloseAll();
     }
 }
