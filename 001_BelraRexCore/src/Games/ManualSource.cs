@@ -42,14 +42,14 @@ public sealed class ManualSource : IGameSource, ILeavesOut
     private static Game GameOf(ManualEntry e) => new(IdOf(e.Exe), e.Name, Store.Manual, e.InstallDir, e.Exe);
 
     /// <summary>
-    /// Adds a program as a game, under <paramref name="installDir"/> or the root <see cref="Resolve"/>
-    /// finds; throws ArgumentException with the reason when the folder can't be its root. Adding one
+    /// Adds a program as a game, under and named after <paramref name="installDir"/> or the root
+    /// <see cref="Resolve"/> finds; throws ArgumentException with the reason when the folder can't be its root. Adding one
     /// that is there already gives it back unchanged.
     /// </summary>
     public Game Add(string exe, string? installDir = null, string? name = null)
     {
         var found = Resolve(exe);
-        var entry = installDir is null ? found : found with { InstallDir = GameFiles.DirKey(installDir) };
+        var entry = installDir is null ? found : found with { InstallDir = GameFiles.DirKey(installDir), Name = GameFiles.FolderName(installDir) };
         if (RootProblem(entry.InstallDir, entry.Exe) is { } why) throw new ArgumentException(why);
         entry = entry with { Name = name is { Length: > 0 } ? name : entry.Name, Confirmed = true };
         lock (gate)

@@ -117,6 +117,21 @@ public sealed class LibraryTests
     }
 
     [Fact]
+    public async Task AManualGameInALaunchersGameFolderIsThatGameAndElsewhereIsNamedAfterItsFolder()
+    {
+        using var home = new TempHome();
+        MadeUpSteam.Games(home, "100");
+        var tool = home.Write($"{MadeUpSteam.Library}/common/G100/tools/t.exe", "MZ");
+        var exe = home.Write("Games/M/tools/m.exe", "MZ");
+        var k = await MadeUpSteam.Scanned(home);
+
+        Assert.EndsWith("is already Game 100's folder", k.ManualFolderProblem(tool, MadeUpSteam.Folder(home, "100")));
+        Assert.Equal(new ManualAdd(k.Games[0].Game, true), k.AddManualGame(tool, MadeUpSteam.Folder(home, "100")));
+        Assert.Equal("M", k.AddManualGame(exe, Path.Combine(home.Home, "Games", "M")).Game.Name);
+        Assert.Equal(2, k.Games.Count);
+    }
+
+    [Fact]
     public async Task SettingsAndAGamesOwnSettingsSurviveARestart()
     {
         using var home = new TempHome();
