@@ -258,7 +258,7 @@ public sealed class FakeBelraRex : IBelraRex
         var peaks = Enumerable.Range(0, (int)(duration / 1000)).Select(s => (float)(hitches.Where(h => (int)(h.At.TotalMilliseconds / 1000) == s && h.Cause != HitchCause.Loading)
             .Select(h => h.Ms).DefaultIfEmpty(7 + random.NextDouble() * 3).Max())).ToList();
         return new(SessionSnapshot.Version, launch, duration, startup, 70_000, 52, 600, 117, hitches, peaks,
-            new(9_000 - shaders * 100, shaders * 12L, 400, 20_000, 0, 0), "nvidia-566.36", "566.36", "1.0", null, "dxgi", CleanExit: true);
+            new(9_000 - shaders * 100, shaders * 12L, 400, 20_000, 0, 0), "nvidia-566.36", "566.36", "1.0", null, "2560x1440 R10G10B10A2", CleanExit: true);
     }
     public CompatSent ReportSent(string gameId) => null;
     public Task<string> SendReportAsync(string gameId, CompatChoice choice, bool frameGen, bool upscaler, bool mods, CancellationToken ct = default) => Task.FromResult("sent");
