@@ -117,7 +117,7 @@ public sealed class LibraryTests
     }
 
     [Fact]
-    public async Task AManualGameInALaunchersGameFolderIsThatGameAndElsewhereIsNamedAfterItsFolder()
+    public async Task AManualGameInALaunchersGameFolderIsRefusedAndElsewhereIsNamedAfterItsFolder()
     {
         using var home = new TempHome();
         MadeUpSteam.Games(home, "100");
@@ -125,8 +125,9 @@ public sealed class LibraryTests
         var exe = home.Write("Games/M/tools/m.exe", "MZ");
         var k = await MadeUpSteam.Scanned(home);
 
-        Assert.EndsWith("is already Game 100's folder", k.ManualFolderProblem(tool, MadeUpSteam.Folder(home, "100")));
-        Assert.Equal(new ManualAdd(k.Games[0].Game, true), k.AddManualGame(tool, MadeUpSteam.Folder(home, "100")));
+        var problem = k.ManualFolderProblem(tool, MadeUpSteam.Folder(home, "100"));
+        Assert.EndsWith("is already Game 100's folder", problem);
+        Assert.Equal(problem, Assert.Throws<ArgumentException>(() => k.AddManualGame(tool, MadeUpSteam.Folder(home, "100"))).Message);
         Assert.Equal("M", k.AddManualGame(exe, Path.Combine(home.Home, "Games", "M")).Game.Name);
         Assert.Equal(2, k.Games.Count);
     }
