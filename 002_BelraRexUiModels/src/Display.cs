@@ -26,6 +26,8 @@ public sealed class DriverNotice(Action<IReadOnlyList<GameState>> show)
         if (!Host.Platform.DriverUpdateModes) return false;
         if (!core.ShouldNotifyStale()) return false;
         var game = core.DriverStaleGames();
+        // A game only updated, with the driver it was compiled for, is no driver's news.
+        if (game.Count == 0) return false;
         // The key pairs the driver id with the sorted game ids, so the same stale set in any order
         // reads as already told, while a driver change or a new stale game makes a new key and
         // shows the card again.

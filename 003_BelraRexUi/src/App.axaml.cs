@@ -102,24 +102,22 @@ public sealed partial class App : Application
             // A sign-in start runs its pass: the scan, and off Windows the driver check after it.
             var pass = SignInStart.For(args, OperatingSystem.IsWindows());
             if (core.Settings.ScanAtStart || pass != SignInStart.Pass.None) _ = core.ScanAsync(CancellationToken.None);
-            if (pass == SignInStart.Pass.ScanThenDriverCheck)
+            // A start after a driver update does what the settings choose for the games compiled for the old one, or asks.
+            if (pass == SignInStart.Pass.ScanThenDriverCheck || args.Contains("--driver-updated"))
                 _ = core.ScanAsync(CancellationToken.None).ContinueWith(_ => { core.ApplyDriverUpdateMode(); new DriverNotice(Notifications.Driver).Show(core); }, TaskScheduler.Default);
-            // A start after a driver update does what the settings choose for the games compiled for the old one.
-            if (args.Contains("--driver-updated"))
-                _ = core.ScanAsync(CancellationToken.None).ContinueWith(_ => core.ApplyDriverUpdateMode(), TaskScheduler.Default);
         }
         TextScale.Follow();
         Accent.Follow(this);
         Session.Watch(Host.Core, () => { }, () => { }, line => log.Report(line));
         // Shutdown and sleep wait for a compile to stop, where logind is there to ask.
         _ = GuardAsync(core);
-        // Toasts where the platform has them; a click, or a later start's toast, brings the window.
-        if (Notifications.Register(_ => Dispatcher.UIThread.Post(ShowMain))) Hint = Notifications.Hint;
+        // Toasts where the platform has them; a click, or a later start's toast, does what it asks.
+        if (Notifications.Register(a => Dispatcher.UIThread.Post(() => OnToast(a)))) Hint = Notifications.Hint;
         else log.Report($"notifications: {Notifications.Error}");
         foreach (var signal in new[] { PosixSignal.SIGTERM, PosixSignal.SIGINT })
             SignalHandlers.All.Add(PosixSignalRegistration.Create(signal, OnSignal));
         // A later start hands its arguments here: the window comes to the front.
-        SingleInstance.Listen(_ => Dispatcher.UIThread.Post(ShowMain), _ => Dispatcher.UIThread.Post(ShowMain));
+        SingleInstance.Listen(_ => Dispatcher.UIThread.Post(ShowMain), a => Dispatcher.UIThread.Post(() => OnToast(a)));
 
         var hidden = args.Contains("--tray");
         if (preRelease)
@@ -151,6 +149,19 @@ public sealed partial class App : Application
         // A sign-in start waits in the tray; any other start shows the window.
         if (!hidden || tray is null) Main.Show();
         Started = true;
+    }
+
+    /// <summary>A notification's click: "compile-stale" compiles the games the driver left stale; any other brings the window.</summary>
+    internal static void OnToast(IDictionary<string, string> args)
+    {
+        if (!args.TryGetValue("action", out var action) || action != "compile-stale")
+        {
+            ShowMain();
+            return;
+        }
+        var stale = Host.Core.DriverStaleGames();
+        foreach (var s in stale) Host.Core.Enqueue(s.Game.Id);
+        if (stale.Count > 0) Host.Core.StartQueue();
     }
 
     private static void ShowMain()

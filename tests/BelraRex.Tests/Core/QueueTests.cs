@@ -4,6 +4,8 @@ using BelraRex.Core.App;
 using BelraRex.Core.Planning;
 using BelraRex.Core.Vulkan;
 using BelraRex.Tests.Readers;
+using BelraRex.Ui.Models;
+using Avalonia.Headless.XUnit;
 using Kernel = BelraRex.Core.App.BelraRex;
 
 namespace BelraRex.Tests.Core;
@@ -276,5 +278,49 @@ public sealed class QueueTests
         await Until(() => later.Queue.Any(q => q.Stage == QueueStage.Done));
         Assert.Empty(later.DriverStaleGames());
         Assert.Equal(GameStatus.Warmed, later.Games.Single(s => s.Game.Id == id).Status);
+    }
+
+    /// <summary>Marks the game compiled an hour ago for that driver and game version, as a compile leaves it.</summary>
+    private static void Warmed(Kernel k, string id, string driver, string? version)
+    {
+        var r = k.Store.LoadGame(id) ?? new GameRecord();
+        (r.WarmedAt, r.WarmedDriverVersion, r.WarmedGameVersion) = (DateTimeOffset.Now.AddHours(-1), driver, version);
+        k.Store.SaveGame(id, r);
+        k.RefreshGame(id);
+    }
+
+    [Fact]
+    public async Task TheDriverNoticeNamesTheGamesTheDriverLeftStaleAndIsNotShownForAGameOnlyUpdated()
+    {
+        using var home = new TempHome();
+        var (k, id) = await Game(home, 1);
+        var shown = new List<IReadOnlyList<GameState>>();
+        var notice = new DriverNotice(shown.Add);
+
+        Warmed(k, id, k.Vendor.Gpu.DriverVersion, "0-old");
+        Assert.True(k.ShouldNotifyStale());
+        Assert.False(notice.Show(k));
+        Assert.Empty(shown);
+
+        Warmed(k, id, "0.0-old", null);
+        Assert.True(notice.Show(k));
+        Assert.Equal([id], shown.Single().Select(s => s.Game.Id));
+    }
+
+    [AvaloniaFact]
+    public async Task TheNoticesCompileNowQueuesTheGamesTheDriverLeftStaleAndStartsTheQueue()
+    {
+        using var home = new TempHome();
+        var (old, id) = await Task.Run(() => Game(home, 2));
+        Warmed(old, id, "0.0-old", null);
+        ((BelraRex.Ui.App)Avalonia.Application.Current!).Start([]);
+        var k = Assert.IsType<Kernel>(Host.Core);
+        await Until(() => k.DriverStaleGames().Count == 1);
+
+        BelraRex.Ui.App.OnToast(new Dictionary<string, string> { ["action"] = "compile-stale" });
+
+        Assert.Equal(id, Line(k, id).GameId);
+        await Until(() => Line(k, id).Stage == QueueStage.Done);
+        Assert.Empty(k.DriverStaleGames());
     }
 }
