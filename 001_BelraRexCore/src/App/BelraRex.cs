@@ -45,9 +45,9 @@ public sealed partial class BelraRex : IBelraRex
     public IProgress<string>? Log { get; set; }
 
     /// <summary>
-    /// The library the recorder goes in as for an offline or risk session, by the game's API:
-    /// d3d11.dll for DirectX 11, d3d9.dll for DirectX 9, else d3d12.dll.
+    /// The library the recorder goes in as for an offline or risk session, by the game's API (whatever
+    /// the text says it was read from): d3d11.dll for DirectX 11, d3d9.dll for DirectX 9, else d3d12.dll.
     /// </summary>
     public static string RiskDll(EngineInfo? engine, VendorCaps caps) =>
-        engine?.GraphicsApi == "D3D11" ? "d3d11.dll" : Records9(engine) ? "d3d9.dll" : "d3d12.dll";
+        engine?.GraphicsApi.StartsWith("D3D11", StringComparison.Ordinal) == true ? "d3d11.dll" : Records9(engine) ? "d3d9.dll" : "d3d12.dll";
 }

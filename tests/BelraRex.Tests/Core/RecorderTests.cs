@@ -6,27 +6,33 @@ using Kernel = BelraRex.Core.App.BelraRex;
 
 namespace BelraRex.Tests.Core;
 
-/// <summary>The recorder placed beside a made-up game's exe and taken away again, alone, beside a
-/// mod's library, and for one offline session cleaned up by its token.</summary>
+/// <summary>The recorder placed beside a made-up game's exe under its API's library name and taken away
+/// again, alone, beside a mod's library, and for one offline session cleaned up by its token.</summary>
 public sealed class RecorderTests
 {
     [Fact]
-    public async Task ARecorderIsInstalledAndRemovedWithoutTraces()
+    public async Task ARecorderIsInstalledAndRemovedWithoutTracesUnderItsApisLibraryName()
     {
         using var home = new TempHome();
-        MadeUpSteam.Games(home, "100");
+        MadeUpSteam.Games(home, "100", "200");
         var folder = MadeUpSteam.Folder(home, "100");
-        var before = Directory.GetFileSystemEntries(folder);
+        var folder11 = MadeUpSteam.Folder(home, "200");
+        Installs.Source2(folder11);
+        home.Write($"{MadeUpSteam.Library}/common/G200/game/csgo/cfg/boot.vcfg", "\"DefaultRenderSystemOption\" \"-dx11\"");
+        string[] Entries() => [.. Directory.GetFileSystemEntries(folder), .. Directory.GetFileSystemEntries(folder11, "*", SearchOption.AllDirectories)];
+        var before = Entries();
         var k = await MadeUpSteam.Scanned(home);
 
         k.InstallRecorder("steam:100");
+        k.InstallRecorder("steam:200");
         Assert.True(File.Exists(Path.Combine(folder, "d3d12.dll")));
-        Assert.True(k.Games.Single().RecorderInstalled);
+        Assert.Equal(["d3d11.dll"], Entries().Except(before).Where(p => p.StartsWith(folder11)).Select(Path.GetFileName));
+        Assert.All(k.Games, s => Assert.True(s.RecorderInstalled));
 
         var removed = k.RemoveRecorders();
-        Assert.Equal([new RecorderRemoval("steam:100", folder, null!)], removed.Games);
-        Assert.Equal(before, Directory.GetFileSystemEntries(folder));
-        Assert.False(k.Games.Single().RecorderInstalled);
+        Assert.Equivalent(new[] { new RecorderRemoval("steam:100", folder, null!), new RecorderRemoval("steam:200", folder11, null!) }, removed.Games);
+        Assert.Equal(before, Entries());
+        Assert.All(k.Games, s => Assert.False(s.RecorderInstalled));
         Assert.Empty(new AppStore(home.Data).LoadGame("steam:100")!.RecorderFiles);
     }
 
@@ -82,7 +88,7 @@ public sealed class RecorderTests
     public async Task AnOfflineSessionIsStartedOnConfirmAndCleanedUpByItsToken()
     {
         using var home = new TempHome();
-        MadeUpSteam.Games(home, "100");
+        MadeUpSteam.Games(home, "100", "200");
         var placed = Path.Combine(MadeUpSteam.Folder(home, "100"), "d3d12.dll");
         var k = await MadeUpSteam.Scanned(home);
         var store = new AppStore(home.Data);
@@ -98,6 +104,18 @@ public sealed class RecorderTests
         Assert.Equal(0, Kernel.RunOfflineCleanup(store, token, null, "/opt/belrarex"));
         Assert.False(File.Exists(placed));
         Assert.Null(store.LoadGame("steam:100")!.OfflineSession);
+
+        // A mod's library of that name stops a session; the recorder already in place is ours, and stays.
+        var other = Path.Combine(MadeUpSteam.Folder(home, "200"), "d3d12.dll");
+        File.WriteAllText(other, "a mod");
+        await k.StartOfflineSession("steam:200", confirmed: true);
+        Assert.NotNull(k.Games.Single(s => s.Game.Id == "steam:200").RecorderFailure);
+        File.Delete(other);
+        k.InstallRecorder("steam:200");
+        await k.StartOfflineSession("steam:200", confirmed: true);
+        Assert.Null(k.Games.Single(s => s.Game.Id == "steam:200").RecorderFailure);
+        Assert.Equal(0, Kernel.RunOfflineCleanup(store, Path.GetFileName(store.GameDir("steam:200")), null, "/opt/belrarex"));
+        Assert.True(File.Exists(other));
     }
 
     [Fact]
