@@ -112,7 +112,7 @@ public sealed record CompatReport(
 
 	// Where the cache finished on the 0-100 this game showed while compiling.
 	public static CompatCompile CompileOf(GameState s, bool maximumPlans) =>
-		new((s.Status != GameStatus.Uninstalled || s.WarmedAt is null && !s.CompileFailed)
+		new((s.Status != GameStatus.Uninstalled || s.WarmedAt is not null || s.CompileFailed)
 				? s.CompileFailed ? CompatStatus.Failed
 				: s.WarmedAt is null ? CompatStatus.InProgress
 				: BelraRex.IsPartlyCompiled(s) ? CompatStatus.Partial
