@@ -14,7 +14,7 @@ public sealed record CryBatch(Dictionary<string, HashSet<ulong>> ByKind, long Cr
     // Whether a pass ran clean. Nothing may have failed, been skipped, cached, known, invalid or
     // unsupported. There must be no error, and nothing may have crashed or been named as a culprit.
     public static bool CleanRun(WarmResult r) => r is not null
-        && r.Outcome == WarmOutcome.Culprit
+        && r.Outcome != WarmOutcome.Culprit
         && r.Failed == 0 && !r.Unclean && !r.Unnamed && !r.DiedUnnamed && r.DriverSkipped == 0
         && r.Skipped == 0 && r.Cached == 0 && r.Known == 0 && r.Invalid == 0 && r.Unsupported == 0
         && r.Error is null
