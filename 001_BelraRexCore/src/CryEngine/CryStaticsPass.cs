@@ -191,7 +191,7 @@ public sealed class CryStaticsPass
 			var results = new (Dictionary<int, List<CryStatics.Str>> Own, Dictionary<int, string> Why)?[batchList.Count];
 			// Lane n handles batches n, n+Lanes, n+2·Lanes, and so on, so each batch runs in
 			// exactly one lane. Lanes below 1 count as 1.
-			Task.WaitAll(Enumerable.Range(0, Math.Max(1, Lanes)).Select(lane =>
+			var lanes = Enumerable.Range(0, Math.Max(1, Lanes)).Select(lane =>
 				Task.Run(async () =>
 				{
 					for (int b = lane; b < batchList.Count; b += Math.Max(1, Lanes))
@@ -210,7 +210,11 @@ public sealed class CryStaticsPass
 								Trace != null && why == "layout" ? why + Probe(row) : why)))
 							: null;
 					}
-				}, ct)).ToArray(), ct);
+				}, ct)).ToArray();
+			// Every lane is waited for, even on cancellation, so nothing still runs when the
+			// cleanup below starts.
+			try { Task.WaitAll(lanes); }
+			catch (AggregateException) when (ct.IsCancellationRequested) { ct.ThrowIfCancellationRequested(); }
 
 			foreach (var (i, _) in cands.Index())
 			{
