@@ -30,6 +30,7 @@ public sealed class Dsar : IDisposable
 
     private int cached = -1;
     private byte[] block = [];
+    private readonly object gate = new();
 
     private Dsar(SafeFileHandle h, long length, long[] start, long[] at, int[] size, int[] packed, byte[] codec) =>
         (this.h, Length, this.start, this.at, this.size, this.packed, this.codec) =
@@ -157,22 +158,25 @@ public sealed class Dsar : IDisposable
 
     private byte[] Block(int i)
     {
-        // Only one decoded block is kept; reads that keep moving between two LZ4 blocks decode
-        // each time.
-        if (cached == i) return block;
-        if (codec[i] != Lz4) throw new InvalidDataException(codec[i] == 2
-            ? "a GDeflate block (not decoded)" : $"a block of unknown codec {codec[i]}");
-        // Blocks over the bound are refused rather than allocated.
-        if (size[i] > MaxBlock || packed[i] > MaxBlock)
-            throw new InvalidDataException($"an LZ4 block over {MaxBlock >> 20} MB");
-        var raw = new byte[packed[i]];
-        if (RandomAccess.Read(h, raw, at[i]) != raw.Length) throw new InvalidDataException("DSAR file truncated");
-        var mem = new byte[size[i]];
-        if (LZ4Codec.Decode(raw, mem) != mem.Length)
-            throw new InvalidDataException("an LZ4 block doesn't decompress to its size");
-        cached = i;
-        // Gap and Stored blocks never reach this path, so a cached index is always an LZ4 block.
-        return block = mem; // stored last: a throw above leaves the old block's cache intact
+        lock (gate)
+        {
+            // Only one decoded block is kept; reads that keep moving between two LZ4 blocks decode
+            // each time.
+            if (cached == i) return block;
+            if (codec[i] != Lz4) throw new InvalidDataException(codec[i] == 2
+                ? "a GDeflate block (not decoded)" : $"a block of unknown codec {codec[i]}");
+            // Blocks over the bound are refused rather than allocated.
+            if (size[i] > MaxBlock || packed[i] > MaxBlock)
+                throw new InvalidDataException($"an LZ4 block over {MaxBlock >> 20} MB");
+            var raw = new byte[packed[i]];
+            if (RandomAccess.Read(h, raw, at[i]) != raw.Length) throw new InvalidDataException("DSAR file truncated");
+            var mem = new byte[size[i]];
+            if (LZ4Codec.Decode(raw, mem) != mem.Length)
+                throw new InvalidDataException("an LZ4 block doesn't decompress to its size");
+            cached = i;
+            // Gap and Stored blocks never reach this path, so a cached index is always an LZ4 block.
+            return block = mem; // stored last: a throw above leaves the old block's cache intact
+        }
     }
 
     public void Dispose() => h.Dispose();
