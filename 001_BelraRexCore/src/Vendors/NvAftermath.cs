@@ -210,6 +210,7 @@ public static class NvAftermath
                 {
                     // A new load resets the per-load evidence.
                     (apis, featureEvidence) = (null, null);
+                    dumps = init = null;
                     devices = granted = 0;
                     hooked = loadNoted = false;
                 }
