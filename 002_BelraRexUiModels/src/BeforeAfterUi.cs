@@ -17,9 +17,9 @@ public static class BeforeAfterUi
         // Kept files go back before any launch, so the game never starts without them.
         await Task.Run(() => Host.Core.PutBackKept(g.Game.Id));
         var b = g.BeforeAfter;
-        // Goes through the recorder only when a clear step has finished and no clear is still
-        // pending.
-        return b is { Stage: BeforeAfterStage.ClearBeforeDone or BeforeAfterStage.ClearAfterDone, ClearPending: false }
+        // Goes through the recorder when a clear step has finished; after the before-clear, only
+        // when no clear is still pending.
+        return b is { Stage: BeforeAfterStage.ClearBeforeDone, ClearPending: false } or { Stage: BeforeAfterStage.ClearAfterDone }
             ? await LaunchAsync(g.Game.Id)
             : Fmt.Play(g);
     }
