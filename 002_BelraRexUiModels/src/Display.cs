@@ -59,14 +59,14 @@ public static class Fmt
     public static (bool Any, bool Disabled, string Label, string? Because) RestartToUpdate(string? ready, string? problem, bool installsAutomatically, bool restarting)
     {
         var any = ready != null || restarting;
-        // The second value is whether the button can be pressed, so it is false while the restart
+        // The second value is whether the button is disabled, so it is true while the restart
         // is under way.
-        var enabled = !restarting;
+        var disabled = restarting;
         string label = restarting ? "Finishing the compile…" : "Restart to update";
         // A given problem replaces the whole explanation, so the ready version isn't named when
         // something blocks the restart.
         var because = problem ?? "BelraRex " + ready + " is ready. Restarting stops a running compile safely (the driver saves its cache first) and continues it afterwards." + (installsAutomatically ? " Otherwise it installs the next time BelraRex starts or quits." : "");
-        return (any, enabled, label, because);
+        return (any, disabled, label, because);
     }
 
     /// <summary>
