@@ -113,6 +113,10 @@ internal sealed class KeepAwake : IDisposable
 
     public void Dispose()
     {
+        if (OperatingSystem.IsWindows())
+        {
+            SetThreadExecutionState(EsContinuous);
+        }
         if (_inhibit is { } inhibit)
         {
             try
