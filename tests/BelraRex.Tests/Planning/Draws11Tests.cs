@@ -27,7 +27,7 @@ public class Draws11Tests
             new("TEXCOORD", 0, Float2, uint.MaxValue, 0, 0, 0),
         };
 
-        var r = Draws11.Plan([new(drawn.Sha1, Zero, Zero, Zero, 4, true, appended)], shaders.GetValueOrDefault, shaders.Keys);
+        var r = Draws11.Plan([new(drawn.Sha1, Zero, Zero, Zero, Draws11.TriangleList, true, appended)], shaders.GetValueOrDefault, shaders.Keys);
 
         Assert.Equal((1, 1, 1), (r.Exact, r.Projected, r.VssProjected));
         Assert.Equal(2, r.Items.Count);

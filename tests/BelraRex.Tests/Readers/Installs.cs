@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Text;
 using BelraRex.Core;
+using BelraRex.Core.Decima;
 using static BelraRex.Tests.Carved.Built;
 
 namespace BelraRex.Tests.Readers;
@@ -185,9 +186,9 @@ internal static class Installs
     public static Game HorizonZeroDawn(string dir)
     {
         byte[] packed = [.. Vs12, .. Ps12];
-        var b = new byte[40 + 32 + packed.Length];
-        Words(0x20304050, 0, (uint)b.Length, 0, (uint)packed.Length, 0, 0, 0, 1, (uint)packed.Length).CopyTo(b, 0);
-        Words(0, 0, (uint)packed.Length, 0, 72, 0, (uint)packed.Length, 0).CopyTo(b, 40);
+        var b = new byte[DecimaArchive.HeaderSize + DecimaArchive.EntrySize + packed.Length];
+        Words(DecimaArchive.Plain, 0, (uint)b.Length, 0, (uint)packed.Length, 0, 0, 0, 1, (uint)packed.Length).CopyTo(b, 0);
+        Words(0, 0, (uint)packed.Length, 0, 72, 0, (uint)packed.Length, 0).CopyTo(b, DecimaArchive.HeaderSize);
         packed.CopyTo(b, 72);
         File(dir, "Packed_DX12/initial.bin", b);
         return Game(dir, "HorizonZeroDawn.exe");
@@ -196,7 +197,7 @@ internal static class Installs
     /// <summary>Death Stranding: data with an encrypted archive (only its magic and seed are needed) and the exe.</summary>
     public static Game DeathStranding(string dir)
     {
-        File(dir, "data/7017f9bb9d52fc1c4433599203cc51b1.bin", Words(0x21304050, 1, 0, 0, 0, 0, 0, 0, 0, 0));
+        File(dir, "data/7017f9bb9d52fc1c4433599203cc51b1.bin", Words(DecimaArchive.Encrypted, 1, 0, 0, 0, 0, 0, 0, 0, 0));
         File(dir, "ds.exe", [0x4D, 0x5A]);
         return Game(dir, "ds.exe");
     }

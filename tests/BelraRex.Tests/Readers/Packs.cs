@@ -193,7 +193,7 @@ internal static class BlackSpacePacks
     public static readonly byte[] Key = [.. Enumerable.Range(1, 32).Select(i => (byte)(i * 7))];
 
     /// <summary>The pass prefix of a shader file name: the pass name's hash as eight hex digits.</summary>
-    public static string Pass(string name) => BelraRex.Core.BlackSpace.PazCrypto.Hash(name, 810718).ToString("x8");
+    public static string Pass(string name) => BelraRex.Core.BlackSpace.PazCrypto.Hash(name, BelraRex.Core.BlackSpace.PazCrypto.Seed).ToString("x8");
 
     /// <summary>A PASC wrapper: the tag, a 36-byte header whose u32 at 16 gives where the DXBC starts.</summary>
     public static byte[] Pasc(byte[] dxbc)
