@@ -143,7 +143,7 @@ public sealed class BeforeAfterTests
         k.ContinueBeforeAfter(Id);
         Headless.Until(() => opened.Count > 0);
 
-        var window = (ReportWindow)Assert.Single(opened);
+        var window = Assert.Single(opened);
         Assert.Equal("Before and after · Made Up", window.Title);
         Assert.Equal("12  →  1", window.FindControl<TextBlock>("TileStutters")!.Text);
         Assert.Equal("60%  →  99%", window.FindControl<TextBlock>("TileReady")!.Text);

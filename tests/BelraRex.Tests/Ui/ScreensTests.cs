@@ -70,7 +70,7 @@ public sealed class ScreensTests
 
         UiApp.Main.Navigate("Settings");
         Headless.Until(() => UiApp.Main.Current is SettingsPage { IsLoaded: true });
-        Click((SettingsPage)UiApp.Main.Current!, "Remove recorders");
+        Click(UiApp.Main.Current!, "Remove recorders");
         Headless.Until(() => UiApp.Main.Dialogs.Children.OfType<ContentDialog>().Any());
         Click(UiApp.Main.Dialogs.Children.OfType<ContentDialog>().Single(), "Remove and quit");
 
