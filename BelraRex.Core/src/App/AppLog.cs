@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 
 namespace BelraRex.Core.App;
 
-// one plain-text feed for support questions (#2259); the profile path and the account name are masked before a line is queued
+// one plain-text feed for support questions; the profile path and the account name are masked before a line is queued
 public sealed class AppLog : IProgress<string>
 {
     public const string FileName = "app.log";
@@ -37,7 +37,7 @@ public sealed class AppLog : IProgress<string>
 
     private const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
 
-    // word boundaries for Cyrillic too, or it never lands on a bilingual install (#2259)
+    // word boundaries for Cyrillic too, or it never lands on a bilingual install
     private const string Word = @"[\p{L}\p{N}_]";
 
     public string ExitReason { get; set; } = "exit";

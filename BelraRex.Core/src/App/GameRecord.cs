@@ -74,9 +74,9 @@ public sealed class GameRecord
 
     public long? PlanPsoBytes { get; set; }
 
-    public bool PlanD3DSCacheCharged { get; set; } // whether an unclaimed d3dscache was charged to this game when the cap was fixed (#2366)
+    public bool PlanD3DSCacheCharged { get; set; } // whether an unclaimed d3dscache was charged to this game when the cap was fixed
 
-    public bool WarmedPerStage { get; set; } // whether the keys that built the warmed cache were all warmed per stage (#1635)
+    public bool WarmedPerStage { get; set; } // whether the keys that built the warmed cache were all warmed per stage
 
     public string? WarmedDelivery { get; set; }
 
@@ -100,7 +100,7 @@ public sealed class GameRecord
 
     public bool WarmedRayTracing { get; set; } = true;
 
-    public string? D3DSCacheFolder { get; set; } // the folder the memory below was written under, so switching the custom folder doesn't read someone else's driver cache as ours (#341)
+    public string? D3DSCacheFolder { get; set; } // the folder the memory below was written under, so switching the custom folder doesn't read someone else's driver cache as ours
 
     public string? D3DSCacheExe { get; set; }
 
@@ -122,7 +122,7 @@ public sealed class GameRecord
 
     public string? D3DSCacheLinked { get; set; } // hard-linked from the game's copy, unlinked rather than deleted
 
-    public Dictionary<string, string>? D3DSCacheRefused { get; set; } // named entries the link wouldn't reach and why (#2204)
+    public Dictionary<string, string>? D3DSCacheRefused { get; set; } // named entries the link wouldn't reach and why
 
     public string? TrimmedLogged { get; set; }
 
@@ -288,7 +288,7 @@ public sealed class GameRecord
     /// </summary>
     public Dictionary<string, string> RecorderFiles { get; set; } = [];
 
-    public List<string> VulkanInboxes { get; set; } = []; // the working folders our Vulkan copies live in, if the install moves before we check (#1824)
+    public List<string> VulkanInboxes { get; set; } = []; // the working folders our Vulkan copies live in, if the install moves before we check
 
     /// <summary>
     /// Entries here are counted and never deleted.
@@ -324,7 +324,7 @@ public sealed class GameRecord
     /// <summary>
     /// Each entry maps new to old and is kept only while the old pack is still complete.
     /// </summary>
-    public Dictionary<string, string> GameParts { get; set; } = []; // new part file name -> the base name the game still calls for, while the old pack is still complete (#1010)
+    public Dictionary<string, string> GameParts { get; set; } = []; // new part file name -> the base name the game still calls for, while the old pack is still complete
 
     public HashSet<string> KnownKeys { get; set; } = [];
 
@@ -341,7 +341,7 @@ public sealed class GameRecord
     /// <summary>
     /// A size mismatch is taken to mean the archive no longer holds what was compiled.
     /// </summary>
-    public Dictionary<string, long>? WarmedFileBytes { get; set; } // their sizes, the proof the file still holds what was compiled (#2221)
+    public Dictionary<string, long>? WarmedFileBytes { get; set; } // their sizes, the proof the file still holds what was compiled
     public Dictionary<string, long>? WarmedFileUsed { get; set; }
     public Dictionary<string, string>? WarmedFileIds { get; set; } // the steam parcel each warmed archive came from, where known
     public string? WarmedSteamParcId { get; set; } // the parcel the warmed keys were read out of
@@ -470,7 +470,7 @@ public sealed class BeforeAfterRecord
     /// A Dirty record means Before includes bytes from a prepare rewrite, so the difference from
     /// After overstates the warm's effect.
     /// </summary>
-    public bool Dirty { get; set; } // a prepare rewrite counted into it (#81)
+    public bool Dirty { get; set; } // a prepare rewrite counted into it
 
     /// <summary>
     /// Before is the cache as found at the start of the warm and After is the cache at its end.
