@@ -324,7 +324,6 @@ public sealed partial class BelraRex
             if (OperatingSystem.IsWindows() && !vulkan) Merge(id, g, work, r);
             KeepAside(id);
 
-            var outcome = result;
             Change(id, x =>
             {
                 x.IndexContentHash = index?.ContentHash ?? x.IndexContentHash;
@@ -334,16 +333,16 @@ public sealed partial class BelraRex
                 (x.WarmedAt, x.WarmedDriverVersion, x.WarmedDriverId, x.WarmedGameVersion) =
                     (DateTimeOffset.Now, Vendor.Gpu.DriverVersion, DriverId, g.Version);
                 (x.WarmedIndexHash, x.WarmedPlanItems, x.WarmedPlanCount, x.WarmedRayTracing, x.WarmedCareful) =
-                    (plan.IndexHash, items, outcome.Total, rayTracing, x.Careful);
-                x.LastWarmTime = outcome.Elapsed;
+                    (plan.IndexHash, items, result.Total, rayTracing, x.Careful);
+                x.LastWarmTime = result.Elapsed;
                 (x.LastWarmFailed, x.LastWarmSkipped, x.LastWarmDriverSkipped, x.LastWarmInvalid, x.LastWarmUnsupported, x.LastWarmTried) =
-                    (outcome.Failed, outcome.Skipped, outcome.DriverSkipped, outcome.Invalid, outcome.Unsupported, outcome.Done);
-                x.PsoPerSecond = outcome.Elapsed.TotalSeconds > 0 ? (outcome.Done - from) / outcome.Elapsed.TotalSeconds : x.PsoPerSecond;
+                    (result.Failed, result.Skipped, result.DriverSkipped, result.Invalid, result.Unsupported, result.Done);
+                x.PsoPerSecond = result.Elapsed.TotalSeconds > 0 ? (result.Done - from) / result.Elapsed.TotalSeconds : x.PsoPerSecond;
                 (x.ResumeAt, x.ResumeWork, x.CompileFailedWhy, x.CompileFailedBuild) = (0, null, null, null);
             });
-            Say($"compiled {g.Name}: {outcome.Done:N0} of {outcome.Total:N0}, {outcome.Failed:N0} failed, in {outcome.Elapsed:g}");
-            Ended(id, QueueStage.Done, new WarmProgress(outcome.Done, outcome.Total, outcome.Failed, outcome.Skipped),
-                note: $"{outcome.Done:N0} pipelines compiled");
+            Say($"compiled {g.Name}: {result.Done:N0} of {result.Total:N0}, {result.Failed:N0} failed, in {result.Elapsed:g}");
+            Ended(id, QueueStage.Done, new WarmProgress(result.Done, result.Total, result.Failed, result.Skipped),
+                note: $"{result.Done:N0} pipelines compiled");
         }
         catch (OperationCanceledException)
         {
