@@ -117,8 +117,8 @@ public static partial class BeforeAfter
             notes.Add(MaybeHelped);
         // The frame-generation note needs both runs to report it; if either is null, nothing is
         // said.
-        if (before.FrameGen is { } off && after.FrameGen is { } on)
-            notes.Add(off == on ? F(FrameGenBoth, off ? "on" : "off") : F(FrameGenOne, off ? "before" : "after"));
+        if (before.FrameGen is { } beforeOn && after.FrameGen is { } afterOn)
+            notes.Add(beforeOn == afterOn ? F(FrameGenBoth, beforeOn ? "on" : "off") : F(FrameGenOne, beforeOn ? "before" : "after"));
         // The per-10-minute figures switch on when the play times differ by more than 10% of the
         // shorter one; for example 300 s and 340 s differ by 40, over 30.
         return new(b, a, Math.Abs(b.PlaySeconds - a.PlaySeconds) > 0.1 * Math.Min(b.PlaySeconds, a.PlaySeconds), smooth, notes, dx11);

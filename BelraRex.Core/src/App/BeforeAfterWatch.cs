@@ -20,7 +20,7 @@ public sealed class BeforeAfterWatch
     /// Whether a run's play time just reached its minimum, and whether the comparison just became
     /// ready. The crossing is remembered for the stage it happened in, so it is reported once per run.
     /// </summary>
-    public (bool Changed, bool ResultReady) Changed(GameState g)
+    public (bool MinimumReached, bool ResultReady) Changed(GameState g)
     {
         var stage = g.BeforeAfter?.Stage;
         var known = seen.TryGetValue(g.Game.Id, out var v);

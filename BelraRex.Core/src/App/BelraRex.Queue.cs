@@ -287,8 +287,8 @@ public sealed partial class BelraRex
             await Held(ct);
 
             // Warming, from where a stopped warm of the same plan left off.
-            var items = PsoDb.Hex(SHA1.HashData(await File.ReadAllBytesAsync(plan.FilePath, ct)));
-            var from = r.ResumeWork == items ? r.ResumeAt : 0;
+            var planHash = PsoDb.Hex(SHA1.HashData(await File.ReadAllBytesAsync(plan.FilePath, ct)));
+            var from = r.ResumeWork == planHash ? r.ResumeAt : 0;
             Show(id, QueueStage.Warming);
             lock (line)
             {
@@ -304,7 +304,7 @@ public sealed partial class BelraRex
 
             if (result.Outcome == WarmOutcome.Stopped)
             {
-                Change(id, x => (x.ResumeAt, x.ResumeWork) = result.Resumable ? (result.Done, items) : (0L, (string?)null));
+                Change(id, x => (x.ResumeAt, x.ResumeWork) = result.Resumable ? (result.Done, planHash) : (0L, (string?)null));
                 Ended(id, QueueStage.Stopped, new WarmProgress(result.Done, result.Total, result.Failed, result.Skipped));
                 return;
             }
@@ -313,7 +313,7 @@ public sealed partial class BelraRex
             {
                 Change(id, x =>
                 {
-                    (x.ResumeAt, x.ResumeWork) = (result.Done, items);
+                    (x.ResumeAt, x.ResumeWork) = (result.Done, planHash);
                     (x.CompileFailedWhy, x.CompileFailedBuild) = (result.Error, g.Version);
                 });
                 Ended(id, QueueStage.Failed, error: result.Error);
@@ -329,11 +329,11 @@ public sealed partial class BelraRex
                 x.IndexContentHash = index?.ContentHash ?? x.IndexContentHash;
                 x.ShaderCount = index?.Shaders.Count ?? x.ShaderCount;
                 (x.Plan, x.PlanBuiltAt, x.PlanItems, x.PlanRayTracing, x.PlanEngine, x.PlanApi) =
-                    (plan, started, items, rayTracing, engine.Family, engine.GraphicsApi);
+                    (plan, started, planHash, rayTracing, engine.Family, engine.GraphicsApi);
                 (x.WarmedAt, x.WarmedDriverVersion, x.WarmedDriverId, x.WarmedGameVersion) =
                     (DateTimeOffset.Now, Vendor.Gpu.DriverVersion, DriverId, g.Version);
                 (x.WarmedIndexHash, x.WarmedPlanItems, x.WarmedPlanCount, x.WarmedRayTracing, x.WarmedCareful) =
-                    (plan.IndexHash, items, result.Total, rayTracing, x.Careful);
+                    (plan.IndexHash, planHash, result.Total, rayTracing, x.Careful);
                 x.LastWarmTime = result.Elapsed;
                 (x.LastWarmFailed, x.LastWarmSkipped, x.LastWarmDriverSkipped, x.LastWarmInvalid, x.LastWarmUnsupported, x.LastWarmTried) =
                     (result.Failed, result.Skipped, result.DriverSkipped, result.Invalid, result.Unsupported, result.Done);

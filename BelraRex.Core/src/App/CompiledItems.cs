@@ -177,8 +177,8 @@ public static class CompiledItems {
     blobs.UnionWith(Rehydrate.References(items).Where(has));
     // A record is reproducible only if every blob it refers to is in the recording, the plan, or
     // reported present by has.
-    bool Org(PsoDb.Rec r) => Rehydrate.References([r]).IsSubsetOf(blobs);
-    HashSet<string> planned = items.Where(r => r.Tag == 'P' && Org(r)).Select(
+    bool Reproducible(PsoDb.Rec r) => Rehydrate.References([r]).IsSubsetOf(blobs);
+    HashSet<string> planned = items.Where(r => r.Tag == 'P' && Reproducible(r)).Select(
         r => PsoDb.ParseItem(r.Payload).Item1).ToHashSet(StringComparer.Ordinal), pipes =
         new(StringComparer.Ordinal), held = new(StringComparer.Ordinal),
         done = new(StringComparer.Ordinal);
@@ -187,7 +187,7 @@ public static class CompiledItems {
       string key = r.Key;
       // A state object counts only after all its dependencies were counted earlier in the
       // sequence, so its dependencies must come before it.
-      if (!(planned.Contains(key) || Org(r)) || PsoDb.IsStateObject(r.Tag) &&
+      if (!(planned.Contains(key) || Reproducible(r)) || PsoDb.IsStateObject(r.Tag) &&
           PsoDb.ParseStateObject(r).Depends.Any(d => !done.Contains(d))) continue;
       done.Add(key);
       string x = names.GetValueOrDefault(key, key);
