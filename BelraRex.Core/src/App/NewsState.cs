@@ -92,10 +92,10 @@ public static class NewsState
         IEnumerable<string> ordered = (ids ?? Array.Empty<string>()).Concat(more).Distinct().ToList();
         // Only ids absent from the feed are capped: the last Keep of them in ledger order survive,
         // while ids still in the feed are always kept.
-        HashSet<string> doomed = ordered.Where(i => !feed.Contains(i)).TakeLast(Keep).ToHashSet();
+        HashSet<string> kept = ordered.Where(i => !feed.Contains(i)).TakeLast(Keep).ToHashSet();
         // Filtering the ordered list rather than the sets keeps the original order in the saved
         // array.
-        return ordered.Where(i => feed.Contains(i) || doomed.Contains(i)).ToArray();
+        return ordered.Where(i => feed.Contains(i) || kept.Contains(i)).ToArray();
     }
 
     /// <summary>A sample news item.</summary>
