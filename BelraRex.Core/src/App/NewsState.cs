@@ -38,8 +38,8 @@ public static class NewsState
     /// <summary>The Dismiss button: gone from the page permanently, and read so it never shows as unread.</summary>
     public static void Dismiss(AppStore store, string id, IReadOnlyCollection<string> feed) => Update(store, s => s with {Dismissed = Add(s.Dismissed, new[] {id}, feed), Read = Add(s.Read, new[] {id}, feed)});
 
-    /// <summary>Pop-up subset of <paramref name="shown"/>: unread AND not yet toasted. All of those are recorded as Toasted in one lock region; on the first run, those older than <see cref="BacklogDays"/> are not surfaced. Returns (Surfaced ≤ <see cref="MaxToasts"/>, Backlogged = the remaining count beyond <see cref="MaxToasts"/>).</summary>
-    public static (IReadOnlyList<NewsItem> Surfaced, int Backlogged) ToastDue(AppStore store, IEnumerable<NewsItem> shown, IReadOnlyCollection<string> feed, DateOnly today)
+    /// <summary>Pop-up subset of <paramref name="shown"/>: unread AND not yet toasted. All of those are recorded as Toasted in one lock region; on the first run, those older than <see cref="BacklogDays"/> are not surfaced. Returns (Surfaced ≤ <see cref="MaxToasts"/>, More = the remaining count beyond <see cref="MaxToasts"/>).</summary>
+    public static (IReadOnlyList<NewsItem> Surfaced, int More) ToastDue(AppStore store, IEnumerable<NewsItem> shown, IReadOnlyCollection<string> feed, DateOnly today)
     {
         // Load, filter and save share the lock with Update so a concurrent MarkRead or Dismiss
         // cannot be overwritten.
@@ -61,7 +61,7 @@ public static class NewsState
                 // on a first run with nothing due, so that run still counts as first later.
                 store.SaveNewsSeen(seen with {Toasted = Add(seen.Toasted, due.Select(i => i.Id), feed)});
             }
-            // With five recent items, three surface and Backlogged is 2; first-run backlog items
+            // With five recent items, three surface and More is 2; first-run backlog items
             // count in neither.
             return (recent.Take(MaxToasts).ToList(), Math.Max(0, recent.Count - MaxToasts));
         }
@@ -70,7 +70,7 @@ public static class NewsState
     /// <summary>First line of a body, for toasts.</summary>
     public static string FirstLine(string body) => body.Split('\n', 2)[0].Trim();
 
-    /// <summary>The "+N more" overflow line for <see cref="ToastDue"/>'s <c>Backlogged</c> count.</summary>
+    /// <summary>The "+N more" overflow line for <see cref="ToastDue"/>'s <c>More</c> count.</summary>
     public static string MoreLine(int n) => $"{n} more news item{(n == 1 ? "" : "s")} in BelraRex";
 
     /// <summary>Unconditional read-modify-write: every call saves, even when <paramref name="change"/> is a no-op; only <see cref="ToastDue"/> skips its save, and only when nothing is due at all.</summary>
