@@ -28,7 +28,7 @@ public sealed partial class News
     /// <summary>JSON to a feed, or null. Ships no unsafe link: a bad one drops that item.</summary>
     public static News? TryParse(string json)
     {
-        Doc? doc = ContentFile.Read<Doc>(json, 65536);
+        Doc? doc = ContentFile.Read<Doc>(json, ContentFile.MaxBytes);
         // A null doc, missing items or more than MaxItems entries rejects the whole file, as does
         // an about text that fails the check; a bad single item only drops that item.
         if (doc?.Items is not { Length: <= MaxItems } || doc.About is not null && !ContentFile.Text(doc.About, 1000)
