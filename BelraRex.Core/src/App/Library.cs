@@ -15,7 +15,7 @@ public static class Library
     /// </summary>
     public static bool Shows(GameState s, LibraryShow show) => show switch
     {
-        LibraryShow.NotSupported => s.Status == default(GameStatus) && !BelraRex.IsUnchecked(s),
+        LibraryShow.NotSupported => s.Status == GameStatus.Unsupported && !BelraRex.IsUnchecked(s),
         LibraryShow.ReadyToCompile => s.Status is GameStatus.Ready or GameStatus.Stale,
         LibraryShow.CompiledByBelraRex => s.WarmedAt != null,
         // A cache on disk counts as compiled even without a record of the warm-up.
