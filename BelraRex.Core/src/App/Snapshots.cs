@@ -32,7 +32,7 @@ public static class Snapshots {
             FullScreen: false,
             D3D11: ctx?.D3D11 ?? false,
             FrameGen: r.DisplayedFrames > 0 ? true
-                : ctx?.FrameGen == true ? (bool?)null : false);
+                : ctx?.FrameGen == true ? null : false);
     }
 
     /// <summary>
