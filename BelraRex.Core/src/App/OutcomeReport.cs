@@ -6,7 +6,7 @@ using System.Text.Json.Serialization;
 
 namespace BelraRex.Core.App;
 
-/// A1's wire payload: everything about one play that improves a sender's next decision.
+/// The wire payload: everything about one play that improves a sender's next decision.
 /// Optional fields are OMITTED rather than null so an older sender's payloads stay byte-stable.
 public sealed record OutcomeReport(
     string ContentHash,
@@ -32,7 +32,7 @@ public sealed record OutcomeReport(
     /// Upper bound on the keys one report carries; `Build` takes at most this many.
     public const int MaxKeys = 100000;
 
-    /// The older A1 bound on `Keys`.
+    /// The older bound on `Keys`.
     public const int OldMaxKeys = 2000;
 
     public static OutcomeReport? Build(
