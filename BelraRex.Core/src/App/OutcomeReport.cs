@@ -61,10 +61,10 @@ public sealed record OutcomeReport(
                 continue;
             }
 
-            var butGameOffersPlayed = played is { } p && p.From.ToUnixTimeMilliseconds() <= st && st <= p.To.ToUnixTimeMilliseconds();
+            var playedCovers = played is { } p && p.From.ToUnixTimeMilliseconds() <= st && st <= p.To.ToUnixTimeMilliseconds();
             // The last launch with no end may still be running; it is reported only when the
             // game's own played window covers its start.
-            if (i == a.Count - 1 && l.End is null && !butGameOffersPlayed)
+            if (i == a.Count - 1 && l.End is null && !playedCovers)
             {
                 return null;
             }
