@@ -115,14 +115,13 @@ public sealed record OutcomeReport(
                           && st <= h.To.ToUnixTimeMilliseconds();
             var hit = covered ? about.HitCheck : null;
 
-            var o = about with
+            return about with
             {
                 Cold = cold,
                 Keys = buckets.Select(b => Base64Url.EncodeToString([.. b])).ToArray(),
                 HitCheck = hit,
                 ColdTupleKnown = about.ColdTupleKnown is { } && !l.Vulkan ? coldKnown : null,
             };
-            return o;
         }
 
         return null;
