@@ -33,9 +33,9 @@ internal static class Program
         // The next argument names the output folder. A trailing --screenshots falls back to
         // "screenshots".
         if (Array.IndexOf(args, "--screenshots") is var shots && shots >= 0) return Screenshots.Run(shots + 1 < args.Length ? args[shots + 1] : "screenshots");
-        var design = !IsDesignRun(args);  // a design (or screenshot) run touches neither the app's data nor the OS identity
+        var realRun = !IsDesignRun(args);  // a design (or screenshot) run touches neither the app's data nor the OS identity
         // This block runs only when neither --fake nor --screenshots is given.
-        if (design)
+        if (realRun)
         {
             // Hooked first so failures in the update hooks and later checks still reach the crash
             // log. A non-Exception object is wrapped, keeping its text.
@@ -60,7 +60,7 @@ internal static class Program
 
         try
         {
-            if (design)
+            if (realRun)
             {
                 // Identity was set above under the same condition.
                 Notifications.UseIdentity(Identity!);
@@ -69,7 +69,7 @@ internal static class Program
             }
             BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
         }
-        catch (Exception e) when (design && !App.Started) { if (StartFailed(e)) throw; return 1; }
+        catch (Exception e) when (realRun && !App.Started) { if (StartFailed(e)) throw; return 1; }
         return 0;
     }
 
