@@ -107,16 +107,16 @@ public static partial class GameIcon {
             for (var i = 0; i < count && 6 + 14 * (i + 1) <= group.Length; i++) {
                 var at = 6 + 14 * i;
                 // A width byte of 0 means 256px, so a 256px image still ranks above a 64px one.
-                var (size, depth, id) = (group[at] == 0 ? 256 : group[at], U16(group, at + 6),
+                var (size, depth, bytes) = (group[at] == 0 ? 256 : group[at], U16(group, at + 6),
                     BinaryPrimitives.ReadUInt32LittleEndian(group.AsSpan(at + 8)));
                 // In a group entry, the four bytes at offset 8 are the image's byte count. That
                 // count is what gets weighed against the read limits.
-                if (id > MaxResource) {
+                if (bytes > MaxResource) {
                     // Too large for the usual limit — the smallest such entry
                     // within MaxLargeIcon is kept, used solely when nothing
                     // else is available.
-                    if (id <= MaxLargeIcon && (fallback < 0 || id < fallbackSize)) {
-                        (fallback, fallbackSize) = (i, id);
+                    if (bytes <= MaxLargeIcon && (fallback < 0 || bytes < fallbackSize)) {
+                        (fallback, fallbackSize) = (i, bytes);
                     }
 
                     continue;
