@@ -31,11 +31,11 @@ internal sealed class Icons : IGameIcons
     {
         var bmp = await Task.Run(() =>
         {
-            var png = GameIcon.Read(path);
-            if (png is null) return null;
+            var icon = GameIcon.Read(path);
+            if (icon is null) return null;
             try
             {
-                using var ms = new MemoryStream(png);
+                using var ms = new MemoryStream(icon);
                 return Bitmap.DecodeToWidth(ms, Size);
             }
             catch (Exception) { return null; } // 解码失败就当没有，留给占位符
