@@ -25,16 +25,16 @@ public sealed class DriverNotice(Action<IReadOnlyList<GameState>> show)
     {
         if (!Host.Platform.DriverUpdateModes) return false;
         if (!core.ShouldNotifyStale()) return false;
-        var game = core.DriverStaleGames();
+        var stale = core.DriverStaleGames();
         // A game only updated, with the driver it was compiled for, is no driver's news.
-        if (game.Count == 0) return false;
+        if (stale.Count == 0) return false;
         // The key pairs the driver id with the sorted game ids, so the same stale set in any order
         // reads as already told, while a driver change or a new stale game makes a new key and
         // shows the card again.
-        var set = $"{(core as BelraRex)?.DriverId}|{string.Join('|', game.Select(g => g.Game.Id).Order())}";
+        var set = $"{(core as BelraRex)?.DriverId}|{string.Join('|', stale.Select(g => g.Game.Id).Order())}";
         // The card shows only for a key not yet told; the method still returns true for a set
         // already shown, so the caller keeps the notice in place.
-        if (set != told) show(game);
+        if (set != told) show(stale);
         // The key is recorded even when nothing was shown, so the next call compares against the
         // latest set.
         told = set;
