@@ -26,11 +26,11 @@ public static class Converters
     public static readonly IValueConverter StatusGlyph = new FuncValueConverter<StatusIcon, string>(
         i => i switch
         {
-            StatusIcon.Partial   => "\uF869",
-            StatusIcon.Installed => "\uF294",
-            StatusIcon.Off       => "\uE618",
-            StatusIcon.Toggle    => "\uF661",
-            _                    => "\uF62D",
+            StatusIcon.Partial   => Glyphs.Warning,
+            StatusIcon.Installed => Glyphs.Checkmark,
+            StatusIcon.Off       => Glyphs.Bolt,
+            StatusIcon.Toggle    => Glyphs.Record,
+            _                    => Glyphs.Blocked,
         });
 
     // Path data as a geometry; no data gives no geometry.
@@ -42,9 +42,9 @@ public static class Converters
     public static readonly IValueConverter StageGlyph = new FuncValueConverter<QueueStage, string>(
         s => s switch
         {
-            QueueStage.Done   => "\uF294",
-            QueueStage.Failed => "\uF869",
-            _                 => "\uF72A",
+            QueueStage.Done   => Glyphs.Checkmark,
+            QueueStage.Failed => Glyphs.Warning,
+            _                 => Glyphs.Stop,
         });
 
     // Width at a text scale: the width times each scale over 11.

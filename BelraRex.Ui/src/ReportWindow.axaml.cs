@@ -260,7 +260,7 @@ public sealed partial class ReportWindow : Window
             TextWrapping = TextWrapping.Wrap,
             Inlines =
             [
-                new Run("\uF4A3  ") { FontFamily = (FontFamily)Application.Current!.FindResource("IconFont")! },
+                new Run(Glyphs.Info + "  ") { FontFamily = (FontFamily)Application.Current!.FindResource("IconFont")! },
                 new Run(text),
             ],
         });

@@ -26,7 +26,7 @@ sealed class StartFailedWindow : Window {
         this.Bind(BackgroundProperty, this.GetResourceObservable("SolidBackgroundFillColorBaseBrush"));
         this.Bind(ForegroundProperty, this.GetResourceObservable("TextFillColorPrimaryBrush"));
 
-        var icon = new TextBlock { Text = "\uF869", FontSize = 24, VerticalAlignment = VerticalAlignment.Top };
+        var icon = new TextBlock { Text = Glyphs.Warning, FontSize = 24, VerticalAlignment = VerticalAlignment.Top };
         icon.Classes.Add("Icon");
         icon.Bind(TextBlock.ForegroundProperty, icon.GetResourceObservable("SystemFillColorCriticalBrush"));
 

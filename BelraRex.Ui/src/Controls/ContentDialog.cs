@@ -103,7 +103,7 @@ public sealed partial class ContentDialog : Border {
 		grid.Children.Add (foot);
 		Grid.SetRow (foot, 1);
 		if (ShowsX) {
-			var x = new Button { Classes = { "Subtle" }, Width = 38, Height = 38, Padding = new Thickness (0), Margin = new Thickness (0, 5, 5, 0), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, HorizontalContentAlignment = HorizontalAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center, Content = new TextBlock { Classes = { "Icon" }, Text = "\uF369" } };
+			var x = new Button { Classes = { "Subtle" }, Width = 38, Height = 38, Padding = new Thickness (0), Margin = new Thickness (0, 5, 5, 0), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, HorizontalContentAlignment = HorizontalAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center, Content = new TextBlock { Classes = { "Icon" }, Text = Glyphs.Dismiss } };
 			AutomationProperties.SetName (x, "Close");
 			x.Click += (_, _) => Close (ContentDialogResult.None);
 			grid.Children.Add (x);
