@@ -288,9 +288,8 @@ internal static class StartDialogs
         askingOldPlans = true;
         try
         {
-        (string Id, (string Path, string Text, bool Compile)? Notice) pending = await Task.Run(() => k.Games
+        (string id, (string path, string text, bool compile)? notice) = await Task.Run(() => k.Games
             .Select(s => (s.Game.Id, Notice: k.OldPlansNotice(s.Game.Id))).FirstOrDefault(a => a.Notice != null));
-        (string id, (string path, string text, bool compile)? notice) = pending;
         // A dropped or unshown dialog returns without recording an answer, so the question stays
         // pending.
         if (notice is not { } n || await TryShowAsync(OldPlansDialog(n)) is not { } result) return;

@@ -69,10 +69,8 @@ namespace BelraRex.Ui.Pages
             var menu = new MenuFlyout();
             foreach (string dir in itemRow.Folders)
             {
-                // Each menu item opens its own folder through this per-iteration copy.
-                string captured = dir;
-                var item = new MenuItem { Header = captured };
-                item.Click += (_, _) => Open(captured);
+                var item = new MenuItem { Header = dir };
+                item.Click += (_, _) => Open(dir);
                 menu.Items.Add(item);
             }
             menu.ShowAt(row);

@@ -98,10 +98,9 @@ public sealed partial class SettingsPage : UserControl
                 .Select(r => (real.Games.FirstOrDefault(s => s.Game.Id == r.GameId)?.Game.Name ?? r.Folder) + ": " + r.Left),
             .. removed.VulkanLeft is { } vk ? new[] { "Vulkan recorders' registrations: " + vk } : []
         ];
-        var issues = left.ToArray();
         // With nothing left in place the app quits; otherwise it stays open so the user can close
         // the named games and try again.
-        if (issues.Length == 0)
+        if (left.Count == 0)
         {
             // Traces are cleared only when every recorder is gone, so a retry after closing games
             // still finds what it needs. The process path is passed only for production builds.
@@ -112,7 +111,7 @@ public sealed partial class SettingsPage : UserControl
         await App.ShowAsync(new ContentDialog
         {
             Title = "Some recorders are still in place",
-            Content = new TextBlock { Text = string.Join("\n", issues) + "\n\nClose any game named here, then select Remove recorders again.", TextWrapping = Avalonia.Media.TextWrapping.Wrap },
+            Content = new TextBlock { Text = string.Join("\n", left) + "\n\nClose any game named here, then select Remove recorders again.", TextWrapping = Avalonia.Media.TextWrapping.Wrap },
             CloseButtonText = "OK"
         });
     }
