@@ -59,7 +59,7 @@ public sealed partial class ContentDialog : Border {
 	bool primaryEnabled = true;
 
 	void Res (AvaloniaProperty p, string key, StyledElement? on = null)
-		=> (on ?? (AvaloniaObject)this).Bind (p, (on ?? (Control)this).GetResourceObservable (key));
+		=> (on ?? this).Bind (p, (on ?? this).GetResourceObservable (key));
 
 	// Null host means the shared layer on the main window.
 	public Task<ContentDialogResult> ShowAsync (DialogLayer? on = null) => (on ?? App.Main.Dialogs).ShowAsync (this);
