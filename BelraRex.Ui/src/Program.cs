@@ -65,7 +65,7 @@ internal static class Program
                 // Identity was set above under the same condition.
                 Notifications.UseIdentity(Identity!);
                 // Only success ends startup; a plain relaunch gets the running window instead.
-                if (SingleInstance.RedirectedToRunning(Identity!, args.Any(a => a.StartsWith("----AppNotificationActivated:", StringComparison.Ordinal)))) return 0;
+                if (SingleInstance.RedirectedToRunning(Identity!, args.Any(a => a.StartsWith(InstanceIdentity.ToastRelaunchArg, StringComparison.Ordinal)))) return 0;
             }
             BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
         }
