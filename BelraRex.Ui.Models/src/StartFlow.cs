@@ -41,20 +41,15 @@ public static class StartFlow
     public static async Task QuestionsAsync(IBelraRex core,
         Func<Task<bool?>> activeCheck, Func<Task<bool?>> diagnostics)
     {
-        // `on` and `share` only hold the answers; nothing reads them after.
-        bool on = false, share;
-
         // Asks is read again after the first answer, so a setting the active check changed decides
         // whether diagnostics is asked.
         if (ActiveCheck.Asks(core.Settings) && await activeCheck() is { } a)
         {
-            on = a;
-            core.Settings = ActiveCheck.Answered(core.Settings, on);
+            core.Settings = ActiveCheck.Answered(core.Settings, a);
         }
         if (Diagnostics.Asks(core.Settings) && await diagnostics() is { } d)
         {
-            share = d;
-            core.Settings = Diagnostics.Answered(core.Settings, share);
+            core.Settings = Diagnostics.Answered(core.Settings, d);
         }
     }
 
