@@ -124,9 +124,9 @@ public sealed class LutrisSource : IGameSource, ILeavesOut
                     var yml = Config(f, r.ConfigPath);
                     if (yml is null) continue;
                     // The Steam root is looked up at most once for all rows and folders.
-                    var tol = PrefixAt(f, yml, out _, steamRoot ??= SteamSource.Root());
-                    if (tol is null) continue;
-                    if (LauncherPrefix.Exports(yml["game.prefix"], tol.Proton, tol.Umu, Exe(yml, r), null, tol.Env ?? []).Contains(launch))
+                    var prefix = PrefixAt(f, yml, out _, steamRoot ??= SteamSource.Root());
+                    if (prefix is null) continue;
+                    if (LauncherPrefix.Exports(yml["game.prefix"], prefix.Proton, prefix.Umu, Exe(yml, r), null, prefix.Env ?? []).Contains(launch))
                         return r.Name;
                 }
                 catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
@@ -312,7 +312,7 @@ public sealed class LutrisSource : IGameSource, ILeavesOut
         if (build is null) { why = $"its Wine version {ver} isn't installed where Lutris keeps its builds"; return null; }
         // The trailing separator is trimmed so a prefix path compares the same with or without a
         // final slash.
-        return new("Lutris", Path.TrimEndingDirectorySeparator(pfx), build.Value.Proton, build.Value.Umu,
+        return new("Lutris", Path.TrimEndingDirectorySeparator(pfx), build.Value.Runner, build.Value.Proton,
             f.Cache, Env(f, runner, yml), true, yml.GetValueOrDefault("game.args"));
     }
 
@@ -347,7 +347,7 @@ public sealed class LutrisSource : IGameSource, ILeavesOut
 
     // the Wine build a version names: the custom path, the first wine on PATH for "system", else a
     // proton tree or a wine bin in Lutris's runners or Steam's compatibility tools
-    private static (string Proton, bool Umu)? Build(string data, string version, string? custom, string steamRoot)
+    private static (string Runner, bool Proton)? Build(string data, string version, string? custom, string steamRoot)
     {
         // For "custom", the path is used only when it is absolute and exists. It counts as a plain
         // wine binary, not Proton.
