@@ -59,9 +59,9 @@ public sealed class RiotSource : IGameSource, ILeavesOut
                         continue;
                     // Only a product with a known program path is checked for that file; the
                     // others rely on FindExe alone.
-                    if (name.product != null && !System.IO.File.Exists(System.IO.Path.Combine(root, name.product)))
+                    if (name.exe != null && !System.IO.File.Exists(System.IO.Path.Combine(root, name.exe)))
                         continue;                               // Its program isn't there.
-                    if (GameFiles.FindExe(root, name.product, null) is not { } found1)
+                    if (GameFiles.FindExe(root, name.exe, null) is not { } found1)
                         continue;
                     exe = found1;
                 }
@@ -94,7 +94,7 @@ public sealed class RiotSource : IGameSource, ILeavesOut
 
     /// <summary>Each known product's name, by its folder's title, and its program's path under its install folder, null where
     /// the program is found by search.</summary>
-    private static readonly System.Collections.Generic.Dictionary<string, (string? name, string? product)> Products = new()
+    private static readonly System.Collections.Generic.Dictionary<string, (string? name, string? exe)> Products = new()
     {
         ["valorant"] = ("VALORANT", null),
         ["league_of_legends"] = ("League of Legends", @"Game\League of Legends.exe"),

@@ -75,7 +75,7 @@ public sealed class MesaLinuxAppCache(Func<bool, IEnumerable<(string Root, uint 
 
     public IReadOnlySet<string> KeysOpenBy(string exeFileName) =>
         AppCacheFiles.KeysOpenBy(exeFileName, Folders().SelectMany(f =>
-            Files(f.Dir).Select(file => (Game: file.FullName, f.Key))));
+            Files(f.Dir).Select(file => (Path: file.FullName, f.Key))));
 
     /// <summary>
     /// The whole list is built strictly before DeleteAll, so a listing error throws before any file

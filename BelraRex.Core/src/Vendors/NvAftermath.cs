@@ -72,11 +72,11 @@ public static class NvAftermath
 
     // The launch options for a game: the log's announcement, else the rule's, else inferred ones,
     // with the version the DLL reports; and whether the options were inferred.
-    public static (AftermathInit? init, bool changes) Resolve(Game g, EngineInfo? e, string recorderLog, string? dll)
+    public static (AftermathInit? init, bool inferred) Resolve(Game g, EngineInfo? e, string recorderLog, string? dll)
         => Resolve(g, e, Facts(recorderLog), dll);
 
     // `shared`: the game shares a link with a neighbor that records.
-    public static (AftermathInit? init, bool changes) Resolve(Game g, EngineInfo? e, LogFacts facts, string? dll, bool shared = false)
+    public static (AftermathInit? init, bool inferred) Resolve(Game g, EngineInfo? e, LogFacts facts, string? dll, bool shared = false)
     {
         if (dll is null) return (null, false);
         // Running without Aftermath outranks both an announcement and a rule.

@@ -64,7 +64,7 @@ public sealed class NvidiaLinuxAppCache(string gamesDir) : IAppCache
         AttributesToSkip = FileAttributes.ReparsePoint,
     };
 
-    internal static (string raw, string[] folders)? NoLinkFolders(string file)
+    internal static (string root, string[] folders)? NoLinkFolders(string file)
     {
         var part = file.Split(System.IO.Path.DirectorySeparatorChar);
         // A path qualifies only as <root>/<game>/proton-cache/nvidia/GLCache/<32 hex>/<16
@@ -78,7 +78,7 @@ public sealed class NvidiaLinuxAppCache(string gamesDir) : IAppCache
                 : null;
     }
 
-    internal static (string raw, string[] folders)? Vkd3dNoLinkFolders(string file)
+    internal static (string root, string[] folders)? Vkd3dNoLinkFolders(string file)
     {
         var part = file.Split(Path.DirectorySeparatorChar);
         return part.Length >= 5 && part[^3] == "proton-cache" && part[^2] == "vkd3d" && IsFolderName(part[^4])

@@ -39,8 +39,8 @@ public static class Wine
     /// for normal runs, which write under the plain stem and read the warm names 0 to WarmFiles-1
     /// read-only. The default size is 10 GiB.
     /// </summary>
-    public static (List<(string name, string value)> set,
-        List<(string name, string value)> unset) CacheEnvironment(
+    public static (List<(string name, string value)> warming,
+        List<(string name, string value)> normal) CacheEnvironment(
         string unixRoot, string exe, long size = 10L << 30)
     {
         var stem = Stem(exe);
@@ -56,14 +56,14 @@ public static class Wine
             .. set,
             ("__GL_SHADER_DISK_CACHE_APP_NAME", warm),
         ];
-        List<(string, string)> unset =
+        List<(string, string)> normal =
         [
             .. set,
             ("__GL_SHADER_DISK_CACHE_APP_NAME", stem),
             ("__GL_SHADER_DISK_CACHE_READ_ONLY_APP_NAME", string.Join(';',
                 Enumerable.Range(0, WarmFiles).Select(i => warm + i))),
         ];
-        return (warming, unset);
+        return (warming, normal);
     }
 
     public static string WarmAppName(string exe) => "belrarex_" + Stem(exe);
