@@ -137,7 +137,7 @@ public sealed class FaugusSource : IGameSource, ILeavesOut
         var id = g.Id[IdPrefix.Length..];
         try
         {
-            foreach (var (data, config, toolsDir) in folders ?? Folders())
+            foreach (var (data, config, cache) in folders ?? Folders())
             {
                 // The first folder set that lists the id decides, native before Flatpak.
                 var entry = Entries(data).FirstOrDefault(e => e.Id == id);
@@ -170,7 +170,7 @@ public sealed class FaugusSource : IGameSource, ILeavesOut
 
                 // This drops a trailing separator, so "/pfx/" becomes "/pfx".
                 return new LauncherPrefix("Faugus", Path.TrimEndingDirectorySeparator(prefix), executable, true,
-                    toolsDir, Env(entry, config), true, entry.GameArgs);
+                    cache, Env(entry, config), true, entry.GameArgs);
             }
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException
@@ -190,16 +190,16 @@ public sealed class FaugusSource : IGameSource, ILeavesOut
         var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         try
         {
-            foreach (var (data, _, tools) in folders ?? Folders())
+            foreach (var (data, _, cache) in folders ?? Folders())
             {
                 var entry = Entries(data).FirstOrDefault(e => e.Id == id);
                 if (entry == null)
                     continue;
 
-                // Only the Flatpak folder set carries a cache, so a non-null tools means the game
+                // Only the Flatpak folder set carries a cache, so a non-null cache means the game
                 // is listed by the Flatpak. That is started through flatpak only, and the method
                 // returns null if flatpak or the app isn't installed, never the native command.
-                if (tools != null)
+                if (cache != null)
                 {
                     if (OnPath("flatpak") is not { } flatpak
                         || !new[] { "/var/lib/flatpak/app", Path.Combine(home, ".local", "share", "flatpak", "app") }
@@ -288,9 +288,9 @@ public sealed class FaugusSource : IGameSource, ILeavesOut
     static List<Entry> Entries(string data)
     {
         var list = new List<Entry>();
-        if (HeroicSource.Json(Path.Combine(data, "games.json")) is not { ValueKind: JsonValueKind.Array } win)
+        if (HeroicSource.Json(Path.Combine(data, "games.json")) is not { ValueKind: JsonValueKind.Array } games)
             return list;
-        foreach (var p in win.EnumerateArray())
+        foreach (var p in games.EnumerateArray())
         {
             if (p.ValueKind != JsonValueKind.Object) continue;
             var id = HeroicSource.Str(p, "gameid");

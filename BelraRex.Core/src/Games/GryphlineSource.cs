@@ -34,27 +34,27 @@ public sealed class GryphlineSource : IGameSource, ILeavesOut
         // Off Windows, with no override, nothing is found.
         foreach (var exe in exeOverride ?? (OperatingSystem.IsWindows() ? LauncherExes() : Array.Empty<string>()))
         {
-            var mum = Path.GetDirectoryName(exe); // .\<launcher>
+            var launcherDir = Path.GetDirectoryName(exe); // .\<launcher>
             // Look for the games folder both beside the launcher and one above it.
-            foreach (var root in new[] { mum, Path.GetDirectoryName(mum ?? "") }.OfType<string>().Where(r => r.Length > 0))
+            foreach (var root in new[] { launcherDir, Path.GetDirectoryName(launcherDir ?? "") }.OfType<string>().Where(r => r.Length > 0))
             {
-                var box = Path.Combine(root, "games");
+                var games = Path.Combine(root, "games");
                 // LeftOut is asked before Directory.Exists, so an excluded folder is never
                 // touched.
-                if (LeftOut(box) || !Directory.Exists(box))
+                if (LeftOut(games) || !Directory.Exists(games))
                 {
                     continue;
                 }
-                string[] made;
+                string[] dirs;
                 try
                 {
-                    made = Directory.GetDirectories(box);
+                    dirs = Directory.GetDirectories(games);
                 }
-                catch (Exception non) when (non is IOException or UnauthorizedAccessException)
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException)
                 {
                     continue; // The folder can be removed while being read.
                 }
-                foreach (var dir in made)
+                foreach (var dir in dirs)
                 {
                     try
                     {
@@ -64,21 +64,21 @@ public sealed class GryphlineSource : IGameSource, ILeavesOut
                     {
                         continue;
                     }
-                    var exes = GameFiles.FindExe(dir);
-                    if (exes == null)
+                    var gameExe = GameFiles.FindExe(dir);
+                    if (gameExe == null)
                     {
                         continue;
                     }
-                    var key = Path.GetFileNameWithoutExtension(exes);
+                    var key = Path.GetFileNameWithoutExtension(gameExe);
                     // The id comes from the exe name, lowercased: `Endfield.exe` gives
                     // "gryphline:endfield" and "Arknights: Endfield". Unknown names fall back to
                     // the folder name.
                     r.Add(new Game("gryphline:" + key.ToLowerInvariant(), Names.GetValueOrDefault(key)
-                        ?? Path.GetFileName(dir), Store.Other, dir, exes, null));
+                        ?? Path.GetFileName(dir), Store.Other, dir, gameExe, null));
                 }
-                catch (Exception mal) when (mal is not OperationCanceledException)
+                catch (Exception e) when (e is not OperationCanceledException)
                 {
-                    GameFiles.Skip("GRYPHLINK", dir, mal); // One bad folder must not hide the rest.
+                    GameFiles.Skip("GRYPHLINK", dir, e); // One bad folder must not hide the rest.
                 }
             }
         }
@@ -99,30 +99,30 @@ public sealed class GryphlineSource : IGameSource, ILeavesOut
             // An unreadable hive is passed over so the other hive is still searched.
             try
             {
-                using var it = hive.OpenSubKey(@"Software\Classes");
-                if (it == null)
+                using var classes = hive.OpenSubKey(@"Software\Classes");
+                if (classes == null)
                 {
                     continue;
                 }
-                foreach (var sub in it.GetSubKeyNames().Where(n =>
+                foreach (var sub in classes.GetSubKeyNames().Where(n =>
                     n.StartsWith("gryphlinelauncher", StringComparison.OrdinalIgnoreCase) ||
                     n.StartsWith("hypergryphlauncher", StringComparison.OrdinalIgnoreCase))) // Older name.
                 {
-                    using var open = it.OpenSubKey(sub + @"\shell\open\command");
+                    using var open = classes.OpenSubKey(sub + @"\shell\open\command");
                     // The null name reads the key's default value; a missing or non-string value
                     // is skipped.
                     if (open?.GetValue(null) is not string command)
                     {
                         continue;
                     }
-                    var exes = ExeOf(command);
-                    if (exes != null && File.Exists(exes))
+                    var exe = ExeOf(command);
+                    if (exe != null && File.Exists(exe))
                     {
-                        r.Add(exes);
+                        r.Add(exe);
                     }
                 }
             }
-            catch (Exception non) when (non is System.Security.SecurityException or UnauthorizedAccessException or IOException)
+            catch (Exception e) when (e is System.Security.SecurityException or UnauthorizedAccessException or IOException)
             {
             }
         }

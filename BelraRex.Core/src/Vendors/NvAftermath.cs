@@ -229,7 +229,7 @@ public static class NvAftermath
             // capability line.
             var loaded = granted > 0 || loadNoted || featureEvidence is not null || apis is not null;
             // Options count as announced only when both capability lines succeeded.
-            var init2 = dumps is not null && init is not null
+            var announced = dumps is not null && init is not null
                 ? new AftermathInit(Hex(init, 1), Hex(init, 2), Hex(dumps, 2), Hex(dumps, 3))
                 : null;
             // The log shows a launch ran without Aftermath when any of these hold: the announced
@@ -239,7 +239,7 @@ public static class NvAftermath
                 || apis == 0
                 || devices > 0 && !loaded
                 || hooked && featureEvidence is null;
-            var facts = new LogFacts(init2, without, featureEvidence, loaded);
+            var facts = new LogFacts(announced, without, featureEvidence, loaded);
             Logs[path] = (fi.LastWriteTimeUtc, fi.Length, facts);
             return facts;
         }

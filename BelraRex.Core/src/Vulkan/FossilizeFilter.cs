@@ -235,34 +235,34 @@ public sealed class FossilizeFilter
         {
             return null;
         }
-        var app2 = AppRule(app);
-        var engine = EngineRule(app);
+        var appRule = AppRule(app);
+        var engineRule = EngineRule(app);
         var h = new Hasher();
         // Both zero separators are always fed, even when no application or engine rule applies. A
         // defaults-only hash therefore begins with two zero words before the default dependencies.
         h.U32(0);
-        if (app2 != null)
+        if (appRule != null)
         {
-            Variants(h, app2, app, vendorId, features);
+            Variants(h, appRule, app, vendorId, features);
         }
         h.U32(0);
-        if (engine != null)
+        if (engineRule != null)
         {
-            Variants(h, engine, app, vendorId, features);
+            Variants(h, engineRule, app, vendorId, features);
             // The application deltas come from the engine rule, not from the application rule.
             // Each one is fed only when the version has reached it: with deltas [5, 9] and version
             // 7, only u32(5 ^ 0xABBA) is mixed in.
-            foreach (var d in engine.AppDeltas.Where(d => app.Version >= d))
+            foreach (var d in engineRule.AppDeltas.Where(d => app.Version >= d))
             {
                 h.U32(d ^ 0xABBAu);
             }
-            foreach (var d in engine.EngineDeltas.Where(d => app.EngineVersion >= d))
+            foreach (var d in engineRule.EngineDeltas.Where(d => app.EngineVersion >= d))
             {
                 h.U32(d ^ 0xCAFE);
             }
         }
         // The defaults never mix with a named rule; they apply only when neither name has a rule.
-        if (app2 == null && engine == null)
+        if (appRule == null && engineRule == null)
         {
             Variants(h, _default, app, vendorId, features);
         }

@@ -93,9 +93,9 @@ public static partial class VulkanPlan {
       }
       WriteNew(outFoz, dst => {
         Foz.WriteMagic(dst);
-        var layout = archives.SelectMany(a => a.Entries.Where(e => e.Tag is not (4 or 8 or 10))
+        var appInfo = archives.SelectMany(a => a.Entries.Where(e => e.Tag is not (4 or 8 or 10))
             .Select(e => (a, e))).FirstOrDefault(x => x.e.Tag == 0);
-        if (layout.a is not null) Foz.Copy(layout.a.File, layout.e, dst);
+        if (appInfo.a is not null) Foz.Copy(appInfo.a.File, appInfo.e, dst);
         foreach (var a in archives)
           foreach (var e in a.Entries)
             if (written.Contains(e.Name) && ReferenceEquals(byName[e.Name].Item1, a))

@@ -82,7 +82,7 @@ public static partial class VulkanPlan {
     GpuVendor vendor) =>
     SteamCache(vendor) is (var name, _) && name is not null
       ? env?.FirstOrDefault(kv => kv.Key.Equals(name, StringComparison.OrdinalIgnoreCase))
-          .Value is { Length: > 0 } media ? media : null
+          .Value is { Length: > 0 } path ? path : null
       : null;
 
   public static bool IsVulkan(EngineInfo e) =>
