@@ -68,8 +68,8 @@ public static class SteamPipelineCache
                 // Hashed run buckets only read the first tag-0 entry of each file, while the
                 // top-level bucket collects every tag-0 entry.
                 IEnumerable<Foz.Entry> entries = hash is not null
-                    ? Foz.First(fs, x => x.Tag == 0) is { } first ? [first] : []
-                    : Foz.List(fs).Where(x => x.Tag == 0);
+                    ? Foz.First(fs, x => x.Tag == Foz.ApplicationInfo) is { } first ? [first] : []
+                    : Foz.List(fs).Where(x => x.Tag == Foz.ApplicationInfo);
                 foreach (var entry in entries)
                 {
                     if (FozApp.Parse(entry.Hash, Foz.Payload(fs, entry)) is { } a && !apps.Contains(a))

@@ -26,7 +26,7 @@ public static partial class VulkanPlan {
 
   public static long KeepRayTracing(string workFoz) =>
     LeaveOut(workFoz, Pipelines(workFoz)
-      .Where(p => p.Entry.Tag is not 9 && !p.RayQuery).Select(p => Key(p.Name))
+      .Where(p => p.Entry.Tag is not Foz.RayTracing && !p.RayQuery).Select(p => Key(p.Name))
       .ToHashSet(StringComparer.Ordinal));
   public static HashSet<string> Created(string workFoz, IEnumerable<string> failed) {
     var notCreated = new HashSet<string>(StringComparer.Ordinal);
@@ -87,7 +87,7 @@ public static partial class VulkanPlan {
         Directory.CreateDirectory(Path.GetDirectoryName(store)!);
         using var src = inbox ?? Foz.OpenShared(path);
         // Inputs above 4 GiB are refused before copying.
-        if (src.Length > 4294967296L) throw new InvalidDataException("over 4 GB");
+        if (src.Length > Foz.MaxInbox) throw new InvalidDataException("over 4 GB");
         var merged = 0L;
         if (src.Length > 0) {
           // The inbox is copied to a private file first so the merge reads a snapshot the writer

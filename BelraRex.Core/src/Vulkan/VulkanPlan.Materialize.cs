@@ -18,11 +18,11 @@ public static partial class VulkanPlan {
     var all = Pipelines(recording.DbPath);
     var keep = Closure(all, wanted);
     Write(recording.DbPath, Path.Combine(workDir, WorkFile), e => !Foz.IsPipeline(e.Tag) || keep.Contains(e.Name));
-    var modules = Foz.List(recording.DbPath).Where(e => e.Tag == 4).Select(e => e.Hash).ToList();
+    var modules = Foz.List(recording.DbPath).Where(e => e.Tag == Foz.ShaderModule).Select(e => e.Hash).ToList();
     WriteNew(Path.Combine(workDir, ValidatedFile), w => {
       Foz.WriteMagic(w);
       foreach (var h in modules)
-        Foz.AppendName(w, 4, h);
+        Foz.AppendName(w, Foz.ShaderModule, h);
     });
     // What remains are planned names absent from the recording; their count goes to skipped.txt.
     wanted.ExceptWith(all.Select(p => p.Name));
@@ -48,7 +48,7 @@ public static partial class VulkanPlan {
       var byName = new Dictionary<string, (Archive, Foz.Entry)>(StringComparer.Ordinal);
       var byHash = new Dictionary<ulong, List<string>>();
       foreach (var a in archives)
-        foreach (var e in a.Entries.Where(e => e.Tag is not (0 or 8 or 10))) {
+        foreach (var e in a.Entries.Where(e => e.Tag is not (Foz.ApplicationInfo or Foz.BlobLink or Foz.BucketInfo))) {
           if (byName.TryAdd(e.Name, (a, e)))
             (byHash.TryGetValue(e.Hash, out var l) ? l : byHash[e.Hash] = []).Add(e.Name);
         }
@@ -93,21 +93,21 @@ public static partial class VulkanPlan {
       }
       WriteNew(outFoz, dst => {
         Foz.WriteMagic(dst);
-        var appInfo = archives.SelectMany(a => a.Entries.Where(e => e.Tag is not (4 or 8 or 10))
-            .Select(e => (a, e))).FirstOrDefault(x => x.e.Tag == 0);
+        var appInfo = archives.SelectMany(a => a.Entries.Where(e => e.Tag is not (Foz.ShaderModule or Foz.BlobLink or Foz.BucketInfo))
+            .Select(e => (a, e))).FirstOrDefault(x => x.e.Tag == Foz.ApplicationInfo);
         if (appInfo.a is not null) Foz.Copy(appInfo.a.File, appInfo.e, dst);
         foreach (var a in archives)
           foreach (var e in a.Entries)
             if (written.Contains(e.Name) && ReferenceEquals(byName[e.Name].Item1, a))
               Foz.Copy(a.File, e, dst);
       });
-      var modules = keep.Select(n => byName[n]).Where(x => x.Item2.Tag == 4).ToList();
+      var modules = keep.Select(n => byName[n]).Where(x => x.Item2.Tag == Foz.ShaderModule).ToList();
       WriteNew(outValidated,
         w => {
           Foz.WriteMagic(w);
           // Only modules from trusted sources are listed as already validated.
           foreach (var m in modules.Where(m => m.Item1.Source.Trusted))
-            Foz.AppendName(w, 4, m.Item2.Hash);
+            Foz.AppendName(w, Foz.ShaderModule, m.Item2.Hash);
         });
       // Kept pipelines left out because they were already compiled.
       var wasted = compiled is null ? 0

@@ -128,7 +128,7 @@ public static partial class VulkanPlan {
       // pipeline for one of the listed apps.
       return Foz.First(f, e => s.Apps is not { } apps
         ? Foz.IsPipeline(e.Tag)
-        : e.Tag == 8 && Link(f, e) is (var app, var tag, _)
+        : e.Tag == Foz.BlobLink && Link(f, e) is (var app, var tag, _)
           && Foz.IsPipeline(tag) && apps.Contains(app)) is not null;
     } catch (Exception e) when (e is IOException or InvalidDataException
       or UnauthorizedAccessException) { return false; }
@@ -161,7 +161,7 @@ public static partial class VulkanPlan {
     var kind = new Dictionary<int, HashSet<string>>();
     foreach (var a in archives)
       foreach (var e in a.Entries) {
-        if (e.Tag == 4) modules.TryAdd(e.Hash, (a, e));
+        if (e.Tag == Foz.ShaderModule) modules.TryAdd(e.Hash, (a, e));
         else if (Foz.IsPipeline(e.Tag))
           (kind.TryGetValue(e.Tag, out var k) ? k : kind[e.Tag] = []).Add($"{e.Hash:x16}");
       }
@@ -345,12 +345,12 @@ public static partial class VulkanPlan {
     List<VkPipeline> all, Func<string, IReadOnlyList<string>?> needs, VendorCaps caps,
     bool rayTracing) {
     // Tag 9 pipelines are kept only when ray tracing is asked for.
-    var kept = all.Where(p => rayTracing || p.Entry.Tag != 9).ToList();
+    var kept = all.Where(p => rayTracing || p.Entry.Tag != Foz.RayTracing).ToList();
     // Descriptor-heap pipelines are dropped only for profiles keyed by app name; the count is
     // reported as KeptHeaps.
     var heaps = caps.VulkanKey == AppNameKey
       ? kept.RemoveAll(p => p.DescriptorHeap) : 0;
-    var total = all.Where(p => p.Entry.Tag == 9).ToList();
+    var total = all.Where(p => p.Entry.Tag == Foz.RayTracing).ToList();
     var skipped = all.Count - kept.Count;
     long? overLimit = null;
     if (caps.VulkanCacheCap is { } cap) {
@@ -448,7 +448,7 @@ public static partial class VulkanPlan {
 
   static HashSet<(int Tag, ulong Hash)> Linked(Archive a, IReadOnlySet<ulong> apps) {
     var kept = new HashSet<(int, ulong)>();
-    foreach (var e in a.Entries.Where(e => e.Tag == 8)) {
+    foreach (var e in a.Entries.Where(e => e.Tag == Foz.BlobLink)) {
       var link = Link(a.File, e);
       if (link is (var app, var tag, var hash) && Foz.IsPipeline(tag) && apps.Contains(app))
         kept.Add((tag, hash));
