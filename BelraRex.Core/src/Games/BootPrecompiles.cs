@@ -43,7 +43,7 @@ public sealed class BootPrecompiles
         // Null when the text fails to parse, when there are no games or more than MaxGames, when
         // About is over its limit, or when any one entry fails Valid. A single bad entry rejects
         // the whole file.
-        if (ContentFile.Read<ListFile>(json, 65536) is not { Games: { Length: >= 1 and <= MaxGames } games } f
+        if (ContentFile.Read<ListFile>(json, ContentFile.MaxBytes) is not { Games: { Length: >= 1 and <= MaxGames } games } f
             || (f.About is not null && !ContentFile.Text(f.About, 1000))
             || !games.All(Valid))
             return null;

@@ -31,7 +31,7 @@ public static class Collections {
 	/// catalogue, the tests of it, anything that reads one offline.
 	internal static List<IReadOnlyList<CollectionGame>> Parse(string json)
 	{
-		var l = ContentFile.Read<ListFile>(json, 65536);
+		var l = ContentFile.Read<ListFile>(json, ContentFile.MaxBytes);
 		if (l is null) throw new InvalidDataException("collections.json");
 		var all = new List<IReadOnlyList<CollectionGame>>();
 		var taken = new HashSet<string>();

@@ -116,7 +116,7 @@ public sealed class FaugusSource : IGameSource, ILeavesOut
                   ?? SteamShortcutSource.StartProblem(steamRoot, spec.Exe)
                   ?? ManualSource.RootProblem(spec.InstallDir, spec.Exe);
             return why == null
-                ? new Game("faugus:" + entry.Id, entry.Title, Store.Other, spec.InstallDir, spec.Exe)
+                ? new Game(IdPrefix + entry.Id, entry.Title, Store.Other, spec.InstallDir, spec.Exe)
                 : null;
         }
         catch (ArgumentException e) { why = e.Message; return null; }

@@ -65,7 +65,7 @@ public sealed class GameExes
     {
         // The served payload is PUBLIC (§709).  Anything past 65 536 B is refused outright.
         // Oversized is unusable: intact-or-ignored.
-        if (Encoding.UTF8.GetByteCount(json) > 65536)
+        if (Encoding.UTF8.GetByteCount(json) > ContentFile.MaxBytes)
             return null;
         try
         {

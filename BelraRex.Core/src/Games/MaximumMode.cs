@@ -44,7 +44,7 @@ public sealed class MaximumMode {
     public static MaximumMode? TryParse(string json) {
         // The size cap is measured in UTF-8 bytes, not characters, so multi-byte text reaches the
         // 65536 limit sooner.
-        if (Encoding.UTF8.GetByteCount(json) > 65536) return null;
+        if (Encoding.UTF8.GetByteCount(json) > App.ContentFile.MaxBytes) return null;
         try {
             using JsonDocument d = JsonDocument.Parse(json);
             JsonElement root = d.RootElement;

@@ -71,7 +71,7 @@ public static class Wine
     public static string FormatDriverVersion(uint vendorId, uint v)
     {
         // Non-NVIDIA versions use the 10/10/12-bit split, e.g. 0x00401005 gives "1.1.5".
-        if (vendorId != 0x10DE)
+        if (vendorId != (uint)GpuVendor.Nvidia)
             return $"{v >> 22}.{(v >> 12) & 0x3FF}.{v & 0xFFF}";
         // NVIDIA packs 10/8/8/6 bits; the two middle fields are zero-padded to two digits and the
         // low six bits are dropped.

@@ -30,7 +30,7 @@ internal sealed class SteamFirstRun : IWarmRun
     // Counts the pipeline entries of the work dir's FOZ file.
     internal static long Pipelines(string workDir)
     {
-        var foz = Path.Combine(workDir, "belrarex.foz");
+        var foz = Path.Combine(workDir, VulkanPlan.WorkFile);
         return File.Exists(foz)
             ? Foz.List(foz).Count(e => Foz.IsPipeline(e.Tag))
             : 0;
@@ -46,7 +46,7 @@ internal sealed class SteamFirstRun : IWarmRun
     public SteamFirstRun(Func<WarmOptions, IProgress<WarmProgress>?, IWarmRun> start,
         string workDir, WarmOptions options, IProgress<WarmProgress>? progress, Action<string> log)
     {
-        var name = Path.Combine(workDir, "belrarex.foz");
+        var name = Path.Combine(workDir, VulkanPlan.WorkFile);
         // The list is built in the constructor, so a missing or unreadable FOZ throws here, not
         // inside Completion.
         var names = Foz.List(name).Where(e => Foz.IsPipeline(e.Tag)).Select(e => e.Name).ToList();
