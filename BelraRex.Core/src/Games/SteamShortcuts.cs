@@ -188,7 +188,7 @@ public static class SteamShortcuts
             var key = String(vdf, ref at);
             // The int is read signed and then cast, so a negative value keeps its bits and the
             // shortcut's high bit survives.
-            if (t == KvInt && key.Equals("appid", System.StringComparison.OrdinalIgnoreCase)) app = (uint)(int)Int(vdf, ref at);
+            if (t == KvInt && key.Equals("appid", System.StringComparison.OrdinalIgnoreCase)) app = (uint)Int(vdf, ref at);
             else if (t == KvString)
             {
                 var value = String(vdf, ref at);

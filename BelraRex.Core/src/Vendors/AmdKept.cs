@@ -91,7 +91,7 @@ public sealed class AmdKept(string dxcDir, string keptDir)
         // as unkept, and whatever holds it is named.
         var links = Mine(s);
         var n = 0;
-        var lockHolder = (string?)null;
+        string? lockHolder = null;
         // Collected with ToList first, since links is changed while the loop runs. The key is
         // asked with the same flag as in Named, so every name in links has one.
         foreach (var name in links.Keys.Where(n => !keys.Contains(AmdAppCache.Key(n, true)!)).ToList())

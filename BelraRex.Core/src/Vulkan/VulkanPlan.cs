@@ -361,8 +361,8 @@ public static partial class VulkanPlan {
       kept = planned;
     }
     var stats = new PlanStats(kept.Count, 0, 0, 0, false, 0, 0, 0, 0, 0, 0, 0, total.Count, 0,
-      all.Count, skipped, 0, total.Count, (long?)all.Count(p => p.RayQuery),
-      (string?)null, (long?)null, (long?)null, 0, 0, overLimit,
+      all.Count, skipped, 0, total.Count, all.Count(p => p.RayQuery),
+      null, null, null, 0, 0, overLimit,
       KeptHeaps: heaps,
       FromDownload: kept.Count(p => p.Origin == FozOrigin.SteamDownload),
       FromCommunity: kept.Count(p => p.Origin == FozOrigin.Community) is > 0
