@@ -411,7 +411,7 @@ public sealed class AmdKept(string dxcDir, string keptDir)
     }
 
     /// <summary>The identity of an entry, as hex, or null when it has none.</summary>
-    public static string? Id(string path) => GameFiles.Identity(path) is { Item1: { } hash }
+    public static string? Id(string path) => GameFiles.Identity(path) is { Id: { } hash }
         ? Convert.ToHexString(hash) : null;
 
     /// <summary>The name of the process that has <paramref name="path"/> open, with the
@@ -420,7 +420,7 @@ public sealed class AmdKept(string dxcDir, string keptDir)
     {
         var pids = AppCacheFiles.ProcessesUsing(path);
         // Only the first listed process that matches is named, even when several hold the file.
-        var name = ProcessTree.Snapshot().FirstOrDefault(p => pids.Contains((nuint)p.Item1)).Item3;
+        var name = ProcessTree.Snapshot().FirstOrDefault(p => pids.Contains((nuint)p.Pid)).Name;
         if (name == null)
         {
             return null;

@@ -39,7 +39,7 @@ internal sealed class SteamFirstRun : IWarmRun
     // Counts WarmPasses' first item set; a scan that fails counts zero.
     private static long Skipped(string workDir)
     {
-        try { return WarmPasses.ItemSets(workDir).Item1.Count; }
+        try { return WarmPasses.ItemSets(workDir).D3D12.Count; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return 0; }
     }
 
