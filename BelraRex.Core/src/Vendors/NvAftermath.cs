@@ -118,13 +118,12 @@ public static class NvAftermath
     {
         // This follows the same precedence as Resolve: without, then announced, then rule, then
         // inference.
-        var changes = facts switch
+        return facts switch
         {
             { Without: true } => false,
             { Init: { } hit } => hit.ChangesKey,
             _ => Rule(g.Id) is { } rule ? rule.ChangesKey : Inferred(e, facts) || ConfigGuess(e, facts) || Shared(e, facts, shared)
         };
-        return changes;
     }
 
     // The record written for a shared link: the Aftermath target followed by the announced
