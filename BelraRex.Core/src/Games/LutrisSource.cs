@@ -244,7 +244,7 @@ public sealed class LutrisSource : IGameSource, ILeavesOut
     private static string? Exe(Dictionary<string, string> yml, Row r)
     {
         // An empty or missing "game.exe" means no exe.
-        string exe = yml.GetValueOrDefault("game.exe") is { Length: > 0 } raw ? raw : null!;
+        string? exe = yml.GetValueOrDefault("game.exe") is { Length: > 0 } raw ? raw : null;
         if (exe is null) return null;
         if (Path.IsPathFullyQualified(exe)) return exe;
         return Under(yml, r) is { } root ? GameFiles.Find(root, exe) : null;
@@ -253,7 +253,7 @@ public sealed class LutrisSource : IGameSource, ILeavesOut
     // the directory a relative exe is under: the record's own, else the prefix's. A relative name
     // under neither is refused.
     private static string? Under(Dictionary<string, string> yml, Row r) =>
-        yml.GetValueOrDefault("game.exe") is not { Length: > 0 } raw || Path.IsPathFullyQualified(raw) ? null!
+        yml.GetValueOrDefault("game.exe") is not { Length: > 0 } raw || Path.IsPathFullyQualified(raw) ? null
         : r.Directory is { Length: > 0 } d && Path.IsPathFullyQualified(d) ? d
         : yml.GetValueOrDefault("game.prefix") is { } p && Path.IsPathFullyQualified(p) ? p
         : null;
@@ -321,7 +321,7 @@ public sealed class LutrisSource : IGameSource, ILeavesOut
     {
         // A runner name with a path separator, "." or ".." gives an empty config, not a path
         // outside runners/.
-        string? p = runner is not { Length: > 0 } || !Safe(runner) ? null! : new[] {
+        string? p = runner is not { Length: > 0 } || !Safe(runner) ? null : new[] {
             Path.Combine(f.Data, "runners", runner + ".yml"),
             Path.Combine(f.Config, "runners", runner + ".yml") }.FirstOrDefault(File.Exists);
         return p is null ? new Dictionary<string, string>() : Yaml(p);
