@@ -6,10 +6,10 @@ using System.Text;
 using System.Text.Json;
 
 /// <summary>
-/// The shipped per-game executable verdict (§726): the AppID/NexusModsID → <c>bin/win_x64/&lt;Game&gt;.exe</c>
+/// The shipped per-game executable verdict: the AppID/NexusModsID → <c>bin/win_x64/&lt;Game&gt;.exe</c>
 /// map behind the game view's Launch button.  It is DATA, not code — the workshop contributes by
-/// adding an entry, never by writing C#: served read-only over the v1 contract §704, refreshed under
-/// the §709 integrity-as-gatekeeper rule, with the embedded copy filling in whatever the served one lacks.
+/// adding an entry, never by writing C#: served read-only over the v1 contract, refreshed under
+/// the integrity-as-gatekeeper rule, with the embedded copy filling in whatever the served one lacks.
 /// </summary>
 public sealed class GameExes
 {
@@ -35,8 +35,8 @@ public sealed class GameExes
     private static readonly string[] Members = ["name", "ids", "exe", "source", "date", "engines", "builds"];
 
     /// <summary>
-    /// A SERVED copy (§709): parse it and lay it over the shipped map.
-    /// The payload is PUBLIC and arrives over the wire, so it is parsed member by member (§2044), never bound whole.
+    /// A SERVED copy: parse it and lay it over the shipped map.
+    /// The payload is PUBLIC and arrives over the wire, so it is parsed member by member, never bound whole.
     /// </summary>
     public static GameExes? Served(string json)
     {
@@ -60,10 +60,10 @@ public sealed class GameExes
         return new GameExes(entries);
     }
 
-    /// <summary>The served copy, one entry at a time — a bad entry is dropped, the rest kept (v1 §704); null if unusable.</summary>
+    /// <summary>The served copy, one entry at a time — a bad entry is dropped, the rest kept; null if unusable.</summary>
     public static GameExes? TryParse(string json)
     {
-        // The served payload is PUBLIC (§709).  Anything past 65 536 B is refused outright.
+        // The served payload is PUBLIC.  Anything past 65 536 B is refused outright.
         // Oversized is unusable: intact-or-ignored.
         if (Encoding.UTF8.GetByteCount(json) > ContentFile.MaxBytes)
             return null;
@@ -110,7 +110,7 @@ public sealed class GameExes
     /// <summary>The shipped executable map, read once from the embedded resource.</summary>
     public static GameExes Embedded => embedded ??= TryParse(ContentFile.Embedded($"BelraRex.Core.Games.{FileName}"))!;
 
-    /// <summary>The executable map the app serves — served (§709) over <see cref="Embedded"/>.</summary>
+    /// <summary>The executable map the app serves — served over <see cref="Embedded"/>.</summary>
     public static GameExes Current
     {
         // Current falls back to the shipped map until a served copy is assigned.
