@@ -68,7 +68,7 @@ public sealed class NvidiaLinuxAppCache(string gamesDir) : IAppCache
     {
         var part = file.Split(System.IO.Path.DirectorySeparatorChar);
         // A path qualifies only as <root>/<game>/proton-cache/nvidia/GLCache/<32 hex>/<16
-        // hex>/<digit>.toc|.bin; returns the root and the six folder parts plus file name.
+        // hex>/<digit>.toc|.bin; returns the root and the six folder parts, without the file name.
         return part.Length >= 9 && IsSetFile(part[^1])
             && IsHex(part[^2], 16)
             && IsHex(part[^3], 32)
