@@ -14,7 +14,7 @@ public sealed record CryPipeline(ulong Layout, byte[] Desc);
 /// constant BUFFERS, not bindings, which is why this reads PSV0 (the chunk that actually carries
 /// them) and not RDEF.
 /// </summary>
-public sealed record CryShader(int Kind, (uint Type, uint Reg, uint Space, uint Flags)[] Bindings)
+public sealed record CryShader(int Kind, (uint ResType, uint Space, uint Lo, uint Hi)[] Bindings)
 {
     /// <summary>
     /// Returns null unless both the stage and the PSV0 bindings parse, so every CryShader carries a

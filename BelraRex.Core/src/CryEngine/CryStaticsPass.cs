@@ -22,7 +22,7 @@ public sealed class CryStaticsPass
 	public required Func<string, string, Task> Warm { get; init; }
 	/// Sampler ranges a compiled shader declares, as (space, lowest register, highest register).
 	public Func<byte[], IEnumerable<(uint Space, uint Lo, uint Hi)>> Samplers { get; init; } =
-		b => CryShader.Of(b)?.Bindings.Where(x => x.Item1 == 1u).Select(x => (x.Item2, x.Item3, x.Item4)) ?? [];
+		b => CryShader.Of(b)?.Bindings.Where(x => x.ResType == 1u).Select(x => (x.Space, x.Lo, x.Hi)) ?? [];
 	/// Batches processed concurrently, each in its own process.
 	public int Lanes { get; init; } = 1;
 	/// Pipelines per process.
