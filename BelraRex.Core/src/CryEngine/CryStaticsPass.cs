@@ -60,9 +60,9 @@ public sealed class CryStaticsPass
 		// Keys that some 'P' record names as its template. A pipeline others are rehydrated from
 		// is not rewritten (counted as fallback.template), so its dependants keep the state they
 		// were built against.
-		var hasTemplate = body.Where(r => r.Tag == 'P').Select(r => PsoDb.ParseItem(r.Payload).Item1).ToHashSet();
+		var templateKeys = body.Where(r => r.Tag == 'P').Select(r => PsoDb.ParseItem(r.Payload).Item1).ToHashSet();
 
-		var cands = new List<(int At, CryLayout H, (uint R, uint S)[] Places)>();
+		var cands = new List<(int At, CryLayout Layout, (uint R, uint S)[] Places)>();
 		foreach (var (pos, rec) in body.Index())
 		{
 			if (rec.Tag is not ('C' or 'G' or 'P' or 'S'))
@@ -73,7 +73,7 @@ public sealed class CryStaticsPass
 			var places = CryRootSig.StaticPlaces(l);
 			if (places is not { Length: > 0 })
 				continue;
-			if (hasTemplate.Contains(rec.Key))
+			if (templateKeys.Contains(rec.Key))
 				CryStatics.Count(Counts, "fallback.template", 1);
 			else if (places.Length > 1000)
 				CryStatics.Count(Counts, "fallback.tooMany", 1);
@@ -100,7 +100,7 @@ public sealed class CryStaticsPass
 		// Statics each pipeline's own build read back.
 		var ownStatics = new List<CryStatics.Str>?[cands.Count];
 		// For each candidate: its batch and its index within that batch.
-		var at = new (int Batch, int New)[cands.Count];
+		var at = new (int Batch, int Index)[cands.Count];
 
 		// Null outcome means the build was read back; Slots then either maps it ("mapped") or
 		// returns the reason it could not.
@@ -174,7 +174,7 @@ public sealed class CryStaticsPass
 					// map them back to candidates.
 					at[i] = (batchList.Count - 1, batchList[^1].Count);
 					// Numbered slots: each place gets its own, so what comes back names the place.
-					var root = CryRootSig.Static(c.H, (reg, space) => start + Array.IndexOf(c.Places, (reg, space)), out _);
+					var root = CryRootSig.Static(c.Layout, (reg, space) => start + Array.IndexOf(c.Places, (reg, space)), out _);
 					var sha = PsoDb.Hex(SHA1.HashData(root));
 					// The numbered root signature becomes a new blob keyed by its own hash, and
 					// the pipeline is pointed at it.
@@ -251,7 +251,7 @@ public sealed class CryStaticsPass
 					.ToDictionary(x => at[x.Index], x => x.Index);
 				foreach (var (stage, batch, k, why) in rowsOf)
 					Trace(stage, (why != "accepted" ? why : byAt.TryGetValue((batch, k), out var c) ? Outcome(c) : "?")
-						+ (byAt.TryGetValue((batch, k), out var d) ? $" layout={cands[d].H.Id:x16} flags={cands[d].H.Flags}" : ""));
+						+ (byAt.TryGetValue((batch, k), out var d) ? $" layout={cands[d].Layout.Id:x16} flags={cands[d].Layout.Flags}" : ""));
 			}
 		}
 		finally
@@ -335,7 +335,7 @@ public sealed class CryStaticsPass
 
 	/// Database with only the batch's pipelines, the templates their states rehydrate from and the blobs they reference.
 	static void WriteBatch(string dir, List<PsoDb.Rec> items, IReadOnlyDictionary<string, PsoDb.Rec> blobs,
-		IReadOnlyDictionary<string, PsoDb.Rec> templates, int tags)
+		IReadOnlyDictionary<string, PsoDb.Rec> templates, int slots)
 	{
 		Directory.CreateDirectory(dir);
 		File.WriteAllBytes(Path.Combine(dir, "belrarex.db"), []);
@@ -353,7 +353,7 @@ public sealed class CryStaticsPass
 				PsoDb.Write(db, r.Tag, r.Payload);
 		}
 		// One hold per numbered slot in the batch.
-		File.WriteAllBytes(Path.Combine(dir, "belrarex_hold.bin"), CryStatics.HoldBytes(CryStatics.Holds(tags)));
+		File.WriteAllBytes(Path.Combine(dir, "belrarex_hold.bin"), CryStatics.HoldBytes(CryStatics.Holds(slots)));
 	}
 
 	async Task<List<CryStatics.Str>?> Compile(string dir, CancellationToken ct)
@@ -372,15 +372,15 @@ public sealed class CryStaticsPass
 		}
 		// Cancellation is honoured even when Warm swallowed it or finished anyway.
 		ct.ThrowIfCancellationRequested();
-		List<CryStatics.Str>? blobs = null;
+		List<CryStatics.Str>? readBack = null;
 		// Only caches built for this very program name count.
 		foreach (var folder in Made(name))
 			foreach (var db in Directory.EnumerateFiles(folder, "*.dxcache"))
 				if (CryStatics.ReadDb(db) is { } r)
-					(blobs ??= []).AddRange(r);
+					(readBack ??= []).AddRange(r);
 		// Delete as soon as the caches have been read.
 		lock (_names) ThrowawayBytes += Delete(name);
-		return blobs;
+		return readBack;
 	}
 
 	/// Cache folders built for this program name only.
@@ -418,9 +418,9 @@ public sealed class CryStaticsPass
 				// Files no longer than the header carry no name.
 				if (n <= 17)
 					continue;
-				var env = head[17..n];
-				int end = env.IndexOf((byte)0);
-				if (end > 0 && string.Equals(Encoding.Latin1.GetString(env[..end]), name, StringComparison.OrdinalIgnoreCase))
+				var nameBytes = head[17..n];
+				int end = nameBytes.IndexOf((byte)0);
+				if (end > 0 && string.Equals(Encoding.Latin1.GetString(nameBytes[..end]), name, StringComparison.OrdinalIgnoreCase))
 					made.Add(file);
 			}
 			catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
