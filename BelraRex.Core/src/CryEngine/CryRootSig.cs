@@ -75,8 +75,7 @@ public static class CryRootSig
         {
             // The caller's state is looked up by register and space only; visibility reaches
             // CryStatics.State on its own.
-            var d = state(reg, space);
-            return CryStatics.State(d, reg, space, vis);
+            return CryStatics.State(state(reg, space), reg, space, vis);
         }, out places);
 
     /// <summary>
@@ -182,10 +181,9 @@ public static class CryRootSig
                     throw new InvalidDataException($"slot {s.Index} is of an unknown kind {s.Kind}");
             }
         }
-        var flags = Flags(l);
         // Appending tail last keeps slot i as parameter i; the second table of each mixed slot
         // follows in slot order.
-        return new Desc(flags, [.. ps, .. tail], false, true, true);
+        return new Desc(Flags(l), [.. ps, .. tail], false, true, true);
     }
 
     /// <summary>

@@ -342,8 +342,7 @@ public sealed class CryStaticsPass
 		// Templates of this batch's 'P' items, each written once, so their states can rehydrate.
 		var tmpl = items.Where(r => r.Tag == 'P').Select(r => PsoDb.ParseItem(r.Payload).Item1).Distinct()
 			.Where(templates.ContainsKey).Select(t => templates[t]).ToList();
-		var wi = tmpl.Concat(items).ToList();
-		var refs = Rehydrate.References(wi);
+		var refs = Rehydrate.References(tmpl.Concat(items));
 		using (var db = new BufferedStream(File.Create(Path.Combine(dir, "belrarex_gen.db")), 1 << 20))
 		{
 			// Blobs first, then templates and pipelines.

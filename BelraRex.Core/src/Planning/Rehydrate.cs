@@ -116,8 +116,6 @@ public static class Rehydrate
         // and replaces the file in a single step.
         var tmp = Path.Combine(directory, Path.GetFileName(outDb) + ".tmp");
         var found = new HashSet<string>();
-        // WriteBlob is not thread-safe and ReadShaders may report from worker threads.
-        var foundSync = found;
         var inMiddleware = 0;
         List<string> missing;
         bool? hashMatches;
@@ -131,12 +129,13 @@ public static class Rehydrate
                     PsoDb.Write(stream, 'B', r.Payload);
                 if (want.Count > 0) reader.ReadShaders(game, engine, want, (h, b) =>
                 {
-                    lock (foundSync)
-                        if (want.Contains(h) && foundSync.Add(h))
+                    // WriteBlob is not thread-safe and ReadShaders may report from worker threads.
+                    lock (found)
+                        if (want.Contains(h) && found.Add(h))
                         {
                             PsoDb.WriteBlob(stream, h, b);
                             // Progress under the lock: found of wanted.
-                            steps?.Invoke("recorded shaders read from the game", foundSync.Count, want.Count);
+                            steps?.Invoke("recorded shaders read from the game", found.Count, want.Count);
                         }
                 }, ct);
                 if (moreBlobs is not null)
