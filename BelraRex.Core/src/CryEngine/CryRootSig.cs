@@ -167,7 +167,7 @@ public static class CryRootSig
                         // slots, so the order of the static blocks and of places follows slot
                         // order.
                         foreach (var (x, k) in sams)
-                            addStatic(k, (uint)s.Index, x.Stages);
+                            addStatic(k, s.Index, x.Stages);
                         break;
                     }
                     // A table slot always has at least one binding, so when there are no
