@@ -513,7 +513,7 @@ public sealed class CryAmdLearn
         {
             // Sampler-table layouts take their root signature from CryRootSig.For, with no learned
             // table.
-            return CryRootSig.For(l.Id, new Dictionary<ulong, CryLayout> { [l.Id] = l }).Rs;
+            return CryRootSig.For(l.Id, new Dictionary<ulong, CryLayout> { [l.Id] = l }).Bytes;
         }
         var m = PlacesOf(l).Where(p => !table.ContainsKey(p)).ToList();
         missing.UnionWith(m);

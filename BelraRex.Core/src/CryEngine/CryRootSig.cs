@@ -46,15 +46,9 @@ public static class CryRootSig
     }
 
     /// <summary>
-    /// A resolved root signature: its serialized bytes, or null with the reason. Callers of other
-    /// versions read the bytes as <see cref="Sig"/>, <see cref="Rs"/> or <see cref="box"/>.
+    /// A resolved root signature: its serialized bytes, or null with the reason.
     /// </summary>
-    public sealed record Built(byte[]? Bytes, string? Reason)
-    {
-        public byte[]? Sig => Bytes;
-        public byte[]? Rs => Bytes;
-        public byte[]? box => Bytes;
-    }
+    public sealed record Built(byte[]? Bytes, string? Reason);
 
     /// <summary>
     /// The model -> <see cref="RootSig.Desc"/> rule.  A slot has one root-parameter

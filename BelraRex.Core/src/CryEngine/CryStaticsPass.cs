@@ -46,7 +46,7 @@ public sealed class CryStaticsPass
 		var dup = new HashSet<string>();
 		foreach (var l in layouts.Values.OrderBy(l => l.Id))
 		{
-			var rs = CryRootSig.For(l.Id, layouts, banner: false).box;
+			var rs = CryRootSig.For(l.Id, layouts, banner: false).Bytes;
 			if (rs == null)
 				continue;
 			// Layouts are visited in Id order, so the first layout for a root-signature hash is

@@ -137,7 +137,7 @@ public static class CryTwins {
                 // This is built lazily, and only once, the first time a layout has no twin. Only
                 // layouts that can yield a root signature are candidates, since a pick has to be
                 // rebuilt.
-                buildable ??= [.. shipped.Values.Where(l => CryRootSig.For(l.Id, shipped).Sig is not null)];
+                buildable ??= [.. shipped.Values.Where(l => CryRootSig.For(l.Id, shipped).Bytes is not null)];
                 // The cost is counted as shaders times candidates and summed over every stale
                 // layout. Once the running total passes fitChecks, each later layout without a
                 // twin is skipped too. For example, 400 shaders against 1000 buildable layouts
@@ -162,7 +162,7 @@ public static class CryTwins {
         int small = best.Min(Size);
         // Ordering by id before DistinctBy keeps the lowest id for each root signature, which
         // makes the picks the same from run to run.
-        var picks = best.Where(l => Size(l) == small).OrderBy(l => l.Id).DistinctBy(l => Convert.ToBase64String(CryRootSig.For(l.Id, shipped).Sig)).Select(l => l.Id).ToArray();
+        var picks = best.Where(l => Size(l) == small).OrderBy(l => l.Id).DistinctBy(l => Convert.ToBase64String(CryRootSig.For(l.Id, shipped).Bytes)).Select(l => l.Id).ToArray();
         return picks.Length > 2 ? t with { State = CryTwinState.TooManyTwins, Twins = picks, Why = $"no twin, {picks.Length} layouts fit equally", ByFit = true }
             : t with { State = picks.Length == 1 ? CryTwinState.Twin : CryTwinState.Hedged, Twins = picks, Why = null, ByFit = true };
     }

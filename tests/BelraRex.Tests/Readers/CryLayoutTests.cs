@@ -43,12 +43,12 @@ public class CryLayoutTests
 
         var rs = CryRootSig.For(1, layouts);
         Assert.Null(rs.Reason);
-        Assert.True(Dxbc.RootSignatureValid(rs.Sig!));
-        Assert.Equal([new(2, 0, 0, 0, 1), new(0, 1, 0, 0, 5), new(3, 1, 1, 1, 5)], RootSig.Parse(rs.Sig!).All);
+        Assert.True(Dxbc.RootSignatureValid(rs.Bytes!));
+        Assert.Equal([new(2, 0, 0, 0, 1), new(0, 1, 0, 0, 5), new(3, 1, 1, 1, 5)], RootSig.Parse(rs.Bytes!).All);
         Assert.Equal([(1u, 1u)], CryRootSig.StaticPlaces(l));
 
         var refused = CryRootSig.For(2, layouts);
-        Assert.Null(refused.Rs);
+        Assert.Null(refused.Bytes);
         Assert.Equal("layout 0000000000000002: inline slot 0 has 2 bindings", refused.Reason);
         Assert.Equal("layout 0000000000000003 is neither shipped nor rebuilt", CryRootSig.For(3, layouts).Reason);
     }
