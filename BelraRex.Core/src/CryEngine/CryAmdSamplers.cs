@@ -138,9 +138,9 @@ public static class CryAmdSamplers
         var best = Guess(table);
         var counts = new SortedDictionary<string, int>();
         void count(string k, int n = 1) => counts[k] = counts.GetValueOrDefault(k) + n;
-        var rows = new Dictionary<string, List<(string cand, byte[] descs, int kind)>>();
+        var rows = new Dictionary<string, List<(string cand, byte[] rsBytes, int kind)>>();
         var unnamed = new HashSet<string>();
-        var nameEffect = new List<(string rs, int places, int learned)>();
+        var placeCounts = new List<(string rs, int places, int learned)>();
         foreach (var l in layouts.Values.OrderBy(l => l.Id))
         {
             var (block, _) = CryRootSig.For(l.Id, layouts);
@@ -150,7 +150,7 @@ public static class CryAmdSamplers
             // using it can be dropped.
             if (named is not null && !named.Contains(l.Id)) { unnamed.Add(rs); continue; }
             var ps = CryAmdLearn.PlacesOf(l);
-            nameEffect.Add((rs, ps.Length, ps.Count(table.ContainsKey)));
+            placeCounts.Add((rs, ps.Length, ps.Count(table.ContainsKey)));
             var to = ("", Array.Empty<byte>(), 0);
             // Without guessing, a layout is rebound only when the table covers all its places;
             // otherwise it becomes the "?" marker.
@@ -159,11 +159,11 @@ public static class CryAmdSamplers
                 if (ps.Length > 0)
                 {
                     var guessed = ps.Where(p => !table.ContainsKey(p)).Select(p => best(p).Item2).ToList();
-                    var flags = CryRootSig.Static(l,
+                    var rsBytes = CryRootSig.Static(l,
                         (reg, space, vis) => (table.TryGetValue(new CryAmdLearn.Place(l.Id, reg, space), out var s)
                             ? s : best(new CryAmdLearn.Place(l.Id, reg, space)).Item1).Desc(reg, space, vis),
                         out _);
-                    to = (PsoDb.Hex(System.Security.Cryptography.SHA1.HashData(flags)), flags,
+                    to = (PsoDb.Hex(System.Security.Cryptography.SHA1.HashData(rsBytes)), rsBytes,
                         guessed.Count == 0 ? 0
                             : guessed.Any(x => x) ? 2 : 1);
                 }
@@ -185,8 +185,8 @@ public static class CryAmdSamplers
             .Select(RootSigOf).ToHashSet();
         // Only layouts whose root signature a planned pipeline uses are counted, so places of
         // unused layouts do not inflate the totals.
-        counts["places"] = nameEffect.Where(x => planned.Contains(x.rs)).Sum(x => x.places);
-        counts["placesLearned"] = nameEffect.Where(x => planned.Contains(x.rs)).Sum(x => x.learned);
+        counts["places"] = placeCounts.Where(x => planned.Contains(x.rs)).Sum(x => x.places);
+        counts["placesLearned"] = placeCounts.Where(x => planned.Contains(x.rs)).Sum(x => x.learned);
         // With guessing off, unlearned places are reported as unlearned pipelines rather than as
         // guessed places.
         counts["placesGuessed"] = places ? counts["places"] - counts["placesLearned"] : 0;
@@ -199,7 +199,7 @@ public static class CryAmdSamplers
             .Select(r => PsoDb.ParseItem(r.Payload).Item1).ToHashSet();
         var out2 = new List<PsoDb.Rec>();
         var extra = new List<PsoDb.Rec>();
-        var cexExtra = new HashSet<string>();
+        var extraKeys = new HashSet<string>();
         bool dirty = false;
         foreach (var r in body)
         {
@@ -224,7 +224,7 @@ public static class CryAmdSamplers
             if (ok.Count > 1) { count("split"); count("extraCompiles", ok.Count - 1); }
             foreach (var f in ok)
             {
-                var (cand, flags, kind) = f;
+                var (cand, rsBytes, kind) = f;
                 count(kind == 0 ? "learned" : "guessed"); if (kind == 2) count("guessedByDefault");
                 // An empty candidate means the layout has no sampler places, so the record is kept
                 // as is and does not mark the body dirty.
@@ -232,7 +232,7 @@ public static class CryAmdSamplers
                 dirty = true;
                 // Each new root signature gets one 'B' row, keyed by its hash and followed by its
                 // bytes, even when many pipelines share it.
-                if (cexExtra.Add(cand)) extra.Add(new PsoDb.Rec('B', Convert.FromHexString(cand).Concat(flags).ToArray()));
+                if (extraKeys.Add(cand)) extra.Add(new PsoDb.Rec('B', Convert.FromHexString(cand).Concat(rsBytes).ToArray()));
                 out2.Add(PsoDb.WithRootSignature(r, cand));
             }
         }
