@@ -138,7 +138,7 @@ public static class CryVertexLayouts {
             var other = cls switch {
                 1 => size == 16 ? 30u : 3u,
                 2 => size == 16 ? Si16x4 : 4u,
-                _ => size == 16 ? F16x4 : 2u,
+                _ => size == 16 ? F16x4 : F32x4,
             };
             // Every element whose semantic and index match the first element gets the substituted
             // format, not only the first entry.

@@ -6,7 +6,7 @@ namespace BelraRex.Core.Planning;
 public static partial class RootSig
 {
     /// <summary>AMD GPU Services' intrinsics: a UAV at u7 in this space.</summary>
-    const uint AgsSpace = 0x7FFF0ADE, AgsSlot = 7;
+    const uint AgsSpace = Middleware.AmdIntrinsicsSpace, AgsSlot = 7;
     /// <summary>NVAPI's HLSL extension: a UAV at u63, space 0, unless the rule names another slot.</summary>
     const uint NvSlot = 63;
 
