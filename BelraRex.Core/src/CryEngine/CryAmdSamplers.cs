@@ -57,8 +57,8 @@ public static class CryAmdSamplers
         string pak = Path.Combine(game.InstallDir, Pak);
         if (!File.Exists(pak)) return null;
         using var zip = BelraRex.Core.Swarm.SwarmReader.Open(pak, out _);
-        uint? lay = zip is null ? null : Crc(zip, "shaders/cache/d3d12/resourcelayoutbincache.txt");
-        uint? pso = zip is null ? null : Crc(zip, "shaders/cache/d3d12/pipelinestatebincache.txt");
+        uint? lay = zip is null ? null : Crc(zip, CryLayouts.Entry);
+        uint? pso = zip is null ? null : Crc(zip, CryLayouts.PipelineEntry);
         // The stamp takes the form "version/lay/pso" with each CRC written as eight hex digits; it
         // is null when either cache entry is missing or the pak cannot be opened.
         return lay is { } l && pso is { } p ? $"{version}/{l:x8}/{p:x8}" : null;
@@ -86,7 +86,7 @@ public static class CryAmdSamplers
             .Order(StringComparer.Ordinal);
         // Only the first eight hex characters of the SHA-1 are kept, which keeps bundle keys
         // short.
-        return "+amdsamplers." + PsoDb.Hex(System.Security.Cryptography.SHA1.HashData(System.Text.Encoding.UTF8.GetBytes(
+        return Suffix + "." + PsoDb.Hex(System.Security.Cryptography.SHA1.HashData(System.Text.Encoding.UTF8.GetBytes(
             string.Join('\n', rs)))).Substring(0, 8);
     }
 
@@ -96,7 +96,7 @@ public static class CryAmdSamplers
         IReadOnlyDictionary<ulong, PsoDb.LayoutElem[]> compute)> FormatTables =
         new Dictionary<string, (IReadOnlyDictionary<ulong, PsoDb.LayoutElem[]>, IReadOnlyDictionary<ulong, PsoDb.LayoutElem[]>)>
         {
-            ["25749579/782765cb/0046e347"] = (new Dictionary<ulong, PsoDb.LayoutElem[]>
+            [HuntBuild] = (new Dictionary<ulong, PsoDb.LayoutElem[]>
             {
                 [14787055913299975607] = CryVertexLayouts.Full(CryVertexLayouts.Bases[8].Item2, CryVertexLayouts.Tangents.Short, false),
                 [17729010747867329692] = CryVertexLayouts.Full(CryVertexLayouts.Bases[1].Item2, CryVertexLayouts.Tangents.Short, false),
@@ -280,7 +280,7 @@ public static class CryAmdSamplers
     public static readonly IReadOnlyDictionary<string, IReadOnlyDictionary<CryAmdLearn.Place, CrySampler>> Tables =
         new Dictionary<string, IReadOnlyDictionary<CryAmdLearn.Place, CrySampler>>
         {
-            ["25749579/782765cb/0046e347"] = new Dictionary<CryAmdLearn.Place, CrySampler>
+            [HuntBuild] = new Dictionary<CryAmdLearn.Place, CrySampler>
             {
                 [new(284976826842795856, 5, 0)] = new CrySampler(0, 3, 3, 3, 0f, 1, 1, 0, 0f, float.MaxValue),
                 [new(595867284570912774, 3, 0)] = new CrySampler(21, 1, 1, 1, 0f, 1, 1, 0, 0f, float.MaxValue),

@@ -35,7 +35,7 @@ public static class CryStates
         using var zip = SwarmReader.Open(path, out _);
         return (VertexFormats(Entry(zip, VertexFormatEntry)),
                 RenderPasses(Entry(zip, RenderPassEntry)),
-                Pipelines(Entry(zip, "shaders/cache/d3d12/pipelinestatebincache.txt")));
+                Pipelines(Entry(zip, CryLayouts.PipelineEntry)));
     }
 
     private static byte[] Entry(ZipArchive? zip, string name)
