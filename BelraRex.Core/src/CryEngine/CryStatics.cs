@@ -12,7 +12,7 @@ public static class CryStatics
 {
     /// <summary>One compiled stage read back from a driver cache: the stage, its shape (compared
     /// with the game's own builds of that stage) and its static samplers as (slot, register).</summary>
-    public sealed record Str(string StageId, byte[] Shape, IReadOnlyList<(uint Slot, uint Register)> Statics);
+    public sealed record StageRead(string StageId, byte[] Shape, IReadOnlyList<(uint Slot, uint Register)> Statics);
 
     /// <summary>Numbered sampler <paramref name="slot"/> as a D3D12_STATIC_SAMPLER_DESC at this register, space
     /// and visibility: point filtering, wrap addressing, LOD from <paramref name="slot"/> up.</summary>
@@ -37,7 +37,7 @@ public static class CryStatics
 
     /// <summary>The slot each place's register was read back in; null Why when every place has
     /// exactly one. "places" when a register stands in two places, or a place has no slot or two.</summary>
-    public static (Dictionary<uint, int> SlotByRegister, string? Why) Slots((uint R, uint S)[] places, List<Str>? own)
+    public static (Dictionary<uint, int> SlotByRegister, string? Why) Slots((uint R, uint S)[] places, List<StageRead>? own)
     {
         var slots = new Dictionary<uint, int>();
         if (places.Select(p => p.R).Distinct().Count() != places.Length) return (slots, "places");
@@ -57,11 +57,11 @@ public static class CryStatics
     /// pipeline's own ("accepted"); one the game built only in other shapes marks the pipeline
     /// "layout". Stages no pipeline's slots name, or the game never built, are only counted.
     /// </summary>
-    public static (Dictionary<int, List<Str>> Own, Dictionary<int, string> Why) Attribute(
-        List<(int Start, (uint R, uint S)[] Places)> batch, List<Str> readBack,
-        IReadOnlyDictionary<string, List<Str>> game, Dictionary<string, int> counts, Action<Str, int, string> row)
+    public static (Dictionary<int, List<StageRead>> Own, Dictionary<int, string> Why) Attribute(
+        List<(int Start, (uint R, uint S)[] Places)> batch, List<StageRead> readBack,
+        IReadOnlyDictionary<string, List<StageRead>> game, Dictionary<string, int> counts, Action<StageRead, int, string> row)
     {
-        var own = new Dictionary<int, List<Str>>();
+        var own = new Dictionary<int, List<StageRead>>();
         var why = new Dictionary<int, string>();
         foreach (var r in readBack)
         {
@@ -88,5 +88,5 @@ public static class CryStatics
     /// The stages a D3D12 shader cache file (*.dxcache) holds. Its values are the GPU vendor's own
     /// compiled records, whose layout isn't known here: null, read as a pass that left nothing.
     /// </summary>
-    public static IEnumerable<Str>? ReadDb(string dxcachePath) => null;
+    public static IEnumerable<StageRead>? ReadDb(string dxcachePath) => null;
 }

@@ -39,7 +39,7 @@ public sealed class CryStaticsPass
 	/// and the holds for the highest slot used.
 	public (List<PsoDb.Rec> Records, List<byte[]> Holds)? Run(
 		Plan plan, List<PsoDb.Rec> body, IReadOnlyDictionary<ulong, CryLayout> layouts,
-		IReadOnlyDictionary<string, List<CryStatics.Str>>? game, CancellationToken ct)
+		IReadOnlyDictionary<string, List<CryStatics.StageRead>>? game, CancellationToken ct)
 	{
 		// Root signatures shared by layouts with different sampler tables are ambiguous and left alone.
 		var shared = new Dictionary<string, CryLayout>();
@@ -98,7 +98,7 @@ public sealed class CryStaticsPass
 		// One outcome per pipeline: null = read back, anything else why it was not.
 		var outcome = new string?[cands.Count];
 		// Statics each pipeline's own build read back.
-		var ownStatics = new List<CryStatics.Str>?[cands.Count];
+		var ownStatics = new List<CryStatics.StageRead>?[cands.Count];
 		// For each candidate: its batch and its index within that batch.
 		var at = new (int Batch, int Index)[cands.Count];
 
@@ -106,7 +106,7 @@ public sealed class CryStaticsPass
 		// returns the reason it could not.
 		string Outcome(int j) => outcome[j] ?? CryStatics.Slots(cands[j].Places, ownStatics[j]).Item2 ?? "mapped";
 
-		string Probe(CryStatics.Str r)
+		string Probe(CryStatics.StageRead r)
 		{
 			var (shape, common) = game[r.StageId]
 				.Select(g => (g.Shape, g.Shape.AsSpan().CommonPrefixLength(r.Shape)))
@@ -188,7 +188,7 @@ public sealed class CryStaticsPass
 			Counts["pass1.processes"] = inBatch.Count(b => b.Count > 0);
 
 			var rowsOf = new List<(string Stage, int Batch, int K, string Why)>();
-			var results = new (Dictionary<int, List<CryStatics.Str>> Own, Dictionary<int, string> Why)?[batchList.Count];
+			var results = new (Dictionary<int, List<CryStatics.StageRead>> Own, Dictionary<int, string> Why)?[batchList.Count];
 			// Lane n handles batches n, n+Lanes, n+2·Lanes, and so on, so each batch runs in
 			// exactly one lane. Lanes below 1 count as 1.
 			var lanes = Enumerable.Range(0, Math.Max(1, Lanes)).Select(lane =>
@@ -355,7 +355,7 @@ public sealed class CryStaticsPass
 		File.WriteAllBytes(Path.Combine(dir, "belrarex_hold.bin"), CryStatics.HoldBytes(CryStatics.Holds(slots)));
 	}
 
-	async Task<List<CryStatics.Str>?> Compile(string dir, CancellationToken ct)
+	async Task<List<CryStatics.StageRead>?> Compile(string dir, CancellationToken ct)
 	{
 		// "scsk" plus 16 hex digits makes 20 characters. The unique name is how this process's
 		// caches are told apart; it is recorded so Sweep can find leftovers.
@@ -371,7 +371,7 @@ public sealed class CryStaticsPass
 		}
 		// Cancellation is honoured even when Warm swallowed it or finished anyway.
 		ct.ThrowIfCancellationRequested();
-		List<CryStatics.Str>? readBack = null;
+		List<CryStatics.StageRead>? readBack = null;
 		// Only caches built for this very program name count.
 		foreach (var folder in Made(name))
 			foreach (var db in Directory.EnumerateFiles(folder, "*.dxcache"))
