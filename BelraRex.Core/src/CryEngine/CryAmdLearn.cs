@@ -326,7 +326,7 @@ public sealed class CryAmdLearn
         }
         // A layout is flagged when its control batch made a game key that not every complete
         // graphics batch made, so the key depends on the layout.
-        HashSet<ulong> both = [.. controls.Where(c =>
+        HashSet<ulong> flagged = [.. controls.Where(c =>
             c.Value.Any(k => Game.Contains(k) && everyGraphics?.Contains(k) != true)).Select(c => c.Key)];
 
         // DistinctBy keeps the first index of each equal item, so duplicates map to their first
@@ -335,7 +335,7 @@ public sealed class CryAmdLearn
             .ToDictionary(x => x.g, x => x.i);
         foreach (var g in left)
         {
-            GraphicsNoHit.Add((index[g], Unknown(g.Layout), both.Contains(g.Layout.Id)));
+            GraphicsNoHit.Add((index[g], Unknown(g.Layout), flagged.Contains(g.Layout.Id)));
         }
     }
 
@@ -455,7 +455,7 @@ public sealed class CryAmdLearn
 
     // searches the candidates for each item, the control batch first; counts the kinds whose keys
     // moved from the control and the kinds a single item's hit landed in
-    private Task<List<(T Item, int[] Slots)>> Hitting<T>(
+    private Task<List<(T Item, int[] Cands)>> Hitting<T>(
         string prefix, string round, List<T> items,
         Func<T, int, byte[]> rs, int[] cands,
         Func<IReadOnlyList<T>, Func<T, byte[]>, Task<CryBatch>> batch,

@@ -13,7 +13,7 @@ public static class CryHits
     /// <paramref name="items"/> and <paramref name="cands"/>. <paramref name="compile"/> is called
     /// first with all items and candidate -1, the control.
     /// </summary>
-    public static async Task<List<(T Item, int[] Slots)>> Find<T>(IReadOnlyList<T> items,
+    public static async Task<List<(T Item, int[] Cands)>> Find<T>(IReadOnlyList<T> items,
         Func<IReadOnlyList<T>, int, Task<(HashSet<ulong> Keys, bool Complete)>> compile,
         IReadOnlySet<ulong> game, int[] cands, int batchSize, Action<string, long> count, CancellationToken ct)
     {

@@ -133,7 +133,7 @@ public static class CryTwins {
                 IEnumerable<CryShader> all;
                 if (t.State != CryTwinState.NoTwin || shaders is null || (all = shaders(u.Key)) is null)
                     return t;
-                var ids = all.ToArray();
+                var linked = all.ToArray();
                 // This is built lazily, and only once, the first time a layout has no twin. Only
                 // layouts that can yield a root signature are candidates, since a pick has to be
                 // rebuilt.
@@ -142,9 +142,9 @@ public static class CryTwins {
                 // layout. Once the running total passes fitChecks, each later layout without a
                 // twin is skipped too. For example, 400 shaders against 1000 buildable layouts
                 // uses 400,000 of the 50,000,000 budget.
-                if ((checks += (long)ids.Length * buildable.Count) > fitChecks)
+                if ((checks += (long)linked.Length * buildable.Count) > fitChecks)
                     return t with { Why = "no twin, and fitting its shaders is past the check bound" };
-                return BestFit(t, ids, buildable, shipped, ct);
+                return BestFit(t, linked, buildable, shipped, ct);
             });
     }
     static CryTwin BestFit(CryTwin t, CryShader[] shaders, List<CryLayout> candidates, IReadOnlyDictionary<ulong, CryLayout> shipped, CancellationToken ct) {

@@ -15,7 +15,7 @@ public class CryHitsTests
             (xs, c) => Task.FromResult((xs.Select(x => (ulong)(10 * x + (c < 0 ? 9 : c))).ToHashSet(), !(c == 2 && xs.Contains(7)))),
             game, [1, 2], 4, (k, n) => counts[k] = counts.GetValueOrDefault(k) + n, CancellationToken.None);
 
-        Assert.Equal([(3, [1]), (5, [1, 2])], hits.Select(h => (h.Item, h.Slots)));
+        Assert.Equal([(3, [1]), (5, [1, 2])], hits.Select(h => (h.Item, h.Cands)));
         Assert.Equal(1, counts["incomplete"]);
     }
 }
