@@ -408,7 +408,7 @@ public sealed class CryStaticsPass
 			return made;
 		// The header plus the longest accepted name plus its NUL is 17 + 80 + 1 = 98 bytes, while
 		// the buffer holds 81. Names whose NUL falls outside the buffer are never matched.
-		Span<byte> head = stackalloc byte[81]; // 17 header + the longest accepted name (80) + its NUL
+		Span<byte> head = stackalloc byte[81]; // 17 header + a name of up to 63 characters + its NUL
 		foreach (var file in Directory.EnumerateFiles(NvCache, "*.nvph").Where(f => !_nvph.Contains(f)))
 			try
 			{
