@@ -25,6 +25,8 @@ public static class CryVertexLayouts {
         ("P3F_T3F", [E("POSITION", F32x3, 0, 0), E("TEXCOORD", F32x3, 12, 0)]),
         ("P3F_T2F_T3F", [E("POSITION", F32x3, 0, 0), E("TEXCOORD", F32x2, 12, 0), E("TEXCOORD", F32x3, 20, 1)]),
 
+        // As the engine declares it: COLOR and TEXCOORD read the position's bytes, for depth-pass
+        // shaders that take them.
         ("P3F", [E("POSITION", F32x3, 0, 0), E("COLOR", F32x3, 0, 0), E("TEXCOORD", F32x3, 0, 0)]),
 
         ("Empty", [])];
