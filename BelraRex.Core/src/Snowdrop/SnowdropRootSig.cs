@@ -36,7 +36,7 @@ public static class SnowdropRootSig
 
     /// <summary>the thirty-two registered static samplers in serialized form</summary>
     public static byte[] Samplers(int anisotropy = DefaultAnisotropy)
-        => System.Runtime.InteropServices.MemoryMarshal.AsBytes(System.Linq.Enumerable.SelectMany(Registered, (s, i) => new[] { s.Filter, s.AddressU, s.AddressV, s.AddressW, 0u, s.Shadow ? (uint)anisotropy : 1u, s.Border, s.LodBias, 0u, 0x7F7FFFFFu, (uint)i, 1u, 0u }).ToArray().AsSpan()).ToArray();
+        => System.Runtime.InteropServices.MemoryMarshal.AsBytes(System.Linq.Enumerable.SelectMany(Registered, (s, i) => new[] { s.Filter, s.AddressU, s.AddressV, s.AddressW, 0u, s.Anisotropic ? (uint)anisotropy : 1u, s.Comparison, s.BorderColor, 0u, 0x7F7FFFFFu, (uint)i, 1u, 0u }).ToArray().AsSpan()).ToArray();
 
     static uint[] Bindless()
     {
@@ -163,7 +163,7 @@ public static class SnowdropRootSig
     }
 
     /// <summary>static sampler records, with ids numbered in declaration order</summary>
-    static readonly (uint Filter, uint AddressU, uint AddressV, uint AddressW, bool Shadow, uint Border, uint LodBias)[] Registered =
+    static readonly (uint Filter, uint AddressU, uint AddressV, uint AddressW, bool Anisotropic, uint Comparison, uint BorderColor)[] Registered =
     [
         (0x55, 1, 1, 1, true, 1, 0),
         (0, 3, 3, 3, true, 1, 0),
