@@ -47,7 +47,7 @@ public static class SnowdropRootSig
         {
             for (uint i = 0; i < count; i++)
             {
-                ranges.AddRange(new uint[] { type, Unbounded, 0, first + i, 1, 0 });
+                ranges.AddRange(new uint[] { type, Unbounded, 0, first + i, Volatile, 0 });
             }
         }
 
@@ -64,7 +64,7 @@ public static class SnowdropRootSig
         Spaces(Uav, 3360, 8);
 
         // This is the only bounded range in the table: one UAV in ExtensionSpace.
-        ranges.AddRange(new uint[] { Uav, 1, 0, ExtensionSpace, 1, 0 });
+        ranges.AddRange(new uint[] { Uav, 1, 0, ExtensionSpace, Volatile, 0 });
 
         Spaces(Srv, 3400, 64);
 
@@ -97,7 +97,7 @@ public static class SnowdropRootSig
                 TextureCounts[i],
                 (FirstTexture + i) * 20,
                 0,
-                1,
+                Volatile,
                 at });
 
             at += TextureCounts[i];
@@ -109,19 +109,19 @@ public static class SnowdropRootSig
             {
                 new uint[] { Cbv, 0, 0, 2, 0 },
                 Bindless(),
-                Table(new uint[] { Cbv, 4, 2600, 0, 1, 0 }),
+                Table(new uint[] { Cbv, 4, 2600, 0, Volatile, 0 }),
                 Table(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.SelectMany(
-                    System.Linq.Enumerable.Range(0, 12),
-                    i => new uint[] { Cbv, 1, (uint)((FirstConstants + i) * 20), 0, 1, (uint)i }))),
+                    System.Linq.Enumerable.Range(0, (int)Constants),
+                    i => new uint[] { Cbv, 1, (uint)((FirstConstants + i) * 20), 0, Volatile, (uint)i }))),
                 Table(textures.ToArray()),
                 Table(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.SelectMany(
-                    System.Linq.Enumerable.Range(0, 13),
+                    System.Linq.Enumerable.Range(0, (int)Buffers),
                     i => new uint[] {
                         Srv,
                         1,
                         (uint)((FirstBuffer + i) * 20),
                         0,
-                        1,
+                        Volatile,
                         (uint)i }))),
                 Table(new uint[] { Sampler, 4, 0, 0, 0, 0 })
             };
