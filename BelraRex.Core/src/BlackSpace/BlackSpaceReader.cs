@@ -315,7 +315,7 @@ public sealed class BlackSpaceReader : IEngineReader
         foreach (var (hex, name) in table ?? new Dictionary<string, string>())
             if (uint.TryParse(hex, System.Globalization.NumberStyles.AllowHexSpecifier, null, out uint pass)
                 && wanted.Contains(pass) && !found.ContainsKey(pass)
-                && PazCrypto.Hash(name, 810718) == pass && lower.Contains(name.ToLowerInvariant()))
+                && PazCrypto.Hash(name, PazCrypto.Seed) == pass && lower.Contains(name.ToLowerInvariant()))
             { found[pass] = name.ToLowerInvariant(); added++; }
         return added;
     }
@@ -339,7 +339,7 @@ public sealed class BlackSpaceReader : IEngineReader
             // The name has to be a .pars file name (the set is lower case) before it is hashed, so
             // a hash collision on a random word can't name a pass.
             if (!lower.Contains(name.ToLowerInvariant())) return;
-            uint hash = PazCrypto.Hash(w, 810718);
+            uint hash = PazCrypto.Hash(w, PazCrypto.Seed);
             if (wanted.Contains(hash)) found[hash] = name.ToLowerInvariant();
         }
         static bool IsWord(byte b) => b >= 'A' && b <= 'Z' || b >= 'a' && b <= 'z' || b >= '0' && b <= '9' || b == '_';

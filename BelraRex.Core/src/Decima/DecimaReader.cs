@@ -20,8 +20,8 @@ public sealed class DecimaReader : IEngineReader
 
   private static readonly (string Folder, uint Magic, string Fork)[] Folders =
   [
-    ("Packed_DX12", 540033104u, HorizonZeroDawn),
-    ("data", 556810320u, DeathStranding),
+    ("Packed_DX12", DecimaArchive.Plain, HorizonZeroDawn),
+    ("data", DecimaArchive.Encrypted, DeathStranding),
   ];
 
   private readonly DecimaKeys keys;

@@ -120,7 +120,7 @@ public sealed class FrostbiteReader : IEngineReader
         => Index(game, engine, log, null, ct);
 
     // What a recorded-only plan or a fallback gets: nothing from the archives.
-    private static ShaderIndex Empty => new("da39a3ee5e6b4b0d3255bfef95601890afd80709", ["D3D12"], new Dictionary<string, ShaderInfo>(), []);
+    private static ShaderIndex Empty => new(ShaderIndex.EmptyContentHash, ["D3D12"], new Dictionary<string, ShaderInfo>(), []);
 
     public ShaderIndex Index(Game game, EngineInfo engine, IProgress<string>? log,
         IProgress<(int, int)>? progress, CancellationToken ct)

@@ -36,7 +36,7 @@ public sealed class LuminousReader : IEngineReader
         // Without a readable shadergen archive, the game isn't taken as Luminous at all.
         if (archive is not { } a) return null;
         // An archive version other than 3.20 is not one this container's layout is written against — read nothing from it.
-        string? issue = a != 0x30014u ? "an archive version BelraRex doesn't read"
+        string? issue = a != Earc.Version ? "an archive version BelraRex doesn't read"
             : !File.Exists(GameFiles.Find(game.InstallDir, Exe)) ? "a Luminous game BelraRex doesn't read" : null;
         // The version packs major and minor into 16 bits each, so 0x30014 formats as "EARC 3.20":
         // 0x30014 >> 16 = 3 and 0x14 = 20.

@@ -97,7 +97,7 @@ public sealed class Dsar : IDisposable
                 if (dsz == 0 || dsz > int.MaxValue || psz > int.MaxValue ||
                     doff < from || doff > total || dsz > total - doff ||
                     poff < 0 || poff > len || psz > len - poff ||
-                    (id == 0 && psz != dsz)) return null;
+                    (id == Stored && psz != dsz)) return null;
                 start.Add(doff); at.Add(poff);
                 size.Add((int)dsz); packed.Add((int)psz); codec.Add(id);
                 // Blocks must be sorted and not overlap, since the binary search in Read relies on

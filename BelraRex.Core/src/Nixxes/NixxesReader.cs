@@ -214,7 +214,7 @@ public sealed partial class NixxesReader : IEngineReader
             var byEntry = file.GroupBy(x => x.Loc.Entry).ToDictionary(g => g.Key,
                 g => g.OrderBy(x => x.Loc.Offset).ToList());
             /// A plain file (the executable) is read only where no anti-cheat guards it.
-            var only = byEntry.Keys.Max() >= 0 ? 0 : byEntry.Keys.First();
+            var only = byEntry.Keys.Max() >= 0 ? Archive : byEntry.Keys.First();
             if (only == Plain && (guarded ??= GameFiles.DetectAntiCheat(game) != AntiCheat.None)) continue;
             Each(new SourceFile(file.Key, only, "", GameFiles.Rel(game.InstallDir, file.Key)), game.InstallDir,
                 false, null, (entry, _, src) =>
@@ -246,7 +246,7 @@ public sealed partial class NixxesReader : IEngineReader
             using var d = Dsar.Open(f.Path, meter);
             if (d == null) return false;
             // A whole DSAR archive is one source with entry -1.
-            use(-1, f.Library, new(d.Length, d.Read));
+            use(Whole, f.Library, new(d.Length, d.Read));
             return true;
         }
         if (f.Kind == Archive)

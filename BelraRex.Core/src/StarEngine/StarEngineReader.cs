@@ -33,7 +33,7 @@ public sealed class StarEngineReader : IEngineReader
     public ShaderIndex Index(Game game, EngineInfo engine, IProgress<string>? log, CancellationToken ct)
     {
         // The index is always empty under a fixed key, so nothing is ever built for this game.
-        return new ShaderIndex("da39a3ee5e6b4b0d3255bfef95601890afd80709",
+        return new ShaderIndex(ShaderIndex.EmptyContentHash,
             [], new Dictionary<string, ShaderInfo>(), [], null);
     }
     public void ReadShaders(Game game, EngineInfo engine, IReadOnlySet<string> sha1s,
