@@ -134,7 +134,7 @@ public sealed class BlackSpaceReader : IEngineReader
         // The offset must lie past the 36-byte header and inside the entry; the DXBC then runs
         // from there to the end, and Container checks that its declared size matches that length
         // exactly.
-        if (at < HeaderSize || at >= (uint)padxil.Length) return null;
+        if (at < HeaderSize || at >= padxil.Length) return null;
         byte[] dxbc = padxil[(int)at..];
         return Dxbc.HeaderSize(dxbc) != dxbc.Length || !Dxbc.Valid(dxbc) ? null : dxbc;
     }

@@ -269,9 +269,7 @@ public sealed class DecimaArchive : IDisposable
     {
         var b = new byte[16];
         BinaryPrimitives.WriteInt64LittleEndian(b, start);
-        // Sizes come from uint entries already capped at MaxChunk, so the checked cast only guards
-        // other callers.
-        BinaryPrimitives.WriteInt32LittleEndian(b.AsSpan(8), checked((int)size));    //a chunk's decompressed size
+        BinaryPrimitives.WriteInt32LittleEndian(b.AsSpan(8), size);    //a chunk's decompressed size
         BinaryPrimitives.WriteUInt32LittleEndian(b.AsSpan(12), key);
         return b;
     }

@@ -19,7 +19,7 @@ internal static class Cas
 		uint word = BinaryPrimitives.ReadUInt32BigEndian(h);
 		raw = (int)(word & 0xFFFFFF);
 		codec = h[4];
-		stored = ((h[5] & 0xF) << 16) | (int)BinaryPrimitives.ReadUInt16BigEndian(h[6..]);
+		stored = ((h[5] & 0xF) << 16) | BinaryPrimitives.ReadUInt16BigEndian(h[6..]);
 		decodable = word >> 24 == 0 && codec switch
 		{
 			0 or 2 or 9 or 15 or 17 or 21 or 25 => true,
@@ -75,7 +75,7 @@ internal static class Cas
 					return len;
 				// The window may hold fewer bytes than requested near the end of the file, so the
 				// slice runs only to winLen.
-				var buf = win.AsSpan((int)(q - winAt), (int)winLen - (int)(q - winAt));
+				var buf = win.AsSpan((int)(q - winAt), winLen - (int)(q - winAt));
 				for (int s = 0; s + 8 <= buf.Length; s++)
 					if ((buf[s + 5] & 0xF0) == 0x70 && ((buf[s + 4] & 0x7F) is 0 or 2 or 9 or 15 or 17 or 21 or 25))
 						return q + s;

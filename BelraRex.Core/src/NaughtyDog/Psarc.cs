@@ -113,7 +113,7 @@ public sealed partial class Psarc : IDisposable
         // This is the ceiling of the last needed byte over the block size. With from 100000, count
         // 2000 and 64 KiB blocks it is (102000 + 65535) / 65536 = 2 blocks. Their stored sizes are
         // summed so a truncated archive fails before the output is allocated.
-        for (var block = 0; block < (from + (long)count + this.blockSize - 1) / this.blockSize; block++)
+        for (var block = 0; block < (from + count + this.blockSize - 1) / this.blockSize; block++)
             stop += Stored(at + block);
 
         if (stop > this.Length)

@@ -352,7 +352,7 @@ public sealed class SantaMonicaReader : IEngineReader
             foreach (var s in read)
             {
                 ct.ThrowIfCancellationRequested();
-                decompressed += (long)s.Packed;
+                decompressed += s.Packed;
                 var blob = ShaderPack1.Decode(pack, s);
                 if (blob == null || !Dxbc.Valid(blob) || Dxbc.Kind(blob) < 0) { bad++; continue; }
                 var sha = Convert.ToHexStringLower(SHA1.HashData(blob));

@@ -89,7 +89,7 @@ public sealed class ShaderPack11
     {
         // Records are fetched in batches of about 1 MiB, e.g. 10082 shader records of 104 bytes
         // per read, and at least one when a record exceeds a chunk.
-        var per = (int)Math.Max(1, Chunk / size);
+        var per = Math.Max(1, Chunk / size);
         for (long i = 0; i < n; i += per)
         {
             // The last batch is shorter when n is not a multiple of per; k * size stays near
