@@ -93,7 +93,7 @@ public sealed class DecimaReader : IEngineReader
     var shaders = new Dictionary<string, ShaderInfo>();
     var locs = new Dictionary<string, Loc>();
     var pairs = new HashSet<(string Vs, string Ps)>();
-    var vcs = new List<(string Archive, HashSet<string> Vcs)>();   // the shaders seen in each archive
+    var seenIn = new List<(string Archive, HashSet<string> Seen)>();   // the shaders seen in each archive
     var gap = ProgramGapOf(fork);
     int containers = 0, bad = 0, badArchive = 0, unfed = 0, unscanned = 0;
     // Each fork's program gap: a pixel shader this far behind the end of a vertex shader is its pair.
@@ -108,7 +108,7 @@ public sealed class DecimaReader : IEngineReader
       whole.AppendData(System.Text.Encoding.UTF8.GetBytes(ContentStamps.Of(archive, f.FullName)));
       using var a = DecimaArchive.Open(f.FullName, salts, out var reason);
       if (a is null) { failures[reason] = failures.GetValueOrDefault(reason) + 1; continue; }
-      var seen = new HashSet<string>(); (long Offset, int Stage, string Sha1)? prev = null;
+      var seen = new HashSet<string>(); (long End, int Stage, string Sha1)? prev = null;
       // The read budget is twice the unpacked archive length plus one window; if less than a
       // window is left afterwards, the archive counts as not fully scanned.
       var meter = new NixxesReader.Meter(2L * a.Length + Window);
@@ -128,7 +128,7 @@ public sealed class DecimaReader : IEngineReader
             catch (Exception e) when (e is ArgumentException || e is IndexOutOfRangeException) { bad++; }
           // A pixel shader completes a program only when it starts exactly gap bytes after the end
           // of the vertex shader just before it; prev holds that end offset, not the start.
-          var follows = shaders.TryGetValue(sha, out var s) && s.Stage == Stage.Pixel && prev is { Stage: 1 } p && p.Offset + gap == at;
+          var follows = shaders.TryGetValue(sha, out var s) && s.Stage == Stage.Pixel && prev is { Stage: 1 } p && p.End + gap == at;
           // A VS left waiting is lonely the moment the next carved container is anything but its
           // PS, even an unparseable one.
           if (prev is { Stage: 1 } && !follows) lonelyVs++;
@@ -147,7 +147,7 @@ public sealed class DecimaReader : IEngineReader
       // A VS that ends an archive has no PS behind it.
       if (prev is { Stage: 1 }) lonelyVs++;
       read += meter.Read;
-      vcs.Add((archive, seen));
+      seenIn.Add((archive, seen));
     }
     // A program: its VS and PS arrive back to back. When too few VS are followed by their PS,
     // the pairing is dropped and all VS and PS are pooled per archive.
@@ -169,7 +169,7 @@ public sealed class DecimaReader : IEngineReader
     // Each compute shader is a program of its own.
     maps.AddRange(shaders.Values.Where(s => s.Stage == Stage.Compute).Select(s => s.Sha1).Select(s => new ShaderMap(CarvedReader.Sha1Hex(s), RelArchive(game, locs[s].Archive, dir), "D3D12", [s], true)));
     var orphans = 0;
-    foreach (var (archive, seen) in vcs)
+    foreach (var (archive, seen) in seenIn)
     {
       // Compute shaders already have maps of their own, so only graphics shaders outside a program
       // are pooled.
