@@ -14,7 +14,7 @@ public sealed partial class Lz4Frame
         var file = RandomAccess.GetLength(h);
         var head = new byte[23];
         var n = RandomAccess.Read(h, head, 0);
-        // Header's BlockIndep is FLG's 0x10 bit, which is the block checksum flag: when set, four
+        // Header's BlockChecksum is FLG's 0x10 bit, which is the block checksum flag: when set, four
         // checksum bytes follow each block.
         if (Header(head.AsSpan(0, n)) is not (int pos, int blockSize, bool checksums, var content))
             return null;

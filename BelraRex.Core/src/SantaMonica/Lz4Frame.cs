@@ -62,7 +62,7 @@ public sealed partial class Lz4Frame : IDisposable
     }
 
     /// The frame header at byte 0.
-    private static (int At, int BlockSize, bool BlockIndep, long? Content)? Header(ReadOnlySpan<byte> b)
+    private static (int At, int BlockSize, bool BlockChecksum, long? Content)? Header(ReadOnlySpan<byte> b)
     {
         if (b.Length < 7 || BinaryPrimitives.ReadUInt32LittleEndian(b) != Magic)
             return null;
@@ -79,9 +79,9 @@ public sealed partial class Lz4Frame : IDisposable
             return null;
         // BD's block-max code gives 4 → 65536 bytes, 5 → 256 KiB, 6 → 1 MiB, 7 → 4 MiB.
         var blockSize = 1 << (2 * (bd >> 4 & 7) + 8);
-        var blockIndep = (flg & 0x10) != 0;
+        var blockChecksum = (flg & 0x10) != 0;
         var content = hasContent ? (long?)(long)BinaryPrimitives.ReadUInt64LittleEndian(b[6..]) : null;
-        return (at, blockSize, blockIndep, content);
+        return (at, blockSize, blockChecksum, content);
     }
 
     /// The first block's bytes, stored or decoded; null when the file isn't an LZ4 frame or the block is over budget.
