@@ -8,7 +8,7 @@ public sealed partial class NixxesReader
     /// where it ends, as their headers declare them: a shader kept both as DXBC and as DXIL sits
     /// back to back, so these are the sizes its DXIL twin must match. Null when no container
     /// follows, the bytes don't read or the meter refuses them.
-    static (int Cs, int Ds)? Twin(Readable src, long at, Meter meter)
+    static (int Size, int Next)? Twin(Readable src, long at, Meter meter)
     {
         Span<byte> head = stackalloc byte[32];
         if (at > src.Length - 32 || !meter.Take(32)) return null;

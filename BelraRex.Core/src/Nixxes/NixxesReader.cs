@@ -123,7 +123,7 @@ public sealed partial class NixxesReader : IEngineReader
                 (entry, library, src) =>
                 {
                     var pool = new List<string>();
-                    (long At, int Size, int Kind, string Hash, (int Cs, int Ds)? Dxil)? prev = null;
+                    (long At, int Size, int Kind, string Hash, (int Size, int Next)? Dxil)? prev = null;
                     try
                     {
                         Carve(src, buf, (at, c) =>
@@ -173,7 +173,7 @@ public sealed partial class NixxesReader : IEngineReader
             .Select(t => t.Key).ToList();
         foreach (var h in dropped) shaders.Remove(h);
         // Counts the DXBC-only shaders that stay because no DXIL twin replaced them.
-        var paired = dxbcSeen.Count(shaders.ContainsKey);
+        var unpaired = dxbcSeen.Count(shaders.ContainsKey);
         if (shaders.Count == 0)
             throw new InvalidDataException($"{layout}: no shader in its archives: scan the game again");
         var maps = new List<ShaderMap>();
@@ -188,7 +188,7 @@ public sealed partial class NixxesReader : IEngineReader
         located[game.Id] = locs;
         var modes = platformOf.Where(p => shaders.ContainsKey(p.Key)).GroupBy(p => p.Value).ToList();
         log?.Report($"{layout}: {maps.Count} pools ({meter.Read / 1e9:F2} GB decompressed): {containers} shader containers, {shaders.Count} shaders ({string.Join(", ", shaders.Values.GroupBy(s => s.Stage).OrderByDescending(g => g.Count()).Select(g => $"{g.Count()} {g.Key}"))}), {shaders.Values.Count(s => s.Stage == Stage.Library)} ray tracing libraries, {shaders.Values.Count(s => s.InlineRayTracing)} tracing rays inline"
-            + (dropped.Count > 0 ? $"; {dropped.Count} DXBC twins of DXIL shaders left out, {paired} DXBC shaders without one kept" : "")
+            + (dropped.Count > 0 ? $"; {dropped.Count} DXBC twins of DXIL shaders left out, {unpaired} DXBC shaders without one kept" : "")
             + $"; {carryRs} containers carry a root signature (not used)"
             + (unreadable > 0 ? $"; warning: {unreadable} sources don't decompress (the shaders before the failing bytes are kept)" : "")
             + (bad > 0 ? $"; {bad} unparseable" : "") + string.Concat(modes.Select(g =>
