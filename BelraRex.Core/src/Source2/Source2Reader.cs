@@ -313,17 +313,17 @@ public sealed class Source2Reader : IEngineReader
             // The frame header is the 4-byte magic, the descriptor byte, then a window byte only
             // when the single-segment bit (0x20) is clear. So the dictionary id starts at offset 5
             // or 6.
-            int size = 5 + ((descriptor & 0b0010_0000) == 0 ? 1 : 0); // The window descriptor is left out for a single segment.
+            int idAt = 5 + ((descriptor & 0b0010_0000) == 0 ? 1 : 0); // The window descriptor is left out for a single segment.
 
             // The size of the dictionary id field in the descriptor.
-            int id = (descriptor & 0b11) switch { 0 => 0, 1 => 1, 2 => 2, _ => 4 };
-            if (f.Length < size + id) throw new InvalidDataException("bytecode block's zstd header is cut short");
-            return id switch
+            int idSize = (descriptor & 0b11) switch { 0 => 0, 1 => 1, 2 => 2, _ => 4 };
+            if (f.Length < idAt + idSize) throw new InvalidDataException("bytecode block's zstd header is cut short");
+            return idSize switch
             {
                 0 => 0,
-                1 => f[size],
-                2 => BinaryPrimitives.ReadUInt16LittleEndian(f[size..]),
-                _ => BinaryPrimitives.ReadUInt32LittleEndian(f[size..])
+                1 => f[idAt],
+                2 => BinaryPrimitives.ReadUInt16LittleEndian(f[idAt..]),
+                _ => BinaryPrimitives.ReadUInt32LittleEndian(f[idAt..])
             };
         }
     }

@@ -194,7 +194,7 @@ public sealed class SwarmReader : IEngineReader
         // Computed in long so the sum can't wrap; e.g. 2 blocks, 3 entries, 100 payload bytes need
         // at least 16+16+36+100 = 168 bytes, before key bytes.
         if (16 + 8 * (long)blocks + 12 * (long)entries + bytes > len) throw Bad("its tables and payload overrun it");
-        var sizes = new int[blocks]; var keySizes = new int[entries];
+        var sizes = new int[blocks]; var entrySizes = new int[entries];
         var first = new int[blocks + 1];
         long at = 16, payload = 0;
         var extra = new byte[MaxExtra];
@@ -210,14 +210,14 @@ public sealed class SwarmReader : IEngineReader
             for (int j = 0; j < n; j++)
             {
                 s.ReadExactly(h[..12]);
-                uint keyByteCount = U(h[4..]), keyLen = U(h[8..]);
+                uint entrySize = U(h[4..]), keyLen = U(h[8..]);
                 if (keyLen > MaxExtra) throw Bad($"{keyLen} key bytes");
                 s.ReadExactly(extra.AsSpan(0, (int)keyLen));
-                decompressed += keyByteCount;
+                decompressed += entrySize;
                 // The sum of a block's entry sizes is its inflated size, bounded before any buffer
                 // is sized from it.
                 if (decompressed > MaxBlock) throw Bad("a block over the size bound");
-                keySizes[entry] = (int)keyByteCount;
+                entrySizes[entry] = (int)entrySize;
                 at += 12 + keyLen;
                 entry++;
             }
@@ -237,7 +237,7 @@ public sealed class SwarmReader : IEngineReader
             ct.ThrowIfCancellationRequested();
             int decompressed = 0;
             // A block's inflated size is the sum of its entries' sizes, as bounded above.
-            for (int j = first[b]; j < first[b + 1]; j++) decompressed += keySizes[j];
+            for (int j = first[b]; j < first[b + 1]; j++) decompressed += entrySizes[j];
             // A block is identified by its byte offset in the entry; that same offset is stored in
             // Loc.Block and asked of wanted.
             if (wanted?.Invoke(at) == false) { Skip(s, size, ref raw); at += size; continue; }
@@ -254,7 +254,7 @@ public sealed class SwarmReader : IEngineReader
             int o = 0;
             // The span points into the shared buffer and is only valid during the callback;
             // callers copy it if they keep it.
-            for (int j = first[b]; j < first[b + 1]; j++) { found(new(e.FullName, at, o, keySizes[j]), inflated.AsSpan(o, keySizes[j])); o += keySizes[j]; }
+            for (int j = first[b]; j < first[b + 1]; j++) { found(new(e.FullName, at, o, entrySizes[j]), inflated.AsSpan(o, entrySizes[j])); o += entrySizes[j]; }
             at += size;
         }
     }
