@@ -77,7 +77,7 @@ public sealed class SantaMonicaReader : IEngineReader
         var roots = new Dictionary<ulong, string>();
         var programs = new List<(string Pack, ShaderPack11.Program Program)>();
         var ranges = new Dictionary<string, RootSig.Ranges>();
-        var inputSignatures = new Dictionary<string, byte[]>();
+        var rootSignatures = new Dictionary<string, byte[]>();
 
         var packsRead = 0;
         int packsUnreadable = 0, otherVersion = 0, overCap = 0, badProgram = 0, badRoot = 0;
@@ -161,7 +161,7 @@ public sealed class SantaMonicaReader : IEngineReader
                 locs.TryAdd(h, where);
                 roots.TryAdd(key, h);
                 ranges.TryAdd(h, table);
-                inputSignatures.TryAdd(h, blob);
+                rootSignatures.TryAdd(h, blob);
             }
         }
         if (packsRead == 0)
@@ -234,7 +234,7 @@ public sealed class SantaMonicaReader : IEngineReader
         var byStage = shaders.Values.GroupBy(s => s.Stage).OrderByDescending(g => g.Count());
         log?.Report($"{packsRead} shader packs ({decompressed / 1e9:F2} GB of containers): {shaders.Count} shaders ({string.Join(", ", byStage.Select(g => $"{g.Count()} {g.Key}"))}), {roots.Values.Distinct().Count()} root signatures; {programs.Count} programs -> {map.Count} distinct pipelines, {signaturesOf.Count - unassigned} shaders given their root signature{(unassigned > 0 ? $", {unassigned} used with several (or one no pack has) left without: their pipelines take their program's" : "")}{(uncovered > 0 ? $"; {uncovered} programs left out: their root signature doesn't cover their shaders (e.g. {firstUncovered})" : "")}{(noContainer > 0 ? $"; warning: {noContainer} programs name a root signature no pack has" : "")}{(shaderMissing > 0 ? $"; warning: {shaderMissing} programs name a shader no pack has" : "")}{(stageMismatch > 0 ? $"; warning: {stageMismatch} programs name a shader of another stage" : "")}{(notPipeline > 0 ? $"; warning: {notPipeline} programs aren't a pipeline" : "")}{(chainMismatch > 0 ? $"; {chainMismatch} programs left out: their stages don't link" : "")}{(chainClobber > 0 ? $"; {chainClobber} programs left out: a stage writes one output twice" : "")}{(badRoot > 0 ? $"; {badRoot} root signatures the runtime would reject, left out" : "")}{(otherVersion > 0 ? $"; {otherVersion} packs of another version not read" : "")}{(overCap > 0 ? $"; warning: {overCap} packs over the cap of {MaxRecords:N0} table records not read" : "")}{(packsUnreadable > 0 ? $"; warning: {packsUnreadable} packs don't decompress" : "")}{(badProgram > 0 ? $"; {badProgram} unparseable" : "")}{string.Concat(platformOf.Values.GroupBy(x => x).Select(g => $"; {g.Count()} need {g.Key}, not planned for 32-lane GPUs"))} ({sw.Elapsed.TotalSeconds:F1}s)");
         var shaHex = Convert.ToHexStringLower(stamps.GetHashAndReset());
-        return new ShaderIndex(shaHex, ["D3D12", .. platformOf.Values.Distinct().Order(StringComparer.Ordinal)], shaders, map, inputSignatures, null, null, null);
+        return new ShaderIndex(shaHex, ["D3D12", .. platformOf.Values.Distinct().Order(StringComparer.Ordinal)], shaders, map, rootSignatures, null, null, null);
     }
 
     /// Whether a set of graphics stages links: null where a stage writes one output twice, false

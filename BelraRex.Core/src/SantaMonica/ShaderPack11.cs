@@ -40,7 +40,7 @@ public sealed class ShaderPack11
         var nS = U(16);
         var nR = U(24);
         var nP = U(32);
-        var nRoot = U(40);
+        var nPass = U(40);
         var oShaders = U(48);
         var oRoots = U(56);
         var oPrograms = U(64);
@@ -48,7 +48,7 @@ public sealed class ShaderPack11
         var blob = U(80);
         var passB = U(88);
         if (!Fits(oShaders, nS, ShaderRecord) || !Fits(oRoots, nR, RootRecord) || !Fits(oPrograms, nP, ProgramRecord)
-            || !Fits(oPasses, nRoot, PassRecord) || blob > f.Length || passB > f.Length)
+            || !Fits(oPasses, nPass, PassRecord) || blob > f.Length || passB > f.Length)
             return null;
         // The shared budget is charged by record count before any table is read, so several packs
         // together cannot allocate without limit.
