@@ -178,7 +178,7 @@ public static class Earc
                 throw new InvalidDataException($"{e.Uri}: chunk header past the end");
 
             var length = U32(record, pos);
-            var unpackfix = U32(record, pos + 4);
+            var unpacked = U32(record, pos + 4);
 
             // A keyed entry masks its first chunk's header.
             if (pos == 0 && e.Key != 0)
@@ -186,21 +186,21 @@ public static class Earc
                 var key = ChunkKey(e.Key);
 
                 length ^= (uint)(key >> 32);
-                unpackfix ^= (uint)key;
+                unpacked ^= (uint)key;
             }
 
             pos += 8;
 
             // A zero decompressed length would never advance at, so the loop could not finish. The
             // other checks keep the chunk inside both buffers.
-            if (unpackfix == 0 || unpackfix > e.ChunkSize || unpackfix > data.Length - at || length > record.Length - pos)
+            if (unpacked == 0 || unpacked > e.ChunkSize || unpacked > data.Length - at || length > record.Length - pos)
                 throw new InvalidDataException($"{e.Uri}: chunk out of range");
 
             try
             {
                 using var zlib = new ZLibStream(new MemoryStream(record, pos, (int)length), CompressionMode.Decompress);
 
-                zlib.ReadExactly(data.AsSpan(at, (int)unpackfix));
+                zlib.ReadExactly(data.AsSpan(at, (int)unpacked));
 
                 // A chunk holding more output than its declared length is rejected rather than
                 // silently cut.
@@ -212,7 +212,7 @@ public static class Earc
                 throw new InvalidDataException($"{e.Uri}: chunk decompresses short");
             }
 
-            at += (int)unpackfix;
+            at += (int)unpacked;
             pos += (int)length;
             // The next chunk header is 4-byte aligned, so a pos of 13 becomes 16.
             pos = (pos + 3) & ~3;
@@ -241,23 +241,23 @@ public static class Earc
 
         private const ulong Prime = 0x100000001B3;        // FNV_PRIME_64
 
-        private ulong sub;
+        private ulong state;
 
-        public Mask(ulong archiveHash) => this.sub = Basis ^ archiveHash;
+        public Mask(ulong archiveHash) => this.state = Basis ^ archiveHash;
 
         public void Apply(ulong hash, ref uint size, ref uint stored, ref ulong offset)
         {
             // Each record's mask depends on the state left by the one before it and on the
             // record's own hash.
-            var next = this.sub * Prime ^ hash;
+            var next = this.state * Prime ^ hash;
 
             size   ^= (uint)(next >> 32);
             stored ^= (uint)next;
 
             // The offset mask takes a second step with the complemented hash, and that step
             // becomes the state for the next record.
-            this.sub = next * Prime ^ ~hash;
-            offset ^= this.sub;
+            this.state = next * Prime ^ ~hash;
+            offset ^= this.state;
         }
     }
 }

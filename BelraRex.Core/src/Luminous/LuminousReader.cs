@@ -51,7 +51,7 @@ public sealed class LuminousReader : IEngineReader
         var locs = new Dictionary<string, Loc>();
         var maps = new List<ShaderMap>();
         var stamp = new StringBuilder();
-        int archives = 0, found = 0, detail = 0, unreadable = 0, bad = 0;
+        int archives = 0, found = 0, otherVersion = 0, unreadable = 0, bad = 0;
         string datas = GameFiles.Find(game.InstallDir, Datas);
         string hair = GameFiles.Find(game.InstallDir, HairWorks);
 
@@ -98,7 +98,7 @@ public sealed class LuminousReader : IEngineReader
                 List<Earc.Entry>? entries = Earc.Entries(h, Suffix);
                 // A `null` entry list marks an archive of another version. It is counted apart
                 // from unreadable files and adds no map.
-                if (entries is null) { detail++; continue; }
+                if (entries is null) { otherVersion++; continue; }
                 archives++;
                 foreach (Earc.Entry e in entries)
                 {
@@ -131,7 +131,7 @@ public sealed class LuminousReader : IEngineReader
             if (map.Count > 0) maps.Add(new ShaderMap(CarvedReader.Sha1Hex(rel), rel, Platform, map.Distinct().ToList(),
                 false, default, default, default, default));
         }
-        log?.Report($"{archives} archives, {found} shader entries, {carved} containers in the exe and DLLs -> {shaders.Count} shaders ({string.Join(", ", shaders.Values.GroupBy(s => s.Stage).OrderByDescending(g => g.Count()).Select(g => $"{g.Count()} {g.Key}"))}), {maps.Count} maps{(detail > 0 ? $"; {detail} archives of another version left out" : "")}{(unreadable > 0 ? $"; {unreadable} files that don't read left out" : "")}{(bad > 0 ? $", {bad} unparseable" : "")} ({timer.Elapsed.TotalSeconds:F1}s)");
+        log?.Report($"{archives} archives, {found} shader entries, {carved} containers in the exe and DLLs -> {shaders.Count} shaders ({string.Join(", ", shaders.Values.GroupBy(s => s.Stage).OrderByDescending(g => g.Count()).Select(g => $"{g.Count()} {g.Key}"))}), {maps.Count} maps{(otherVersion > 0 ? $"; {otherVersion} archives of another version left out" : "")}{(unreadable > 0 ? $"; {unreadable} files that don't read left out" : "")}{(bad > 0 ? $", {bad} unparseable" : "")} ({timer.Elapsed.TotalSeconds:F1}s)");
         // The locations are recorded only after this check. After an empty index, `ReadShaders`
         // indexes again and throws the same way.
         if (shaders.Count == 0) throw new InvalidDataException("no DirectX 11 shader in datas");
