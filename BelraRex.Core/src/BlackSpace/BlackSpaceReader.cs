@@ -94,11 +94,11 @@ public sealed class BlackSpaceReader : IEngineReader
         Pamt pamt;
         try { pamt = Pamt.Read(idx); }
         catch (InvalidDataException e) { return new EngineInfo(Family, "-", null, "D3D12", false, $"its shader archive doesn't open ({e.Message})"); }
-        byte[] words = keys.Stored(game);
+        byte[] key = keys.Stored(game);
         // Verified the way Index verifies every .pars entry: the unwrapped bytes are a root signature.
-        bool shaders = words != null && pamt.Files.Where(IsKeyedPars).Any(f => RootSignature(Path.GetDirectoryName(idx), f, words, pamt.KeyByte) != null);
+        bool opens = key != null && pamt.Files.Where(IsKeyedPars).Any(f => RootSignature(Path.GetDirectoryName(idx), f, key, pamt.KeyByte) != null);
         // +RTS0 marks that the stored key opens at least one root signature.
-        return new EngineInfo(Family, Format + (shaders ? "+RTS0" : ""), null, "D3D12");
+        return new EngineInfo(Family, Format + (opens ? "+RTS0" : ""), null, "D3D12");
     }
 
     private static bool IsPars(string p) => p.StartsWith(ShaderDir + "/", StringComparison.Ordinal) && p.EndsWith(".pars", StringComparison.Ordinal);
@@ -172,7 +172,7 @@ public sealed class BlackSpaceReader : IEngineReader
         var lanes = new Dictionary<string, string>();
         var roots = new Dictionary<string, byte[]>();
         var skipped = new Dictionary<string, int>();
-        int located0 = 0, unparsed = 0, noRoot = 0, done = 0;
+        int containers = 0, unparsed = 0, noRoot = 0, done = 0;
         var archives = new Dictionary<int, SafeFileHandle>();
         try
         {
@@ -209,7 +209,7 @@ public sealed class BlackSpaceReader : IEngineReader
                 if (bs == null) { skipped[why] = skipped.GetValueOrDefault(why) + 1; continue; }
                 byte[] container = Container(bs);
                 if (container == null) { unparsed++; continue; }
-                located0++;
+                containers++;
                 string sha1 = Convert.ToHexStringLower(SHA1.HashData(container));
                 // Only the first location of identical container bytes is kept and parsed; later
                 // copies fall through to the pass step, so a shared shader is still added to every
@@ -272,14 +272,14 @@ public sealed class BlackSpaceReader : IEngineReader
         h.AppendData(Encoding.UTF8.GetBytes(string.Join(' ', passRoots.OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => $"{p.Key}={p.Value}")) + "\n"));
         h.AppendData(Encoding.UTF8.GetBytes(nameList + "\n"));
         int linked = shaders.Values.Count(s => s.RootSignature != null);
-        log?.Report($"{GameFiles.Rel(root, idx)}: {located0} shader containers, {shaders.Count} shaders ({string.Join(", ", shaders.Values.GroupBy(s => s.Stage).OrderByDescending(g => g.Count()).Select(g => $"{g.Count()} {g.Key}"))}), {shaders.Values.Count(s => s.InlineRayTracing)} tracing rays inline, {passes.Count} render passes, {names.Count} named{(rules > 0 ? $" ({rules} by the rules)" : "")}" +
+        log?.Report($"{GameFiles.Rel(root, idx)}: {containers} shader containers, {shaders.Count} shaders ({string.Join(", ", shaders.Values.GroupBy(s => s.Stage).OrderByDescending(g => g.Count()).Select(g => $"{g.Count()} {g.Key}"))}), {shaders.Values.Count(s => s.InlineRayTracing)} tracing rays inline, {passes.Count} render passes, {names.Count} named{(rules > 0 ? $" ({rules} by the rules)" : "")}" +
             (key == null ? "; root signatures: none, no key for its .pars files" : $"; {roots.Count} root signatures, {linked} shaders with theirs" + (noRoot > 0 ? $"; warning: {noRoot} .pars files aren't root signatures (a wrong key?), their passes have none" : ""))
             + string.Concat(skipped.Select(s => $"; warning: {s.Value} entries skipped ({s.Key})")) + (unparsed > 0 ? $"; {unparsed} unparseable" : "") + (pamt.Oversized > 0 ? $"; warning: {pamt.Oversized} entries over 64 MB not read" : "") +
             $" ({sw.Elapsed.TotalSeconds:F1}s)");
         string sha = Convert.ToHexStringLower(h.GetHashAndReset());
-        var hit = new List<string> { "D3D12" };
-        hit.AddRange(lanes.Values.Distinct().Order(StringComparer.Ordinal));
-        return new ShaderIndex(sha, hit, shaders, maps, roots);
+        var platforms = new List<string> { "D3D12" };
+        platforms.AddRange(lanes.Values.Distinct().Order(StringComparer.Ordinal));
+        return new ShaderIndex(sha, platforms, shaders, maps, roots);
     }
 
     /// <summary>The maps: each pass's graphics shaders together and its compute shaders one by one,

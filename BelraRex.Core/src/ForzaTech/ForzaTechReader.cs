@@ -40,7 +40,7 @@ public sealed class ForzaTechReader : IEngineReader
         if (!File.Exists(engine) || !Directory.Exists(GameFiles.Find(game.InstallDir, Library)))
             return null;
 
-        int sampled = 0, two = 0;
+        int sampled = 0, withRoot = 0;
         var counts = new Counts();
         using (var zip = Open(engine, counts, MaxZipEntries))
         {
@@ -52,12 +52,12 @@ public sealed class ForzaTechReader : IEngineReader
                 // Entries of kind 6 or with a negative kind are not counted in the sample.
                 if (kind is < 0 or 6) continue;
                 sampled++;
-                if (!Dxbc.Part(bytes, "RTS0"u8).IsEmpty) two++;
+                if (!Dxbc.Part(bytes, "RTS0"u8).IsEmpty) withRoot++;
             }
         }
         // "+RTS0" is added only when at least 90% of the sampled shaders carry a root signature
         // part, for example 231 of 256.
-        return new EngineInfo(Family, Format + (sampled > 0 && two >= 0.9 * sampled ? "+RTS0" : ""),
+        return new EngineInfo(Family, Format + (sampled > 0 && withRoot >= 0.9 * sampled ? "+RTS0" : ""),
             null, "D3D12",
             Note: sampled == 0 ? $"no shader in {Media}\\ShadersDXIL.zip" : null);
     }
@@ -88,15 +88,15 @@ public sealed class ForzaTechReader : IEngineReader
             // A zip that doesn't open still adds to the stamp, so the version changes once it does
             // open.
             if (zip is null) { stamps.Append(Stamp(rel, path)); continue; }
-            var entry = ShaderEntries(zip).ToList();
-            if (entry.Count == 0) continue;  // zips with no shaders in them are everywhere; don't count them
+            var inZip = ShaderEntries(zip).ToList();
+            if (inZip.Count == 0) continue;  // zips with no shaders in them are everywhere; don't count them
             zips++;
             stamps.Append(Stamp(rel, path));
             // A .vso and a .pso under the same name are one pipeline's vertex and pixel shader,
             // read in either order.
-            var vs = new Dictionary<string, (string? vs, string? ps)>(StringComparer.OrdinalIgnoreCase);
+            var byName = new Dictionary<string, (string? vs, string? ps)>(StringComparer.OrdinalIgnoreCase);
             var rest = new List<string>();
-            foreach (var e in entry)
+            foreach (var e in inZip)
             {
                 ct.ThrowIfCancellationRequested();
                 // The cap counts entries read across all zips; hitting it stops this zip, and the
@@ -144,15 +144,15 @@ public sealed class ForzaTechReader : IEngineReader
                     // Stripping ".vso" or ".pso" (4 characters) gives "a.pcdxil" for both
                     // "a.pcdxil.vso" and "a.pcdxil.pso", so the pair meets under one key.
                     var name = e.FullName[..^4];          // one pair, one file name: bare.pcdxil
-                    var cur = vs.GetValueOrDefault(name);
-                    vs[name] = info.Stage == Stage.Vertex ? (sha, cur.ps) : (cur.vs, sha);
+                    var cur = byName.GetValueOrDefault(name);
+                    byName[name] = info.Stage == Stage.Vertex ? (sha, cur.ps) : (cur.vs, sha);
                 }
                 else rest.Add(sha);  // no pair by name
             }
 
             // A pair whose vertex shader feeds its pixel shader is one pipeline and one map;
             // a shader without its partner, or a pair that doesn't feed, goes with the zip's rest.
-            foreach (var (name, (vso, pso)) in vs)
+            foreach (var (name, (vso, pso)) in byName)
             {
                 // Only one side is present here, so it is non-null.
                 if (vso is null || pso is null) { rest.Add(vso ?? pso!); continue; }
