@@ -102,13 +102,13 @@ public static class PsoDiskCache
     {
         byte[] h = new byte[776];
         if (f.ReadAtLeast(h, h.Length, false) < h.Length) return null;
-        var before = h.AsSpan(8);
+        var state = h.AsSpan(8);
         var longs = Enumerable.Range(0, 5).Select(i => BinaryPrimitives.ReadInt64LittleEndian(h.AsSpan(24 + 16 * i))).ToArray();
-        int layoutCount = BinaryPrimitives.ReadInt32LittleEndian(before[(56 + 504)..]);
+        int layoutCount = BinaryPrimitives.ReadInt32LittleEndian(state[(56 + 504)..]);
         // Only records with these fields zero and all sizes in 0..64 MiB are taken; any other
         // makes the remaining stream unparseable, so the caller stops.
-        if (BinaryPrimitives.ReadUInt32LittleEndian(before[96..]) != 0
-            || BinaryPrimitives.ReadInt64LittleEndian(before[(56 + 584)..]) != 0
+        if (BinaryPrimitives.ReadUInt32LittleEndian(state[96..]) != 0
+            || BinaryPrimitives.ReadInt64LittleEndian(state[(56 + 584)..]) != 0
             || layoutCount is < 0 or > 32
             || longs.Any(l => l is < 0 or > MaxContainer)) return null;
         byte[] element = new byte[32 * layoutCount];
@@ -142,13 +142,13 @@ public static class PsoDiskCache
         }
         if (containers.Count == 0 || f.Length - f.Position < 24) return null;
         f.Position += 24;
-        byte[] before2 = Unpadded(before.Slice(120, BeforeSize));
+        byte[] before = Unpadded(state.Slice(120, BeforeSize));
         var after = new List<byte>();
-        foreach (byte v in before.Slice(568, 8)) after.Add(v);
-        foreach (byte v in before.Slice(576, 36)) after.Add(v);
-        foreach (byte v in before.Slice(612, 4)) after.Add(v);
-        foreach (byte v in before.Slice(616, 8)) after.Add(v);
-        return new([.. containers], layout, before2, [.. after]);
+        foreach (byte v in state.Slice(568, 8)) after.Add(v);
+        foreach (byte v in state.Slice(576, 36)) after.Add(v);
+        foreach (byte v in state.Slice(612, 4)) after.Add(v);
+        foreach (byte v in state.Slice(616, 8)) after.Add(v);
+        return new([.. containers], layout, before, [.. after]);
     }
     private static byte[] Unpadded(ReadOnlySpan<byte> before)
     {
@@ -272,7 +272,7 @@ public static class PsoDiskCache
                         // Graphics state together with a compute stage is not a valid pipeline.
                         if (stages.ContainsKey(Stage.Compute)) { rejected.Value++; continue; }
                         if (p.Stream)
-                            payload = GraphicsStream(rs, [Czy(Stage.Vertex), Czy(Stage.Geometry), Czy(Stage.Hull), Czy(Stage.Domain), Czy(Stage.Pixel)],
+                            payload = GraphicsStream(rs, [ShaOf(Stage.Vertex), ShaOf(Stage.Geometry), ShaOf(Stage.Hull), ShaOf(Stage.Domain), ShaOf(Stage.Pixel)],
                                 before, PsoDb.LayoutBytes(layout), after);
                         else
                         {
@@ -281,7 +281,7 @@ public static class PsoDiskCache
                             // The non-stream layout uses its own stage order, which differs from
                             // the stream subobject order below.
                             foreach (Stage st in (Stage[])[Stage.Vertex, Stage.Pixel, Stage.Domain, Stage.Hull, Stage.Geometry])
-                                m.Write(Convert.FromHexString(Czy(st)));
+                                m.Write(Convert.FromHexString(ShaOf(st)));
                             m.Write(before);
                             m.Write(PsoDb.LayoutBytes(layout));
                             m.Write(after);
@@ -305,7 +305,7 @@ public static class PsoDiskCache
                         if (blobs.Add(sha)) PsoDb.WriteBlob(f, sha, b);
                     }
 
-                    string Czy(Stage st) => stages.TryGetValue(st, out var v) ? v.Sha : PsoDb.Zero;
+                    string ShaOf(Stage st) => stages.TryGetValue(st, out var v) ? v.Sha : PsoDb.Zero;
                 }
             }
             // Flushes and closes before the move; the finally then removes the temporary file only
@@ -355,12 +355,12 @@ public static class PsoDiskCache
         Sub(m, 21, [.. before.Slice(376, 52), 0, 0, 0, 0]);
         Sub(m, 16, after.Slice(44, 4));
         Sub(m, 10, before.Slice(332, 44));
-        var psos = after[8..44].ToArray();
+        var renderTargets = after[8..44].ToArray();
         // Count at the head of the 36-byte block is clamped to 8; entries past it are zeroed so
         // stale bytes never reach the record. Example: count 2 keeps bytes 0..11 and clears
         // 12..35.
-        psos.AsSpan(4 + 4 * (int)Math.Min(8, BinaryPrimitives.ReadUInt32LittleEndian(psos))).Clear();
-        Sub(m, 15, psos);
+        renderTargets.AsSpan(4 + 4 * (int)Math.Min(8, BinaryPrimitives.ReadUInt32LittleEndian(renderTargets))).Clear();
+        Sub(m, 15, renderTargets);
         Sub(m, 17, after.Slice(48, 8));
         Sub(m, 9, before.Slice(328, 4));
         return m.ToArray();

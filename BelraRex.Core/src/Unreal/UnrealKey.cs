@@ -9,7 +9,7 @@ public sealed record UnrealKey(FAesKey Aes, FGuid? Guid = null)
     /// Identifier is four 8-digit uppercase hex groups then a colon; upper-casing the key turns its
     /// prefix into "0X", so it is restored to "0x".
     /// </summary>
-    public string Line => $"{(Guid is {} cacheKey ? $"{cacheKey.A:X8}{cacheKey.B:X8}{cacheKey.C:X8}{cacheKey.D:X8}:" : "")}{Aes.KeyString.ToUpperInvariant().Replace("0X", "0x")}";
+    public string Line => $"{(Guid is {} guid ? $"{guid.A:X8}{guid.B:X8}{guid.C:X8}{guid.D:X8}:" : "")}{Aes.KeyString.ToUpperInvariant().Replace("0X", "0x")}";
 
     /// <summary>
     /// Equality and hashing both use Line, so keys with equal identifier and key text match.
