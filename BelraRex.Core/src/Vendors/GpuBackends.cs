@@ -10,12 +10,12 @@ namespace BelraRex.Core.Vendors;
 public static class GpuBackends
 {
     /// <summary>Windows profiles; Intel's name is the one the planners know.</summary>
-    public static VendorCaps AmdCaps { get; } = new("amd-1", true, false, ownsIndex: true, false,
-        RtCacheGranularity.WholeObject, stateSharingMeasurable: false, null, "content", null, null, null);
-    public static VendorCaps NvidiaCaps { get; } = new("nvidia-1", true, false, ownsIndex: true, false,
-        RtCacheGranularity.WholeObject, stateSharingMeasurable: true, null, "app-name", null, null, null);
-    public static VendorCaps IntelCaps { get; } = new("intel-1", true, false, ownsIndex: true, false,
-        RtCacheGranularity.WholeObject, stateSharingMeasurable: false, null, "content", null, null, null);
+    public static VendorCaps AmdCaps { get; } = new("amd-1", true, false, perStageCache: true, false,
+        RtCacheGranularity.WholeObject, stateIndependentCache: false, null, "content", null, null, null);
+    public static VendorCaps NvidiaCaps { get; } = new("nvidia-1", true, false, perStageCache: true, false,
+        RtCacheGranularity.WholeObject, stateIndependentCache: true, null, "app-name", null, null, null);
+    public static VendorCaps IntelCaps { get; } = new("intel-1", true, false, perStageCache: true, false,
+        RtCacheGranularity.WholeObject, stateIndependentCache: false, null, "content", null, null, null);
 
     /// <summary>
     /// A Windows GPU of no vendor the app knows, or none: no per-stage cache, so the planners

@@ -13,9 +13,9 @@ public static class MesaLinux
     /// Profile is a const, so Caps can read it here even though it is declared below.
     /// </summary>
     public static VendorCaps Caps { get; } = new(Profile, featuresVerified: true, launcherCaches: false,
-        ownsIndex: false, ownsTelemetryFlush: false, rtCacheGranularity: RtCacheGranularity.WholeObject,
-        stateSharingMeasurable: false, lowWatermark: null, vramReportingSemantics: "content",
-        installBilledUsage: null, fullestCacheBytes: null, telemetryBytes: null);
+        perStageCache: false, ownsTelemetryFlush: false, rtCacheGranularity: RtCacheGranularity.WholeObject,
+        stateIndependentCache: false, perGameCacheCap: null, vulkanKey: "content",
+        installBilledUsage: null, vulkanCacheCap: null, telemetryBytes: null);
 
     public const string Profile = "mesa-linux-1";
 
