@@ -242,12 +242,12 @@ public sealed class BlackSpaceReader : IEngineReader
 
         // Pass names from the executable's image, checked against the pass hashes.
         var names = PassNames(game.ExePath, passRoots.Keys.ToHashSet(), passes.Keys.ToHashSet());
-        string nameList = string.Join(' ', names.OrderBy(n => n.Key).Select(n => $"{n.Key:x8}={n.Value}"));
         string rootOf(uint pass)
             => names.TryGetValue(pass, out string n) ? passRoots.GetValueOrDefault(n) : null;
 
         // Names the image missed, from the rules file.
         int rules = RulesNames(RulesFile.Current.PassNamesFor(engine)?.PassNames, names, passRoots.Keys.ToHashSet(), passes.Keys.ToHashSet());
+        string nameList = string.Join(' ', names.OrderBy(n => n.Key).Select(n => $"{n.Key:x8}={n.Value}"));
 
         // A shader shared by passes links to a root signature only when all its passes agree on one.
         var seen = new Dictionary<string, HashSet<string>>();
